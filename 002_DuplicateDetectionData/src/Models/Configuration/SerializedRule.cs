@@ -1,0 +1,24 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace DuplicateDetection.Data.Models.Configuration
+{
+	[DataContract]
+	public class SerializedRule: DuplicateDetectionRule
+	{
+		/// <summary>
+		/// Members missing from stored data stay null after deserialization, so callers must not
+		/// assume arrays.
+		/// </summary>
+		[DataMember]
+		public DuplicateDetectionField[] Fields { get; set; }
+		[DataMember]
+		public String[] TriggeringFields { get; set; }
+		[DataMember]
+		public String SourceEntity { get; set; }
+		[DataMember]
+		public Int32? Trigger { get; set; }
+		[DataMember]
+		public String ManualMergeFilterViewFields { get; set; }
+	}
+}

@@ -26,7 +26,7 @@ namespace DuplicateDetection.Plugins
             181470005
         };
 
-        /// <summary>Keep in step with cow_backgroundoperation_cow_type / BackgroundJobType: "Health snapshot".</summary>
+        /// <summary>Keep in step with cow_backgroundoperation_Type / BackgroundJobType: "Health snapshot".</summary>
         private const int HealthSnapshotType = 181470006;
 
         /// <summary>"Merge duplicates".</summary>

@@ -263,12 +263,12 @@ namespace DuplicateDetection.Plugins
 
         protected bool IsPreOperation(PluginContext pluginContext)
         {
-            return pluginContext.ExecutionContext.Stage == (int)PluginStages.PreOperation;
+            return pluginContext.ExecutionContext.Stage == (int)Data.SdkMessageProcessingStepStage.Preoperation;
         }
 
         protected bool IsPostOperation(PluginContext pluginContext)
         {
-            return pluginContext.ExecutionContext.Stage == (int)PluginStages.PostOperation;
+            return pluginContext.ExecutionContext.Stage == (int)Data.SdkMessageProcessingStepStage.Postoperation;
         }
     }
 }

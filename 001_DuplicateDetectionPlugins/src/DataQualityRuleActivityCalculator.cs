@@ -162,8 +162,8 @@ namespace DuplicateDetection.Plugins
             // types are used here.
             var allRules = JsonConvert.DeserializeObject<DataQualityRuleConfig[]>(this.UnsecureInfo);
 
-            DataQualityRuleConfig[] ruleArray = allRules.Where(r => r.RuleTypeEnum == cow_DataQualityRule_ruletype.NumberOfActivities).ToArray();
-            DataQualityRuleConfig[] lastActivityRules = allRules.Where(r => r.RuleTypeEnum == cow_DataQualityRule_ruletype.TimeSinceLastActivity).ToArray();
+            DataQualityRuleConfig[] ruleArray = allRules.Where(r => r.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.NumberOfActivities).ToArray();
+            DataQualityRuleConfig[] lastActivityRules = allRules.Where(r => r.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.LastActivity).ToArray();
 
             List<DataQualityRuleRequiredUpdate> allUpdates = new List<DataQualityRuleRequiredUpdate>();
 

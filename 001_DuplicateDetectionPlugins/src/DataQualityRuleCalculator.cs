@@ -74,7 +74,7 @@ namespace DuplicateDetection.Plugins
                 || (r.OnlyForFieldSchemaName != null && target.Attributes.ContainsKey(r.OnlyForFieldSchemaName))
                 || r.ExtraFields.Any(f => target.Attributes.ContainsKey(f))))
                 ||
-                (r.RuleTypeEnum == cow_DataQualityRule_ruletype.PartCreated)
+                (r.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.LastModified)
                 ))
                 .ToArray();
 

@@ -46,7 +46,7 @@ namespace DuplicateDetection.Plugins
 
             // Custom rules never flag existing data. Other types flag it only when the table holds
             // at least one record.
-            rule.cow_ExistingDataUpdateRequired = rule.cow_RuleType.Value != (int)DuplicateDetection.Data.Models.Configuration.DataQualityRuleConfig.RuleTypeChoices.Custom
+            rule.cow_ExistingDataUpdateRequired = rule.cow_RuleType.Value != (int)DuplicateDetection.Data.Models.Configuration.DataQualityRuleConfig.RuleTypes.Flow
                 && TargetEntityHasAnyRecords(pluginContext.OrganizationServiceAsSystem, rule.cow_EntitySchemaName, rule.cow_PrimaryIdAttribute);
         }
 

@@ -62,8 +62,8 @@ namespace DuplicateDetection.Plugins
         {
             var rules = allRules
                 .Where(r =>
-                    (r.Entity == target.LogicalName && r.SeverityEnum == SeverityChoices.Error) // Only errors are applicable
-                    && r.BlockOnErrorEnum != BlockOnErrorChoices.Do_not_block // Blocking is switched on
+                    (r.Entity == target.LogicalName && r.SeverityEnum == Severities.Error) // Only errors are applicable
+                    && r.BlockOnErrorEnum != BlockOnErrorTypes.None // Blocking is switched on
                     && r.BlockingConfirmed // And has been confirmed
                 )
                 .ToArray();
@@ -72,12 +72,12 @@ namespace DuplicateDetection.Plugins
             // The message decides which blocking modes apply. Create_and_Update applies to both.
             if (IsCreate(pluginContext))
             {
-                rules = rules.Where(r => r.BlockOnErrorEnum == BlockOnErrorChoices.Create || r.BlockOnErrorEnum == BlockOnErrorChoices.Create_and_Update)
+                rules = rules.Where(r => r.BlockOnErrorEnum == BlockOnErrorTypes.CreateOnly || r.BlockOnErrorEnum == BlockOnErrorTypes.CreateAndUpdate)
                     .ToArray();
             }
             else
             {
-                rules = rules.Where(r => r.BlockOnErrorEnum == BlockOnErrorChoices.Update || r.BlockOnErrorEnum == BlockOnErrorChoices.Create_and_Update)
+                rules = rules.Where(r => r.BlockOnErrorEnum == BlockOnErrorTypes.UpdateOnly || r.BlockOnErrorEnum == BlockOnErrorTypes.CreateAndUpdate)
                     .ToArray();
             }
 
@@ -100,7 +100,7 @@ namespace DuplicateDetection.Plugins
 
                 // A null result, or any value other than Exception, lets the save through.
                 if (doValidationEval != null
-                    && doValidationEval.Value == (int)RuleResultChoices.Exception
+                    && doValidationEval.Value == (int)cow_dataqualityruleresult.Failed
                     && !IsIgnoreUser(rule, initiatingUserId))
                 {
                     failingRules.Add(rule);

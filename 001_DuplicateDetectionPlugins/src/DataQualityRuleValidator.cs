@@ -71,7 +71,7 @@ namespace DuplicateDetection.Plugins
 
             switch (rt)
             {
-                case DataQualityRuleConfig.RuleTypes.RegularExpressionValidation:
+                case DataQualityRuleConfig.RuleTypes.REGEX:
                     if (string.IsNullOrWhiteSpace(rule.cow_Regex))
                         throw new InvalidPluginExecutionException("A regular expression rule needs a pattern.");
                     // Matching against an empty string is enough to parse the pattern, and a
@@ -84,14 +84,14 @@ namespace DuplicateDetection.Plugins
                     }
                     break;
 
-                case DataQualityRuleConfig.RuleTypes.MinimumLength:
+                case DataQualityRuleConfig.RuleTypes.MinLength:
                 // Both types read the same column, and zero is accepted.
-                case DataQualityRuleConfig.RuleTypes.MinimumValue:
+                case DataQualityRuleConfig.RuleTypes.NumberOfActivities:
                     RequireNonNegative(rule.cow_MinimumValue, "a minimum value");
                     break;
 
-                case DataQualityRuleConfig.RuleTypes.MinimumDate:
-                case DataQualityRuleConfig.RuleTypes.MaximumDate:
+                case DataQualityRuleConfig.RuleTypes.LastModified:
+                case DataQualityRuleConfig.RuleTypes.LastActivity:
                     // Zero days is accepted.
                     RequireNonNegative(rule.cow_NotOlderThanXDays, "a number of days");
                     break;
@@ -108,7 +108,7 @@ namespace DuplicateDetection.Plugins
                     RequireValues(p.MustNotContain, "at least one term that must not appear");
                     break;
 
-                case DataQualityRuleConfig.RuleTypes.Range:
+                case DataQualityRuleConfig.RuleTypes.NumberRange:
                     if (p.Min == null && p.Max == null)
                         throw new InvalidPluginExecutionException("A range rule needs a minimum, a maximum, or both.");
                     // Equal bounds are allowed, so a range of exactly one value, e.g. min 5 and
@@ -117,18 +117,18 @@ namespace DuplicateDetection.Plugins
                         throw new InvalidPluginExecutionException("The minimum cannot be greater than the maximum.");
                     break;
 
-                case DataQualityRuleConfig.RuleTypes.MaximumLength:
+                case DataQualityRuleConfig.RuleTypes.MaxLength:
                     // Null and zero are both refused; 1 is the smallest accepted length.
                     if (p.MaxLength != null && p.MaxLength > 0) break;
                     throw new InvalidPluginExecutionException("A maximum length rule needs a length greater than zero.");
 
-                case DataQualityRuleConfig.RuleTypes.RequiredIf:
-                case DataQualityRuleConfig.RuleTypes.RequiredIfOtherFieldHasValue:
-                case DataQualityRuleConfig.RuleTypes.RequiredIfOtherFieldEquals:
+                case DataQualityRuleConfig.RuleTypes.FieldsMatch:
+                case DataQualityRuleConfig.RuleTypes.FieldsDiffer:
+                case DataQualityRuleConfig.RuleTypes.DateOrder:
                     ValidateCompareField(orgServiceAsSystem, entity, field, rt, p);
                     break;
 
-                case DataQualityRuleConfig.RuleTypes.AtLeastOneOfGroup:
+                case DataQualityRuleConfig.RuleTypes.AtLeastOneOf:
                     if (!p.HasAnyOfFields)
                         throw new InvalidPluginExecutionException(
                             "An 'at least one of' rule needs the other fields of the group.");
@@ -164,7 +164,7 @@ namespace DuplicateDetection.Plugins
                             "Choose a format: email, phone, url or postcode.");
                     break;
 
-                case DataQualityRuleConfig.RuleTypes.DateCheck:
+                case DataQualityRuleConfig.RuleTypes.DateWindow:
                     // Matched after trimming and lowercasing, so 'WithinDays' and ' past ' both
                     // pass.
                     var dateRule = (p.DateRule ?? "").Trim().ToLowerInvariant();
@@ -253,17 +253,17 @@ namespace DuplicateDetection.Plugins
             // Depends on the numeric order of RuleTypes: the types that read a field sit in two
             // contiguous runs. Inserting or renumbering enum members changes the result.
             var value = (int)ruleType;
-            var first = (int)DataQualityRuleConfig.RuleTypes.RegularExpressionValidation;
-            return (value >= first && value <= (int)DataQualityRuleConfig.RuleTypes.MinimumLength) ||
-                   (value >= first + 6 && value <= (int)DataQualityRuleConfig.RuleTypes.AtLeastOneOfGroup);
+            var first = (int)DataQualityRuleConfig.RuleTypes.REGEX;
+            return (value >= first && value <= (int)DataQualityRuleConfig.RuleTypes.MinLength) ||
+                   (value >= first + 6 && value <= (int)DataQualityRuleConfig.RuleTypes.AtLeastOneOf);
         }
 
         private static bool IsTextOnlyRule(DataQualityRuleConfig.RuleTypes ruleType)
         {
             switch (ruleType)
             {
-                case DataQualityRuleConfig.RuleTypes.RegularExpressionValidation:
-                case DataQualityRuleConfig.RuleTypes.MinimumLength:
+                case DataQualityRuleConfig.RuleTypes.REGEX:
+                case DataQualityRuleConfig.RuleTypes.MinLength:
                     return true;
                 default:
                     return false;
@@ -274,8 +274,8 @@ namespace DuplicateDetection.Plugins
         {
             switch (ruleType)
             {
-                case DataQualityRuleConfig.RuleTypes.RegularExpressionValidation: return "Regular expression validation";
-                case DataQualityRuleConfig.RuleTypes.MinimumLength: return "Minimum length";
+                case DataQualityRuleConfig.RuleTypes.REGEX: return "Regular expression validation";
+                case DataQualityRuleConfig.RuleTypes.MinLength: return "Minimum length";
                 default: return ruleType.ToString();
             }
         }
@@ -309,8 +309,8 @@ namespace DuplicateDetection.Plugins
 
             // A date can only be put in order against another date, so pairing a date with a
             // number or text is a rule that could never pass and is refused here instead.
-            if (ruleType == DataQualityRuleConfig.RuleTypes.RequiredIf ||
-                ruleType == DataQualityRuleConfig.RuleTypes.RequiredIfOtherFieldHasValue)
+            if (ruleType == DataQualityRuleConfig.RuleTypes.FieldsMatch ||
+                ruleType == DataQualityRuleConfig.RuleTypes.FieldsDiffer)
             {
                 // The rule's own column is fetched again. If it cannot be read, DateKindMismatch
                 // treats it as not a date.
@@ -323,7 +323,7 @@ namespace DuplicateDetection.Plugins
             // A date order rule can only compare dates, and needs to know which order it
             // enforces. Both are checked here so a rule that is missing either is caught at
             // the moment it is saved, not on the first scan.
-            if (ruleType == DataQualityRuleConfig.RuleTypes.RequiredIfOtherFieldEquals)
+            if (ruleType == DataQualityRuleConfig.RuleTypes.DateOrder)
             {
                 // Only the other column's type is checked here; the rule's own column type is not
                 // compared.

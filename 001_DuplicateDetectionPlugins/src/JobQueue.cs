@@ -28,7 +28,7 @@ namespace DuplicateDetection.Plugins
 
         public const int StatusInProgress = 181470001;
 
-        /// <summary>Keep in step with cow_backgroundoperation_statecode: "Inactive" is the state of a finished job.</summary>
+        /// <summary>Keep in step with cow_backgroundoperationState: "Inactive" is the state of a finished job.</summary>
         public const int StateInactive = 1;
 
         /// <summary>Keep in step with cow_backgroundoperation_cow_RepetitionType.</summary>

@@ -283,8 +283,8 @@ namespace DuplicateDetection.Plugins
             }
             // Empty or non-Guid ids are skipped silently, which leaves that lookup unset.
             AddLookup(job, "cow_duplicatedetectionruleid", cow_duplicatedetectionrule.EntityLogicalName, p[5]);
-            AddLookup(job, "cow_dataqualityruleid", cow_dataqualityrule.EntityLogicalName, p[6]);
-            AddLookup(job, "cow_ddphoneticmatchid", cow_phoneticmatchfield.EntityLogicalName, p[7]);
+            AddLookup(job, "cow_dataqualityruleid", cow_DataQualityRule.EntityLogicalName, p[6]);
+            AddLookup(job, "cow_ddphoneticmatchid", cow_PhoneticMatchField.EntityLogicalName, p[7]);
             AddLookup(job, "cow_bulkoperationid", cow_duplicatedetectionbulkoperation.EntityLogicalName, p[8]);
             if (!string.IsNullOrWhiteSpace(p[9])) job["cow_recordidsfilter"] = p[9];
             if (!string.IsNullOrWhiteSpace(p[10])) job["cow_filteringviewid"] = p[10];

@@ -11,7 +11,7 @@ using DuplicateDetection.Data.Models.Configuration;
 using DuplicateDetection.Data.Models.Requests;
 using DuplicateDetection.Plugins;
 using DuplicateDetection.Plugins.Operations;
-using DuplicateDetection.Plugins.Operations.BulkDataQualityRuleFill;
+using static DuplicateDetection.Plugins.Operations.BulkDataQualityRuleFill;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -280,7 +280,7 @@ namespace DuplicateDetection.BackgroundService
 					TopCount = 20,
 					NoLock = true
 				};
-				query.Criteria.AddCondition("statuscode", ConditionOperator.Equal, (int)cow_background_operation_StatusCode.Running);
+				query.Criteria.AddCondition("statuscode", ConditionOperator.Equal, (int)cow_backgroundoperation_statuscode.InProgress);
 				query.Criteria.AddCondition("cow_type", ConditionOperator.NotNull);
 				// 180 minutes is the three hours, compared in UTC.
 				query.Criteria.AddCondition("modifiedon", ConditionOperator.LessThan, now.AddMinutes(-180));
@@ -379,10 +379,10 @@ namespace DuplicateDetection.BackgroundService
 
 			// The job can end while the service is gone. The saved state must not restart
 			// a finished job, and anything it was waiting on must be let go.
-			if (job.GetAttributeValue<OptionSetValue>("statecode")?.Value == (int)cow_backgroundoperation_StateCode.Completed)
+			if (job.GetAttributeValue<OptionSetValue>("statecode")?.Value == (int)cow_backgroundoperationState.Inactive)
 			{
 				logger.Info($"Background operation {baseOperation.BackgroundOperationId} ended while the service was stopped; its saved state was removed.");
-				var stopped = job.GetAttributeValue<OptionSetValue>("statuscode")?.Value == (int)cow_background_operation_StatusCode.Error;
+				var stopped = job.GetAttributeValue<OptionSetValue>("statuscode")?.Value == (int)cow_backgroundoperation_statuscode.Error;
 				JobTargetProgress.Release(orgService, job, stopped, stopped ? "The job ended with an error - see Jobs." : "Cancelled before it finished.");
 				savedStateHandler.ClearSavedState();
 				return;
@@ -430,7 +430,7 @@ namespace DuplicateDetection.BackgroundService
 			var opToUpdate = new cow_backgroundoperation
 			{
 				Id = backgroundOperation.Id,
-				statuscode = new OptionSetValue((int)cow_background_operation_StatusCode.Running)
+				statuscode = new OptionSetValue((int)cow_backgroundoperation_statuscode.InProgress)
 			};
 			new RetryExecutor(LogManager.GetCurrentClassLogger()).Execute(
 				() => orgService.Update(opToUpdate));
@@ -481,8 +481,8 @@ namespace DuplicateDetection.BackgroundService
 				EntityMoniker = new EntityReference(
 					cow_backgroundoperation.EntityLogicalName,
 					backgroundOperationId),
-				State = new OptionSetValue((int)cow_backgroundoperation_StateCode.Completed),
-				Status = new OptionSetValue((int)cow_background_operation_StatusCode.Error)
+				State = new OptionSetValue((int)cow_backgroundoperationState.Inactive),
+				Status = new OptionSetValue((int)cow_backgroundoperation_statuscode.Error)
 			};
 			// This is outside a try: if it throws, the saved state is not kept, nothing is
 			// released, and the exception reaches the caller.

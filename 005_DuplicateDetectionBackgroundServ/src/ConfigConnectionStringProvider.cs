@@ -15,7 +15,7 @@ namespace DuplicateDetection.BackgroundService.Standalone
                 if (string.IsNullOrWhiteSpace(connectionString))
                 {
                     throw new ConfigurationErrorsException(
-                        "No CRM connection string found. Set it in run.exe.config under <connectionStrings>, " +
+                        "No CRM connection string found. Set it in run.dll.config under <connectionStrings>, " +
                         "or - when running as an Azure WebJob - in the App Service's Configuration > " +
                         "Connection strings blade with the name 'CRM' and type 'Custom'.");
                 }

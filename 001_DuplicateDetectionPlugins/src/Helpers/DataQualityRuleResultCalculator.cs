@@ -29,15 +29,15 @@ namespace DuplicateDetection.Plugins.Helpers
             rules = new Dictionary<DataQualityRuleConfig.RuleTypes, BaseDataQualityFieldRule>
             {
                 { DataQualityRuleConfig.RuleTypes.MinLength, new MinLengthRule() },
-                { DataQualityRuleConfig.RuleTypes.Regex, new RegexRule() },
-                { DataQualityRuleConfig.RuleTypes.LastActivityOn, new LastActivityRule(orgService, DateTime.UtcNow) },
-                { DataQualityRuleConfig.RuleTypes.LastModifiedOn, new LastModifiedRule(DateTime.UtcNow) },
-                { DataQualityRuleConfig.RuleTypes.NoOfActivities, new NumberOfActivitiesRule(orgService) },
+                { DataQualityRuleConfig.RuleTypes.REGEX, new RegexRule() },
+                { DataQualityRuleConfig.RuleTypes.LastActivity, new LastActivityRule(orgService, DateTime.UtcNow) },
+                { DataQualityRuleConfig.RuleTypes.LastModified, new LastModifiedRule(DateTime.UtcNow) },
+                { DataQualityRuleConfig.RuleTypes.NumberOfActivities, new NumberOfActivitiesRule(orgService) },
                 { DataQualityRuleConfig.RuleTypes.Flow, new FlowRule(orgService) },
                 { DataQualityRuleConfig.RuleTypes.Required, new RequiredRule() },
                 { DataQualityRuleConfig.RuleTypes.MustBeEmpty, new MustBeEmptyRule() },
-                { DataQualityRuleConfig.RuleTypes.ValueSet, new ValueSetRule(true) },
-                { DataQualityRuleConfig.RuleTypes.ValueNotSet, new ValueSetRule(false) },
+                { DataQualityRuleConfig.RuleTypes.AllowedValues, new ValueSetRule(true) },
+                { DataQualityRuleConfig.RuleTypes.DisallowedValues, new ValueSetRule(false) },
                 { DataQualityRuleConfig.RuleTypes.NumberRange, new NumberRangeRule() },
                 { DataQualityRuleConfig.RuleTypes.DateWindow, new DateWindowRule(DateTime.UtcNow) },
                 { DataQualityRuleConfig.RuleTypes.MaxLength, new MaxLengthRule() },
@@ -45,9 +45,9 @@ namespace DuplicateDetection.Plugins.Helpers
                 { DataQualityRuleConfig.RuleTypes.TextFormat, new TextFormatRule() },
                 { DataQualityRuleConfig.RuleTypes.NoSurroundingWhitespace, new NoSurroundingWhitespaceRule() },
                 { DataQualityRuleConfig.RuleTypes.SelectionCount, new SelectionCountRule() },
-                { DataQualityRuleConfig.RuleTypes.FieldsEqual, new FieldComparisonRule(true) },
-                { DataQualityRuleConfig.RuleTypes.FieldsNotEqual, new FieldComparisonRule(false) },
-                { DataQualityRuleConfig.RuleTypes.DateBefore, new DateOrderRule() },
+                { DataQualityRuleConfig.RuleTypes.FieldsMatch, new FieldComparisonRule(true) },
+                { DataQualityRuleConfig.RuleTypes.FieldsDiffer, new FieldComparisonRule(false) },
+                { DataQualityRuleConfig.RuleTypes.DateOrder, new DateOrderRule() },
                 { DataQualityRuleConfig.RuleTypes.AtLeastOneOf, new AtLeastOneOfRule() },
             };
 
@@ -112,7 +112,7 @@ namespace DuplicateDetection.Plugins.Helpers
 
             if (SkippedByOwnerFilter(config, recordId, ownerRef, ownersCache, orgService))
             {
-                return new DataQualityRuleCalculationResult(cow_dataqualityruleresult.Waarschuwing_OnbekendRecord, false);
+                return new DataQualityRuleCalculationResult(cow_dataqualityruleresult.NotApplicable, false);
             }
 
             // An empty entity stands in when no record is given, so the filter never receives a
@@ -125,7 +125,7 @@ namespace DuplicateDetection.Plugins.Helpers
                 preImage,
                 allowServerReads))
             {
-                return new DataQualityRuleCalculationResult(cow_dataqualityruleresult.Waarschuwing_OnbekendRecord, false);
+                return new DataQualityRuleCalculationResult(cow_dataqualityruleresult.NotApplicable, false);
             }
 
             if (config.IsFieldValueBasedRule && value == null)
@@ -134,12 +134,12 @@ namespace DuplicateDetection.Plugins.Helpers
                     record: null,
                     preImage: null,
                     recordId: recordId,
-                    entity: config.Entity,
-                    schemaName: config.Field,
-                    allowServerReads: true);
+                    entityLogicalName: config.Entity,
+                    attribute: config.Field,
+                    allowRetrieve: true);
             }
 
-            if (config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.LastModifiedOn && !recordModifiedOn.HasValue)
+            if (config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.LastModified && !recordModifiedOn.HasValue)
             {
                 Entity modifiedRecord = orgService.Retrieve(config.Entity, recordId, new ColumnSet("modifiedon"));
                 DateTime? modifiedOn = modifiedRecord.GetAttributeValue<DateTime?>("modifiedon");
@@ -274,36 +274,36 @@ namespace DuplicateDetection.Plugins.Helpers
                     record: record,
                     preImage: preImage,
                     recordId: recordId,
-                    schemaName: config.OnlyForFieldSchemaName,
-                    orgService: orgService,
-                    allowServerReads: allowServerReads);
+                    attribute: config.OnlyForFieldSchemaName,
+                    orgServiceAsSystem: orgService,
+                    allowRetrieve: allowServerReads);
 
-            // Both sides are lowercased and trimmed, and null counts as empty, so Gelijk ignores
-            // case and surrounding spaces. Bevat with an empty compare value never skips, because
+            // Both sides are lowercased and trimmed, and null counts as empty, so ExactMatch ignores
+            // case and surrounding spaces. Contains with an empty compare value never skips, because
             // every string contains "".
             string compareValue = (config.OnlyForFieldValue ?? "")
                 .ToLowerInvariant().Trim();
             fieldValue = (fieldValue ?? "")
                 .ToLowerInvariant().Trim();
 
-            // Inhoud applies the rule only when the field has a value. Leeg applies it only when
+            // IsNotEmpty applies the rule only when the field has a value. IsEmpty applies it only when
             // the field is empty.
-            if (config.OnlyForFieldRuleEnum == DataQualityRuleConfig.OnlyForFieldRules.Inhoud)
+            if (config.OnlyForFieldRuleEnum == DataQualityRuleConfig.OnlyForFieldRules.IsNotEmpty)
             {
                 return string.IsNullOrWhiteSpace(fieldValue);
             }
 
-            if (config.OnlyForFieldRuleEnum == DataQualityRuleConfig.OnlyForFieldRules.Leeg)
+            if (config.OnlyForFieldRuleEnum == DataQualityRuleConfig.OnlyForFieldRules.IsEmpty)
             {
                 return !string.IsNullOrWhiteSpace(fieldValue);
             }
 
-            if (config.OnlyForFieldRuleEnum == DataQualityRuleConfig.OnlyForFieldRules.Gelijk)
+            if (config.OnlyForFieldRuleEnum == DataQualityRuleConfig.OnlyForFieldRules.ExactMatch)
             {
                 return fieldValue != compareValue;
             }
 
-            if (config.OnlyForFieldRuleEnum == DataQualityRuleConfig.OnlyForFieldRules.Bevat)
+            if (config.OnlyForFieldRuleEnum == DataQualityRuleConfig.OnlyForFieldRules.Contains)
             {
                 return !fieldValue.Contains(compareValue);
             }
@@ -323,8 +323,8 @@ namespace DuplicateDetection.Plugins.Helpers
             string fieldValue,
             string compareValue)
         {
-            if (operatorRule == DataQualityRuleConfig.OnlyForFieldRules.InLijst
-                || operatorRule == DataQualityRuleConfig.OnlyForFieldRules.NietInLijst)
+            if (operatorRule == DataQualityRuleConfig.OnlyForFieldRules.InSet
+                || operatorRule == DataQualityRuleConfig.OnlyForFieldRules.NotInSet)
             {
                 // Entries are split on commas, trimmed, and empty ones dropped: "a, b,,c" gives a,
                 // b and c. compareValue is already lowercased and trimmed by the caller.
@@ -334,14 +334,14 @@ namespace DuplicateDetection.Plugins.Helpers
                     .Where(v => v.Length > 0)
                     .Any(v => string.Equals(v, fieldValue, StringComparison.OrdinalIgnoreCase));
 
-                return operatorRule == DataQualityRuleConfig.OnlyForFieldRules.InLijst
+                return operatorRule == DataQualityRuleConfig.OnlyForFieldRules.InSet
                     ? !isInList
                     : isInList;
             }
 
             // Skipped only on an exact match. This runs before the empty-field check, so an empty
             // field still gets the rule when compareValue is not empty.
-            if (operatorRule == DataQualityRuleConfig.OnlyForFieldRules.NietGelijkTypGetal)
+            if (operatorRule == DataQualityRuleConfig.OnlyForFieldRules.NotEqual)
             {
                 return string.Equals(fieldValue, compareValue, StringComparison.OrdinalIgnoreCase);
             }
@@ -360,13 +360,13 @@ namespace DuplicateDetection.Plugins.Helpers
 
             switch (operatorRule)
             {
-                case DataQualityRuleConfig.OnlyForFieldRules.Kleiner:
+                case DataQualityRuleConfig.OnlyForFieldRules.GreaterThan:
                     return comparison <= 0;
-                case DataQualityRuleConfig.OnlyForFieldRules.KleinerGelijk:
+                case DataQualityRuleConfig.OnlyForFieldRules.GreaterOrEqual:
                     return comparison < 0;
-                case DataQualityRuleConfig.OnlyForFieldRules.GroterGelijk:
+                case DataQualityRuleConfig.OnlyForFieldRules.LessThan:
                     return comparison >= 0;
-                case DataQualityRuleConfig.OnlyForFieldRules.Groter:
+                case DataQualityRuleConfig.OnlyForFieldRules.LessOrEqual:
                     return comparison > 0;
                 default:
                     return false;

@@ -209,7 +209,7 @@ namespace DuplicateDetection.Plugins.Helpers
 			}
 
 			totalWeight += rule.Weight;
-			if(result == cow_dataqualityruleresult.Pass)
+			if(result == cow_dataqualityruleresult.Compliant)
 			{
 				earned += rule.Weight;
 			}

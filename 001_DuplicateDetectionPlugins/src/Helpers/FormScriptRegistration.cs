@@ -31,7 +31,7 @@ namespace DuplicateDetection.Plugins.Helpers
         {
             using (var context = new Data.DataContext(orgService))
             {
-                return context.SystemFormSet.Where(f => f.ObjectTypeCode == entity && f.Type != null && f.Type.Value == (int)FormType.Main && f.IsCustomizable != null && f.IsCustomizable.Value == true && f.FormActivationState != null && f.FormActivationState.Value == (int)FormActivationState.Active)
+                return context.SystemFormSet.Where(f => f.ObjectTypeCode == entity && f.Type != null && f.Type.Value == (int)Data.FormType.Main && f.IsCustomizable != null && f.IsCustomizable.Value == true && f.FormActivationState != null && f.FormActivationState.Value == (int)Data.FormActivationState.Active)
                     .Select(f => new Data.Models.EntityForm() { Id = f.Id, FormXml = f.FormXml }).ToArray();
             }
         }

@@ -29,7 +29,7 @@ namespace DuplicateDetection.Plugins.Helpers
             {
                 // Unlimited object graph size, extension data ignored, and no type hints in the
                 // output.
-                var s = new DataContractJsonSerializer(typeof(T), null, int.MaxValue, true, null, false);
+                var s = new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings { MaxItemsInObjectGraph = int.MaxValue, IgnoreExtensionDataObject = true, EmitTypeInformation = System.Runtime.Serialization.EmitTypeInformation.AsNeeded });
                 s.WriteObject(stream, obj);
                 return Encoding.UTF8.GetString(stream.ToArray());
             }

@@ -46,11 +46,11 @@ namespace DuplicateDetection.Plugins.Helpers
         {
             switch (textComparison)
             {
-                case DuplicateDetectionField.OptionSetTextComparison.ParentChild: return false;
-                case DuplicateDetectionField.OptionSetTextComparison.Formula:     return false;
+                case (int)WordComparisonMethod.Contains: return false;
+                case (int)WordComparisonMethod.Similar:     return false;
             }
             // Every other comparison, exact and similar-distance included, can be measured.
-            return textComparison != DuplicateDetectionField.OptionSetTextComparison.Email;
+            return textComparison != (int)WordComparisonMethod.TwoWords;
         }
 
         /// <summary>How much of a field's weight survives in these records, from the share of distinct
@@ -91,7 +91,7 @@ namespace DuplicateDetection.Plugins.Helpers
         /// <summary>False for the one comparison that has a direction: which end of a parent/child
         /// match is the parent is not a symmetric fact about the pair.</summary>
         public static bool IsSymmetric(int textComparison) =>
-            textComparison != DuplicateDetectionField.OptionSetTextComparison.ParentChild;
+            textComparison != (int)WordComparisonMethod.Contains;
 
         /// <summary>Whether an arm is symmetric: none of its fields carry a direction.</summary>
         public static bool ArmIsSymmetric(System.Collections.Generic.IEnumerable<DuplicateDetectionField> fields,
@@ -200,23 +200,23 @@ namespace DuplicateDetection.Plugins.Helpers
         {
             switch (field.TextComparison)
             {
-                case DuplicateDetectionField.OptionSetTextComparison.ExactMatch:
+                case (int)WordComparisonMethod.EntireString:
                     return ExactWeight(field);
 
-                case DuplicateDetectionField.OptionSetTextComparison.SimilarDistanceLess50:
-                case DuplicateDetectionField.OptionSetTextComparison.SimilarDistanceMore50:
+                case (int)WordComparisonMethod.FirstWord:
+                case (int)WordComparisonMethod.LastWord:
                     // Weight grows with how many letters may differ, up to the review bar.
                     return field.TextComparisonN > 0
                         ? System.Math.Min(DefaultReviewBar, 8 + 4 * field.TextComparisonN)
                         : Min;
 
-                case DuplicateDetectionField.OptionSetTextComparison.ParentChild:
+                case (int)WordComparisonMethod.Contains:
                     return 25;
 
-                case DuplicateDetectionField.OptionSetTextComparison.Email:
+                case (int)WordComparisonMethod.TwoWords:
                     return 30;
 
-                case DuplicateDetectionField.OptionSetTextComparison.Formula:
+                case (int)WordComparisonMethod.Similar:
                     // The similarity a tenant allowed, less 55, keeps two fields of the same
                     // kind comparable.
                     return System.Math.Max(Min, System.Math.Min(

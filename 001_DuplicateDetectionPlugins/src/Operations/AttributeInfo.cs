@@ -1,6 +1,6 @@
 namespace DuplicateDetection.Plugins.Operations
 {
-    using DuplicateDetection.Data.Models;
+    using global::DuplicateDetection.Data.Models;
 
     public class AttributeInfo
     {

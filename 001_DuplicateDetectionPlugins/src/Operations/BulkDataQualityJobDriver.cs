@@ -170,7 +170,7 @@ namespace DuplicateDetection.Plugins.Operations
                         int cleared = fill.ClearDataQualityScore(ctx.OrganizationServiceAsSystem, new BulkDataQualityRuleFill.ClearDataQualityScoreRequest
                         {
                             Entity = config.Entity, PrimaryIdAttribute = config.PrimaryIdAttribute, Take = Take,
-                        }, doNotModifyModifiedOn: true);
+                        });
                         // A clear pass that touches nothing ends the clear phase. The recalc phase
                         // gets a fresh total over all records.
                         if (cleared == 0)
@@ -202,7 +202,7 @@ namespace DuplicateDetection.Plugins.Operations
                         int updated = fill.PerformScoreUpdate(ctx.OrganizationServiceAsSystem, new BulkDataQualityRuleFill.UpdateDataQualityScoreRequest
                         {
                             Entity = config.Entity, PrimaryIdAttribute = config.PrimaryIdAttribute, Take = Take,
-                        }, doNotModifyModifiedOn: true);
+                        });
                         // A recalc page that updates nothing is the only completion signal for
                         // score recalculation.
                         if (updated == 0)
@@ -221,8 +221,7 @@ namespace DuplicateDetection.Plugins.Operations
                         {
                             RuleConfig = config, Take = Take,
                             Recalculate = state.Recalculate, AfterId = state.AfterId,
-                        }, new Dictionary<string, EntityReference>(),
-                        doNotModifyModifiedOn: false);
+                        }, new Dictionary<string, EntityReference>());
                     int pageUpdated = response.UpdatedCount;
                     if (state.Recalculate)
                     {
@@ -472,7 +471,7 @@ namespace DuplicateDetection.Plugins.Operations
             {
                 EntityMoniker = new EntityReference("cow_backgroundoperation", id),
                 State = new OptionSetValue((int)cow_backgroundoperationState.Inactive),
-                Status = new OptionSetValue((int)cow_backgroundoperation_statuscode.Finish),
+                Status = new OptionSetValue((int)cow_backgroundoperation_statuscode.SucceededSuccessfullyCompleted),
             });
         }
     }

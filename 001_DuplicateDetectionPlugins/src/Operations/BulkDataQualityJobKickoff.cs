@@ -35,7 +35,7 @@ namespace DuplicateDetection.Plugins.Operations
             if (type != TypeInitialCalculation && type != TypeScoreRecalculation) return;
             // Only pending (Applied) jobs are started. Rows already in progress or finished are
             // ignored.
-            if (job.statuscode == null || job.statuscode.Value != (int)cow_backgroundoperation_statuscode.Applied) return;
+            if (job.statuscode == null || job.statuscode.Value != (int)cow_backgroundoperation_statuscode.Queued) return;
             // An existing token means the driver already owns the job. Rewriting it would reset
             // the iteration count.
             if (!string.IsNullOrEmpty(job.GetAttributeValue<string>("cow_continuetoken"))) return; // already running

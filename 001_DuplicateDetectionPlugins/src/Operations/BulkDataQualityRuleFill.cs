@@ -352,7 +352,7 @@ namespace DuplicateDetection.Plugins.Operations
 
                 // Only field-value based rules read a value. Other rule types receive null.
                 var value = ruleConfig.IsFieldValueBasedRule
-                    ? calculator.ValueReader.Read(item, null, item.Id, ruleConfig.Entity, ruleConfig.Field)
+                    ? calculator.ValueReader.Read(item, null, item.Id, ruleConfig.Entity, ruleConfig.Field, false)
                     : null;
 
                 DataQualityRuleCalculationResult ruleResult;
@@ -597,7 +597,7 @@ namespace DuplicateDetection.Plugins.Operations
                     try
                     {
                         var value = rule.IsFieldValueBasedRule
-                            ? calculator.ValueReader.Read(item, null, item.Id, request.Entity, rule.Field) : null;
+                            ? calculator.ValueReader.Read(item, null, item.Id, request.Entity, rule.Field, false) : null;
                         ruleResult = calculator.Calculate(rule, item.Id, modified, value, entityExistsOwnerExists, ownersCache, item);
                     }
                     catch (Exception)
@@ -707,7 +707,7 @@ namespace DuplicateDetection.Plugins.Operations
         {
             // Only lookup rules reference target records, so a ruleset without them skips the
             // prefetch entirely.
-            var lookupRules = allRules.Where(r => r.RuleTypeEnum == Rule_Type.Lookup).ToArray();
+            var lookupRules = allRules.Where(r => r.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.LookupTargetActive).ToArray();
             if (lookupRules.Length == 0) return;
             // distinct target -> ids referenced on this page across its lookup rules
             var targetToIds = new Dictionary<string, HashSet<Guid>>(StringComparer.OrdinalIgnoreCase);
@@ -740,7 +740,7 @@ namespace DuplicateDetection.Plugins.Operations
             missing.AddCondition(ScoreFieldHelper.GetScoreFieldName(), ConditionOperator.Null);
             foreach (var rule in allRules)
             {
-                if (rule.RuleTypeEnum == Rule_Type.ScoreOnly) continue;
+                if (rule.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.Flow) continue;
                 missing.AddCondition(rule.RuleResultField, ConditionOperator.Null);
             }
             return missing;

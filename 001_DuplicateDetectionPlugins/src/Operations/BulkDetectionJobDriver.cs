@@ -42,7 +42,7 @@ namespace DuplicateDetection.Plugins.Operations
             if (job == null)
                 return;
 
-            if (job.cow_Type == null || job.cow_Type.Value != (int)cow_operationtype.PerformDuplicateDetectionInBackground)
+            if (job.cow_Type == null || job.cow_Type.Value != (int)cow_backgroundoperation_Type.BulkDetection)
                 return;
             // Only an in-progress detection job advances. Children are created as Queued, so they
             // do not run here until their status changes.
@@ -478,7 +478,7 @@ namespace DuplicateDetection.Plugins.Operations
             return JobOwnership.CreateOwnedBy(ctx.OrganizationServiceAsSystem, new cow_backgroundoperation
             {
                 cow_name = "Auto bulk merge " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                cow_Type = new OptionSetValue((int)cow_operationtype.MergeDuplicatesInBackground),
+                cow_Type = new OptionSetValue((int)cow_backgroundoperation_Type.BulkMerge),
                 statuscode = new OptionSetValue((int)cow_backgroundoperation_statuscode.Queued),
                 cow_BulkOperationId = new EntityReference(cow_duplicatedetectionbulkoperation.EntityLogicalName, bulkOperationId),
                 cow_Repeated = false,
@@ -506,7 +506,7 @@ namespace DuplicateDetection.Plugins.Operations
                     TopCount = 1,
                     ColumnSet = new ColumnSet(false)
                 };
-                siblingQuery.Criteria.AddCondition(cow_backgroundoperation.Fields.cow_Type, ConditionOperator.Equal, (int)cow_operationtype.PerformDuplicateDetectionInBackground);
+                siblingQuery.Criteria.AddCondition(cow_backgroundoperation.Fields.cow_Type, ConditionOperator.Equal, (int)cow_backgroundoperation_Type.BulkDetection);
                 siblingQuery.Criteria.AddCondition(cow_backgroundoperation.Fields.statecode, ConditionOperator.Equal, (int)cow_backgroundoperationState.Active);
                 siblingQuery.Criteria.AddCondition(cow_backgroundoperation.Fields.cow_BulkOperationId, ConditionOperator.Equal, state.BulkOperationId);
                 siblingQuery.Criteria.AddCondition(cow_backgroundoperation.Fields.cow_backgroundoperationId, ConditionOperator.NotEqual, selfId);
@@ -525,7 +525,7 @@ namespace DuplicateDetection.Plugins.Operations
                     TopCount = 1,
                     ColumnSet = new ColumnSet(false)
                 };
-                mergeQuery.Criteria.AddCondition(cow_backgroundoperation.Fields.cow_Type, ConditionOperator.Equal, (int)cow_operationtype.MergeDuplicatesInBackground);
+                mergeQuery.Criteria.AddCondition(cow_backgroundoperation.Fields.cow_Type, ConditionOperator.Equal, (int)cow_backgroundoperation_Type.BulkMerge);
                 mergeQuery.Criteria.AddCondition(cow_backgroundoperation.Fields.cow_BulkOperationId, ConditionOperator.Equal, state.BulkOperationId);
                 if (ctx.OrganizationServiceAsSystem.RetrieveMultiple(mergeQuery).Entities.Count > 0)
                     return;
@@ -539,7 +539,7 @@ namespace DuplicateDetection.Plugins.Operations
                     TopCount = 10,
                     ColumnSet = new ColumnSet("createdon")
                 };
-                mergeSiblings.Criteria.AddCondition(cow_backgroundoperation.Fields.cow_Type, ConditionOperator.Equal, (int)cow_operationtype.MergeDuplicatesInBackground);
+                mergeSiblings.Criteria.AddCondition(cow_backgroundoperation.Fields.cow_Type, ConditionOperator.Equal, (int)cow_backgroundoperation_Type.BulkMerge);
                 mergeSiblings.Criteria.AddCondition(cow_backgroundoperation.Fields.cow_BulkOperationId, ConditionOperator.Equal, state.BulkOperationId);
                 mergeSiblings.AddOrder("createdon", OrderType.Ascending);
                 mergeSiblings.AddOrder(cow_backgroundoperation.Fields.cow_backgroundoperationId, OrderType.Ascending);
@@ -757,7 +757,7 @@ namespace DuplicateDetection.Plugins.Operations
             var child = new cow_backgroundoperation
             {
                 cow_name = string.Format("{0} ({1} {2})", baseName, asBranch ? "branch" : "partition", state.ChildrenCreated),
-                cow_Type = new OptionSetValue((int)cow_operationtype.PerformDuplicateDetectionInBackground),
+                cow_Type = new OptionSetValue((int)cow_backgroundoperation_Type.BulkDetection),
                 statuscode = new OptionSetValue((int)cow_backgroundoperation_statuscode.Queued),
                 cow_DuplicateDetectionRuleId = new EntityReference(cow_duplicatedetectionrule.EntityLogicalName, state.RuleId),
                 cow_BulkOperationId = new EntityReference(cow_duplicatedetectionbulkoperation.EntityLogicalName, state.BulkOperationId),

@@ -42,12 +42,12 @@ namespace DuplicateDetection.Plugins.Operations
                 return;
             }
 
-            if (op.cow_Type == null || op.cow_Type.Value != (int)cow_BackgroundOperation_cow_Type.MergeAllMasterRecords)
+            if (op.cow_Type == null || op.cow_Type.Value != (int)cow_backgroundoperation_Type.BulkMerge)
             {
                 return;
             }
 
-            if (op.statuscode == null || op.statuscode.Value != (int)cow_BackgroundOperation_StatusCode.Started)
+            if (op.statuscode == null || op.statuscode.Value != (int)cow_backgroundoperation_statuscode.InProgress)
             {
                 return;
             }
@@ -278,8 +278,8 @@ namespace DuplicateDetection.Plugins.Operations
                 var child = new cow_backgroundoperation
                 {
                     cow_name = $"{parent.cow_name ?? "Bulk merge"} (partition {created + 1})",
-                    cow_Type = new OptionSetValue((int)cow_BackgroundOperation_cow_Type.MergeAllMasterRecords),
-                    statuscode = new OptionSetValue((int)cow_BackgroundOperation_StatusCode.Ready),
+                    cow_Type = new OptionSetValue((int)cow_backgroundoperation_Type.BulkMerge),
+                    statuscode = new OptionSetValue((int)cow_backgroundoperation_statuscode.Queued),
                     cow_Parameters = JsonConvert.SerializeObject(childRequest),
                     cow_BulkOperationId = new EntityReference(cow_duplicatedetectionbulkoperation.EntityLogicalName, request.BulkOperationId)
                 };
@@ -407,8 +407,8 @@ namespace DuplicateDetection.Plugins.Operations
             var continuation = new cow_backgroundoperation
             {
                 cow_name = (current.cow_name ?? "Bulk merge") + " (continuation)",
-                cow_Type = new OptionSetValue((int)cow_BackgroundOperation_cow_Type.MergeAllMasterRecords),
-                statuscode = new OptionSetValue((int)cow_BackgroundOperation_StatusCode.Ready),
+                cow_Type = new OptionSetValue((int)cow_backgroundoperation_Type.BulkMerge),
+                statuscode = new OptionSetValue((int)cow_backgroundoperation_statuscode.Queued),
                 cow_ScheduledOn = DateTime.UtcNow.Add(HandoffDelay),
                 cow_Parameters = op.cow_Parameters,
                 cow_BulkOperationId = new EntityReference(cow_duplicatedetectionbulkoperation.EntityLogicalName, request.BulkOperationId),
@@ -461,8 +461,8 @@ namespace DuplicateDetection.Plugins.Operations
             ctx.OrganizationServiceAsSystem.Execute(new SetStateRequest
             {
                 EntityMoniker = new EntityReference(cow_backgroundoperation.EntityLogicalName, id),
-                State = new OptionSetValue((int)cow_backgroundoperation_statecode.Inactive),
-                Status = new OptionSetValue((int)cow_BackgroundOperation_StatusCode.Completed)
+                State = new OptionSetValue((int)cow_backgroundoperationState.Inactive),
+                Status = new OptionSetValue((int)cow_backgroundoperation_statuscode.SucceededSuccessfullyCompleted)
             });
         }
     }

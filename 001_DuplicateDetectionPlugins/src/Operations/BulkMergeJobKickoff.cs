@@ -31,12 +31,12 @@ namespace DuplicateDetection.Plugins.Operations
                 return;
             }
 
-            if (op.cow_Type == null || op.cow_Type.Value != (int)cow_BackgroundOperation_cow_Type.MergeAllMasterRecords)
+            if (op.cow_Type == null || op.cow_Type.Value != (int)cow_backgroundoperation_Type.BulkMerge)
             {
                 return;
             }
 
-            if (op.statuscode == null || op.statuscode.Value != (int)cow_BackgroundOperation_StatusCode.Ready)
+            if (op.statuscode == null || op.statuscode.Value != (int)cow_backgroundoperation_statuscode.Queued)
             {
                 return;
             }
@@ -64,8 +64,8 @@ namespace DuplicateDetection.Plugins.Operations
             // State, status and token are written in one update so the driver sees Started
             // together with counter 0.
             var update = new Entity(cow_backgroundoperation.EntityLogicalName, op.Id);
-            update["statecode"] = new OptionSetValue((int)cow_backgroundoperation_statecode.Active);
-            update["statuscode"] = new OptionSetValue((int)cow_BackgroundOperation_StatusCode.Started);
+            update["statecode"] = new OptionSetValue((int)cow_backgroundoperationState.Active);
+            update["statuscode"] = new OptionSetValue((int)cow_backgroundoperation_statuscode.InProgress);
             update[BulkMergeJobDriver.ContinueTokenField] = BulkMergeJobDriver.ContinueTokenPrefix + "0";
             ctx.OrganizationServiceAsSystem.Update(update);
         }

@@ -412,7 +412,7 @@ namespace DuplicateDetection.Plugins.Operations
                 mergeSourceIds.Add(Guid.Parse(mse.ToEntity<cow_duplicatedetectionbulkduplicate>().cow_ID));
             }
 
-            if (sortOrderType == SortOrderType.DataQuality)
+            if (sortOrderType == SortOrderType.DataQualityScore)
             {
                 // A table without a score column is refused before any per-record read or merge.
                 RefuseIfTableHasNoScore(request.Cache, schemaName);
@@ -431,7 +431,7 @@ namespace DuplicateDetection.Plugins.Operations
 
                 // int.MinValue marks a record with no score. A stored score equal to int.MinValue
                 // would therefore count as unscored.
-                int qualityScore = sortOrderType == SortOrderType.DataQuality
+                int qualityScore = sortOrderType == SortOrderType.DataQualityScore
                                         ? (useCachedCountProcessing ? CachedScore(request, sourceIdTemp)
                                                                     : SharedMergeHelpers.GetQualityScore(OrganizationServiceAsSystem,
                                                                                                          schemaName, sourceIdTemp))
@@ -441,11 +441,11 @@ namespace DuplicateDetection.Plugins.Operations
                 processingList.Add(new BulkMergeProcessingRecord
                 {
                     BulkDuplicate = bulkDuplicateTemp,
-                    ActivityCount = sortOrderType == SortOrderType.ActivityCount
+                    ActivityCount = sortOrderType == SortOrderType.Activities
                                         ? (useCachedCountProcessing ? CachedCount(request.Cache.ActivityCountCache, sourceIdTemp)
                                                                     : SharedMergeHelpers.GetActivityCount(OrganizationServiceAsSystem, schemaName, sourceIdTemp))
                                         : 0,
-                    FilledFieldsCount = sortOrderType == SortOrderType.MoreFieldsFilled
+                    FilledFieldsCount = sortOrderType == SortOrderType.FilledFields
                                             ? (useCachedCountProcessing ? CachedCount(request.Cache.FilledFieldCountCache, sourceIdTemp)
                                                                         : SharedMergeHelpers.GetFilledFields(OrganizationServiceAsSystem, schemaName, sourceIdTemp))
                                             : 0,
@@ -460,17 +460,17 @@ namespace DuplicateDetection.Plugins.Operations
 
             switch (sortOrderType)
             {
-                case SortOrderType.ActivityCount:
+                case SortOrderType.Activities:
                     // OrderBy is stable, so records with equal counts keep the order they were
                     // retrieved in.
-                    processingListSource = request.OrderParsed == SortOrder.Ascendant ? processingListSource.OrderBy(r => r.ActivityCount).Take(2).ToList() : processingListSource.OrderByDescending(r => r.ActivityCount).Take(2).ToList();
+                    processingListSource = request.OrderParsed == SortOrder.CountAscending ? processingListSource.OrderBy(r => r.ActivityCount).Take(2).ToList() : processingListSource.OrderByDescending(r => r.ActivityCount).Take(2).ToList();
 
                     break;
-                case SortOrderType.MoreFieldsFilled:
-                    processingListSource = request.OrderParsed == SortOrder.Ascendant ? processingListSource.OrderBy(r => r.FilledFieldsCount).Take(2).ToList() : processingListSource.OrderByDescending(r => r.FilledFieldsCount).Take(2).ToList();
+                case SortOrderType.FilledFields:
+                    processingListSource = request.OrderParsed == SortOrder.CountAscending ? processingListSource.OrderBy(r => r.FilledFieldsCount).Take(2).ToList() : processingListSource.OrderByDescending(r => r.FilledFieldsCount).Take(2).ToList();
 
                     break;
-                case SortOrderType.DataQuality:
+                case SortOrderType.DataQualityScore:
                     processingListSource = ByQualityScore(processingListSource, request.OrderParsed).Take(2).ToList();
                     break;
             }
@@ -490,7 +490,7 @@ namespace DuplicateDetection.Plugins.Operations
             queryDupes.PageInfo = new PagingInfo { Count = 2, PageNumber = 1 };
 
             //Paging - order by core when we want fire just "take 2" entities
-            queryDupes.AddOrder(sortOrderType == SortOrderType.CreatedOn ? cow_duplicatedetectionbulkduplicate.Fields.cow_CreatedOn : cow_duplicatedetectionbulkduplicate.Fields.cow_ModifiedOn, request.OrderParsed == SortOrder.Ascending ? OrderType.Ascending : OrderType.Descending);
+            queryDupes.AddOrder(sortOrderType == SortOrderType.CreatedOn ? cow_duplicatedetectionbulkduplicate.Fields.cow_CreatedOn : cow_duplicatedetectionbulkduplicate.Fields.cow_ModifiedOn, request.OrderParsed == SortOrder.TimeAscending ? OrderType.Ascending : OrderType.Descending);
 
             if (optionalLogger?.IsLogging == true)
             {
@@ -705,7 +705,7 @@ namespace DuplicateDetection.Plugins.Operations
                 queryResults.PageInfo = new PagingInfo { Count = TargetsPerSort, PageNumber = 1 };
                 // Ordered by date, then by id, so that equal dates still give a fixed order across
                 // retrieves.
-                queryResults.AddOrder(request.OrderTypeParsed == SortOrderType.CreatedOn ? cow_duplicatedetectionbulkduplicate.Fields.cow_CreatedOn : cow_duplicatedetectionbulkduplicate.Fields.cow_ModifiedOn, request.OrderParsed == SortOrder.Ascending ? OrderType.Ascending : OrderType.Descending);
+                queryResults.AddOrder(request.OrderTypeParsed == SortOrderType.CreatedOn ? cow_duplicatedetectionbulkduplicate.Fields.cow_CreatedOn : cow_duplicatedetectionbulkduplicate.Fields.cow_ModifiedOn, request.OrderParsed == SortOrder.TimeAscending ? OrderType.Ascending : OrderType.Descending);
 
                 // Id as tiebreak, to keep paging stable
                 queryResults.AddOrder(cow_duplicatedetectionbulkduplicate.Fields.cow_ID, OrderType.Ascending);
@@ -744,17 +744,17 @@ namespace DuplicateDetection.Plugins.Operations
                 // gets no ids and returns before using it.
                 var type = mergeTargetEntities.Select(mt => (String)mt[cow_duplicatedetectionbulkresult.Fields.cow_TypeName]).FirstOrDefault();
 
-                if (sortOrderType == SortOrderType.ActivityCount)
+                if (sortOrderType == SortOrderType.Activities)
                 {
                     // Only ids not yet counted are fetched. Distinct keeps a record that appears
                     // in several results from being asked for twice.
                     bulkIdsTemp = bulkIdsTemp.Distinct().Where(id => !request.Cache.ActivityCountCache.ContainsKey(id)).ToArray();
                 }
-                else if (sortOrderType == SortOrderType.MoreFieldsFilled)
+                else if (sortOrderType == SortOrderType.FilledFields)
                 {
                     bulkIdsTemp = bulkIdsTemp.Distinct().Where(id => !request.Cache.FilledFieldCountCache.ContainsKey(id)).ToArray();
                 }
-                else if (sortOrderType == SortOrderType.DataQuality)
+                else if (sortOrderType == SortOrderType.DataQualityScore)
                 {
                     // Only the ids whose score is not cached yet are fetched.
                     bulkIdsTemp = bulkIdsTemp.Distinct().Where(id => !request.Cache.QualityScoreCache.ContainsKey(id)).ToArray();
@@ -775,10 +775,10 @@ namespace DuplicateDetection.Plugins.Operations
                     processingList.Add(new BulkMergeProcessingRecord
                     {
                         BulkResult = bulkResultTemp,
-                        ActivityCount = sortOrderType == SortOrderType.ActivityCount && request.Cache.ActivityCountCache.ContainsKey(idTemp) ? request.Cache.ActivityCountCache[idTemp] : 0,
-                        FilledFieldsCount = sortOrderType == SortOrderType.MoreFieldsFilled && request.Cache.FilledFieldCountCache.ContainsKey(idTemp) ? request.Cache.FilledFieldCountCache[idTemp] : 0,
-                        QualityScore = sortOrderType == SortOrderType.DataQuality ? qualityScore : int.MinValue,
-                        HasQualityScore = sortOrderType == SortOrderType.DataQuality && qualityScore != int.MinValue,
+                        ActivityCount = sortOrderType == SortOrderType.Activities && request.Cache.ActivityCountCache.ContainsKey(idTemp) ? request.Cache.ActivityCountCache[idTemp] : 0,
+                        FilledFieldsCount = sortOrderType == SortOrderType.FilledFields && request.Cache.FilledFieldCountCache.ContainsKey(idTemp) ? request.Cache.FilledFieldCountCache[idTemp] : 0,
+                        QualityScore = sortOrderType == SortOrderType.DataQualityScore ? qualityScore : int.MinValue,
+                        HasQualityScore = sortOrderType == SortOrderType.DataQualityScore && qualityScore != int.MinValue,
                         CreatedOn = bulkResultTemp.cow_CreatedOn,
                         RecordId = idTemp
                     });
@@ -787,22 +787,22 @@ namespace DuplicateDetection.Plugins.Operations
 
                 switch (sortOrderType)
                 {
-                    case SortOrderType.ActivityCount:
-                        processingList = request.OrderParsed == SortOrder.Ascendant ? processingList.OrderBy(r => r.ActivityCount).Take(2).ToList() : processingList.OrderByDescending(r => r.ActivityCount).Take(2).ToList();
+                    case SortOrderType.Activities:
+                        processingList = request.OrderParsed == SortOrder.CountAscending ? processingList.OrderBy(r => r.ActivityCount).Take(2).ToList() : processingList.OrderByDescending(r => r.ActivityCount).Take(2).ToList();
 
                         break;
-                    case SortOrderType.MoreFieldsFilled:
-                        processingList = request.OrderParsed == SortOrder.Ascendant ? processingList.OrderBy(r => r.FilledFieldsCount).Take(2).ToList() : processingList.OrderByDescending(r => r.FilledFieldsCount).Take(2).ToList();
+                    case SortOrderType.FilledFields:
+                        processingList = request.OrderParsed == SortOrder.CountAscending ? processingList.OrderBy(r => r.FilledFieldsCount).Take(2).ToList() : processingList.OrderByDescending(r => r.FilledFieldsCount).Take(2).ToList();
 
                         break;
-                    case SortOrderType.DataQuality:
+                    case SortOrderType.DataQualityScore:
                         processingList = ByQualityScore(processingList, request.OrderParsed).Take(2).ToList();
                         break;
                 }
 
                 // At most two entries: the first is the target merged now, and the second only
                 // signals that more remain.
-                mergeTargetEntities = processingList.Select(pl => pl.BulkResult).ToList();
+                mergeTargetEntities = processingList.Select(pl => (Entity)pl.BulkResult).ToList();
             }
 
             optionalLogger.Log("/GetMergeTargetByDefinedSortOrderAsBulkResultList");
@@ -818,22 +818,22 @@ namespace DuplicateDetection.Plugins.Operations
             {
                 return false;
             }
-            if (sortOrderType != SortOrderType.ActivityCount &&
-                sortOrderType != SortOrderType.MoreFieldsFilled &&
-                sortOrderType != SortOrderType.DataQuality)
+            if (sortOrderType != SortOrderType.Activities &&
+                sortOrderType != SortOrderType.FilledFields &&
+                sortOrderType != SortOrderType.DataQualityScore)
             {
                 return false;
             }
-            if ((sortOrderType == SortOrderType.MoreFieldsFilled || sortOrderType == SortOrderType.DataQuality) &&
+            if ((sortOrderType == SortOrderType.FilledFields || sortOrderType == SortOrderType.DataQualityScore) &&
                 String.IsNullOrEmpty(request.TargetPrimaryIdAttribute))
             {
                 return false;
             }
 
             // The dictionary that answers for this ordering.
-            var cache = sortOrderType == SortOrderType.MoreFieldsFilled
+            var cache = sortOrderType == SortOrderType.FilledFields
                             ? request.Cache.FilledFieldCountCache
-                            : sortOrderType == SortOrderType.DataQuality
+                            : sortOrderType == SortOrderType.DataQualityScore
                                 ? request.Cache.QualityScoreCache
                                 : request.Cache.ActivityCountCache;
             // The ids are deduplicated before asking, so each missing record is read once.
@@ -868,7 +868,7 @@ namespace DuplicateDetection.Plugins.Operations
             // Unscored records come after scored ones whichever direction is asked for.
             var ordered = records.OrderBy(r => r.HasQualityScore ? 0 : 1);
 
-            ordered = order == SortOrder.Ascendant
+            ordered = order == SortOrder.CountAscending
                           ? ordered.ThenBy(r => r.QualityScore)
                           : ordered.ThenByDescending(r => r.QualityScore);
 
@@ -947,7 +947,7 @@ namespace DuplicateDetection.Plugins.Operations
                 return;
             }
 
-            if (sortOrderType == SortOrderType.ActivityCount)
+            if (sortOrderType == SortOrderType.Activities)
             {
                 foreach (var kv in SharedMergeHelpers.GetActivityCountBulk(OrganizationServiceAsSystem, type, missingCacheIds))
                 {
@@ -958,7 +958,7 @@ namespace DuplicateDetection.Plugins.Operations
                     }
                 }
             }
-            else if (sortOrderType == SortOrderType.MoreFieldsFilled)
+            else if (sortOrderType == SortOrderType.FilledFields)
             {
                 foreach (var kv in SharedMergeHelpers.GetFilledFieldsBulk(OrganizationServiceAsSystem,
                                                                           type,
@@ -971,7 +971,7 @@ namespace DuplicateDetection.Plugins.Operations
                     }
                 }
             }
-            else if (sortOrderType == SortOrderType.DataQuality)
+            else if (sortOrderType == SortOrderType.DataQualityScore)
             {
                 // The column is checked before the score read, so a table without scores fails
                 // with a readable message.

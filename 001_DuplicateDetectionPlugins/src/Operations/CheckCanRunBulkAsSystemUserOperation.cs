@@ -1,7 +1,7 @@
 namespace DuplicateDetection.Plugins.Operations
 {
-    using DuplicateDetection.Data;
-    using DuplicateDetection.Plugins.Helpers;
+    using global::DuplicateDetection.Data;
+    using global::DuplicateDetection.Plugins.Helpers;
 
     public class CheckCanRunBulkAsSystemUserOperation : BaseOperation
     {

@@ -1,6 +1,6 @@
 using DuplicateDetection.Data;
 using DuplicateDetection.Data.Models.Configuration;
-using DuplicateDetection.Data.Models.Response;
+using DuplicateDetection.Data.Models.Responses;
 using DuplicateDetection.Plugins.Helpers;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
@@ -36,8 +36,7 @@ namespace DuplicateDetection.Plugins.Operations
             Entity preImage = null;
             // On create the target also serves as its own pre-image.
             if (message == "create") preImage = target;
-            // Reuse the cached rule parse where available.
-            var result = new DuplicateDetection(null) { Synonyms = synonyms }.FindDuplicates(target, preImage, message, true, serviceFactory, initiatingUserId, retrievedRules, useCacheIfAvailable: true);
+            var result = new DuplicateDetection(null) { Synonyms = synonyms }.FindDuplicates(target, preImage, message, true, serviceFactory, initiatingUserId, retrievedRules);
             if (result != null)
             {
                 // The response holds eight fields joined by "###" in this fixed order, and readers

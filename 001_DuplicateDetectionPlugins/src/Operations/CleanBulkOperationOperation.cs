@@ -1,7 +1,7 @@
 namespace DuplicateDetection.Plugins.Operations
 {
     using System;
-    using DuplicateDetection.Data;
+    using global::DuplicateDetection.Data;
     using Microsoft.Xrm.Sdk;
 
     public class CleanBulkOperationOperation : BaseOperation

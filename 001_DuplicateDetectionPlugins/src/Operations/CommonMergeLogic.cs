@@ -75,7 +75,7 @@ namespace DuplicateDetection.Plugins.Operations
             IExecutionContext executionContext,
             BypassExecutionSettings bypassSettings,
             OptionalLogger optionalLogger,
-            MergeDataCache cache
+            MergeDataCache cache = null
         )
         {
             // Both services are required. The context and the logger may be null, and every use of

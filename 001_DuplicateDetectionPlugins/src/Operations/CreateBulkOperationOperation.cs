@@ -2,13 +2,13 @@ namespace DuplicateDetection.Plugins.Operations
 {
     using System;
     using System.Linq;
-    using DuplicateDetection.Data;
-    using DuplicateDetection.Data.Models.Requests;
-    using DuplicateDetection.Data.Models.Responses;
-    using DuplicateDetection.Plugins.Helpers;
+    using global::DuplicateDetection.Data;
+    using global::DuplicateDetection.Data.Models.Requests;
+    using global::DuplicateDetection.Data.Models.Responses;
+    using global::DuplicateDetection.Plugins.Helpers;
     using Microsoft.Xrm.Sdk;
     using Microsoft.Xrm.Sdk.Messages;
-    using JsonConvert = DuplicateDetection.Plugins.Helpers.JsonConvert;
+    using JsonConvert = global::DuplicateDetection.Plugins.Helpers.JsonConvert;
 
     public class CreateBulkOperationOperation : BaseOperation
     {

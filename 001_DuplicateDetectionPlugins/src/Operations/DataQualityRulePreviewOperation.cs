@@ -23,14 +23,16 @@ namespace DuplicateDetection.Plugins.Operations
         private static readonly HashSet<DataQualityRuleConfig.RuleTypes> TesterRuleTypes = new HashSet<DataQualityRuleConfig.RuleTypes>
         {
             DataQualityRuleConfig.RuleTypes.Required,
-            DataQualityRuleConfig.RuleTypes.Empty,
-            DataQualityRuleConfig.RuleTypes.Foreigner,
-            DataQualityRuleConfig.RuleTypes.Male,
-            DataQualityRuleConfig.RuleTypes.Female,
-            DataQualityRuleConfig.RuleTypes.Regex,
-            DataQualityRuleConfig.RuleTypes.Minimum,
-            DataQualityRuleConfig.RuleTypes.OlderThan,
-            DataQualityRuleConfig.RuleTypes.NotOlderThan,
+            DataQualityRuleConfig.RuleTypes.MustBeEmpty,
+            DataQualityRuleConfig.RuleTypes.REGEX,
+            DataQualityRuleConfig.RuleTypes.MinLength,
+            DataQualityRuleConfig.RuleTypes.MaxLength,
+            DataQualityRuleConfig.RuleTypes.AllowedValues,
+            DataQualityRuleConfig.RuleTypes.DisallowedValues,
+            DataQualityRuleConfig.RuleTypes.MustNotContain,
+            DataQualityRuleConfig.RuleTypes.TextFormat,
+            DataQualityRuleConfig.RuleTypes.NoSurroundingWhitespace,
+            DataQualityRuleConfig.RuleTypes.NumberRange,
         };
 
         public void Preview(PluginContext pluginContext, Data.cow_duplicatedetectionoperation operation)
@@ -85,10 +87,10 @@ namespace DuplicateDetection.Plugins.Operations
         private DataQualityRulePreviewResponse EvaluateValues(DataQualityRuleResultCalculator calculator,
             DataQualityRuleConfig config, DataQualityRulePreviewRequest request, DataQualityRulePreviewResponse response)
         {
-            if (config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.OnlyOneOfThem
-                || config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.AtLeastOneOfThem
-                || config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.IsEqual
-                || config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.NotEqual)
+            if (config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.DateOrder
+                || config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.AtLeastOneOf
+                || config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.FieldsMatch
+                || config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.FieldsDiffer)
             {
                 response.Error = "This rule type compares fields on the same record, so single values cannot be tested. Use 'Try it on real records' instead.";
                 return response;
@@ -108,7 +110,7 @@ namespace DuplicateDetection.Plugins.Operations
             {
                 var value = raw == null ? RuleValue.Absent() : RuleValue.FromText(raw);
                 var result = calculator.Calculate(config, Guid.Empty, DateTime.UtcNow, value, null,
-                    new Dictionary<string, EntityReference>(), null, null, includeAllInvolvedFields: true);
+                    new Dictionary<string, EntityReference>(), null, null, allowServerReads: true);
 
                 Tally(response, result);
                 examples.Add(new DataQualityRulePreviewExample
@@ -153,7 +155,7 @@ namespace DuplicateDetection.Plugins.Operations
             foreach (var record in records.Entities)
             {
                 var value = config.IsFieldValueBasedRule
-                    ? calculator.ValueReader.Read(record, null, record.Id, config.Entity, config.Field, captureRaw: false)
+                    ? calculator.ValueReader.Read(record, null, record.Id, config.Entity, config.Field, allowRetrieve: false)
                     : null;
 
                 DataQualityRuleCalculationResult result;
@@ -164,7 +166,7 @@ namespace DuplicateDetection.Plugins.Operations
                         value,
                         record.GetAttributeValue<EntityReference>("ownerid"),
                         new Dictionary<string, EntityReference>(),
-                        currentRecord: record, calculationEntityIds: null, includeAllInvolvedFields: true);
+                        record: record, preImage: null, allowServerReads: true);
                 }
                 catch (Exception)
                 {
@@ -178,7 +180,7 @@ namespace DuplicateDetection.Plugins.Operations
 
                 // Anything but "OK" and "not evaluated" is worth showing: that is
                 // exactly the set the background job would put on these records.
-                if (result.Result != cow_dataqualityruleresult.OK && !result.DoNotUpdate && examples.Count < MaxExamples)
+                if (result.Result != cow_dataqualityruleresult.Compliant && !result.DoNotUpdate && examples.Count < MaxExamples)
                 {
                     examples.Add(new DataQualityRulePreviewExample
                     {
@@ -209,10 +211,10 @@ namespace DuplicateDetection.Plugins.Operations
             }
             switch (result.Result)
             {
-                case cow_dataqualityruleresult.OK:
+                case cow_dataqualityruleresult.Compliant:
                     response.Ok++;
                     break;
-                case cow_dataqualityruleresult.Skipped:
+                case cow_dataqualityruleresult.NotApplicable:
                     response.Skipped++;
                     break;
                 default:
@@ -260,7 +262,7 @@ namespace DuplicateDetection.Plugins.Operations
         private static void PrefetchLookupTargets(DataQualityRuleResultCalculator calculator,
             DataQualityRuleConfig config, EntityCollection records)
         {
-            if (config.RuleTypeEnum != DataQualityRuleConfig.RuleTypes.DuplicateInEntity)
+            if (config.RuleTypeEnum != DataQualityRuleConfig.RuleTypes.LookupTargetActive)
             {
                 return;
             }

@@ -135,23 +135,23 @@ namespace DuplicateDetection.Plugins.Operations
          // an un-filled backlog is invisible from the rule's own row.
          Dictionary<string, Entity> keysByColumn = new Dictionary<string, Entity>(StringComparer.OrdinalIgnoreCase);
 
-         QueryExpression keysQuery = new QueryExpression(cow_phoneticmatchfield.EntityLogicalName);
+         QueryExpression keysQuery = new QueryExpression(cow_PhoneticMatchField.EntityLogicalName);
          keysQuery.NoLock = true;
          keysQuery.ColumnSet = new ColumnSet(
-            cow_phoneticmatchfield.Fields.cow_Name,
-            cow_phoneticmatchfield.Fields.cow_EntitySchemaName,
-            cow_phoneticmatchfield.Fields.cow_FieldSchemaName,
-            cow_phoneticmatchfield.Fields.cow_PhoneticFieldSchemaName,
+            cow_PhoneticMatchField.Fields.cow_name,
+            cow_PhoneticMatchField.Fields.cow_EntitySchemaName,
+            cow_PhoneticMatchField.Fields.cow_FieldSchemaName,
+            cow_PhoneticMatchField.Fields.cow_PhoneticFieldSchemaName,
             "cow_alternatefieldschemaname",
             "cow_keytype",
             "cow_keyregion",
-            cow_phoneticmatchfield.Fields.cow_KeyOptions,
+            cow_PhoneticMatchField.Fields.cow_KeyOptions,
             "cow_existingdataupdaterequired");
 
          // Only active match keys are read, so a deactivated key neither makes a column searchable
          // nor raises key warnings.
          keysQuery.Criteria.Conditions.Add(new ConditionExpression(
-            cow_phoneticmatchfield.Fields.statecode, ConditionOperator.Equal, 0));
+            cow_PhoneticMatchField.Fields.statecode, ConditionOperator.Equal, 0));
 
          foreach (Entity key in Common.GetAllWithPaging(keysQuery, orgService))
          {
@@ -160,21 +160,21 @@ namespace DuplicateDetection.Plugins.Operations
             // Only key kinds that can serve a similar-enough search count, and a composite key (more than
             // one column) does not.
             if (kind != null && MatchKeyEncoder.CanBlockSimilar(kind.Value) &&
-                !MatchKeyEncoder.IsComposite(key.GetAttributeValue<string>(cow_phoneticmatchfield.Fields.cow_KeyOptions)))
+                !MatchKeyEncoder.IsComposite(key.GetAttributeValue<string>(cow_PhoneticMatchField.Fields.cow_KeyOptions)))
             {
                // This is keyed by the column the key reads. A similar-enough field whose target is
                // that column counts as searchable in UnsearchableArms.
                blockableColumns.Add(
-                  key.GetAttributeValue<string>(cow_phoneticmatchfield.Fields.cow_EntitySchemaName) + "|" +
-                  key.GetAttributeValue<string>(cow_phoneticmatchfield.Fields.cow_FieldSchemaName));
+                  key.GetAttributeValue<string>(cow_PhoneticMatchField.Fields.cow_EntitySchemaName) + "|" +
+                  key.GetAttributeValue<string>(cow_PhoneticMatchField.Fields.cow_FieldSchemaName));
             }
 
             string table = key.GetAttributeValue<string>(
-               cow_phoneticmatchfield.Fields.cow_EntitySchemaName);
+               cow_PhoneticMatchField.Fields.cow_EntitySchemaName);
 
             foreach (string column in new string[]
             {
-               key.GetAttributeValue<string>(cow_phoneticmatchfield.Fields.cow_PhoneticFieldSchemaName),
+               key.GetAttributeValue<string>(cow_PhoneticMatchField.Fields.cow_PhoneticFieldSchemaName),
                key.GetAttributeValue<string>("cow_alternatefieldschemaname")
             })
             {
@@ -601,7 +601,7 @@ namespace DuplicateDetection.Plugins.Operations
                   continue;
                }
 
-               string keyName = key.GetAttributeValue<string>(cow_phoneticmatchfield.Fields.cow_Name) ?? side.Item2;
+               string keyName = key.GetAttributeValue<string>(cow_PhoneticMatchField.Fields.cow_name) ?? side.Item2;
 
                OptionSetValue kind = key.GetAttributeValue<OptionSetValue>("cow_keytype");
 
@@ -609,7 +609,7 @@ namespace DuplicateDetection.Plugins.Operations
                // region field named in its key options is set.
                if (kind != null && kind.Value == 181470011  /* Telephone key */ &&
                    string.IsNullOrWhiteSpace(key.GetAttributeValue<string>("cow_keyregion")) &&
-                   MatchKeyEncoder.RegionField(key.GetAttributeValue<string>(cow_phoneticmatchfield.Fields.cow_KeyOptions)) == null &&
+                   MatchKeyEncoder.RegionField(key.GetAttributeValue<string>(cow_PhoneticMatchField.Fields.cow_KeyOptions)) == null &&
                    noCountryStated.Add(key.Id))
                {
                   Add(issues, rule, name, active, source,

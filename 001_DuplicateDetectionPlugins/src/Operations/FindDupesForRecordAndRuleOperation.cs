@@ -75,7 +75,7 @@ namespace DuplicateDetection.Plugins.Operations
 
             // Phonetic stage state, built once per run.
             var phoneticMatchFields = EntityPhoneticExpander.GetConfiguration(pluginContext.OrganizationServiceAsSystem, entityName);
-            var synonymOverlay = MatchKeys.SynonymOverlay.Load(pluginContext.OrganizationServiceAsSystem);
+            var synonymOverlay = Helpers.MatchKeys.SynonymOverlay.Load(pluginContext.OrganizationServiceAsSystem);
             dupeDetection.Synonyms = synonymOverlay;
 
             var sourceColumns = new ColumnSet(rule.SourcePrimaryField, "statecode", "createdon", "createdby", "modifiedon");
@@ -86,8 +86,8 @@ namespace DuplicateDetection.Plugins.Operations
                     sourceColumns.AddColumn(phoneticField.FieldSchemaName);
                 }
 
-                var regionField = MatchKeys.MatchKeyEncoder.UsesRegionColumn(phoneticField.KeyType)
-                    ? MatchKeys.MatchKeyEncoder.RegionField(phoneticField.Options)
+                var regionField = Helpers.MatchKeys.MatchKeyEncoder.UsesRegionColumn(phoneticField.KeyType)
+                    ? Helpers.MatchKeys.MatchKeyEncoder.RegionField(phoneticField.Options)
                     : null;
                 if (regionField != null && !sourceColumns.Columns.Contains(regionField))
                 {

@@ -1,3 +1,4 @@
+using DuplicateDetection.Data;
 using DuplicateDetection.Data.Models;
 using DuplicateDetection.Data.Models.Responses;
 using DuplicateDetection.Plugins.DataQualityRule;

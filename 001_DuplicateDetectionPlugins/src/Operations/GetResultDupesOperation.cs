@@ -42,7 +42,7 @@ namespace DuplicateDetection.Plugins.Operations
 
             // Date sorts are done by the server, so only one page of chunkSize rows is read. Every
             // other sort loads all rows and makes one lookup per record.
-            if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.Date || request.OrderTypeParsed == SortOrderHelper.SortOrderType.ModifiedDate)
+            if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.CreatedOn || request.OrderTypeParsed == SortOrderHelper.SortOrderType.ModifiedOn)
             {
                 // This is the only shortcut that is available
                 // Datasets are too large and this would never work
@@ -64,16 +64,16 @@ namespace DuplicateDetection.Plugins.Operations
                 qeBulkDuplicate.Criteria.AddCondition(cow_duplicatedetectionbulkduplicate.Fields.cow_DuplicateDetectionResultId, ConditionOperator.Equal, request.ResultId);
                 qeBulkDuplicate.Criteria.AddCondition(cow_duplicatedetectionbulkduplicate.Fields.cow_ID, ConditionOperator.NotNull);
 
-                if (request.OrderTypeParsed == DuplicateDetection.Data.Models.Requests.SortOrderHelper.SortOrderType.Date)
+                if (request.OrderTypeParsed == global::DuplicateDetection.Data.Models.Requests.SortOrderHelper.SortOrderType.CreatedOn)
                 {
-                    if (request.OrderParsed == SortOrderHelper.SortOrder.Ascending)
+                    if (request.OrderParsed == SortOrderHelper.SortOrder.TimeAscending)
                         qeBulkDuplicate.AddOrder("cow_createdon", OrderType.Ascending);
                     else
                         qeBulkDuplicate.AddOrder("cow_createdon", OrderType.Descending);
                 }
                 else
                 {
-                    if (request.OrderParsed == SortOrderHelper.SortOrder.Ascending)
+                    if (request.OrderParsed == SortOrderHelper.SortOrder.TimeAscending)
                         qeBulkDuplicate.AddOrder("cow_modifiedon", OrderType.Ascending);
                     else
                         qeBulkDuplicate.AddOrder("cow_modifiedon", OrderType.Descending);
@@ -131,7 +131,7 @@ namespace DuplicateDetection.Plugins.Operations
 
                 // Only the metric needed for the requested sort is fetched, one service call per
                 // record.
-                if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.Activity)
+                if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.Activities)
                 {
                     toAdd.ActivityCount = SharedMergeHelpers.GetActivityCount(pluginContext.OrganizationServiceAsSystem, toAdd.ReleatedType, toAdd.RelatedId);
                 }
@@ -139,7 +139,7 @@ namespace DuplicateDetection.Plugins.Operations
                 {
                     toAdd.FilledFieldCount = SharedMergeHelpers.GetFilledFields(pluginContext.OrganizationServiceAsSystem, toAdd.ReleatedType, toAdd.RelatedId);
                 }
-                else if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.QualityScore)
+                else if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.DataQualityScore)
                 {
                     toAdd.QualityScore = SharedMergeHelpers.GetQualityScore(pluginContext.OrganizationServiceAsSystem, toAdd.ReleatedType, toAdd.RelatedId);
                     // A score of int.MinValue is treated as having no score.
@@ -150,27 +150,27 @@ namespace DuplicateDetection.Plugins.Operations
             }
 
             // For any other sort type, rows keep the order they were retrieved in.
-            if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.Activity)
+            if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.Activities)
             {
-                if (request.OrderParsed == SortOrderHelper.SortOrder.Descending)
+                if (request.OrderParsed == SortOrderHelper.SortOrder.CountDescentding)
                     allDupes = allDupes.OrderBy(r => r.ActivityCount).Take(chunkSize).ToList();
                 else
                     allDupes = allDupes.OrderByDescending(r => r.ActivityCount).Take(chunkSize).ToList();
             }
             else if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.FilledFields)
             {
-                if (request.OrderParsed == SortOrderHelper.SortOrder.Descending)
+                if (request.OrderParsed == SortOrderHelper.SortOrder.CountDescentding)
                     allDupes = allDupes.OrderBy(r => r.FilledFieldCount).ToList();
                 else
                     allDupes = allDupes.OrderByDescending(r => r.FilledFieldCount).ToList();
             }
-            else if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.QualityScore)
+            else if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.DataQualityScore)
             {
                 // Records without a quality score go last
                 var ordered = allDupes.OrderBy(r => r.HasQualityScore ? 0 : 1);
 
                 // Apply ordering based on request.OrderParsed
-                if (request.OrderParsed == DuplicateDetection.Data.Models.Requests.SortOrderHelper.SortOrder.Descending)
+                if (request.OrderParsed == global::DuplicateDetection.Data.Models.Requests.SortOrderHelper.SortOrder.CountDescentding)
                 {
                     ordered = ordered.ThenBy(r => r.QualityScore);
                 }

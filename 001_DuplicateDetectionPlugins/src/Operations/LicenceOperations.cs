@@ -565,7 +565,7 @@ namespace DuplicateDetection.Plugins.Operations
         {
             try
             {
-                var query = new QueryExpression(Solution.EntityLogicalName)
+                var query = new QueryExpression(Data.Solution.EntityLogicalName)
                 {
                     NoLock = true,
                     ColumnSet = new ColumnSet("uniquename", "version")

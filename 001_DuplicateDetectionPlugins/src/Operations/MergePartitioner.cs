@@ -1,5 +1,5 @@
 using DuplicateDetection.Data.Models.Configuration;
-using DuplicateDetection.Data.Models.Response;
+using DuplicateDetection.Data.Models.Responses;
 using DuplicateDetection.Plugins.Helpers;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;

@@ -24,7 +24,7 @@ namespace DuplicateDetection.Plugins.Operations
         public static readonly TimeSpan InCrmBudget = TimeSpan.FromSeconds(70);
 
         /// <summary>Works one budget of the rest - JobBudget's contract. True while the job is to run again.</summary>
-        public bool RunBudget(PluginContext ctx, DuplicateDetection.Data.cow_backgroundoperation job)
+        public bool RunBudget(PluginContext ctx, global::DuplicateDetection.Data.cow_backgroundoperation job)
         {
             var owner = job.OwnerId?.Id ?? Guid.Empty;
             // Related records are moved as the job's owner only when the job asks for it and a
@@ -155,7 +155,7 @@ namespace DuplicateDetection.Plugins.Operations
         static void End(IOrganizationService system, Guid jobId, bool done, string message)
         {
             // The log is cut to 100000 characters before it is written.
-            system.Update(new DuplicateDetection.Data.cow_backgroundoperation { Id = jobId, cow_Log = MergeHistoryRecorder.Truncate(message, 100000) });
+            system.Update(new global::DuplicateDetection.Data.cow_backgroundoperation { Id = jobId, cow_Log = MergeHistoryRecorder.Truncate(message, 100000) });
             system.Execute(new Microsoft.Crm.Sdk.Messages.SetStateRequest
             {
                 EntityMoniker = new EntityReference("cow_backgroundoperation", jobId),

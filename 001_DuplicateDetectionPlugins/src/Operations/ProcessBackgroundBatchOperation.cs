@@ -132,9 +132,9 @@ namespace DuplicateDetection.Plugins.Operations
                     return new BulkMergeJobDriver().RunBudget(ctx, job);
                 case TypeBulkDetection:
                     return new BulkDetectionJobDriver().RunBudget(ctx, job);
-                case (int)cow_backgroundoperation_cow_type.Undomerge:
+                case (int)cow_backgroundoperation_Type.MergeUndo:
                     return new MergeUndoJobDriver().RunBudget(ctx, job);
-                case (int)cow_backgroundoperation_cow_type.Restoremergedrecords:
+                case (int)cow_backgroundoperation_Type.MergeRest:
                     return new MergeRestJobDriver().RunBudget(ctx, job);
                 default:
                     // Data-quality types (181470003/181470004) are driven by BulkDataQualityJobDriver,
@@ -160,7 +160,7 @@ namespace DuplicateDetection.Plugins.Operations
             stamp[LeaseField] = DateTime.UtcNow.AddSeconds(LeaseSeconds);
             // Promotion happens inside the same guarded write as the lease, so only the run that
             // wins the claim moves a pending row to In Progress.
-            if (job.statuscode?.Value == (int)cow_backgroundoperation_statuscode.Applied)
+            if (job.statuscode?.Value == (int)cow_backgroundoperation_statuscode.Queued)
             {
                 stamp["statecode"] = new OptionSetValue((int)cow_backgroundoperationState.Active);
                 stamp["statuscode"] = new OptionSetValue((int)cow_backgroundoperation_statuscode.InProgress);
@@ -244,7 +244,7 @@ namespace DuplicateDetection.Plugins.Operations
             // The data-quality types are not in this list, so this step never claims those jobs.
             query.Criteria.AddCondition("cow_type", ConditionOperator.In,
                 TypeBulkMerge, TypeBulkDetection,
-                (int)cow_backgroundoperation_cow_type.Undomerge, (int)cow_backgroundoperation_cow_type.Restoremergedrecords);
+                (int)cow_backgroundoperation_Type.MergeUndo, (int)cow_backgroundoperation_Type.MergeRest);
             // A null or empty exclusion list adds no NotIn condition.
             if (exclude != null && exclude.Count > 0)
                 query.Criteria.AddCondition("cow_backgroundoperationid", ConditionOperator.NotIn,
@@ -262,7 +262,7 @@ namespace DuplicateDetection.Plugins.Operations
                 (int)cow_backgroundoperation_statuscode.InProgress);
             var pendingDue = new FilterExpression(LogicalOperator.And);
             pendingDue.AddCondition("statuscode", ConditionOperator.Equal,
-                (int)cow_backgroundoperation_statuscode.Applied);
+                (int)cow_backgroundoperation_statuscode.Queued);
             var due = new FilterExpression(LogicalOperator.Or);
             due.AddCondition("cow_scheduledon", ConditionOperator.Null);
             due.AddCondition("cow_scheduledon", ConditionOperator.LessEqual, DateTime.UtcNow);

@@ -210,7 +210,7 @@ namespace DuplicateDetection.Plugins.Operations
         {
             if (key == null || string.IsNullOrWhiteSpace(key.Entity)) return null;
 
-            var query = new QueryExpression(cow_phoneticmatchfield.EntityLogicalName)
+            var query = new QueryExpression(cow_PhoneticMatchField.EntityLogicalName)
             {
                 NoLock = true,
                 ColumnSet = new ColumnSet("cow_name", "cow_fieldschemaname", "cow_phoneticfieldschemaname",
@@ -295,7 +295,7 @@ namespace DuplicateDetection.Plugins.Operations
             // Validation runs on the folded forms, the same forms that are compared and stored. An
             // invalid synonym is blocked before any lookup.
             var problem = SynonymRules.Validate(synonym.Kind, SynonymOverlay.FoldWord(synonym.From),
-                SynonymOverlay.FoldWord(synonym.To), synonym.Region);
+                SynonymOverlay.FoldWord(synonym.To), synonym.Region, null);
             if (problem != null)
             {
                 Block(verdict, "Not a synonym this version can take", problem);
@@ -908,7 +908,7 @@ namespace DuplicateDetection.Plugins.Operations
                 }
                 if (wantDqs)
                 {
-                    var query = new QueryExpression(cow_dataqualityrule.EntityLogicalName)
+                    var query = new QueryExpression(cow_DataQualityRule.EntityLogicalName)
                     {
                         NoLock = true,
                         ColumnSet = new ColumnSet("cow_name", "cow_entityschemaname",

@@ -25,7 +25,7 @@ namespace DuplicateDetection.Plugins.Operations
             var request = JsonConvert.DeserializeObject<SingleRecordDataQualityCheckAndUpdateRequest>(operation.cow_Request);
             var calculator = new DataQualityRuleResultCalculator(pluginContext.OrganizationServiceAsSystem);
             var results = calculator.CalculateAll(request.Entity, request.RecordId) ?? new DataQualityRuleConfigWithResult[0];
-            results = results.Where(x => x.DataQualityRuleConfig != null && x.Result != cow_dataqualityrule_cow_duplicatedetectionrule.Notapplicable).ToArray();
+            results = results.Where(x => x.DataQualityRuleConfig != null && x.Result != cow_dataqualityruleresult.NotApplicable).ToArray();
             SetReadAccessOnRules(pluginContext, results);
             operation.cow_Response = JsonConvert.SerializeObject(new SingleRecordDataQualityCheckAndUpdateOperationResponse() { Results = OrderRulesBySeverity(results), LicenseInvalid = false });
             UpdateEntity(pluginContext.OrganizationServiceAsSystem, request, results);
@@ -81,7 +81,7 @@ namespace DuplicateDetection.Plugins.Operations
         {
             try
             {
-                orgService.Retrieve(cow_dataqualityrule.EntityLogicalName, ruleId, new ColumnSet("cow_dataqualityruleid"));
+                orgService.Retrieve(cow_DataQualityRule.EntityLogicalName, ruleId, new ColumnSet("cow_dataqualityruleid"));
                 return true;
             }
             catch
@@ -93,9 +93,9 @@ namespace DuplicateDetection.Plugins.Operations
         private DataQualityRuleConfigWithResult[] OrderRulesBySeverity(DataQualityRuleConfigWithResult[] results)
         {
             var orderedRules = new List<DataQualityRuleConfigWithResult>();
-            orderedRules.AddRange(results.Where(r => r.Result == cow_dataqualityrule_cow_duplicatedetectionrule.Failed).OrderBy(r => r.DataQualityRuleConfig.Name).ToArray());
-            orderedRules.AddRange(results.Where(r => r.Result == cow_dataqualityrule_cow_duplicatedetectionrule.Warning).OrderBy(r => r.DataQualityRuleConfig.Name).ToArray());
-            orderedRules.AddRange(results.Where(r => r.Result != cow_dataqualityrule_cow_duplicatedetectionrule.Failed && r.Result != cow_dataqualityrule_cow_duplicatedetectionrule.Warning).OrderBy(r => r.DataQualityRuleConfig.Name).ToArray());
+            orderedRules.AddRange(results.Where(r => r.Result == cow_dataqualityruleresult.Failed).OrderBy(r => r.DataQualityRuleConfig.Name).ToArray());
+            orderedRules.AddRange(results.Where(r => r.Result == cow_dataqualityruleresult.Warning).OrderBy(r => r.DataQualityRuleConfig.Name).ToArray());
+            orderedRules.AddRange(results.Where(r => r.Result != cow_dataqualityruleresult.Failed && r.Result != cow_dataqualityruleresult.Warning).OrderBy(r => r.DataQualityRuleConfig.Name).ToArray());
             return orderedRules.ToArray();
         }
     }

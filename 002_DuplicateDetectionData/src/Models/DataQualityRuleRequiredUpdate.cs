@@ -12,6 +12,6 @@ namespace DuplicateDetection.Data.Models
 		public EntityReference TargetRef { get; set; } = null;
 		public string PrimaryIdAttribute { get; set; } = null;
 		public string RuleResultField { get; set; } = null;
-		public cow_dataqualityruleresult Result { get; set; } = null;
+		public cow_dataqualityruleresult? Result { get; set; } = null;
 	}
 }

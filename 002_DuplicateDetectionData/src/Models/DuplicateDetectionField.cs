@@ -31,6 +31,37 @@ namespace DuplicateDetection.Data.Models
 	[System.Runtime.Serialization.DataContractAttribute()]
 	public class DuplicateDetectionField
 	{
+		/// <summary>
+		/// FieldType codes, as BaseOperation.GetDupeDecAttributeType gives them. It folds BigInt into
+		/// Integer, memo into Text and Picklist into OptionSet, so no field carries Int64,
+		/// MultiLineText or Picklist.
+		/// </summary>
+		public static class OptionSetFieldType
+		{
+			public const int Text = 100000000;
+			public const int OptionSet = 100000001;
+			public const int Decimal = 100000004;
+			public const int Money = 100000005;
+			public const int Lookup = 100000007;
+			public const int Integer = 100000008;
+			public const int Int64 = 100000009;
+			public const int MultiLineText = 100000010;
+			public const int Picklist = 100000011;
+		}
+		/// <summary>
+		/// GeneratedKeyType values: the key type of the match key column. Email and registration
+		/// number are MatchKeyEncoder's; no current key type carries the others.
+		/// </summary>
+		public static class OptionSetGeneratedKeyType
+		{
+			public const int TeamsUserKey = 181470001;
+			public const int FuzzyMatchHammer = 181470002;
+			public const int ManagerChainOrder = 181470003;
+			public const int ManagerChainDepth = 181470004;
+			public const int RamsTypeKey = 181470005;
+			public const int GeneratedEmail = 181470012;
+			public const int ValidatedRegistrationNumber = 181470013;
+		}
 		[System.Runtime.Serialization.DataMemberAttribute()]
 		public BlockingKeyInfo BlockingKey { get; set; }
 		[System.Runtime.Serialization.DataMemberAttribute()]

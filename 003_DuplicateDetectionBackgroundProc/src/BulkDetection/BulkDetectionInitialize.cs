@@ -43,7 +43,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.BulkDetection
 
             var createBulkOpsJson = JsonConvert.SerializeObject(createBulkOperationRequest);
 
-            new Helpers.RetryExecutor(NLog.LogManager.GetCurrentClassLogger()).Execute(() =>
+            new RetryExecutor(NLog.LogManager.GetCurrentClassLogger()).Execute(() =>
             {
                 // The create call is retried through RetryExecutor; its result is read from
                 // LastOperation afterwards.

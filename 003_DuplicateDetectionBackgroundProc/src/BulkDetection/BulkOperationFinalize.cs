@@ -52,8 +52,8 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.BulkDetection
             var backgroundOperation = new cow_backgroundoperation
             {
                 cow_name = "Auto bulk merge " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-                cow_Type = new OptionSetValue((int)cow_backgroundoperation.Cow_Type.BackgroundBulkMergeDuplicates),
-                statuscode = new OptionSetValue((int)cow_backgroundoperation.Cow_Statuscode.New),
+                cow_Type = new OptionSetValue((int)cow_backgroundoperation_Type.BulkMerge),
+                statuscode = new OptionSetValue((int)cow_backgroundoperation_statuscode.Queued),
                 cow_BulkOperationId = new EntityReference(cow_duplicatedetectionbulkoperation.EntityLogicalName, this.Args.BulkOperationId),
                 cow_Repeated = false,
                 cow_Parameters = settingsJson

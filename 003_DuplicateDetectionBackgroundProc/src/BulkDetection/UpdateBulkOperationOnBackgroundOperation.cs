@@ -37,7 +37,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.BulkDetection
         {
             // The update is retried through RetryExecutor and sets only the bulk operation lookup,
             // leaving other columns unchanged.
-            new Helpers.RetryExecutor(NLog.LogManager.GetCurrentClassLogger()).Execute(() =>
+            new RetryExecutor(NLog.LogManager.GetCurrentClassLogger()).Execute(() =>
             {
                 var backgroundOperation = new cow_backgroundoperation
                 {

@@ -1,5 +1,4 @@
 using DuplicateDetection.BackgroundProcessor.Helpers;
-using DuplicateDetection.BackgroundProcessor.Operations.Base;
 using DuplicateDetection.Data;
 using DuplicateDetection.Data.Models;
 using DuplicateDetection.Data.Models.Requests;

@@ -85,9 +85,9 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.DataQualityRule
                 }
                 if (response == null)
                 {
-                    // The in-memory calculation runs with plugins bypassed and starts with an
+                    // The in-memory calculation writes in ExecuteMultiple batches and starts with an
                     // empty reference dictionary.
-                    response = new BulkDataQualityRuleFill().PerformEntityCalculation(this.OrgService, request, new System.Collections.Generic.Dictionary<string, EntityReference>(), bypassPlugins: true);
+                    response = new BulkDataQualityRuleFill().PerformEntityCalculation(this.OrgService, request, new System.Collections.Generic.Dictionary<string, EntityReference>(), useBatch: true);
                 }
                 // A null response counts as zero processed and no last id, which ends the run in
                 // AfterProcessing.

@@ -1,4 +1,5 @@
 using System;
+using DuplicateDetection.Data;
 using DuplicateDetection.Plugins.Operations;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -35,7 +36,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.MergeRest
                 // A cancel from the UI (the BackgroundOperation marked Inactive) stops the loop at the next batch boundary.
                 var opCheck = this.OrgService.Retrieve("cow_backgroundoperation", BackgroundOperationId, new ColumnSet("statecode"));
                 // A missing statecode also counts as not Active and stops the job.
-                if (opCheck.GetAttributeValue<OptionSetValue>("statecode")?.Value != (int)cow_backgroundoperation_statecode.Active)
+                if (opCheck.GetAttributeValue<OptionSetValue>("statecode")?.Value != (int)cow_backgroundoperationState.Active)
                 {
                     this.cancelled = true;
                     return;

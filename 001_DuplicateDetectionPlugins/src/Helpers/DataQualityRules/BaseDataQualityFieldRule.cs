@@ -20,13 +20,13 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
         protected bool HasDirectionFilter(DataQualityRuleConfig config)
         {
             // DirectionType_Code applies to both Activity rules and Communication rules
-            if (config.RuleTypeEnum == Isv_dddataqualityrule.Isv_RuleType.Activity || config.RuleTypeEnum == Isv_dddataqualityrule.Isv_RuleType.Communication)
+            if (config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.NumberOfActivities || config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.LastActivity)
             {
                 // Direction is filtered only for phone calls and emails, and only when it is set
                 // to Incoming or Outgoing. Any other setting leaves direction unfiltered.
                 if (config.ActivityTypeSchemaName == PhoneCall.EntityLogicalName || config.ActivityTypeSchemaName == Email.EntityLogicalName)
                 {
-                    return config.ActivityDirection.GetValueOrDefault() == (int)Isv_dddataqualityrule.Isv_ActivtyDirection.Incoming || config.ActivityDirection.GetValueOrDefault() == (int)Isv_dddataqualityrule.Isv_ActivtyDirection.Outgoing;
+                    return config.ActivityDirection.GetValueOrDefault() == (int)DataQualityRuleConfig.ActivityDirections.Incoming || config.ActivityDirection.GetValueOrDefault() == (int)DataQualityRuleConfig.ActivityDirections.Outgoing;
                 }
             }
 
@@ -36,10 +36,10 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
         protected bool HasActivityStateFilter(DataQualityRuleConfig config)
         {
             // ActivityState applies to both Activity rules and Communication rules
-            if (config.RuleTypeEnum == Isv_dddataqualityrule.Isv_RuleType.Activity || config.RuleTypeEnum == Isv_dddataqualityrule.Isv_RuleType.Communication)
+            if (config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.NumberOfActivities || config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.LastActivity)
             {
                 // A null state or All means no state filter.
-                return config.ActivityState.HasValue && config.ActivityState.Value != (int)Isv_dddataqualityrule.Isv_ActivityState.All;
+                return config.ActivityState.HasValue && config.ActivityState.Value != (int)DataQualityRuleConfig.ActivityStates.Any;
             }
             return false;
         }
@@ -50,7 +50,7 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
         /// </summary>
         protected bool GetDirectionCodeFilter(DataQualityRuleConfig config)
         {
-            return config.ActivityDirection.GetValueOrDefault() != (int)Isv_dddataqualityrule.Isv_ActivtyDirection.Incoming;
+            return config.ActivityDirection.GetValueOrDefault() != (int)DataQualityRuleConfig.ActivityDirections.Incoming;
         }
     }
 }

@@ -16,7 +16,7 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
                 case DataQualityRuleConfig.Severities.Warning:
                     return Data.cow_dataqualityruleresult.Warning;
                 default:
-                    return Data.cow_dataqualityruleresult.Error;
+                    return Data.cow_dataqualityruleresult.Failed;
             }
         }
     }

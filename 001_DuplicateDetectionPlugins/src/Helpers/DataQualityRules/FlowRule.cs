@@ -30,7 +30,7 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
             // A missing result column counts as a pass.
             if (result == null)
             {
-                result = new OptionSetValue((int)Data.cow_dataqualityruleresult.Pass);
+                result = new OptionSetValue((int)Data.cow_dataqualityruleresult.Compliant);
             }
 
             // The stored option value is cast straight to the result enum, without checking it

@@ -42,7 +42,7 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
 
             if (HasActivityStateFilter(config))
             {
-                if (config.ActivityState.Value == (int)Isv_dddataqualityrule.Isv_ActivityState.Open)
+                if (config.ActivityState.Value == (int)DataQualityRuleConfig.ActivityStates.OnlyActive)
                 {
                     query.Criteria.AddCondition(ActivityPointer.Fields.StateCode, ConditionOperator.Equal, (int)ActivityPointerState.Open);
                 }
@@ -71,7 +71,7 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
                 return new DataQualityRuleCalculationResult(SeverityToResult(config.SeverityEnum), false);
             }
 
-            return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Pass, false);
+            return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Compliant, false);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
                 return new DataQualityRuleCalculationResult(SeverityToResult(config.SeverityEnum), false);
             }
 
-            return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Pass, false);
+            return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Compliant, false);
         }
     }
 }

@@ -19,7 +19,7 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
             // With neither bound set, the rule passes without counting.
             if (!parameters.Min.HasValue && !parameters.Max.HasValue)
             {
-                return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Pass, false);
+                return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Compliant, false);
             }
 
             int count = Count(value);
@@ -30,7 +30,7 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
 
             if (!below && !above)
             {
-                return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Pass, false);
+                return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Compliant, false);
             }
 
             return new DataQualityRuleCalculationResult(SeverityToResult(config.SeverityEnum), false);

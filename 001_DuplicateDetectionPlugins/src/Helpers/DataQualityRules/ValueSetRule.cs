@@ -29,7 +29,7 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
         {
             if (value == null || value.IsEmpty)
             {
-                return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Pass, false);
+                return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Compliant, false);
             }
 
             // Parameters are read only once the value is known to be non-empty.
@@ -39,7 +39,7 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
             string[] values = (this.mustBeInSet ? parameters.AllowedValues : parameters.DisallowedValues);
             if (values == null || values.Length == 0)
             {
-                return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Pass, false);
+                return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Compliant, false);
             }
 
             bool pass;
@@ -74,7 +74,7 @@ namespace DuplicateDetection.Plugins.Helpers.DataQualityRules
                 return new DataQualityRuleCalculationResult(SeverityToResult(config.SeverityEnum), false);
             }
 
-            return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Pass, false);
+            return new DataQualityRuleCalculationResult(Data.cow_dataqualityruleresult.Compliant, false);
         }
 
         /// <summary>

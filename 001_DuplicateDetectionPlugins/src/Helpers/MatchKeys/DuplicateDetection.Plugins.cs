@@ -120,7 +120,7 @@ namespace DuplicateDetection.Plugins.Helpers.MatchKeys {
                 if (!Same(keys.Primary, row.GetAttributeValue<string>(keyColumn))) {
                     stale++;
                 } else if (!string.IsNullOrWhiteSpace(alternateColumn) &&
-                           !Same(Configuration.AlternatePhoneticColumn.ValueToStore(keys.Primary, keys.Alternate),
+                           !Same(Data.Models.Configuration.AlternatePhoneticColumn.ValueToStore(keys.Primary, keys.Alternate),
                                  row.GetAttributeValue<string>(alternateColumn))) {
                     stale++;
                 }

@@ -18,6 +18,14 @@ namespace DuplicateDetection.Data.Models.Configuration
 		public String SourceEntity { get; set; }
 		[DataMember]
 		public Int32? Trigger { get; set; }
+		/// <summary>
+		/// The cow_trigger values a rule is limited to one message with; 100000000 runs on both.
+		/// </summary>
+		public enum TriggerValue
+		{
+			OnCreate = 100000001,
+			OnUpdate = 100000002,
+		}
 		[DataMember]
 		public String ManualMergeFilterViewFields { get; set; }
 	}

@@ -1,0 +1,48 @@
+#pragma warning disable CS1591
+
+namespace DuplicateDetection.Data
+{
+	[System.Runtime.Serialization.DataContractAttribute()]
+	[Microsoft.Xrm.Sdk.Client.EntityLogicalNameAttribute("opportunityclose")]
+	public partial class OpportunityClose : Microsoft.Xrm.Sdk.Entity
+	{
+		public OpportunityClose() : base(EntityLogicalName)
+		{
+		}
+
+		public const string EntityLogicalName = "opportunityclose";
+
+		[Microsoft.Xrm.Sdk.AttributeLogicalNameAttribute("activityid")]
+		public System.Nullable<System.Guid> ActivityId
+		{
+			get { return this.GetAttributeValue<System.Nullable<System.Guid>>("activityid"); }
+			set
+			{
+				this.SetAttributeValue("activityid", value);
+				if (value.HasValue)
+				{
+					base.Id = value.Value;
+				}
+				else
+				{
+					base.Id = System.Guid.Empty;
+				}
+			}
+		}
+
+		[Microsoft.Xrm.Sdk.AttributeLogicalNameAttribute("activityid")]
+		public override System.Guid Id
+		{
+			get { return base.Id; }
+			set { this.ActivityId = value; }
+		}
+
+		[Microsoft.Xrm.Sdk.AttributeLogicalNameAttribute("opportunityid")]
+		public Microsoft.Xrm.Sdk.EntityReference OpportunityId
+		{
+			get { return this.GetAttributeValue<Microsoft.Xrm.Sdk.EntityReference>("opportunityid"); }
+			set { this.SetAttributeValue("opportunityid", value); }
+		}
+	}
+}
+#pragma warning restore CS1591

@@ -137,10 +137,8 @@ namespace DuplicateDetection.Dataverse
 				.SetLicense(FakeXrmEasyLicense.RPL_1_5)
 				.Build();
 			PushMetadata();
-			Console.Error.WriteLine("TRACE pushed");
 			var list = records.ToList();
 			if (list.Count > 0) context.Initialize(list);
-			Console.Error.WriteLine("TRACE init");
 			context.CallerProperties.CallerId = new EntityReference("systemuser", AdministratorId);
 			fake = context.GetOrganizationService();
 		}
@@ -217,13 +215,8 @@ namespace DuplicateDetection.Dataverse
 			SystemUserId = Guid.Parse((string)root["systemUserId"]);
 			RootBusinessUnitId = Guid.Parse((string)root["rootBusinessUnitId"]);
 			Engine = (string)root["engine"];
-			var sw = System.Diagnostics.Stopwatch.StartNew();
 			Metadata = root["metadata"].ToObject<MetadataStore>();
-			Console.Error.WriteLine("TRACE meta " + sw.ElapsedMilliseconds);
-			var recs = ((JArray)root["records"]).Select(r => Values.EntityFromJson((JObject)r)).ToList();
-			Console.Error.WriteLine("TRACE recs " + sw.ElapsedMilliseconds);
-			BuildContext(recs);
-			Console.Error.WriteLine("TRACE ctx " + sw.ElapsedMilliseconds);
+			BuildContext(((JArray)root["records"]).Select(r => Values.EntityFromJson((JObject)r)));
 			Generation++;
 			Pipeline.Invalidate();
 			dirty = false;
@@ -333,13 +326,10 @@ namespace DuplicateDetection.Dataverse
 			try
 			{
 				OrganizationResponse response;
-				var sw0 = System.Diagnostics.Stopwatch.StartNew();
-				try {
 				if (Handlers.TryGetValue(name, out var handler))
 					response = handler(this, request, userId, pipelineContext);
 				else
 					response = fake.Execute(ToFake(request));
-				} finally { Console.Error.WriteLine("TRACE core " + name + " " + sw0.ElapsedMilliseconds + " " + (request.Parameters.Contains("Query") && request["Query"] is Microsoft.Xrm.Sdk.Query.QueryExpression qq ? qq.EntityName : "")); }
 				if (response != null && response.ResponseName == null) response.ResponseName = name;
 				return ToEarlyBound(response);
 			}

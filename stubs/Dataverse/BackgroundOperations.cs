@@ -135,12 +135,15 @@ namespace DuplicateDetection.Dataverse
 			context.OutputParameters["BackgroundOperationStateCode"] = 3;
 			context.OutputParameters["BackgroundOperationStatusCode"] = status;
 			var steps = Catalog.Steps.Where(s => StepCatalog.SameMessage(s.Message, CompleteMessage)).ToList();
+			var mark = undo.Count;
 			try
 			{
 				RunStage(steps, 40, context, null, null);
+				Commit(mark);
 			}
 			catch (Exception ex)
 			{
+				RollBack(mark);
 				TracingService.Write($"{CompleteMessage} step failed: {ex.Message}");
 			}
 		}

@@ -59,13 +59,19 @@ namespace DuplicateDetection.Dataverse
 				return ExecuteMultiple(multiple, userId, parent);
 
 			var queued = after.Count;
+			var mark = undo.Count;
 			try
 			{
-				return Run(request, userId, parent, inTransaction);
+				var response = Run(request, userId, parent, inTransaction);
+				// A request of its own (not sent by a plug-in) ends its transaction here.
+				if (parent == null)
+					Commit(mark);
+				return response;
 			}
 			catch (Exception)
 			{
 				// The request is rolled back, so the work it queued does not happen either.
+				RollBack(mark);
 				if (after.Count > queued)
 					after.RemoveRange(queued, after.Count - queued);
 				throw;
@@ -202,12 +208,15 @@ namespace DuplicateDetection.Dataverse
 
 		private void RunAsync(Step step, PluginExecutionContext context)
 		{
+			var mark = undo.Count;
 			try
 			{
 				RunPlugin(step.TypeName, step.Configuration, step.SecureConfiguration, context, step.Name);
+				Commit(mark);
 			}
 			catch (Exception ex)
 			{
+				RollBack(mark);
 				// An asynchronous step's failure ends its own system job only.
 				TracingService.Write($"{step.Name}: asynchronous step failed: {ex.Message}");
 			}
@@ -265,11 +274,13 @@ namespace DuplicateDetection.Dataverse
 				target["versionnumber"] = NextVersion();
 				stamped = true;
 			}
+			var recordUndo = PrepareUndo(request);
 			OrganizationResponse response;
 			try
 			{
 				// Requests the platform sends on its own (e.g. Merge's updates) are nested in this one.
 				response = org.ExecuteCore(request, userId, context);
+				recordUndo?.Invoke(response);
 			}
 			finally
 			{

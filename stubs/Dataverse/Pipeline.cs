@@ -55,8 +55,8 @@ namespace DuplicateDetection.Dataverse
 				throw new ArgumentNullException(nameof(request));
 			if (userId == Guid.Empty)
 				userId = org.AdministratorId;
-			if (request is ExecuteMultipleRequest multiple)
-				return ExecuteMultiple(multiple, userId, parent);
+			if (string.Equals(request.RequestName, "ExecuteMultiple", StringComparison.OrdinalIgnoreCase))
+				return ExecuteMultiple(request, userId, parent);
 
 			var queued = after.Count;
 			var mark = undo.Count;
@@ -323,13 +323,14 @@ namespace DuplicateDetection.Dataverse
 		}
 
 		/// <summary>Each inner request goes through the pipeline on its own.</summary>
-		private OrganizationResponse ExecuteMultiple(ExecuteMultipleRequest request, Guid userId, PluginExecutionContext parent)
+		private OrganizationResponse ExecuteMultiple(OrganizationRequest request, Guid userId, PluginExecutionContext parent)
 		{
-			var continueOnError = request.Settings?.ContinueOnError ?? false;
-			var returnResponses = request.Settings?.ReturnResponses ?? false;
+			var settings = request.Parameters.TryGetValue("Settings", out var s) ? s as ExecuteMultipleSettings : null;
+			var continueOnError = settings?.ContinueOnError ?? false;
+			var returnResponses = settings?.ReturnResponses ?? false;
 			var items = new ExecuteMultipleResponseItemCollection();
 			var faulted = false;
-			var requests = request.Requests ?? new OrganizationRequestCollection();
+			var requests = (request.Parameters.TryGetValue("Requests", out var r) ? r as OrganizationRequestCollection : null) ?? new OrganizationRequestCollection();
 			for (var i = 0; i < requests.Count; i++)
 			{
 				try
@@ -457,7 +458,11 @@ namespace DuplicateDetection.Dataverse
 			{
 				var images = ((RetrieveMultipleResponse)org.ExecuteCore(new RetrieveMultipleRequest { Query = query }, org.SystemUserId)).EntityCollection;
 				foreach (var image in images.Entities)
-					org.ExecuteCore(new DeleteRequest { Target = new EntityReference("sdkmessageprocessingstepimage", image.Id) }, org.SystemUserId);
+				{
+					var delete = new DeleteRequest { Target = new EntityReference("sdkmessageprocessingstepimage", image.Id) };
+					var recordUndo = PrepareUndo(delete);
+					recordUndo?.Invoke(org.ExecuteCore(delete, org.SystemUserId));
+				}
 			}
 			catch (FaultException<OrganizationServiceFault>)
 			{

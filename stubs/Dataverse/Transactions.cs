@@ -79,6 +79,8 @@ namespace DuplicateDetection.Dataverse
 		/// <summary>Reverses the writes recorded since <paramref name="mark"/>, newest first.</summary>
 		private void RollBack(int mark)
 		{
+			if (undo.Count > mark)
+				catalog = null; // reversed writes may include registrations
 			for (var i = undo.Count - 1; i >= mark; i--)
 			{
 				try

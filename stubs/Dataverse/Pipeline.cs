@@ -85,6 +85,9 @@ namespace DuplicateDetection.Dataverse
 				throw Fault(PluginErrorCode, "This workflow job was canceled because the workflow that started it included an infinite loop. Correct the workflow logic and try again.");
 
 			var message = request.RequestName;
+			// An update's Target names its row by Id or by the primary key column; plug-ins see both.
+			if (string.Equals(message, "Update", StringComparison.OrdinalIgnoreCase) && request.Parameters.TryGetValue("Target", out var updated) && updated is Entity updatedEntity)
+				AddPrimaryId(updatedEntity);
 			var catalogNow = Catalog;
 			catalogNow.CustomApis.TryGetValue(message ?? "", out var customApi);
 			PrimaryEntity(request, out var entityName, out var entityId);
@@ -141,8 +144,12 @@ namespace DuplicateDetection.Dataverse
 				if (response.Results.TryGetValue("id", out var id) && id is Guid created)
 				{
 					context.PrimaryEntityId = created;
-					if (context.InputParameters.TryGetValue("Target", out var target) && target is Entity entity && entity.Id == Guid.Empty)
-						entity.Id = created;
+					if (context.InputParameters.TryGetValue("Target", out var target) && target is Entity entity)
+					{
+						if (entity.Id == Guid.Empty)
+							entity.Id = created;
+						AddPrimaryId(entity);
+					}
 				}
 			}
 			if (message != null && StepCatalog.RegistrationTables.Contains(entityName ?? "") && IsWrite(message))
@@ -188,6 +195,17 @@ namespace DuplicateDetection.Dataverse
 				}
 				RunPlugin(step.TypeName, step.Configuration, step.SecureConfiguration, stepContext, step.Name);
 			}
+		}
+
+		private void AddPrimaryId(Entity entity)
+		{
+			var primaryId = org.Metadata.Table(entity.LogicalName)?.PrimaryId;
+			if (string.IsNullOrEmpty(primaryId))
+				return;
+			if (entity.Id == Guid.Empty && entity.Contains(primaryId) && entity[primaryId] is Guid id)
+				entity.Id = id;
+			if (entity.Id != Guid.Empty && !entity.Contains(primaryId))
+				entity[primaryId] = entity.Id;
 		}
 
 		/// <summary>Steps with filtering attributes run on Update only when the Target holds one of them.</summary>

@@ -25,6 +25,7 @@ namespace DuplicateDetection.Dataverse
 			["WhoAmI"] = (o, r, u, c) => o.WhoAmI(u),
 			["SetState"] = (o, r, u, c) => o.SetState(r),
 			["Merge"] = (o, r, u, c) => o.Merge(r, u, c),
+			["ExecuteFetch"] = (o, r, u, c) => o.ExecuteFetch(r),
 			["RetrieveEntity"] = (o, r, u, c) => o.RetrieveEntity(r),
 			["RetrieveAttribute"] = (o, r, u, c) => o.RetrieveAttribute(r),
 			["RetrieveAllEntities"] = (o, r, u, c) => Response(new RetrieveAllEntitiesResponse(), "EntityMetadata", o.Metadata.Built.Values.ToArray()),
@@ -51,6 +52,7 @@ namespace DuplicateDetection.Dataverse
 			["CloseIncident"] = (o, r, u, c) => o.Close(r, "IncidentResolution", "incidentid", 1, 5, u, c, new CloseIncidentResponse()),
 			["AddMemberList"] = (o, r, u, c) => o.AddMemberList(r),
 			["RemoveMemberList"] = (o, r, u, c) => o.RemoveMemberList(r),
+			["BulkDelete"] = (o, r, u, c) => o.BulkDelete(r),
 		};
 
 		private static OrganizationResponse Response(OrganizationResponse response, string key, object value)
@@ -67,6 +69,33 @@ namespace DuplicateDetection.Dataverse
 			var copy = (OrganizationRequest)ToFake(r);
 			copy["Target"] = WithDefaults(target, true);
 			return fake.Execute(copy);
+		}
+
+		/// <summary>Dataverse keeps one activitypointer row per activity: creates, updates, state changes and deletes of an
+		/// activity table are copied into it (the columns activitypointer has, plus activitytypecode).</summary>
+		private void MirrorActivity(string message, OrganizationRequest r, OrganizationResponse response)
+		{
+			if (message != "Create" && message != "Update" && message != "Delete" && message != "SetState") return;
+			var target = r.Parameters.TryGetValue("Target", out var t) ? t : r.Parameters.TryGetValue("EntityMoniker", out var m) ? m : null;
+			var table = (target as Entity)?.LogicalName ?? (target as EntityReference)?.LogicalName;
+			var def = table == null ? null : Metadata.Table(table);
+			var pointerDef = Metadata.Table("activitypointer");
+			if (def == null || !def.IsActivity || pointerDef == null || string.Equals(table, "activitypointer", StringComparison.OrdinalIgnoreCase)) return;
+			var id = response is CreateResponse created ? created.id : (target as Entity)?.Id ?? ((EntityReference)target).Id;
+			var exists = context.ContainsEntity("activitypointer", id);
+			if (message == "Delete")
+			{
+				if (exists) fake.Delete("activitypointer", id);
+				return;
+			}
+			var row = context.CreateQuery(table).FirstOrDefault(e => e.Id == id);
+			if (row == null) return;
+			var pointer = new Entity("activitypointer", id);
+			foreach (var a in row.Attributes)
+				if (pointerDef.Attribute(a.Key) != null) pointer[a.Key] = a.Value;
+			pointer["activitytypecode"] = table;
+			if (exists) fake.Update(pointer);
+			else fake.Create(pointer);
 		}
 
 		private Entity Row(string table, Guid id, params string[] columns)
@@ -149,8 +178,12 @@ namespace DuplicateDetection.Dataverse
 				if (n2n != null)
 				{
 					var column = n2n.Entity1 == table ? n2n.Entity1Attribute : n2n.Entity2Attribute;
-					if (row.GetAttributeValue<Guid?>(column) == subordinateId)
+					var linked = row.Contains(column) ? row[column] : null;
+					// Intersect columns hold a Guid; listmember's hold a lookup.
+					if (linked is Guid g && g == subordinateId)
 						fake.Update(new Entity(row.LogicalName, row.Id) { [column] = target.Id });
+					else if (linked is EntityReference er2 && er2.Id == subordinateId)
+						fake.Update(new Entity(row.LogicalName, row.Id) { [column] = master });
 					continue;
 				}
 				var moved = new Entity(row.LogicalName, row.Id);
@@ -207,6 +240,20 @@ namespace DuplicateDetection.Dataverse
 			foreach (var m in context.CreateQuery("listmember").Where(m => m.GetAttributeValue<EntityReference>("listid").Id == listId && m.GetAttributeValue<EntityReference>("entityid").Id == entityId).ToList())
 				fake.Delete("listmember", m.Id);
 			return new RemoveMemberListResponse();
+		}
+
+		/// <summary>
+		/// BulkDelete: records the system job (name, type 13 Bulk Delete, Suspended/Waiting until its start time) so it can be
+		/// found and cancelled by name. The stand-in never runs the scheduled delete itself.
+		/// </summary>
+		private OrganizationResponse BulkDelete(OrganizationRequest r)
+		{
+			var job = new Entity("asyncoperation")
+			{
+				["name"] = r["JobName"], ["operationtype"] = new OptionSetValue(13),
+				["statecode"] = new OptionSetValue(1), ["statuscode"] = new OptionSetValue(10),
+			};
+			return Response(new BulkDeleteResponse(), "JobId", fake.Create(WithDefaults(job, true)));
 		}
 
 		// ---------------------------------------------------------------- security

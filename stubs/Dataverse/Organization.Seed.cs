@@ -45,6 +45,34 @@ namespace DuplicateDetection.Dataverse
 				fake.Create(new Entity("systemuserroles") { ["systemuserid"] = user, ["roleid"] = roleId });
 			CreatePrivileges(Metadata.Tables.Where(t => t.IsCustom && !t.IsIntersect).Select(t => t.LogicalName));
 			foreach (var p in OtherPrivileges) CreatePrivilege(p, 0);
+			foreach (var view in SystemViews) CreateSystemView(view.Table, view.Name, view.Columns, view.Filter);
+		}
+
+		/// <summary>The system views every organisation has for the tables the jobs work on (name, columns, filter conditions).</summary>
+		private static readonly (string Table, string Name, string Columns, string Filter)[] SystemViews =
+		{
+			("account", "Active Accounts", "name,telephone1,address1_city,primarycontactid", "<condition attribute='statecode' operator='eq' value='0' />"),
+			("account", "Inactive Accounts", "name,telephone1,address1_city", "<condition attribute='statecode' operator='eq' value='1' />"),
+			("account", "My Active Accounts", "name,telephone1,address1_city", "<condition attribute='ownerid' operator='eq-userid' /><condition attribute='statecode' operator='eq' value='0' />"),
+			("contact", "Active Contacts", "fullname,parentcustomerid,address1_city,telephone1,emailaddress1", "<condition attribute='statecode' operator='eq' value='0' />"),
+			("contact", "Inactive Contacts", "fullname,parentcustomerid,emailaddress1", "<condition attribute='statecode' operator='eq' value='1' />"),
+			("contact", "My Active Contacts", "fullname,parentcustomerid,emailaddress1", "<condition attribute='ownerid' operator='eq-userid' /><condition attribute='statecode' operator='eq' value='0' />"),
+			("lead", "Open Leads", "fullname,subject,companyname,emailaddress1", "<condition attribute='statecode' operator='eq' value='0' />"),
+			("lead", "My Open Leads", "fullname,subject,companyname,emailaddress1", "<condition attribute='ownerid' operator='eq-userid' /><condition attribute='statecode' operator='eq' value='0' />"),
+		};
+
+		private void CreateSystemView(string table, string name, string columns, string filter)
+		{
+			var t = Metadata.Table(table);
+			var cells = columns.Split(',');
+			var fetch = "<fetch version='1.0' output-format='xml-platform' mapping='logical' distinct='false'><entity name='" + table + "'>"
+				+ string.Concat(cells.Select(c => "<attribute name='" + c + "' />")) + "<attribute name='" + t.PrimaryId + "' />"
+				+ "<order attribute='" + cells[0] + "' descending='false' /><filter type='and'>" + filter + "</filter></entity></fetch>";
+			var layout = "<grid name='resultset' object='" + t.ObjectTypeCode + "' jump='" + cells[0] + "' select='1' icon='1' preview='1'><row name='result' id='" + t.PrimaryId + "'>"
+				+ string.Concat(cells.Select(c => "<cell name='" + c + "' width='150' />")) + "</row></grid>";
+			fake.Create(new Entity("savedquery", StableGuid("savedquery:" + table + ":" + name)) { ["name"] = name, ["returnedtypecode"] = table, ["querytype"] = 0,
+				["fetchxml"] = fetch, ["layoutxml"] = layout, ["isdefault"] = false, ["isquickfindquery"] = false, ["iscustomizable"] = true,
+				["statecode"] = new OptionSetValue(0), ["statuscode"] = new OptionSetValue(1) });
 		}
 
 		/// <summary>The eight table privileges of each table (as Dataverse makes them with the table), granted to System Administrator.</summary>

@@ -331,6 +331,8 @@ namespace DuplicateDetection.Dataverse
 				else
 					response = fake.Execute(ToFake(request));
 				if (response != null && response.ResponseName == null) response.ResponseName = name;
+				if (response != null && (name == "Retrieve" || name == "RetrieveMultiple")) AddFormattedValues(response);
+				MirrorActivity(name, request, response);
 				return ToEarlyBound(response);
 			}
 			catch (FaultException<OrganizationServiceFault>) { throw; }

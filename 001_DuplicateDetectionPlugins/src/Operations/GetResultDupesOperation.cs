@@ -152,14 +152,14 @@ namespace DuplicateDetection.Plugins.Operations
             // For any other sort type, rows keep the order they were retrieved in.
             if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.Activities)
             {
-                if (request.OrderParsed == SortOrderHelper.SortOrder.CountDescentding)
+                if (request.OrderParsed == SortOrderHelper.SortOrder.CountAscending)
                     allDupes = allDupes.OrderBy(r => r.ActivityCount).Take(chunkSize).ToList();
                 else
                     allDupes = allDupes.OrderByDescending(r => r.ActivityCount).Take(chunkSize).ToList();
             }
             else if (request.OrderTypeParsed == SortOrderHelper.SortOrderType.FilledFields)
             {
-                if (request.OrderParsed == SortOrderHelper.SortOrder.CountDescentding)
+                if (request.OrderParsed == SortOrderHelper.SortOrder.CountAscending)
                     allDupes = allDupes.OrderBy(r => r.FilledFieldCount).ToList();
                 else
                     allDupes = allDupes.OrderByDescending(r => r.FilledFieldCount).ToList();
@@ -170,7 +170,7 @@ namespace DuplicateDetection.Plugins.Operations
                 var ordered = allDupes.OrderBy(r => r.HasQualityScore ? 0 : 1);
 
                 // Apply ordering based on request.OrderParsed
-                if (request.OrderParsed == global::DuplicateDetection.Data.Models.Requests.SortOrderHelper.SortOrder.CountDescentding)
+                if (request.OrderParsed == global::DuplicateDetection.Data.Models.Requests.SortOrderHelper.SortOrder.CountAscending)
                 {
                     ordered = ordered.ThenBy(r => r.QualityScore);
                 }

@@ -73,7 +73,7 @@ namespace DuplicateDetection.Plugins.Operations
         /// </summary>
         public SaveResponse Save(IOrganizationService orgService, string request)
         {
-            var data = JsonConvert.DeserializeObject<SaveRequest>(request ?? "");
+            var data = string.IsNullOrWhiteSpace(request) ? null : JsonConvert.DeserializeObject<SaveRequest>(request);
             var items = new List<SaveItem>(data != null && data.Items != null ? data.Items : new SaveItem[0]);
 
             var problems = new List<string>();

@@ -1,0 +1,94 @@
+// Stand-in for Dataverse: ExecuteFetch, answered as Dataverse does (a <resultset> of <result> rows). FakeXrmEasy's own
+// executor needs early-bound proxy types to find a lookup's type code, which the late-bound store does not have.
+// Also the formatted values Dataverse hands out with retrieved rows (option labels, Yes/No).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+using Microsoft.Crm.Sdk.Messages;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Metadata;
+using Microsoft.Xrm.Sdk.Query;
+
+namespace DuplicateDetection.Dataverse
+{
+	public sealed partial class Organization
+	{
+		private OrganizationResponse ExecuteFetch(OrganizationRequest r)
+		{
+			var fetchXml = (string)r["FetchXml"];
+			if (string.IsNullOrEmpty(fetchXml)) throw Fault("You need to provide FetchXml value", -2147220989);
+			var rows = ((RetrieveMultipleResponse)fake.Execute(new RetrieveMultipleRequest { Query = new FetchExpression(fetchXml) })).EntityCollection;
+			var root = new XElement("resultset", new XAttribute("morerecords", rows.MoreRecords ? 1 : 0));
+			if (rows.PagingCookie != null) root.Add(new XAttribute("paging-cookie", rows.PagingCookie));
+			foreach (var row in rows.Entities)
+			{
+				AddFormattedValues(row);
+				root.Add(new XElement("result", row.Attributes
+					.Select(a => new { a.Key, Value = a.Value is AliasedValue av ? av.Value : a.Value })
+					.Where(a => a.Value != null)
+					.Select(a => FetchValue(a.Key, a.Value, row.FormattedValues.TryGetValue(a.Key, out var label) ? label : null))));
+			}
+			return Response(new ExecuteFetchResponse(), "FetchXmlResult", root.ToString());
+		}
+
+		private XElement FetchValue(string name, object value, string label)
+		{
+			var inv = CultureInfo.InvariantCulture;
+			switch (value)
+			{
+				case EntityReference er:
+					return new XElement(name, new XAttribute("name", er.Name ?? ""), new XAttribute("dsc", 0),
+						new XAttribute("type", Metadata.Entity(er.LogicalName)?.ObjectTypeCode ?? 0), new XAttribute("yomi", er.Name ?? ""),
+						er.Id.ToString("B").ToUpperInvariant());
+				case DateTime d:
+					d = d.Kind == DateTimeKind.Local ? d.ToUniversalTime() : d;
+					return new XElement(name, new XAttribute("date", d.ToString("MM/dd/yyyy", inv)), new XAttribute("time", d.ToString("h:mm tt", inv)),
+						d.ToString("yyyy-MM-ddTHH:mm:ss", inv) + "+00:00");
+				case bool b:
+					return new XElement(name, new XAttribute("name", label ?? (b ? "Yes" : "No")), b ? 1 : 0);
+				case OptionSetValue o:
+					return new XElement(name, new XAttribute("name", label ?? o.Value.ToString(inv)), new XAttribute("formattedvalue", o.Value), o.Value);
+				case Money m:
+					return new XElement(name, new XAttribute("formattedvalue", label ?? m.Value.ToString("0.00", inv)), m.Value.ToString(inv));
+				case Guid g:
+					return new XElement(name, g.ToString("B").ToUpperInvariant());
+				case IFormattable f:
+					return new XElement(name, f.ToString(null, inv));
+				default:
+					return new XElement(name, value.ToString());
+			}
+		}
+
+		private readonly Dictionary<EntityMetadata, Dictionary<string, AttributeMetadata>> attributesByTable = new Dictionary<EntityMetadata, Dictionary<string, AttributeMetadata>>();
+
+		/// <summary>Adds the labels of option set and Yes/No values to every row a response carries.</summary>
+		private void AddFormattedValues(OrganizationResponse response)
+		{
+			foreach (var value in response.Results.Values)
+			{
+				if (value is Entity e) AddFormattedValues(e);
+				else if (value is EntityCollection ec) foreach (var row in ec.Entities) AddFormattedValues(row);
+			}
+		}
+
+		private void AddFormattedValues(Entity e)
+		{
+			var table = Metadata.Entity(e.LogicalName);
+			if (table == null) return;
+			if (!attributesByTable.TryGetValue(table, out var attributes))
+				attributesByTable[table] = attributes = table.Attributes.GroupBy(a => a.LogicalName).ToDictionary(g => g.Key, g => g.First());
+			foreach (var kv in e.Attributes)
+			{
+				if (e.FormattedValues.ContainsKey(kv.Key) || !attributes.TryGetValue(kv.Key, out var attribute)) continue;
+				OptionMetadata option = null;
+				if (kv.Value is OptionSetValue o && attribute is EnumAttributeMetadata en) option = en.OptionSet?.Options.FirstOrDefault(x => x.Value == o.Value);
+				else if (kv.Value is bool b && attribute is BooleanAttributeMetadata bo) option = b ? bo.OptionSet?.TrueOption : bo.OptionSet?.FalseOption;
+				var label = option?.Label?.UserLocalizedLabel?.Label;
+				if (label != null) e.FormattedValues[kv.Key] = label;
+			}
+		}
+	}
+}

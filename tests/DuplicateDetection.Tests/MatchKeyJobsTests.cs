@@ -171,8 +171,9 @@ namespace DuplicateDetection.Tests
 			var operator_ = org.NewUser("Operator", "Data Quality App - Bulk Operations");
 			const string fill = "{\"entity\":\"contact\",\"phoneticField\":\"new_lastnamekey\",\"take\":10}";
 
-			Assert.Throws<FaultException<OrganizationServiceFault>>(() => org.Operation("phonetic_fill_perform_update", fill, user));
-			var fault = Assert.Throws<FaultException<OrganizationServiceFault>>(() =>
+			var fault = Assert.Throws<FaultException<OrganizationServiceFault>>(() => org.Operation("phonetic_fill_perform_update", fill, user));
+			Assert.Contains("Filling match keys needs the Data Quality App - Admin or", fault.Message);
+			fault = Assert.Throws<FaultException<OrganizationServiceFault>>(() =>
 				org.Operation("phonetic_fill_perform_update", "{\"entity\":\"contact\",\"phoneticField\":\"lastname\",\"take\":10}"));
 			Assert.Contains("is not a configured match key", fault.Message);
 			Assert.Equal(0, (int)JObject.Parse(org.Operation("phonetic_fill_perform_update", fill, operator_))["updated_count"]);
@@ -231,8 +232,9 @@ namespace DuplicateDetection.Tests
 			Assert.True(key.GetAttributeValue<bool>("cow_existingdataupdaterequired"));
 			Assert.Equal(0, (int)JObject.Parse(org.Operation("phonetic_upgrade_alternate_columns", "{}"))["upgraded"]);
 
-			var admin = org.NewUser("Operator", "Data Quality App - Bulk Operations");
-			Assert.Throws<FaultException<OrganizationServiceFault>>(() => org.Operation("phonetic_upgrade_alternate_columns", "{}", admin));
+			var bulkOperator = org.NewUser("Operator", "Data Quality App - Bulk Operations");
+			var fault = Assert.Throws<FaultException<OrganizationServiceFault>>(() => org.Operation("phonetic_upgrade_alternate_columns", "{}", bulkOperator));
+			Assert.Contains("needs the Data Quality App - Admin role", fault.Message);
 		}
 
 		[Fact]

@@ -196,7 +196,7 @@ namespace DuplicateDetection.Tests
 			Assert.Equal(new[] { f.B }, Members(org, f.List));
 			Assert.Equal(Undone, Get(org, "cow_mergehistory", history, "cow_status").GetAttributeValue<OptionSetValue>("cow_status").Value);
 
-			Assert.Equal("This merge has been undone already.", (string)Op(org, "merge_history_undo", new { id = history.ToString() })["error"]);
+			Assert.Equal("This merge has been undone already.", (string)Op(org, "merge_history_undo", new { id = history.ToString() })["result"]["message"]);
 		}
 
 		[Fact]
@@ -211,7 +211,9 @@ namespace DuplicateDetection.Tests
 
 			var basic = org.NewUser("Basic", "Data Quality App - Basic");
 			Assert.Equal("Undoing a merge needs the Data Quality App - Admin role.", (string)Op(org, "merge_history_undo", new { id = first.ToString() }, basic)["error"]);
-			Assert.StartsWith("Undo the later merge first: ", (string)Op(org, "merge_history_undo", new { id = first.ToString() })["error"]);
+			var refused = Op(org, "merge_history_undo", new { id = first.ToString() })["result"];
+			Assert.Equal("refused", (string)refused["outcome"]);
+			Assert.StartsWith("Undo the later merge first: ", (string)refused["message"]);
 			Assert.Equal(1, State(org, "account", f.B));
 		}
 

@@ -216,6 +216,9 @@ namespace DuplicateDetection.Plugins.Operations
                 MergeCore(request, orderType, bulkResultTarget, out margedResultComplete, out targetId, ref sourceId, out targetName,
                             ref sourceName, sbError, ref hasError, ref processingListSource,
                             request.BypassExecutionSettings, optionalLogger);
+                // A date-ordered target with pairs still open comes first again in the next call.
+                if (!margedResultComplete && request.Cache.NextTargets != null && (orderType == SortOrderType.CreatedOn || orderType == SortOrderType.ModifiedOn))
+                    request.Cache.NextTargets.Insert(0, bulkResultTarget.Id);
             }
 
             if (margedResultComplete)
@@ -610,7 +613,7 @@ namespace DuplicateDetection.Plugins.Operations
                 request.Cache.NextTargets.RemoveAt(0);
                 try
                 {
-                    var target = OrganizationServiceAsSystem.Retrieve("cow_duplicatedetectionbulkresult", nextId, columns);
+                    var target = OrganizationServiceAsSystem.Retrieve("cow_duplicatedetectionbulkresult", nextId, new ColumnSet(columns.Columns.Concat(new[] { "cow_merged", "cow_mergefailed" }).ToArray()));
                     if (!target.GetAttributeValue<bool?>("cow_merged").GetValueOrDefault() &&
                         !target.GetAttributeValue<bool?>("cow_mergefailed").GetValueOrDefault())
                     {

@@ -66,6 +66,13 @@ namespace DuplicateDetection.Dataverse
 		private OrganizationResponse CreateCore(OrganizationRequest r)
 		{
 			var target = ToLateBound((Entity)r["Target"]);
+			// A primary key not named <table>id (activityid) is stored as a column too, so queries and retrieves return it.
+			var primaryId = Metadata.Table(target.LogicalName)?.PrimaryId;
+			if (primaryId != null && !string.Equals(primaryId, target.LogicalName + "id", StringComparison.OrdinalIgnoreCase))
+			{
+				if (target.Id == Guid.Empty) target.Id = target.GetAttributeValue<Guid?>(primaryId) ?? Guid.NewGuid();
+				target[primaryId] = target.Id;
+			}
 			var copy = (OrganizationRequest)ToFake(r);
 			copy["Target"] = WithDefaults(target, true);
 			return fake.Execute(copy);
@@ -91,7 +98,8 @@ namespace DuplicateDetection.Dataverse
 			var row = context.CreateQuery(table).FirstOrDefault(e => e.Id == id);
 			if (row == null) return;
 			var pointer = new Entity("activitypointer", id);
-			foreach (var a in row.Attributes)
+			// An update copies its own columns, so a column it clears is cleared on the pointer too.
+			foreach (var a in (message == "Update" ? ToLateBound((Entity)target) : row).Attributes)
 				if (pointerDef.Attribute(a.Key) != null) pointer[a.Key] = a.Value;
 			pointer["activitytypecode"] = table;
 			if (exists) fake.Update(pointer);

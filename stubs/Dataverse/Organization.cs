@@ -329,7 +329,11 @@ namespace DuplicateDetection.Dataverse
 				if (Handlers.TryGetValue(name, out var handler))
 					response = handler(this, request, userId, pipelineContext);
 				else
-					response = fake.Execute(ToFake(request));
+				{
+					var restore = QuoteParentheses(request);
+					try { response = fake.Execute(ToFake(request)); }
+					finally { restore(); }
+				}
 				if (response != null && response.ResponseName == null) response.ResponseName = name;
 				if (response != null && (name == "Retrieve" || name == "RetrieveMultiple")) AddFormattedValues(response);
 				MirrorActivity(name, request, response);

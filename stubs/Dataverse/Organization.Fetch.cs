@@ -46,7 +46,7 @@ namespace DuplicateDetection.Dataverse
 				case DateTime d:
 					d = d.Kind == DateTimeKind.Local ? d.ToUniversalTime() : d;
 					return new XElement(name, new XAttribute("date", d.ToString("MM/dd/yyyy", inv)), new XAttribute("time", d.ToString("h:mm tt", inv)),
-						d.ToString("yyyy-MM-ddTHH:mm:ss", inv) + "+00:00");
+						d.ToString("yyyy-MM-ddTHH:mm:ss.FFFFFFF", inv) + "+00:00"); // with the fraction Retrieve gives too, so both orders agree
 				case bool b:
 					return new XElement(name, new XAttribute("name", label ?? (b ? "Yes" : "No")), b ? 1 : 0);
 				case OptionSetValue o:

@@ -161,9 +161,7 @@ namespace DuplicateDetection.Dataverse
 		/// <summary>Every stored row, read from FakeXrmEasy's tables (internal; FakeXrmEasy 3.6.0).</summary>
 		internal IEnumerable<Entity> AllRecords()
 		{
-			var db = context.GetType().GetProperty("Db", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(context)
-				?? context.GetType().GetField("Db", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(context);
-			var tables = db?.GetType().GetField("_tables", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(db) as IDictionary;
+			var tables = StoredTables();
 			if (tables == null)
 			{
 				foreach (var t in Metadata.Tables)
@@ -177,6 +175,27 @@ namespace DuplicateDetection.Dataverse
 				if (rows == null) continue;
 				foreach (Entity e in rows.Cast<Entity>().ToList()) yield return e;
 			}
+		}
+
+		/// <summary>FakeXrmEasy's tables by logical name (internal; FakeXrmEasy 3.6.0), null when its layout differs.</summary>
+		private IDictionary StoredTables()
+		{
+			var db = context.GetType().GetProperty("Db", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(context)
+				?? context.GetType().GetField("Db", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(context);
+			return db?.GetType().GetField("_tables", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(db) as IDictionary;
+		}
+
+		/// <summary>The stored rows of one table, not copied (read them, never change them): cheaper than a query.</summary>
+		internal List<Entity> StoredRows(string table)
+		{
+			var tables = StoredTables();
+			if (tables == null)
+				return Metadata.Table(table) == null ? new List<Entity>() : context.CreateQuery(table).ToList();
+			if (!tables.Contains(table))
+				return new List<Entity>();
+			var stored = tables[table];
+			var rows = stored.GetType().GetProperty("Rows", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(stored) as IEnumerable;
+			return rows == null ? new List<Entity>() : rows.Cast<Entity>().ToList();
 		}
 
 		// ---------------------------------------------------------------- file

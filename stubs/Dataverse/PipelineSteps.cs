@@ -5,10 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.ServiceModel;
 using Microsoft.Xrm.Sdk;
-using Microsoft.Xrm.Sdk.Messages;
-using Microsoft.Xrm.Sdk.Query;
 
 namespace DuplicateDetection.Dataverse
 {
@@ -170,28 +167,8 @@ namespace DuplicateDetection.Dataverse
 			}
 		}
 
-		private static List<Entity> ReadAll(Organization org, string table)
-		{
-			var all = new List<Entity>();
-			var query = new QueryExpression(table) { ColumnSet = new ColumnSet(true), PageInfo = new PagingInfo { Count = 5000, PageNumber = 1 } };
-			try
-			{
-				while (true)
-				{
-					var page = ((RetrieveMultipleResponse)org.ExecuteCore(new RetrieveMultipleRequest { Query = query }, org.SystemUserId)).EntityCollection;
-					all.AddRange(page.Entities);
-					if (!page.MoreRecords)
-						break;
-					query.PageInfo.PageNumber++;
-					query.PageInfo.PagingCookie = page.PagingCookie;
-				}
-			}
-			catch (FaultException<OrganizationServiceFault>)
-			{
-				// A table the organisation does not have holds no registrations.
-			}
-			return all;
-		}
+		/// <summary>The rows of a registration table as stored (no query: the catalog is rebuilt after every registration write).</summary>
+		private static List<Entity> ReadAll(Organization org, string table) => org.StoredRows(table);
 	}
 
 	/// <summary>Finds plug-in classes by type name among the loaded assemblies.</summary>

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
-using DuplicateDetection.BackgroundProcessor.Operations.DataQualityRule;
 using DuplicateDetection.BackgroundService;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
@@ -159,7 +157,8 @@ namespace DuplicateDetection.Tests
 
 			Assert.Equal(Completed, Status(Job(org, job)));
 			Assert.Equal(100, org.Admin.Retrieve("account", named, new ColumnSet(Score)).GetAttributeValue<int?>(Score));
-			Assert.Equal(0, org.Admin.Retrieve("account", unnamed, new ColumnSet(Score)).GetAttributeValue<int?>(Score));
+			// A rule without a stored result is worked out again: the missing name is a warning, worth half.
+			Assert.Equal(50, org.Admin.Retrieve("account", unnamed, new ColumnSet(Score)).GetAttributeValue<int?>(Score));
 		}
 
 		[Fact]
@@ -230,6 +229,30 @@ namespace DuplicateDetection.Tests
 			Assert.StartsWith("Move the rest", row.GetAttributeValue<string>("cow_log"));
 		}
 
+		[Fact]
+		public void JobsScreenShowsTheFailedJobAndRetriesIt()
+		{
+			using var org = TestOrg.New();
+			var job = Queue(org, Detection, "Detect");
+			Poll(org);
+
+			var list = JObject.Parse(org.Operation("job_list", "{\"page\":1,\"pageSize\":10}"));
+			Assert.Equal(JTokenType.Null, list["error"].Type);
+			Assert.Equal(1, (int)list["counts"]["attention"]);
+			Assert.Equal("external", (string)list["engine"]["kind"]);
+			var details = JObject.Parse(org.Operation("job_details", "{\"jobId\":\"" + job + "\",\"logLimit\":10}"));
+			Assert.Equal("Failed", (string)details["job"]["statusLabel"]);
+			Assert.True((bool)details["job"]["canRetry"]);
+			Assert.Equal(1, (int)details["logErrors"]);
+
+			var retry = JObject.Parse(org.Operation("job_retry", "{\"jobId\":\"" + job + "\"}"));
+			var copy = Job(org, Guid.Parse((string)retry["jobId"]));
+			Assert.Equal("Detect (retry)", copy.GetAttributeValue<string>("cow_name"));
+			Assert.Equal(Ready, Status(copy));
+			Poll(org);
+			Assert.Equal(Failed, Status(Job(org, copy.Id)));
+		}
+
 		// ------------------------------------------------------------ queue rules
 
 		[Fact]
@@ -282,27 +305,16 @@ namespace DuplicateDetection.Tests
 		public void CancelledJobStopsAtItsNextStepAndReleasesItsRule()
 		{
 			using var org = TestOrg.New();
-			var (rule, _, _) = DqRule(org, 12);
+			var (rule, _, _) = DqRule(org);
 			var job = Queue(org, DqScore, "Scores", ("cow_dataqualityruleid", new EntityReference("cow_dataqualityrule", rule)));
-			var batchSize = DataQualityServerSide.BatchSize;
-			DataQualityServerSide.BatchSize = 1;
-			try
-			{
-				var poll = new Thread(() => Poll(org));
-				poll.Start();
-				var deadline = DateTime.UtcNow.AddSeconds(60);
-				while (!(Job(org, job).GetAttributeValue<string>("cow_log") ?? "").Contains("Recalculated 1 /") && DateTime.UtcNow < deadline) Thread.Sleep(20);
-				Assert.Contains("\"error\":null", org.Operation("job_cancel", "{\"jobId\":\"" + job + "\"}"));
-				poll.Join();
-			}
-			finally
-			{
-				DataQualityServerSide.BatchSize = batchSize;
-			}
+			CancelWhenTheJobCallsAnOperation(org, job);
+
+			Poll(org);
 
 			var row = Job(org, job);
 			Assert.Equal(Cancelled, Status(row));
-			Assert.DoesNotContain("Done", row.GetAttributeValue<string>("cow_log"));
+			Assert.Contains("Starting score recalculation...", row.GetAttributeValue<string>("cow_log"));
+			Assert.DoesNotContain("Recalculated", row.GetAttributeValue<string>("cow_log"));
 			var target = org.Admin.Retrieve("cow_dataqualityrule", rule, new ColumnSet("cow_bulkupdateprogress"));
 			Assert.Equal("Cancelled before it finished.", target.GetAttributeValue<string>("cow_bulkupdateprogress"));
 		}
@@ -359,16 +371,40 @@ namespace DuplicateDetection.Tests
 
 		// ------------------------------------------------------------ helpers
 
-		private sealed class ConnectionString : IConnectionStringProvider
+		/// <summary>
+		/// Stands in for a person pressing Cancel on the Jobs screen while the job runs: a post-operation step on the operations
+		/// custom API that cancels the job (job_cancel) the first time the job calls an operation.
+		/// </summary>
+		public sealed class CancelJobDuringItsRun : IPlugin
 		{
-			public ConnectionString(string value) => ConnectionStringValue = value;
-			private string ConnectionStringValue { get; }
-			string IConnectionStringProvider.ConnectionString => ConnectionStringValue;
+			private readonly Guid jobId;
+
+			public CancelJobDuringItsRun(string unsecure, string secure) => jobId = Guid.Parse(unsecure);
+
+			public void Execute(IServiceProvider serviceProvider)
+			{
+				var context = (IPluginExecutionContext)serviceProvider.GetService(typeof(IPluginExecutionContext));
+				if ((string)context.InputParameters["Operation"] == "job_cancel") return;
+				var service = ((IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory))).CreateOrganizationService(null);
+				if (service.Retrieve("cow_backgroundoperation", jobId, new ColumnSet("statecode")).GetAttributeValue<OptionSetValue>("statecode").Value != 0) return;
+				service.Execute(new OrganizationRequest("cow_ExecDuplicateDetectionOperation") { ["Operation"] = "job_cancel", ["Request"] = "{\"jobId\":\"" + jobId + "\"}" });
+			}
+		}
+
+		private static void CancelWhenTheJobCallsAnOperation(TestOrg org, Guid job)
+		{
+			var message = org.Admin.Create(new Entity("sdkmessage") { ["name"] = "cow_ExecDuplicateDetectionOperation" });
+			var type = org.Admin.Create(new Entity("plugintype") { ["typename"] = typeof(CancelJobDuringItsRun).FullName, ["name"] = typeof(CancelJobDuringItsRun).FullName });
+			org.Admin.Create(new Entity("sdkmessageprocessingstep")
+			{
+				["name"] = "Cancel during the run", ["sdkmessageid"] = new EntityReference("sdkmessage", message), ["plugintypeid"] = new EntityReference("plugintype", type),
+				["stage"] = 40, ["mode"] = 0, ["rank"] = 1, ["configuration"] = job.ToString(),
+			});
 		}
 
 		/// <summary>One poll of the background service, connected to the organisation through its connection string.</summary>
 		private static void Poll(TestOrg org)
-			=> new BackgroundJobManager(new ConnectionString("AuthType=OAuth;Url=" + org.FilePath)).Run();
+			=> new BackgroundJobManager(new FixedConnectionString("AuthType=OAuth;Url=" + org.FilePath)).Run();
 
 		private static Guid Queue(TestOrg org, int type, string name, params (string column, object value)[] columns)
 		{
@@ -438,11 +474,11 @@ namespace DuplicateDetection.Tests
 			return Rows(org, "cow_mergehistory", "cow_table", "account").Single().Id;
 		}
 
-		/// <summary>Accounts "Contoso" and (extra) ones without a name, then a "name required" data quality rule (Warning) over them.</summary>
-		private static (Guid rule, Guid named, Guid unnamed) DqRule(TestOrg org, int unnamedCount = 1)
+		/// <summary>Accounts "Contoso" and one without a name, then a "name required" data quality rule (Warning) over them.</summary>
+		private static (Guid rule, Guid named, Guid unnamed) DqRule(TestOrg org)
 		{
 			var named = org.Admin.Create(new Entity("account") { ["name"] = "Contoso" });
-			var unnamed = Enumerable.Range(0, unnamedCount).Select(_ => org.Admin.Create(new Entity("account"))).First();
+			var unnamed = org.Admin.Create(new Entity("account"));
 			org.Operation("get_entities", "{}");
 			var rule = org.Admin.Create(new Entity("cow_dataqualityrule")
 			{

@@ -101,7 +101,7 @@ namespace DuplicateDetection.Tests
 			Assert.Contains("(1) are not met: \"dd_phone\"", Refused(() => Account(org, ("name", "No phone"))));
 			var a = Account(org, ("name", "Abc"), ("telephone1", "555"), ("fax", "555"), ("emailaddress1", "x@y.nl"), ("address1_country", "FR"));
 			var b = Account(org, ("name", "Fabrikam"), ("telephone1", "555"), ("fax", "556"), ("emailaddress1", "broken"), ("address1_country", "NL"));
-			Assert.Equal(new int?[] { Ok, Warning, Ok, Warning, Warning, 50 }, new[] { "dd_phone", "dd_name", "dd_email", "dd_country", "dd_fax", Score }.Select(c => Get(org, a, c)));
+			Assert.Equal(new int?[] { Ok, Warning, Ok, Warning, Warning, 70 }, new[] { "dd_phone", "dd_name", "dd_email", "dd_country", "dd_fax", Score }.Select(c => Get(org, a, c)));
 			Assert.Equal(new int?[] { Ok, Ok, Error, Ok, Ok, 80 }, new[] { "dd_phone", "dd_name", "dd_email", "dd_country", "dd_fax", Score }.Select(c => Get(org, b, c)));
 
 			Assert.Contains("are not met", Refused(() => org.Admin.Update(new Entity("account", b) { ["telephone1"] = null })));
@@ -132,7 +132,7 @@ namespace DuplicateDetection.Tests
 			Assert.Equal(Error, Get(org, account, "dd_twocalls"));
 			org.Admin.Delete("task", first);
 			Assert.Equal(Warning, Get(org, account, "dd_recent"));
-			Assert.Equal(0, Get(org, account, Score));
+			Assert.Equal(25, Get(org, account, Score));
 		}
 
 		[Fact]
@@ -202,7 +202,7 @@ namespace DuplicateDetection.Tests
 			var next = Json(org, "data_quality_rule_bulk_calculate", "{\"ruleConfig\":{\"RuleId\":\"" + phone + "\"},\"take\":2,\"recalculate\":true,\"afterId\":\"" + batch["lastId"] + "\"}");
 			Assert.Equal(1, (int)next["updated_count"]);
 			Assert.Equal(new int?[] { Ok, Error, Ok }, accounts.Select(a => Get(org, a, "dd_phone")));
-			Assert.Equal(new int?[] { 0, 0, 50 }, accounts.Select(a => Get(org, a, Score)));
+			Assert.Equal(new int?[] { 75, 50, 100 }, accounts.Select(a => Get(org, a, Score)));
 			Assert.Equal(0, (int)Json(org, "data_quality_rule_bulk_calculate", "{\"ruleConfig\":{\"RuleId\":\"" + phone + "\"},\"take\":5,\"recalculate\":false}")["updated_count"]);
 		}
 
@@ -213,7 +213,7 @@ namespace DuplicateDetection.Tests
 			using var _org = org;
 			var batch = Json(org, "data_quality_entity_bulk_calculate", "{\"entity\":\"account\",\"primaryIdAttribute\":\"accountid\",\"take\":10,\"onlyMissing\":true}");
 			Assert.Equal(3, (int)batch["processed_count"]);
-			Assert.Equal(new int?[] { 50, 0, 100 }, accounts.Select(a => Get(org, a, Score)));
+			Assert.Equal(new int?[] { 75, 50, 100 }, accounts.Select(a => Get(org, a, Score)));
 			Assert.Equal(new int?[] { Warning, Ok, Ok }, accounts.Select(a => Get(org, a, "dd_name")));
 			Assert.True(org.Admin.Retrieve("cow_dataqualityrule", phone, new ColumnSet("cow_existingdataupdaterequired")).GetAttributeValue<bool>("cow_existingdataupdaterequired"));
 			var empty = Json(org, "data_quality_entity_bulk_calculate", "{\"entity\":\"account\",\"primaryIdAttribute\":\"accountid\",\"take\":10,\"onlyMissing\":true,\"afterId\":\"" + batch["last_id"] + "\"}");
@@ -231,7 +231,7 @@ namespace DuplicateDetection.Tests
 			Assert.Equal(1, (int)Json(org, "data_quality_rule_clear_score", "{\"entity\":\"account\",\"primaryIdAttribute\":\"accountid\",\"take\":2}")["updated_count"]);
 			Assert.All(accounts, a => Assert.Null(Get(org, a, Score)));
 			Assert.Equal(3, (int)Json(org, "data_quality_rule_bulk_calculate_score", "{\"entity\":\"account\",\"primaryIdAttribute\":\"accountid\",\"take\":5}")["updated_count"]);
-			Assert.Equal(new int?[] { 50, 0, 100 }, accounts.Select(a => Get(org, a, Score)));
+			Assert.Equal(new int?[] { 75, 50, 100 }, accounts.Select(a => Get(org, a, Score)));
 			var user = org.NewUser("Basic", "Data Quality App - Basic");
 			Assert.Contains("Data Quality App - Admin", Refused(() => org.Operation("data_quality_rule_clear_score", "{\"entity\":\"account\",\"take\":2}", user)));
 		}
@@ -299,7 +299,7 @@ namespace DuplicateDetection.Tests
 			Assert.Equal((2, 1), ((int)answer["confirmed"], (int)answer["heldBack"]));
 			Assert.Equal(new[] { "dd_staff" }, answer["heldBackNames"].Select(n => (string)n));
 			Assert.Null(org.Admin.Retrieve("cow_dataqualityrule", number, new ColumnSet("cow_blockingconfirmed")).GetAttributeValue<bool?>("cow_blockingconfirmed"));
-			Assert.Equal(1, (int)Json(org, "dataquality_confirm_existing_blocking", "{}")["alreadyDecided"] - 1);
+			Assert.Equal((0, 2), ((int)Json(org, "dataquality_confirm_existing_blocking", "{}")["confirmed"], (int)Json(org, "dataquality_confirm_existing_blocking", "{}")["alreadyDecided"]));
 		}
 
 		[Fact]
@@ -320,6 +320,88 @@ namespace DuplicateDetection.Tests
 			org.Admin.Update(new Entity("cow_dataqualityscoreconfig", config) { ["cow_autorecalculate"] = false });
 			org.Admin.Update(new Entity("cow_dataqualityrule", rule) { ["cow_name"] = "Phone number" });
 			Assert.Single(Jobs());
+		}
+	
+
+		/// <summary>One organisation with a rule of each value type (Error severity, no blocking), shared by the rule-type cases.</summary>
+		public sealed class RuleTypesOrg : IDisposable
+		{
+			public TestOrg Org { get; } = NewOrg();
+
+			public RuleTypesOrg()
+			{
+				Rule(Org, "dd_required", Required, "telephone1");
+				Rule(Org, "dd_minlength", MinLength, "name", true, ("cow_minimumvalue", 5));
+				Rule(Org, "dd_regex", Regex, "emailaddress1", true, ("cow_regex", "^[^@ ]+@[^@ ]+$"));
+				Rule(Org, "dd_allowed", AllowedValues, "address1_country", true, ("cow_parameters", "{\"allowedValues\":[\"NL\",\"DE\"]}"));
+				Rule(Org, "dd_range", NumberRange, "numberofemployees", true, ("cow_parameters", "{\"min\":1,\"max\":100}"));
+				Rule(Org, "dd_differ", FieldsDiffer, "fax", true, ("cow_parameters", "{\"compareField\":\"telephone1\"}"));
+				Rule(Org, "dd_maxlength", 181470012, "accountnumber", true, ("cow_parameters", "{\"maxLength\":5}"));
+				Rule(Org, "dd_format", 181470014, "websiteurl", true, ("cow_parameters", "{\"format\":\"url\"}"));
+				Rule(Org, "dd_oneof", 181470021, "address1_city", true, ("cow_parameters", "{\"anyOfFields\":[\"address1_postalcode\"]}"));
+			}
+
+			public void Dispose() => Org.Dispose();
+		}
+
+		public class RuleTypes : IClassFixture<RuleTypesOrg>
+		{
+			private readonly TestOrg org;
+			public RuleTypes(RuleTypesOrg fixture) => org = fixture.Org;
+
+			[Theory]
+			[InlineData("dd_required", "{\"telephone1\":\"  \"}", Error)]
+			[InlineData("dd_required", "{\"telephone1\":\"5\"}", Ok)]
+			[InlineData("dd_minlength", "{\"name\":\" Abcd \"}", Error)]
+			[InlineData("dd_minlength", "{\"name\":\"Abcde\"}", Ok)]
+			[InlineData("dd_regex", "{\"emailaddress1\":\"a@b.nl\"}", Ok)]
+			[InlineData("dd_regex", "{}", Error)]
+			[InlineData("dd_allowed", "{\"address1_country\":\"FR\"}", Error)]
+			[InlineData("dd_allowed", "{}", Ok)]
+			[InlineData("dd_range", "{\"numberofemployees\":100}", Ok)]
+			[InlineData("dd_range", "{\"numberofemployees\":101}", Error)]
+			[InlineData("dd_differ", "{\"fax\":\"1\",\"telephone1\":\" 1\"}", Error)]
+			[InlineData("dd_differ", "{\"fax\":\"1\",\"telephone1\":\"2\"}", Ok)]
+			[InlineData("dd_maxlength", "{\"accountnumber\":\"ABCDEF\"}", Error)]
+			[InlineData("dd_format", "{\"websiteurl\":\"https://contoso.com/x\"}", Ok)]
+			[InlineData("dd_format", "{\"websiteurl\":\"contoso\"}", Error)]
+			[InlineData("dd_oneof", "{\"address1_postalcode\":\"1234\"}", Ok)]
+			[InlineData("dd_oneof", "{}", Error)]
+			public void ResultOnSave(string column, string record, int expected)
+			{
+				var values = JObject.Parse(record).Properties().Select(p => (p.Name, p.Value.Type == JTokenType.Integer ? (object)(int)p.Value : (string)p.Value)).ToArray();
+				Assert.Equal(expected, Get(org, Account(org, values.Append(("name", "Account")).Reverse().ToArray()), column));
+			}
+		}
+
+		[Fact]
+		public void ScoreWeighsRulesCreditsWarningsAndLeavesOutUnscoredAndOutOfScopeRules()
+		{
+			using var org = NewOrg();
+			org.Admin.Create(new Entity("cow_dataqualityscoreconfig") { ["cow_entityschemaname"] = "account", ["cow_warningcredit"] = 0.25m });
+			Rule(org, "dd_phone", Required, "telephone1", true, ("cow_scoreweight", 4m));
+			Rule(org, "dd_name", MinLength, "name", false, ("cow_minimumvalue", 5));
+			Rule(org, "dd_fax", Required, "fax", true, ("cow_partofscore", false));
+			Rule(org, "dd_city", Required, "address1_city", true, ("cow_scoreweight", 3m), ("cow_onlyforfieldschemaname", "numberofemployees"),
+				("cow_onlyforfieldrule", 181470005), ("cow_onlyforfieldvalue", "10"));
+			var small = Account(org, ("name", "Abc"), ("telephone1", "1"), ("numberofemployees", 5));
+			var large = Account(org, ("name", "Fabrikam"), ("telephone1", "1"), ("numberofemployees", 50));
+			Assert.Equal(NotApplicable, Get(org, small, "dd_city"));
+			Assert.Equal(85, Get(org, small, Score));   // (4 + 1 x 0.25) / 5
+			Assert.Equal(62, Get(org, large, Score));   // (4 + 1) / 8 = 62.5, rounded half to even
+		}
+
+		[Fact]
+		public void OrderingScopesApplyTheRuleOnlyWhereTheComparisonHolds()
+		{
+			using var org = NewOrg();
+			string[] columns = { "dd_gt", "dd_ge", "dd_lt", "dd_le" };
+			for (var i = 0; i < columns.Length; i++)
+				Rule(org, columns[i], Required, "telephone1", true, ("cow_onlyforfieldschemaname", "numberofemployees"), ("cow_onlyforfieldrule", 181470005 + i), ("cow_onlyforfieldvalue", "10"));
+			int?[] Results(int employees) { var a = Account(org, ("name", "Contoso"), ("numberofemployees", employees)); return columns.Select(c => Get(org, a, c)).ToArray(); }
+			Assert.Equal(new int?[] { Error, Error, NotApplicable, NotApplicable }, Results(50));
+			Assert.Equal(new int?[] { NotApplicable, Error, NotApplicable, Error }, Results(10));
+			Assert.Equal(new int?[] { NotApplicable, NotApplicable, Error, Error }, Results(5));
 		}
 	}
 }

@@ -34,6 +34,8 @@ namespace DuplicateDetection.Dataverse
 		private DateTime stampTime;
 		private IXrmFakedContext context;
 		private IOrganizationService fake;
+		/// <summary>The metadata as saved, kept while it is unchanged (every change goes through PushMetadata).</summary>
+		private string metadataJson;
 
 		public Guid OrganizationId { get; private set; }
 		public Guid AdministratorId { get; private set; }
@@ -147,6 +149,7 @@ namespace DuplicateDetection.Dataverse
 		internal void PushMetadata()
 		{
 			Metadata.Invalidate();
+			metadataJson = null;
 			foreach (var em in Metadata.Lean.Values) context.SetEntityMetadata(em);
 			foreach (var m in Metadata.AllManyToMany())
 			{
@@ -244,20 +247,24 @@ namespace DuplicateDetection.Dataverse
 
 		private void Save()
 		{
-			var root = new JObject
-			{
-				["organizationId"] = OrganizationId.ToString(),
-				["administratorId"] = AdministratorId.ToString(),
-				["systemUserId"] = SystemUserId.ToString(),
-				["rootBusinessUnitId"] = RootBusinessUnitId.ToString(),
-				["engine"] = Engine,
-				["metadata"] = JObject.FromObject(Metadata),
-				["records"] = new JArray(AllRecords().Select(Values.EntityToJson)),
-			};
+			// Written straight to the file (no token tree, not indented): the whole file is written after every changing call.
 			var temp = path + ".tmp";
 			using (var writer = new StreamWriter(temp, false, new UTF8Encoding(false)))
-			using (var json = new JsonTextWriter(writer) { Formatting = Formatting.Indented })
-				root.WriteTo(json);
+			using (var json = new JsonTextWriter(writer))
+			{
+				json.WriteStartObject();
+				json.WritePropertyName("organizationId"); json.WriteValue(OrganizationId.ToString());
+				json.WritePropertyName("administratorId"); json.WriteValue(AdministratorId.ToString());
+				json.WritePropertyName("systemUserId"); json.WriteValue(SystemUserId.ToString());
+				json.WritePropertyName("rootBusinessUnitId"); json.WriteValue(RootBusinessUnitId.ToString());
+				json.WritePropertyName("engine"); json.WriteValue(Engine);
+				json.WritePropertyName("metadata"); json.WriteRawValue(metadataJson ??= JsonConvert.SerializeObject(Metadata));
+				json.WritePropertyName("records");
+				json.WriteStartArray();
+				foreach (var e in AllRecords()) Values.WriteEntity(json, e);
+				json.WriteEndArray();
+				json.WriteEndObject();
+			}
 			File.Move(temp, path, true);
 			dirty = false;
 			Stamp();

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Microsoft.Xrm.Sdk;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace DuplicateDetection.Dataverse
@@ -13,12 +14,22 @@ namespace DuplicateDetection.Dataverse
 	{
 		// ---- organisation file: type-tagged ----
 
-		public static JObject EntityToJson(Entity e)
+		/// <summary>Writes a record straight to the file's writer (no token tree: the whole file is written after every call).</summary>
+		public static void WriteEntity(JsonWriter w, Entity e)
 		{
-			var attrs = new JObject();
+			w.WriteStartObject();
+			w.WritePropertyName("logicalName"); w.WriteValue(e.LogicalName);
+			w.WritePropertyName("id"); w.WriteValue(e.Id.ToString());
+			w.WritePropertyName("attributes");
+			w.WriteStartObject();
 			foreach (var kv in e.Attributes.OrderBy(k => k.Key, StringComparer.Ordinal))
-				if (!(kv.Value is AliasedValue)) attrs[kv.Key] = Tag(kv.Value);
-			return new JObject { ["logicalName"] = e.LogicalName, ["id"] = e.Id.ToString(), ["attributes"] = attrs };
+			{
+				if (kv.Value is AliasedValue) continue;
+				w.WritePropertyName(kv.Key);
+				WriteTagged(w, kv.Value);
+			}
+			w.WriteEndObject();
+			w.WriteEndObject();
 		}
 
 		public static Entity EntityFromJson(JObject o)
@@ -29,32 +40,55 @@ namespace DuplicateDetection.Dataverse
 			return e;
 		}
 
-		public static JToken Tag(object v)
+		/// <summary>A value in its type-tagged form: plain JSON for string/bool/int, else {"t": type, "v": value}.</summary>
+		public static void WriteTagged(JsonWriter w, object v)
 		{
 			switch (v)
 			{
-				case null: return JValue.CreateNull();
-				case string s: return new JValue(s);
-				case bool b: return new JValue(b);
-				case int i: return new JValue(i);
-				case long l: return new JObject { ["t"] = "long", ["v"] = l.ToString(CultureInfo.InvariantCulture) };
-				case decimal d: return new JObject { ["t"] = "decimal", ["v"] = d.ToString(CultureInfo.InvariantCulture) };
-				case double db: return new JObject { ["t"] = "double", ["v"] = db.ToString("R", CultureInfo.InvariantCulture) };
-				case Guid g: return new JObject { ["t"] = "guid", ["v"] = g.ToString() };
-				case DateTime dt: return new JObject { ["t"] = "date", ["v"] = DateTime.SpecifyKind(dt, DateTimeKind.Utc).ToString("o", CultureInfo.InvariantCulture) };
-				case Money m: return new JObject { ["t"] = "money", ["v"] = m.Value.ToString(CultureInfo.InvariantCulture) };
-				case OptionSetValue o: return new JObject { ["t"] = "option", ["v"] = o.Value };
-				case OptionSetValueCollection oc: return new JObject { ["t"] = "options", ["v"] = new JArray(oc.Select(o => o.Value)) };
-				case EntityReference r:
-					var jr = new JObject { ["t"] = "ref", ["e"] = r.LogicalName, ["v"] = r.Id.ToString() };
-					if (r.Name != null) jr["n"] = r.Name;
-					return jr;
-				case EntityCollection ec: return new JObject { ["t"] = "entities", ["e"] = ec.EntityName, ["v"] = new JArray(ec.Entities.Select(EntityToJson)) };
-				case Entity en: return new JObject { ["t"] = "entity", ["v"] = EntityToJson(en) };
-				case byte[] bytes: return new JObject { ["t"] = "bytes", ["v"] = Convert.ToBase64String(bytes) };
-				case BooleanManagedProperty bm: return new JObject { ["t"] = "managed", ["v"] = bm.Value };
-				default: return new JObject { ["t"] = "string", ["v"] = Convert.ToString(v, CultureInfo.InvariantCulture) };
+				case null: w.WriteNull(); return;
+				case string s: w.WriteValue(s); return;
+				case bool b: w.WriteValue(b); return;
+				case int i: w.WriteValue(i); return;
 			}
+			w.WriteStartObject();
+			w.WritePropertyName("t");
+			switch (v)
+			{
+				case long l: w.WriteValue("long"); Value(w, l.ToString(CultureInfo.InvariantCulture)); break;
+				case decimal d: w.WriteValue("decimal"); Value(w, d.ToString(CultureInfo.InvariantCulture)); break;
+				case double db: w.WriteValue("double"); Value(w, db.ToString("R", CultureInfo.InvariantCulture)); break;
+				case Guid g: w.WriteValue("guid"); Value(w, g.ToString()); break;
+				case DateTime dt: w.WriteValue("date"); Value(w, DateTime.SpecifyKind(dt, DateTimeKind.Utc).ToString("o", CultureInfo.InvariantCulture)); break;
+				case Money m: w.WriteValue("money"); Value(w, m.Value.ToString(CultureInfo.InvariantCulture)); break;
+				case OptionSetValue o: w.WriteValue("option"); w.WritePropertyName("v"); w.WriteValue(o.Value); break;
+				case OptionSetValueCollection oc:
+					w.WriteValue("options"); w.WritePropertyName("v");
+					w.WriteStartArray();
+					foreach (var o in oc) w.WriteValue(o.Value);
+					w.WriteEndArray();
+					break;
+				case EntityReference r:
+					w.WriteValue("ref"); w.WritePropertyName("e"); w.WriteValue(r.LogicalName); Value(w, r.Id.ToString());
+					if (r.Name != null) { w.WritePropertyName("n"); w.WriteValue(r.Name); }
+					break;
+				case EntityCollection ec:
+					w.WriteValue("entities"); w.WritePropertyName("e"); w.WriteValue(ec.EntityName); w.WritePropertyName("v");
+					w.WriteStartArray();
+					foreach (var en in ec.Entities) WriteEntity(w, en);
+					w.WriteEndArray();
+					break;
+				case Entity en: w.WriteValue("entity"); w.WritePropertyName("v"); WriteEntity(w, en); break;
+				case byte[] bytes: w.WriteValue("bytes"); Value(w, Convert.ToBase64String(bytes)); break;
+				case BooleanManagedProperty bm: w.WriteValue("managed"); w.WritePropertyName("v"); w.WriteValue(bm.Value); break;
+				default: w.WriteValue("string"); Value(w, Convert.ToString(v, CultureInfo.InvariantCulture)); break;
+			}
+			w.WriteEndObject();
+		}
+
+		private static void Value(JsonWriter w, string v)
+		{
+			w.WritePropertyName("v");
+			w.WriteValue(v);
 		}
 
 		public static object Untag(JToken t)

@@ -90,7 +90,7 @@ namespace DuplicateDetection.Tests
 			using var org = TestOrg.New();
 			var (run, ids) = DetectedRun(org);
 			var job = Queue(org, Merge, "Merge", ("cow_bulkoperationid", new EntityReference("cow_duplicatedetectionbulkoperation", run)),
-				("cow_parameters", "{\"BulkOperationId\": \"" + run + "\", \"Order\": \"time_asc\", \"OrderType\": \"createdon\", \"Fields\": [], \"KeepHistory\": true}"));
+				("cow_parameters", "{\"BulkOperationId\": \"" + run + "\", \"Order\": \"time_asc\", \"OrderType\": \"createdon\", \"Fields\": [], \"InactiveState\": 1, \"InactiveStatus\": 2, \"KeepHistory\": true}"));
 
 			Poll(org);
 
@@ -99,7 +99,9 @@ namespace DuplicateDetection.Tests
 			Assert.Contains("Bulk merge finished.", row.GetAttributeValue<string>("cow_log"));
 			var history = Rows(org, "cow_mergehistory", "cow_table", "account").Single();
 			Assert.Equal(181470001, history.GetAttributeValue<OptionSetValue>("cow_status").Value);
-			Assert.Contains(ids, id => id.ToString() == history.GetAttributeValue<string>("cow_sourceid"));
+			var source = Guid.Parse(history.GetAttributeValue<string>("cow_sourceid"));
+			Assert.Contains(source, ids);
+			Assert.Equal(1, org.Admin.Retrieve("account", source, new ColumnSet("statecode")).GetAttributeValue<OptionSetValue>("statecode").Value);
 			Assert.Contains(Rows(org, "cow_duplicatedetectionbulkresult", "cow_duplicatedetectionbulkoperationid", run), r => r.GetAttributeValue<bool>("cow_merged"));
 		}
 
@@ -226,7 +228,7 @@ namespace DuplicateDetection.Tests
 
 			var row = Job(org, job);
 			Assert.Equal(Completed, Status(row));
-			Assert.StartsWith("Move the rest", row.GetAttributeValue<string>("cow_log"));
+			Assert.StartsWith("Move the rest finished: Account: Contoso", row.GetAttributeValue<string>("cow_log"));
 		}
 
 		[Fact]
@@ -254,6 +256,28 @@ namespace DuplicateDetection.Tests
 		}
 
 		// ------------------------------------------------------------ queue rules
+
+		[Theory]
+		[InlineData(HealthSnapshot, true, "", true)]
+		[InlineData(HealthSnapshot, false, "Data Quality App - Bulk Operations", false)]
+		[InlineData(MatchKeyFill, true, "", false)]
+		[InlineData(MatchKeyFill, true, "Data Quality App - Bulk Operations", true)]
+		[InlineData(Undo, true, "Data Quality App - Bulk Operations", false)]
+		[InlineData(Undo, true, "Data Quality App - Admin", true)]
+		public void WhoMayQueueAJob(int type, bool runAsCurrentUser, string role, bool allowed)
+		{
+			using var org = TestOrg.New();
+			var user = role == "" ? org.NewUser("Clerk") : org.NewUser("Clerk", role);
+			var job = new Entity("cow_backgroundoperation")
+			{
+				["cow_name"] = "Job", ["cow_type"] = new OptionSetValue(type), ["cow_runascurrentuser"] = runAsCurrentUser, ["cow_parameters"] = "{\"ids\":[]}",
+			};
+
+			if (allowed)
+				org.As(user).Create(job);
+			else
+				Assert.Throws<System.ServiceModel.FaultException<OrganizationServiceFault>>(() => org.As(user).Create(job));
+		}
 
 		[Fact]
 		public void PollTakesTheRunNextJobFirstThenTheOldest()
@@ -469,7 +493,7 @@ namespace DuplicateDetection.Tests
 		private static Guid MergedHistory(TestOrg org)
 		{
 			var (run, _) = DetectedRun(org);
-			Queue(org, Merge, "Merge", ("cow_parameters", "{\"BulkOperationId\": \"" + run + "\", \"Order\": \"time_asc\", \"OrderType\": \"createdon\", \"Fields\": [], \"KeepHistory\": true}"));
+			Queue(org, Merge, "Merge", ("cow_parameters", "{\"BulkOperationId\": \"" + run + "\", \"Order\": \"time_asc\", \"OrderType\": \"createdon\", \"Fields\": [], \"InactiveState\": 1, \"InactiveStatus\": 2, \"KeepHistory\": true}"));
 			Poll(org);
 			return Rows(org, "cow_mergehistory", "cow_table", "account").Single().Id;
 		}

@@ -63,6 +63,8 @@ namespace DuplicateDetection.Tests
 		[Fact]
 		public void RuleCreateUpdateAndDeleteManageColumnsAndSteps()
 		{
+			using (var unlicensed = TestOrg.New())
+				Assert.Contains("licence", Refused(() => Rule(unlicensed, "dd_phone", Required, "telephone1")));
 			using var org = NewOrg();
 			Assert.Contains("not valid", Refused(() => Rule(org, "dd_badregex", Regex, "emailaddress1", true, ("cow_regex", "([a-z"))));
 			Assert.False(HasColumn(org, "dd_badregex"));
@@ -92,7 +94,7 @@ namespace DuplicateDetection.Tests
 		public void SavingARecordWritesEachResultAndTheScoreAndAnErrorRuleBlocks()
 		{
 			using var org = NewOrg();
-			Rule(org, "dd_phone", Required, "telephone1", true, ("cow_blockonerror", 181470003));
+			var phone = Rule(org, "dd_phone", Required, "telephone1", true, ("cow_blockonerror", 181470003));
 			Rule(org, "dd_name", MinLength, "name", false, ("cow_minimumvalue", 5));
 			Rule(org, "dd_email", Regex, "emailaddress1", true, ("cow_regex", "^[^@ ]+@[^@ ]+$"));
 			Rule(org, "dd_country", AllowedValues, "address1_country", false, ("cow_parameters", "{\"allowedValues\":[\"NL\",\"DE\"]}"));
@@ -108,6 +110,10 @@ namespace DuplicateDetection.Tests
 			org.Admin.Update(new Entity("account", b) { ["emailaddress1"] = "info@fabrikam.nl" });
 			Assert.Equal(Ok, Get(org, b, "dd_email"));
 			Assert.Equal(100, Get(org, b, Score));
+
+			org.Admin.Associate("cow_dataqualityrule", phone, new Relationship("cow_cow_dataqualityrule_ignore_systemuser"),
+				new EntityReferenceCollection { new EntityReference("systemuser", org.Org.AdministratorId) });
+			Assert.Equal(Error, Get(org, Account(org, ("name", "Ignored user")), "dd_phone"));
 		}
 
 		[Fact]
@@ -253,7 +259,7 @@ namespace DuplicateDetection.Tests
 		}
 
 		[Fact]
-		public void HealthReportsRulesThatCannotRun()
+		public void HealthReportsRulesThatCannotRunAndSuchRulesCannotBeActivated()
 		{
 			var (org, _, phone) = Existing();
 			using var _org = org;
@@ -265,6 +271,10 @@ namespace DuplicateDetection.Tests
 			var problems = health["issues"].Select(i => i["name"] + ": " + i["problem"]).ToArray();
 			Assert.Contains(problems, p => p.StartsWith("dd_name: ") && p.Contains("esult column"));
 			Assert.Equal(2, health["issues"].Count(i => ((string)i["group"] ?? "").StartsWith("same-check")));
+
+			var name = org.Admin.RetrieveMultiple(new QueryExpression("cow_dataqualityrule") { Criteria = { Conditions = { new ConditionExpression("cow_name", ConditionOperator.Equal, "dd_name") } } }).Entities.Single().Id;
+			org.Admin.Update(new Entity("cow_dataqualityrule", name) { ["statecode"] = new OptionSetValue(1), ["statuscode"] = new OptionSetValue(2) });
+			Assert.Contains("cannot be activated", Refused(() => org.Admin.Update(new Entity("cow_dataqualityrule", name) { ["statecode"] = new OptionSetValue(0), ["statuscode"] = new OptionSetValue(1) })));
 		}
 
 		[Fact]

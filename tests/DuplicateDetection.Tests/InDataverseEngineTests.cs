@@ -32,6 +32,10 @@ namespace DuplicateDetection.Tests
 			{
 				["cow_name"] = "Account name", ["cow_sourceentity"] = "account", ["cow_targetentity"] = "account", ["cow_resultview"] = "Engine accounts",
 				["cow_trigger"] = new OptionSetValue(100000000), ["cow_allowsaveduplicate"] = true,
+			});
+			// A new rule starts without automatic merging; it is switched on afterwards.
+			org.Admin.Update(new Entity("cow_duplicatedetectionrule", ruleId)
+			{
 				["cow_automergebackgroundsettings"] = "{\"BulkOperationId\": \"\", \"Order\": \"time_asc\", \"OrderType\": \"createdon\", \"Fields\": [\"name\"], "
 					+ "\"InactiveState\": 1, \"InactiveStatus\": 2, \"KeepHistory\": true, \"BypassExecutionSettings\": {\"BypassSync\": true}}",
 			});
@@ -73,7 +77,8 @@ namespace DuplicateDetection.Tests
 
 			var detected = Job(org, detection);
 			Assert.Equal(Completed, Status(detected));
-			Assert.StartsWith(expectedDetectionLog + " Processed 6 record(s), found 8 duplicate(s).", detected.GetAttributeValue<string>("cow_log"));
+			Assert.StartsWith(expectedDetectionLog, detected.GetAttributeValue<string>("cow_log"));
+			Assert.Contains(" Processed 6 record(s), found 8 duplicate(s).", detected.GetAttributeValue<string>("cow_log"));
 			var run = Rows(org, "cow_duplicatedetectionbulkoperation").Single();
 			Assert.Equal(181470000, Status(run));
 			Assert.Equal(6, run.GetAttributeValue<int?>("cow_scannedrecordcount"));
@@ -123,6 +128,7 @@ namespace DuplicateDetection.Tests
 		public void KickoffEngineFillsMatchKeysAndRunsBothDataQualityJobs()
 		{
 			using var org = TestOrg.New("kickoff");
+			LicenceTests.CreateRule(org, "Starts the trial");
 			var smith = org.Admin.Create(new Entity("contact") { ["lastname"] = "Smith" });
 			var jones = org.Admin.Create(new Entity("contact") { ["lastname"] = "Jones", ["emailaddress1"] = "jones@example.com" });
 			var key = org.Admin.Create(new Entity("cow_phoneticmatchfield")
@@ -164,8 +170,8 @@ namespace DuplicateDetection.Tests
 		public void HeartbeatEngineRunsADetectionItsAutomaticMergeAndAnUndo()
 		{
 			using var org = TestOrg.New("heartbeat");
-			DisableMergeMarkerCleanup(org);
 			var ruleId = AccountsAndRule(org);
+			DisableMergeMarkerCleanup(org);
 
 			var runId = DetectAndAutoMerge(org, ruleId, "Bulk detection finished (background, streamed).");
 			Assert.Equal(3, Rows(org, "cow_mergehistory", "cow_status", 181470001).Length);

@@ -20,7 +20,7 @@ namespace DuplicateDetection.Dataverse
 		{
 			var fetchXml = (string)r["FetchXml"];
 			if (string.IsNullOrEmpty(fetchXml)) throw Fault("You need to provide FetchXml value", -2147220989);
-			var rows = ((RetrieveMultipleResponse)fake.Execute(new RetrieveMultipleRequest { Query = new FetchExpression(fetchXml) })).EntityCollection;
+			var rows = ((RetrieveMultipleResponse)fake.Execute(new RetrieveMultipleRequest { Query = new FetchExpression(LookupNameConditions(fetchXml)) })).EntityCollection;
 			var root = new XElement("resultset", new XAttribute("morerecords", rows.MoreRecords ? 1 : 0));
 			if (rows.PagingCookie != null) root.Add(new XAttribute("paging-cookie", rows.PagingCookie));
 			foreach (var row in rows.Entities)
@@ -32,6 +32,43 @@ namespace DuplicateDetection.Dataverse
 					.Select(a => FetchValue(a.Key, a.Value, row.FormattedValues.TryGetValue(a.Key, out var label) ? label : null))));
 			}
 			return Response(new ExecuteFetchResponse(), "FetchXmlResult", root.ToString());
+		}
+
+		/// <summary>Dataverse filters a lookup's name column (the lookup plus "name", e.g. "parentcustomeridname") by the referenced
+		/// row's primary name; the store has no such column, so such a condition becomes one on the lookup: "in" the rows whose
+		/// primary name meets it.</summary>
+		private string LookupNameConditions(string fetchXml)
+		{
+			XDocument doc;
+			try { doc = XDocument.Parse(fetchXml); }
+			catch (System.Xml.XmlException) { return fetchXml; } // the query itself reports the bad FetchXML
+			var changed = false;
+			foreach (var condition in doc.Descendants("condition").Where(c => c.Attribute("entityname") == null).ToList())
+			{
+				var column = (string)condition.Attribute("attribute");
+				var table = Metadata.Table((string)condition.Ancestors().FirstOrDefault(a => a.Name == "entity" || a.Name == "link-entity")?.Attribute("name"));
+				if (column == null || table == null || table.Attribute(column) != null || !column.EndsWith("name", StringComparison.OrdinalIgnoreCase)) continue;
+				var lookup = table.Attribute(column.Substring(0, column.Length - 4));
+				if (lookup?.Targets == null || lookup.Targets.Count == 0) continue;
+				changed = true;
+				condition.SetAttributeValue("attribute", lookup.Name);
+				var op = (string)condition.Attribute("operator");
+				if (op == "null" || op == "not-null") continue;
+				var ids = new List<Guid>();
+				foreach (var target in lookup.Targets.Select(Metadata.Table).Where(t => t?.PrimaryName != null))
+				{
+					var nameCondition = new XElement(condition);
+					nameCondition.SetAttributeValue("attribute", target.PrimaryName);
+					var query = new XElement("fetch", new XElement("entity", new XAttribute("name", target.LogicalName),
+						new XElement("attribute", new XAttribute("name", target.PrimaryId)), new XElement("filter", nameCondition)));
+					ids.AddRange(fake.RetrieveMultiple(new FetchExpression(query.ToString())).Entities.Select(e => e.Id));
+				}
+				condition.SetAttributeValue("operator", "in");
+				condition.SetAttributeValue("value", null);
+				condition.RemoveNodes();
+				foreach (var id in ids.DefaultIfEmpty(Guid.Empty)) condition.Add(new XElement("value", id));
+			}
+			return changed ? doc.ToString() : fetchXml;
 		}
 
 		private XElement FetchValue(string name, object value, string label)

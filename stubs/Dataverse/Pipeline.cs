@@ -126,6 +126,10 @@ namespace DuplicateDetection.Dataverse
 			context.IsInTransaction = parent?.IsInTransaction ?? false;
 			RunStage(steps, 10, context, before, null);
 			context.IsInTransaction = inTransaction;
+			// From pre-operation on, a create's Target names its owner (the caller unless given).
+			if (string.Equals(message, "Create", StringComparison.OrdinalIgnoreCase) && context.InputParameters.TryGetValue("Target", out var newRecord) && newRecord is Entity createdEntity
+				&& !createdEntity.Contains("ownerid") && org.Metadata.Table(createdEntity.LogicalName)?.IsUserOwned == true)
+				createdEntity["ownerid"] = new EntityReference("systemuser", userId == Guid.Empty ? org.AdministratorId : userId);
 			RunStage(steps, 20, context, before, null);
 
 			// Stage 30: the platform operation, or the custom API's plug-in.

@@ -394,9 +394,11 @@ namespace DuplicateDetection.Tests
 			Rule(org, "dd_fax", Required, "fax", true, ("cow_partofscore", false));
 			Rule(org, "dd_city", Required, "address1_city", true, ("cow_scoreweight", 3m), ("cow_onlyforfieldschemaname", "numberofemployees"),
 				("cow_onlyforfieldrule", 181470005), ("cow_onlyforfieldvalue", "10"));
+			var sales = org.Admin.Create(new Entity("businessunit") { ["name"] = "Sales", ["parentbusinessunitid"] = new EntityReference("businessunit", org.Org.RootBusinessUnitId) });
+			Rule(org, "dd_sales", Required, "fax", true, ("cow_onlyforbusinessunitid", new EntityReference("businessunit", sales)));
 			var small = Account(org, ("name", "Abc"), ("telephone1", "1"), ("numberofemployees", 5));
 			var large = Account(org, ("name", "Fabrikam"), ("telephone1", "1"), ("numberofemployees", 50));
-			Assert.Equal(NotApplicable, Get(org, small, "dd_city"));
+			Assert.Equal(new int?[] { NotApplicable, NotApplicable }, new[] { Get(org, small, "dd_city"), Get(org, small, "dd_sales") });
 			Assert.Equal(85, Get(org, small, Score));   // (4 + 1 x 0.25) / 5
 			Assert.Equal(62, Get(org, large, Score));   // (4 + 1) / 8 = 62.5, rounded half to even
 		}
@@ -408,6 +410,7 @@ namespace DuplicateDetection.Tests
 			string[] columns = { "dd_gt", "dd_ge", "dd_lt", "dd_le" };
 			for (var i = 0; i < columns.Length; i++)
 				Rule(org, columns[i], Required, "telephone1", true, ("cow_onlyforfieldschemaname", "numberofemployees"), ("cow_onlyforfieldrule", 181470005 + i), ("cow_onlyforfieldvalue", "10"));
+			Rule(org, "dd_flow", 181470005, null);   // a flow's rule, scored from what the flow wrote: new records must still save
 			int?[] Results(int employees) { var a = Account(org, ("name", "Contoso"), ("numberofemployees", employees)); return columns.Select(c => Get(org, a, c)).ToArray(); }
 			Assert.Equal(new int?[] { Error, Error, NotApplicable, NotApplicable }, Results(50));
 			Assert.Equal(new int?[] { NotApplicable, Error, NotApplicable, Error }, Results(10));

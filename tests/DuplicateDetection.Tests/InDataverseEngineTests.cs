@@ -13,7 +13,7 @@ namespace DuplicateDetection.Tests
 	public class InDataverseEngineTests
 	{
 		private const int Detection = 181470000, Merge = 181470001, MatchKeyFill = 181470002, DqFirst = 181470003, DqScore = 181470004, Undo = 181470007, MoveRest = 181470008;
-		private const int Waiting = 1, InProgress = 181470001, Completed = 2;
+		private const int Waiting = 1, InProgress = 181470001, Completed = 2, Failed = 181470000;
 		private const string ScoreColumn = "dd_data_quality_score_d5801f4a898b4ad180c6683d46b41d27";
 
 		/// <summary>Accounts Contoso x3, Fabrikam x2, Northwind and a name rule whose detection queues an automatic merge
@@ -122,6 +122,11 @@ namespace DuplicateDetection.Tests
 			var jobs = Rows(org, "cow_backgroundoperation");
 			Assert.All(jobs, j => Assert.StartsWith("in-crm-", j.GetAttributeValue<string>("cow_continuetoken")));
 			Assert.All(jobs, j => Assert.Null(j.GetAttributeValue<DateTime?>("cow_leaseexpiry")));
+
+			// A detection job that names no rule is not started.
+			var ruleless = Job(org, Queue(org, "No rule", Detection));
+			Assert.Equal(Waiting, Status(ruleless));
+			Assert.Null(ruleless.GetAttributeValue<string>("cow_continuetoken"));
 		}
 
 		[Fact]
@@ -183,6 +188,11 @@ namespace DuplicateDetection.Tests
 			Assert.StartsWith("Undo merges finished: 3 undone, 0 partly undone, 0 failed", undone.GetAttributeValue<string>("cow_log"));
 			Assert.Equal(6, Rows(org, "account", "statecode", 0).Length);
 			Assert.All(Rows(org, "backgroundoperation"), b => Assert.Equal(30, b.GetAttributeValue<OptionSetValue>("backgroundoperationstatuscode").Value));
+
+			// An undo that does not say which merges fails instead of undoing every merge there is.
+			var unbounded = Job(org, Queue(org, "Undo everything", Undo, parameters: "{}"));
+			Assert.Equal(Failed, Status(unbounded));
+			Assert.StartsWith("Undo merges: the job does not say which merges to undo.", unbounded.GetAttributeValue<string>("cow_log"));
 		}
 
 		[Fact]
@@ -235,6 +245,7 @@ namespace DuplicateDetection.Tests
 			Assert.Equal(Completed, Status(Job(org, job)));
 			Assert.Single(Rows(org, "cow_duplicatedetectionbulkoperation"));
 		}
+
 
 		/// <summary>Merges add a marker row whose cleanup step waits 30 seconds; the tests switch that step off.</summary>
 		private static void DisableMergeMarkerCleanup(TestOrg org)

@@ -96,7 +96,12 @@ namespace DuplicateDetection.Plugins.Helpers
 
 				foreach(DataQualityRuleConfig rule in rulesToCalculate)
 				{
-					var calculation = dataQualityRuleResultCalculator.Calculate(rule, targetId, null, null, null, ownersCache, null, null, true);
+					// A record being created cannot be read back yet: its owner and fields come from the
+					// target, and a flow has written nothing for it, which reads as a pass (FlowRule).
+					var calculation = targetIsUnsaved && rule.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.Flow
+						? new Data.Models.DataQualityRuleCalculationResult(cow_dataqualityruleresult.Compliant, true)
+						: dataQualityRuleResultCalculator.Calculate(rule, targetId, null, null, targetIsUnsaved ? target?.GetAttributeValue<EntityReference>("ownerid") : null,
+							ownersCache, targetIsUnsaved ? target : null, null, !targetIsUnsaved);
 					if(tracingService != null)
 					{
 						tracingService.Trace("Calculated result for rule " + rule.Name + " is: " + (calculation == null ? "null" : calculation.Result.ToString()));

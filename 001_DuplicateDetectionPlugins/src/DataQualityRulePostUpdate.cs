@@ -18,6 +18,7 @@ namespace DuplicateDetection.Plugins
             if (currentState.statecode.HasValue
                 || currentState.Contains("cow_name")
                 || currentState.Contains("cow_blockonerror")
+                || currentState.Contains("cow_blockingconfirmed")
                 || currentState.Contains("cow_severity")
                 || currentState.Contains("cow_ruletype")
                 || currentState.Contains("cow_fieldschemaname")

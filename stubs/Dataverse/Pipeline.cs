@@ -18,7 +18,7 @@ namespace DuplicateDetection.Dataverse
 		internal const int PluginErrorCode = -2147220891;
 
 		/// <summary>Row version mismatch, as ProcessBackgroundBatchOperation and MergeUndo expect it.</summary>
-		internal const int RowVersionMismatch = -2147088238;
+		internal const int RowVersionMismatch = -2147088254;
 
 		/// <summary>Synchronous requests nested deeper than this are refused as an endless loop.</summary>
 		private const int MaxNesting = 8;

@@ -303,13 +303,16 @@ namespace DuplicateDetection.Tests
 			var text = Rule(org, "dd_phone", Required, "telephone1", true, ("cow_blockonerror", 181470003));
 			var number = Rule(org, "dd_staff", Required, "numberofemployees", true, ("cow_blockonerror", 181470001));
 			var warning = Rule(org, "dd_fax", Required, "fax", false);
-			foreach (var id in new[] { text, number, warning })
-				org.Admin.Update(new Entity("cow_dataqualityrule", id) { ["cow_blockingconfirmed"] = null });
+			foreach (var (id, name) in new[] { (text, "dd_phone"), (number, "dd_staff"), (warning, "dd_fax") })
+				org.Admin.Update(new Entity("cow_dataqualityrule", id) { ["cow_blockingconfirmed"] = null, ["cow_name"] = name });
+			Account(org, ("name", "Not blocked before the upgrade"));
 			var answer = Json(org, "dataquality_confirm_existing_blocking", "{}");
 			Assert.Equal((2, 1), ((int)answer["confirmed"], (int)answer["heldBack"]));
 			Assert.Equal(new[] { "dd_staff" }, answer["heldBackNames"].Select(n => (string)n));
 			Assert.Null(org.Admin.Retrieve("cow_dataqualityrule", number, new ColumnSet("cow_blockingconfirmed")).GetAttributeValue<bool?>("cow_blockingconfirmed"));
-			Assert.Equal((0, 2), ((int)Json(org, "dataquality_confirm_existing_blocking", "{}")["confirmed"], (int)Json(org, "dataquality_confirm_existing_blocking", "{}")["alreadyDecided"]));
+			Assert.Contains("\"dd_phone\"", Refused(() => Account(org, ("name", "No phone"), ("numberofemployees", 3))));
+			var again = Json(org, "dataquality_confirm_existing_blocking", "{}");
+			Assert.Equal((0, 1, 2), ((int)again["confirmed"], (int)again["heldBack"], (int)again["alreadyDecided"]));
 		}
 
 		[Fact]
@@ -388,7 +391,7 @@ namespace DuplicateDetection.Tests
 		public void ScoreWeighsRulesCreditsWarningsAndLeavesOutUnscoredAndOutOfScopeRules()
 		{
 			using var org = NewOrg();
-			org.Admin.Create(new Entity("cow_dataqualityscoreconfig") { ["cow_entityschemaname"] = "account", ["cow_warningcredit"] = 0.25m });
+			var config = org.Admin.Create(new Entity("cow_dataqualityscoreconfig") { ["cow_entityschemaname"] = "account", ["cow_warningcredit"] = 0.25m });
 			Rule(org, "dd_phone", Required, "telephone1", true, ("cow_scoreweight", 4m));
 			Rule(org, "dd_name", MinLength, "name", false, ("cow_minimumvalue", 5));
 			Rule(org, "dd_fax", Required, "fax", true, ("cow_partofscore", false));
@@ -401,6 +404,9 @@ namespace DuplicateDetection.Tests
 			Assert.Equal(new int?[] { NotApplicable, NotApplicable }, new[] { Get(org, small, "dd_city"), Get(org, small, "dd_sales") });
 			Assert.Equal(85, Get(org, small, Score));   // (4 + 1 x 0.25) / 5
 			Assert.Equal(62, Get(org, large, Score));   // (4 + 1) / 8 = 62.5, rounded half to even
+			org.Admin.Update(new Entity("cow_dataqualityscoreconfig", config) { ["cow_warningcredit"] = 1m });
+			org.Admin.Update(new Entity("account", small) { ["name"] = "Abcd" });
+			Assert.Equal(100, Get(org, small, Score));
 		}
 
 		[Fact]

@@ -25,7 +25,7 @@ namespace DuplicateDetection.Plugins.Operations
     {
         private const int TypeBulkDetection = 181470000;
         private const int TypeBulkMerge = 181470001;
-        private const int ConcurrencyVersionMismatch = -2147088238; // platform: row version mismatch
+        private const int ConcurrencyVersionMismatch = -2147088254; // platform: row version mismatch
 
         // Candidates tried before giving up on a run (each lost claim excludes one more row).
         private const int MaxClaimAttempts = 24;

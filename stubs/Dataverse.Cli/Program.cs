@@ -27,11 +27,25 @@ namespace DuplicateDetection.Dataverse.Cli
   whoami   <file>
   timer    <file>";
 
+		/// <summary>The organisation the command opened: its asynchronous work ends before the program does.</summary>
+		private static Organization opened;
+
 		public static int Main(string[] args)
 		{
 			try
 			{
-				var list = args.ToList();
+				return Main(args.ToList());
+			}
+			finally
+			{
+				opened?.WaitForAsync();
+			}
+		}
+
+		private static int Main(List<string> list)
+		{
+			try
+			{
 				var asUser = Option(list, "--as");
 				if (list.Count == 0 || list[0] == "--help" || list[0] == "-h" || list[0] == "help")
 				{
@@ -115,7 +129,7 @@ namespace DuplicateDetection.Dataverse.Cli
 		{
 			if (command == "create-org") return CreateOrg(args);
 			var file = Arg(args, 0, "organisation file");
-			var org = Organization.Open(file);
+			var org = opened = Organization.Open(file);
 			var userId = asUser == null ? org.AdministratorId : Values.ParseGuid(asUser);
 			var service = new OrganizationService(org, userId);
 			switch (command)

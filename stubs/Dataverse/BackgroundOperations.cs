@@ -1,9 +1,11 @@
 // Stand-in for the Dataverse host's plug-in pipeline: background operations (ExecuteBackgroundOperation and the
-// OnBackgroundOperationComplete event), the work run after the top-level call, and the timer that wakes due jobs.
+// OnBackgroundOperationComplete event), the asynchronous service that runs queued work after the top-level call has
+// returned, and the timer that wakes due jobs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using System.Threading;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
@@ -17,14 +19,69 @@ namespace DuplicateDetection.Dataverse
 		private const string CompleteMessage = "OnBackgroundOperationComplete";
 		private const string BatchApi = "cow_ProcessBackgroundBatch";
 
-		/// <summary>Runs the asynchronous steps and background operations queued by the top-level call, until none is left.</summary>
+		/// <summary>Work handed to the asynchronous service, run in order by one background thread.</summary>
+		private readonly Queue<Action> pending = new Queue<Action>();
+		private Thread worker;
+		private bool working;
+
+		/// <summary>
+		/// The top-level call ends (under the organisation's lock): its writes stay, and the asynchronous steps and background
+		/// operations it queued go to the asynchronous service, which runs them after the call has returned.
+		/// </summary>
 		public void AfterTopLevel()
 		{
-			while (after.Count > 0)
+			Commit(0);
+			if (after.Count == 0)
+				return;
+			lock (pending)
 			{
-				var next = after[0];
-				after.RemoveAt(0);
-				next();
+				foreach (var work in after)
+					pending.Enqueue(work);
+				after.Clear();
+				if (worker == null)
+				{
+					worker = new Thread(Work) { IsBackground = true, Name = "Dataverse asynchronous service" };
+					worker.Start();
+				}
+				Monitor.PulseAll(pending);
+			}
+		}
+
+		/// <summary>Blocks until the asynchronous service has nothing left to do (including work queued while waiting).</summary>
+		public void WaitForAsync()
+		{
+			lock (pending)
+				while (pending.Count > 0 || working)
+					Monitor.Wait(pending);
+		}
+
+		/// <summary>The asynchronous service: runs queued work outside the organisation's lock; each service call of it is a top-level call.</summary>
+		private void Work()
+		{
+			while (true)
+			{
+				Action next;
+				lock (pending)
+				{
+					if (pending.Count == 0)
+					{
+						working = false;
+						worker = null;
+						Monitor.PulseAll(pending);
+						return;
+					}
+					next = pending.Dequeue();
+					working = true;
+				}
+				try
+				{
+					next();
+				}
+				catch (Exception ex)
+				{
+					// A failure ends its own system job only.
+					TracingService.Write($"asynchronous work failed: {ex.Message}");
+				}
 			}
 		}
 
@@ -43,7 +100,7 @@ namespace DuplicateDetection.Dataverse
 			query.Criteria.AddCondition("cow_scheduledon", ConditionOperator.LessEqual, org.UtcNow);
 			var due = ((RetrieveMultipleResponse)org.Execute(new RetrieveMultipleRequest { Query = query }, org.SystemUserId, null)).EntityCollection;
 
-			var registered = Catalog;
+			var registered = org.Run(() => Catalog);
 			if (registered.Steps.Any(s => s.TypeName != null && s.TypeName.EndsWith("JobKickoff", StringComparison.Ordinal)))
 			{
 				foreach (var job in due.Entities)
@@ -70,7 +127,7 @@ namespace DuplicateDetection.Dataverse
 			SetColumn(row, "backgroundoperationstatecode", 0);
 			SetColumn(row, "backgroundoperationstatuscode", 0);
 			var id = ((CreateResponse)org.ExecuteCore(new CreateRequest { Target = row }, org.SystemUserId)).id;
-			after.Add(() => RunBackgroundOperation(id, inner, userId));
+			after.Add(() => org.Run(() => RunBackgroundOperation(id, inner, userId)));
 
 			var response = new OrganizationResponse { ResponseName = "ExecuteBackgroundOperation" };
 			response.Results["BackgroundOperationId"] = id;
@@ -78,7 +135,8 @@ namespace DuplicateDetection.Dataverse
 			return response;
 		}
 
-		private void RunBackgroundOperation(Guid id, OrganizationRequest inner, Guid userId)
+		/// <summary>Runs under the organisation's lock, as one top-level call of the asynchronous service.</summary>
+		private bool RunBackgroundOperation(Guid id, OrganizationRequest inner, Guid userId)
 		{
 			var locked = new Entity(BackgroundOperationTable, id);
 			SetColumn(locked, "backgroundoperationstatecode", 2);
@@ -111,6 +169,7 @@ namespace DuplicateDetection.Dataverse
 			Write(done);
 
 			RaiseComplete(id, inner.RequestName, status, userId);
+			return true;
 		}
 
 		/// <summary>OnBackgroundOperationComplete goes to the post-operation steps registered on it.</summary>

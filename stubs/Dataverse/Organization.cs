@@ -301,8 +301,9 @@ namespace DuplicateDetection.Dataverse
 							if (dirty) Load();
 							throw;
 						}
-						try { Pipeline.AfterTopLevel(); }
-						finally { if (dirty) Save(); }
+						if (dirty) Save();
+						// Asynchronous work runs after this call, on the organisation's worker.
+						Pipeline.AfterTopLevel();
 						return response;
 					}
 				}
@@ -322,13 +323,19 @@ namespace DuplicateDetection.Dataverse
 					using (AcquireFileLock())
 					{
 						if (FileChanged()) Load();
-						try { return action(); }
+						T result;
+						try { result = action(); }
 						finally { if (dirty) Save(); }
+						Pipeline.AfterTopLevel();
+						return result;
 					}
 				}
 				finally { depth--; }
 			}
 		}
+
+		/// <summary>Blocks until the asynchronous work queued so far (and any it queues) has run.</summary>
+		public void WaitForAsync() => Pipeline.WaitForAsync();
 
 		/// <summary>Marks the organisation changed, so the outermost call saves it.</summary>
 		public void MarkChanged() => dirty = true;
@@ -465,7 +472,8 @@ namespace DuplicateDetection.Dataverse
 		{
 			if (e == null) return null;
 			var x = new Entity(e.LogicalName, e.Id);
-			foreach (var kv in e.Attributes) x.Attributes[kv.Key] = ToLateBoundValue(kv.Value);
+			// Dataverse stores an empty string as null.
+			foreach (var kv in e.Attributes) x.Attributes[kv.Key] = kv.Value is string s && s.Length == 0 ? null : ToLateBoundValue(kv.Value);
 			foreach (var kv in e.KeyAttributes) x.KeyAttributes[kv.Key] = kv.Value;
 			foreach (var kv in e.RelatedEntities) x.RelatedEntities[kv.Key] = kv.Value;
 			x.RowVersion = e.RowVersion;

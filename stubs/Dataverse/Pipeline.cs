@@ -228,17 +228,15 @@ namespace DuplicateDetection.Dataverse
 			return string.Equals(step.Message, requested, StringComparison.OrdinalIgnoreCase) ? requested : step.Message;
 		}
 
+		/// <summary>Runs on the asynchronous service, outside the organisation's lock: each service call of the plug-in is a top-level call.</summary>
 		private void RunAsync(Step step, PluginExecutionContext context)
 		{
-			var mark = undo.Count;
 			try
 			{
 				RunPlugin(step.TypeName, step.Configuration, step.SecureConfiguration, context, step.Name);
-				Commit(mark);
 			}
 			catch (Exception ex)
 			{
-				RollBack(mark);
 				// An asynchronous step's failure ends its own system job only.
 				TracingService.Write($"{step.Name}: asynchronous step failed: {ex.Message}");
 			}

@@ -483,9 +483,6 @@ namespace DuplicateDetection.Tests
 			var ids = Rows(org, "account", "name", "Contoso").Select(a => a.Id).ToArray();
 			var job = Queue(org, Detection, "Detect", ("cow_duplicatedetectionruleid", new EntityReference("cow_duplicatedetectionrule", rule)));
 			Poll(org);
-			// The marker clean-up only deletes merge markers after a 30-second wait; the jobs here do not need it.
-			var cleanup = Rows(org, "sdkmessageprocessingstep", "name", "DuplicateDetection.Plugins.DuplicateDetectionMergePostCreateAsync: Post-Create of cow_duplicatedetectionmerge").Single();
-			org.Admin.Update(new Entity("sdkmessageprocessingstep", cleanup.Id) { ["statecode"] = new OptionSetValue(1), ["statuscode"] = new OptionSetValue(2) });
 			return (Job(org, job).GetAttributeValue<EntityReference>("cow_bulkoperationid").Id, ids);
 		}
 
@@ -511,6 +508,7 @@ namespace DuplicateDetection.Tests
 				["cow_blockonerror"] = new OptionSetValue(181470000), ["cow_ruleresultfieldschemaname"] = "dd_name_required",
 				["cow_ruleresultfielddisplayname"] = "Name required", ["cow_primaryidattribute"] = "accountid",
 			});
+			org.WaitForAsync();   // the rule's column, steps and table calculation job come from asynchronous steps
 			return (rule, named, unnamed);
 		}
 	}

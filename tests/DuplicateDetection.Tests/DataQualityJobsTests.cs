@@ -33,7 +33,9 @@ namespace DuplicateDetection.Tests
 				["cow_severity"] = new OptionSetValue(error ? 181470001 : 181470000), ["cow_ruleresultfieldschemaname"] = column, ["cow_ruleresultfielddisplayname"] = column,
 			};
 			foreach (var (key, value) in more) rule[key] = value is int i && key != "cow_minimumvalue" && key != "cow_notolderthanxdays" ? new OptionSetValue(i) : value;
-			return org.Admin.Create(rule);
+			var id = org.Admin.Create(rule);
+			org.WaitForAsync();   // the rule's columns and steps are added by asynchronous steps
+			return id;
 		}
 
 		private static Guid Account(TestOrg org, params (string Key, object Value)[] values)
@@ -85,6 +87,7 @@ namespace DuplicateDetection.Tests
 			Assert.Equal(50, Get(org, account, Score));
 
 			org.Admin.Delete("cow_dataqualityrule", rule);
+			org.WaitForAsync();
 			Assert.False(HasColumn(org, "dd_phone"));
 			org.Admin.Update(new Entity("account", account) { ["name"] = "Contoso Ltd" });
 			Assert.Equal(100, Get(org, account, Score));
@@ -323,15 +326,18 @@ namespace DuplicateDetection.Tests
 			var rule = Rule(org, "dd_phone", Required, "telephone1");
 			Assert.Empty(Jobs());
 			var config = org.Admin.Create(new Entity("cow_dataqualityscoreconfig") { ["cow_entityschemaname"] = "account", ["cow_warningcredit"] = 0.5m });
+			org.WaitForAsync();
 			var job = org.Admin.RetrieveMultiple(new QueryExpression("cow_backgroundoperation") { ColumnSet = new ColumnSet(true) }).Entities.Single();
 			Assert.Equal(181470005, job.GetAttributeValue<OptionSetValue>("cow_type").Value);
 			Assert.Equal("{\"entity\":\"account\",\"onlyMissing\":false}", job.GetAttributeValue<string>("cow_parameters"));
 			org.Admin.Update(new Entity("cow_dataqualityrule", rule) { ["cow_name"] = "Phone" });
+			org.WaitForAsync();
 			Assert.Single(Jobs());
 
 			org.Admin.Update(new Entity("cow_backgroundoperation", job.Id) { ["statecode"] = new OptionSetValue(1), ["statuscode"] = new OptionSetValue(2) });
 			org.Admin.Update(new Entity("cow_dataqualityscoreconfig", config) { ["cow_autorecalculate"] = false });
 			org.Admin.Update(new Entity("cow_dataqualityrule", rule) { ["cow_name"] = "Phone number" });
+			org.WaitForAsync();
 			Assert.Single(Jobs());
 		}
 	
@@ -405,6 +411,7 @@ namespace DuplicateDetection.Tests
 			Assert.Equal(85, Get(org, small, Score));   // (4 + 1 x 0.25) / 5
 			Assert.Equal(62, Get(org, large, Score));   // (4 + 1) / 8 = 62.5, rounded half to even
 			org.Admin.Update(new Entity("cow_dataqualityscoreconfig", config) { ["cow_warningcredit"] = 1m });
+			org.WaitForAsync();
 			org.Admin.Update(new Entity("account", small) { ["name"] = "Abcd" });
 			Assert.Equal(100, Get(org, small, Score));
 		}

@@ -141,6 +141,7 @@ namespace DuplicateDetection.Tests
 			Assert.Equal(2, org.Admin.RetrieveMultiple(new QueryExpression("cow_duplicatedetectionoperation")).Entities.Count);
 
 			var latest = OperationRow(0, true);
+			org.WaitForAsync();
 
 			var left = org.Admin.RetrieveMultiple(new QueryExpression("cow_duplicatedetectionoperation")).Entities;
 			Assert.Equal(new[] { recent, latest }.OrderBy(g => g), left.Select(e => e.Id).OrderBy(g => g));
@@ -153,6 +154,7 @@ namespace DuplicateDetection.Tests
 			using var org = TestOrg.New();
 			// The asynchronous step waits 30 seconds by design, then deletes the marker (one such wait in the tests).
 			var marker = org.Admin.Create(new Entity("cow_duplicatedetectionmerge") { ["cow_idandtype"] = Guid.NewGuid() + "account" });
+			org.WaitForAsync();
 			Assert.Empty(org.Admin.RetrieveMultiple(new QueryExpression("cow_duplicatedetectionmerge")).Entities);
 			Assert.NotEqual(Guid.Empty, marker);
 		}

@@ -52,7 +52,9 @@ namespace DuplicateDetection.Tests
 		{
 			var job = new Entity("cow_backgroundoperation") { ["cow_name"] = name, ["cow_type"] = new OptionSetValue(type), ["cow_parameters"] = parameters };
 			if (lookup != null) job[lookup] = target;
-			return org.Admin.Create(job);
+			var id = org.Admin.Create(job);
+			org.WaitForAsync();   // the engine's steps run asynchronously
+			return id;
 		}
 
 		private static Entity Job(TestOrg org, Guid id) => org.Admin.Retrieve("cow_backgroundoperation", id, new ColumnSet(true));
@@ -87,10 +89,12 @@ namespace DuplicateDetection.Tests
 			Assert.Contains(run.Id.ToString(), merge.GetAttributeValue<string>("cow_parameters"));
 
 			org.Org.Pipeline.RunTimer();
+			org.WaitForAsync();
 			Assert.Equal(Waiting, Status(Job(org, merge.Id)));   // scheduled a minute after the detection
 
 			FallDue(org, merge.Id);
 			org.Org.Pipeline.RunTimer();
+			org.WaitForAsync();
 
 			var merged = Job(org, merge.Id);
 			Assert.Equal(Completed, Status(merged));
@@ -237,17 +241,18 @@ namespace DuplicateDetection.Tests
 			});
 
 			org.Org.Pipeline.RunTimer();
+			org.WaitForAsync();
 			Assert.Equal(InProgress, Status(Job(org, job)));
 			Assert.Empty(Rows(org, "cow_duplicatedetectionbulkoperation"));
 
 			FallDue(org, job, "cow_leaseexpiry");
 			org.Org.Pipeline.RunTimer();
+			org.WaitForAsync();
 			Assert.Equal(Completed, Status(Job(org, job)));
 			Assert.Single(Rows(org, "cow_duplicatedetectionbulkoperation"));
 		}
 
-
-		/// <summary>Merges add a marker row whose cleanup step waits 30 seconds; the tests switch that step off.</summary>
+		/// <summary>Merges add a marker row whose cleanup step waits 30 seconds; the tests wait for the engine's asynchronous work, so they switch that step off.</summary>
 		private static void DisableMergeMarkerCleanup(TestOrg org)
 		{
 			var query = new QueryExpression("sdkmessageprocessingstep") { ColumnSet = new ColumnSet("name") };

@@ -15,21 +15,6 @@ namespace DuplicateDetection.Tests
 	{
 		private const int Merged = 181470001, Undone = 181470003;
 
-		/// <summary>
-		/// A test organisation without the merge-marker clean-up step: DuplicateDetectionMergePostCreateAsync waits 30 s per
-		/// marker, and the stand-in runs asynchronous steps before the top-level call returns. The merge deletes its own
-		/// markers when it succeeds, so an administrator switching the step off changes no merge result.
-		/// </summary>
-		private static TestOrg NewOrg()
-		{
-			var org = TestOrg.New();
-			var query = new QueryExpression("sdkmessageprocessingstep") { ColumnSet = new ColumnSet(false) };
-			query.Criteria.AddCondition("name", ConditionOperator.BeginsWith, "DuplicateDetection.Plugins.DuplicateDetectionMergePostCreateAsync");
-			foreach (var step in org.Admin.RetrieveMultiple(query).Entities)
-				org.Admin.Update(new Entity(step.LogicalName, step.Id) { ["statecode"] = new OptionSetValue(1), ["statuscode"] = new OptionSetValue(2) });
-			return org;
-		}
-
 		/// <summary>Runs an operation outside the transaction, as the host does: by creating a cow_duplicatedetectionoperation row.</summary>
 		private static JObject Op(TestOrg org, string operation, object request, Guid? user = null)
 		{
@@ -113,7 +98,7 @@ namespace DuplicateDetection.Tests
 		[Fact]
 		public void MergeMovesContactNoteAndListMembershipToTheKeptAccountAndDeactivatesTheOther()
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var f = new Family(org);
 			Assert.False((bool)f.Merge(org)["HasError"]);
 
@@ -134,7 +119,7 @@ namespace DuplicateDetection.Tests
 		[InlineData(true, "Contoso Ltd", null)]
 		public void FieldChoiceFillsOnlyEmptyColumnsUnlessOverwriteIsAsked(bool overwrite, string name, string website)
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var f = new Family(org);
 			org.Admin.Update(new Entity("account", f.B) { ["websiteurl"] = null });
 			org.Admin.Update(new Entity("account", f.A) { ["websiteurl"] = "contoso.com" });
@@ -152,7 +137,7 @@ namespace DuplicateDetection.Tests
 		[InlineData("salesorder", 3, 100001, "orderclose")]
 		public void TheMergedRecordIsClosedWithTheRequestOfItsTable(string table, int state, int status, string closeTable)
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var nameColumn = table == "incident" ? "title" : "name";
 			var target = org.Admin.Create(new Entity(table) { [nameColumn] = "Kept" });
 			var source = org.Admin.Create(new Entity(table) { [nameColumn] = "Merged" });
@@ -167,7 +152,7 @@ namespace DuplicateDetection.Tests
 		[Fact]
 		public void MergeHistoryDetailListsTheChangedColumnsAndTheMovedRecords()
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var f = new Family(org);
 			f.Merge(org);
 			var history = Rows(org, "cow_mergehistory")[0].Id;
@@ -181,7 +166,7 @@ namespace DuplicateDetection.Tests
 		[Fact]
 		public void UndoPutsBackTheMergedAccountItsColumnsChildrenAndListMembership()
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var f = new Family(org);
 			f.Merge(org);
 			var history = Rows(org, "cow_mergehistory")[0].Id;
@@ -202,7 +187,7 @@ namespace DuplicateDetection.Tests
 		[Fact]
 		public void UndoIsRefusedToNonAdminsAndWhileALaterMergeTookTheKeptRecordAway()
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var f = new Family(org);
 			f.Merge(org);
 			var first = Rows(org, "cow_mergehistory")[0].Id;
@@ -220,7 +205,7 @@ namespace DuplicateDetection.Tests
 		[Fact]
 		public void MergeBulkMergesEveryPairOfTheRunAndMarksItsResultRows()
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var accounts = Accounts(org, 3);
 			var run = DetectionRun(org, accounts);
 			var responses = MergeBulk(org, run);
@@ -237,7 +222,7 @@ namespace DuplicateDetection.Tests
 		[InlineData("time_desc", 1)]
 		public void MergeBulkKeepsTheRecordTheOrderPutsFirst(string order, int kept)
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var accounts = Accounts(org, 2);
 			MergeBulk(org, DetectionRun(org, accounts), order);
 			Assert.Equal(0, State(org, "account", accounts[kept]));
@@ -247,7 +232,7 @@ namespace DuplicateDetection.Tests
 		[Fact]
 		public void UndoBulkUndoesEveryMergeOfARunAndReopensItsResultRows()
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var accounts = Accounts(org, 3);
 			var run = DetectionRun(org, accounts);
 			MergeBulk(org, run);
@@ -267,7 +252,7 @@ namespace DuplicateDetection.Tests
 		[Fact]
 		public void ManualMergeFinalizeMarksTheResultAndTheDuplicatesOfTheMergedRecords()
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var accounts = Accounts(org, 2);
 			DetectionRun(org, accounts);
 			var results = Rows(org, "cow_duplicatedetectionbulkresult", "cow_id");
@@ -285,14 +270,14 @@ namespace DuplicateDetection.Tests
 		[InlineData("Data Quality App - Basic", "false")]
 		public void CanMergeBulkAnswersFromTheUsersRoles(string role, string expected)
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			Assert.Equal(expected, org.Operation("can_merge_bulk", "", org.NewUser("User", role)));
 		}
 
 		[Fact]
 		public void MergeTrackingEnableAddsTheMergedWithLookupThatMergesStampAndUndoClears()
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			Assert.Equal("off", (string)Op(org, "merge_tracking_status", new { tables = new[] { "lead" } })["tables"][0]["state"]);
 			var enabled = Op(org, "merge_tracking_enable", new { table = "lead" });
 			Assert.Equal("enabled", (string)enabled["tables"][0]["state"]);
@@ -312,7 +297,7 @@ namespace DuplicateDetection.Tests
 		[Fact]
 		public void MergeHistorySettingsSaveKeepsOneCleanUpJobAndIsForAdminsOnly()
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var save = new { level = "full", strict = true, retentionDays = 30, platformMerge = false };
 			Assert.Equal("created DQA: merge history older than 30 days", (string)Op(org, "merge_history_settings_save", save)["retention"]);
 			Assert.Equal("kept DQA: merge history older than 30 days", (string)Op(org, "merge_history_settings_save", save)["retention"]);
@@ -328,7 +313,7 @@ namespace DuplicateDetection.Tests
 		[Fact]
 		public void RecordsDeleteDeletesTheListedRowsOfAllowedTablesOnly()
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var labels = new[] { "a", "b" }.Select(n => org.Admin.Create(new Entity("cow_label") { ["cow_name"] = n })).ToArray();
 			var response = Op(org, "records_delete", new { entity = "cow_label", ids = new[] { labels[0].ToString(), "nonsense" } });
 			Assert.Equal((1, 1), ((int)response["deleted"], (int)response["failed"]));
@@ -342,7 +327,7 @@ namespace DuplicateDetection.Tests
 		[Fact]
 		public void DeleteRecordDeletesOneRecordAndReportsOneThatIsGone()
 		{
-			using var org = NewOrg();
+			using var org = TestOrg.New();
 			var label = org.Admin.Create(new Entity("cow_label") { ["cow_name"] = "a" });
 			var request = JsonConvert.SerializeObject(new { entity = "cow_label", id = label });
 			Assert.True((bool)JObject.Parse(org.Operation("delete_record", request))["deleted"]);

@@ -53,6 +53,9 @@ namespace DuplicateDetection.Tests
 			return userId;
 		}
 
+		/// <summary>Waits until the asynchronous steps and background operations queued so far have run.</summary>
+		public void WaitForAsync() => Org.WaitForAsync();
+
 		public void Dispose()
 		{
 			try { File.Delete(FilePath); File.Delete(FilePath + ".lock"); } catch (IOException) { }

@@ -34,7 +34,7 @@ namespace DuplicateDetection.Dataverse.Cli
 		{
 			try
 			{
-				return Main(args.ToList());
+				return Execute(args.ToList());
 			}
 			finally
 			{
@@ -42,7 +42,7 @@ namespace DuplicateDetection.Dataverse.Cli
 			}
 		}
 
-		private static int Main(List<string> list)
+		private static int Execute(List<string> list)
 		{
 			try
 			{

@@ -243,7 +243,7 @@ namespace DuplicateDetection.Tests
 			var byName = sets["sets"].ToDictionary(s => (string)s["name"]);
 			Assert.Equal(new[] { "Contoso", "Fabrikam" }, byName.Keys.OrderBy(n => n));
 			Assert.Equal(2, byName["Contoso"]["members"].Count());
-			Assert.Equal(1, byName["Fabrikam"]["members"].Count());
+			Assert.Single(byName["Fabrikam"]["members"]);
 			Assert.All(byName.Values, s => Assert.Equal("open", (string)s["outcome"]));
 
 			var searched = Op(run.Org, "duplicate_result_sets", new { bulkOperationId = run.RunId, filter = "all", search = "fabri" });

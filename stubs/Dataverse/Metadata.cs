@@ -69,6 +69,7 @@ namespace DuplicateDetection.Dataverse
 		[JsonProperty("objectTypeCode", NullValueHandling = NullValueHandling.Ignore)] public int? ObjectTypeCode { get; set; }
 		[JsonProperty("ownership", NullValueHandling = NullValueHandling.Ignore)] public string Ownership { get; set; }
 		[JsonProperty("isCustom")] public bool IsCustom { get; set; }
+		[JsonProperty("canCreateAttributes", NullValueHandling = NullValueHandling.Ignore)] public bool? CanCreateAttributes { get; set; }
 		[JsonProperty("isActivity")] public bool IsActivity { get; set; }
 		[JsonProperty("isIntersect")] public bool IsIntersect { get; set; }
 		[JsonProperty("isPrivate", NullValueHandling = NullValueHandling.Ignore)] public bool? IsPrivate { get; set; }
@@ -225,6 +226,7 @@ namespace DuplicateDetection.Dataverse
 				em.SetSealedPropertyValue("IsManaged", false);
 				em.SetSealedPropertyValue("IsLogicalEntity", false);
 				em.SetSealedPropertyValue("IsCustomizable", new BooleanManagedProperty(true));
+				em.CanCreateAttributes = new BooleanManagedProperty(t.CanCreateAttributes ?? (t.IsCustom && !t.IsIntersect));
 				em.SetAttributeCollection(t.Attributes.Select(a => relationships ? BuildAttribute(t, a) : LeanAttribute(t, a)).ToArray());
 				if (!relationships) oneToMany.Clear();
 				if (!relationships) manyToMany.Clear();

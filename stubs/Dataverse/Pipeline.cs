@@ -84,6 +84,19 @@ namespace DuplicateDetection.Dataverse
 			if (nesting > MaxNesting)
 				throw Fault(PluginErrorCode, "This workflow job was canceled because the workflow that started it included an infinite loop. Correct the workflow logic and try again.");
 
+			// Dataverse works on its own copy of the request and its Target: the caller's objects stay as they were.
+			if (request.Parameters.TryGetValue("Target", out var given) && given is Entity givenEntity)
+			{
+				var own = (OrganizationRequest)Activator.CreateInstance(request.GetType());
+				own.RequestName = request.RequestName;
+				own.RequestId = request.RequestId;
+				own.Parameters = PluginExecutionContext.CopyOf(request.Parameters);
+				var copy = new Entity(givenEntity.LogicalName, givenEntity.Id) { RowVersion = givenEntity.RowVersion, EntityState = givenEntity.EntityState };
+				copy.Attributes.AddRange(givenEntity.Attributes);
+				copy.KeyAttributes.AddRange(givenEntity.KeyAttributes);
+				own.Parameters["Target"] = copy;
+				request = own;
+			}
 			var message = request.RequestName;
 			// An update's Target names its row by Id or by the primary key column; plug-ins see both.
 			if (string.Equals(message, "Update", StringComparison.OrdinalIgnoreCase) && request.Parameters.TryGetValue("Target", out var updated) && updated is Entity updatedEntity)

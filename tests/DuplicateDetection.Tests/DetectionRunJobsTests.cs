@@ -220,6 +220,8 @@ namespace DuplicateDetection.Tests
 			Assert.Equal("true", run.Org.Operation("can_run_bulk_as_system_user", ""));
 			var plain = run.Org.NewUser("Plain User", "Data Quality App - Basic");
 			Assert.Equal("false", run.Org.Operation("can_run_bulk_as_system_user", "", plain));
+			var assistant = run.Org.NewUser("Assistant", "Data Quality App - AI Assistant Read", "Data Quality App - AI Assistant Create");
+			Assert.Equal("false", run.Org.Operation("can_run_bulk_as_system_user", "", assistant));
 		}
 
 		// ------------------------------------------------------------------ reviewing the results
@@ -453,6 +455,8 @@ namespace DuplicateDetection.Tests
 			var details = Op(org, "duplicate_set_details", new { resultId });
 			Assert.Equal(11, details["records"].Count());
 			Assert.NotEmpty(details["notes"]);
+			var sets = Op(org, "duplicate_result_sets", new { bulkOperationId = runId });
+			Assert.Equal((10, 12), (Assert.Single(sets["sets"])["members"].Count(), (int)sets["counts"]["records"]));
 		}
 	}
 }

@@ -172,7 +172,7 @@ namespace DuplicateDetection.Tests
 			var history = Rows(org, "cow_mergehistory")[0].Id;
 
 			var result = Op(org, "merge_history_undo", new { id = history.ToString() });
-			Assert.Equal("undone", (string)result["result"]["outcome"]);
+			Assert.Equal(("undone", 2), ((string)result["result"]["outcome"], (int)result["result"]["fieldsRestored"]));
 			Assert.Equal(0, State(org, "account", f.B));
 			var kept = Get(org, "account", f.A, "telephone1", "websiteurl");
 			Assert.False(kept.Contains("telephone1") || kept.Contains("websiteurl"));

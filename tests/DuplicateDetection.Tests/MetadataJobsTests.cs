@@ -22,8 +22,9 @@ namespace DuplicateDetection.Tests
 		{
 			using var org = TestOrg.New();
 			var response = org.Operation("get_entities", "{}");
-			Assert.StartsWith("account@@@Account@@@", response);
-			Assert.Contains("#contact@@@Contact@@@", response);
+			Assert.StartsWith("account@@@Account@@@false@@@true@@@true#", response);
+			Assert.Contains("#contact@@@Contact@@@false@@@true@@@true#", response);
+			Assert.Contains("#activityparty@@@Activity Party@@@false@@@false@@@false#", response);
 		}
 
 		[Fact]

@@ -458,6 +458,7 @@ namespace DuplicateDetection.Plugins.Operations
             var skip = (page - 1) * pageSize;
 
             var pageSets = matched.Skip(skip).Take(pageSize).ToArray();
+            var counts = Count(data, sets);
 
             // Trial: duplicates are shown down to MaxMergeRecordsInTrial per record, not the rest.
             // The counts stay whole, so the page can still say what was found and cannot be shown.
@@ -481,7 +482,6 @@ namespace DuplicateDetection.Plugins.Operations
             // Reasons are computed for the returned page only: the attribute-level breakdown needs
             // metadata reads, so it is not worth doing for the whole run.
             AttachBreakdowns(orgService, bulkOperationId, pageSets);
-            var counts = Count(data, sets);
             counts.ScannedRecords = storedCounts.HasOutcome ? storedCounts.Scanned.GetValueOrDefault(-1) : -1;
             counts.DuplicatePairs = storedCounts.Pairs.GetValueOrDefault(-1);
             // The source is reported as "none" when the stored counts are incomplete, even though

@@ -94,6 +94,7 @@ namespace DuplicateDetection.Dataverse
 				var copy = new Entity(givenEntity.LogicalName, givenEntity.Id) { RowVersion = givenEntity.RowVersion, EntityState = givenEntity.EntityState };
 				copy.Attributes.AddRange(givenEntity.Attributes);
 				copy.KeyAttributes.AddRange(givenEntity.KeyAttributes);
+				copy.RelatedEntities.AddRange(givenEntity.RelatedEntities);
 				own.Parameters["Target"] = copy;
 				request = own;
 			}

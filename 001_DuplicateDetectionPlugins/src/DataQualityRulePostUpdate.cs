@@ -49,8 +49,9 @@ namespace DuplicateDetection.Plugins
                     string missingColumnMessage = Operations.DataQualityRuleHealthOperation.MissingColumnMessage(pluginContext.OrganizationServiceAsSystem, activating);
                     if (missingColumnMessage != null)
                     {
-                        // Throwing here cancels the activation before the registration is
-                        // refreshed.
+                        // Where this step runs asynchronously the activation is already saved, so
+                        // the rule is set back to inactive before throwing.
+                        pluginContext.OrganizationServiceAsSystem.Update(new cow_DataQualityRule { Id = target.Id, statecode = cow_DataQualityRuleState.Inactive });
                         throw new InvalidPluginExecutionException(missingColumnMessage + " The rule cannot be activated; delete it, or create it again on a field that exists.");
                     }
                 }

@@ -58,6 +58,7 @@ namespace DuplicateDetection.Plugins
                 && duplicateDetectionRule.cow_TargetFilter == null
                 && duplicateDetectionRule.cow_TargetFilteringFetchXML == null
                 && duplicateDetectionRule.cow_TargetFilteringView == null
+                && duplicateDetectionRule.cow_ManualMergeFilterView == null
                 && (duplicateDetectionRule.cow_RegisterFormScripts ?? false) == false)
             {
                 RequireMayChangeAutoMerge(pluginContext, target);

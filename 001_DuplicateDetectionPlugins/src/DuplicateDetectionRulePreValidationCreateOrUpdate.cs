@@ -25,7 +25,10 @@ namespace DuplicateDetection.Plugins
                 preDdRule = pluginContext.ExecutionContext.PreEntityImages["PreImage"].ToEntity<cow_duplicatedetectionrule>();
             }
 
-            if (ddRule.cow_StoreMergedWithOnMergedRecord == true)
+            var storeMergedWith = TrueValue(preDdRule.cow_StoreMergedWithOnMergedRecord, ddRule.cow_StoreMergedWithOnMergedRecord,
+                                            ddRule, () => ddRule.cow_StoreMergedWithOnMergedRecord) as bool?;
+
+            if (storeMergedWith == true)
             {
                 EnsureTracking(pluginContext, ddRule, preDdRule);
             }

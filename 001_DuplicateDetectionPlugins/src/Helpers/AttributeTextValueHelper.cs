@@ -85,7 +85,7 @@ namespace DuplicateDetection.Plugins.Helpers
 			return optionMetadata
 				.Select(o => new {
 					Value = o.Value.Value,
-					Name = o.Label.UserLocalizedLabel.Label
+					Name = o.Label?.UserLocalizedLabel?.Label
 				})
 				.ToArray()
 				.FirstOrDefault(o => o.Value == value)?

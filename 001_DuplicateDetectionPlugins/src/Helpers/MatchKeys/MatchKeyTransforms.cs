@@ -845,7 +845,7 @@ namespace DuplicateDetection.Plugins.Helpers.MatchKeys
 
             var text = value.Trim().ToLowerInvariant();
             var at = text.LastIndexOf('@');
-            if (at >= 0 && at < text.Length - 1)
+            if (at >= 0 && at < text.Length - 1 && text.IndexOf('/') < 0)
             {
                 text = text.Substring(at + 1); // an email address folds to its domain
             }

@@ -286,7 +286,7 @@ namespace DuplicateDetection.Plugins.Helpers
             if (!string.IsNullOrWhiteSpace(request.BulkOperationId)) criteria.AddCondition("cow_bulkoperationid", ConditionOperator.Equal, request.BulkOperationId.Trim('{', '}').ToLowerInvariant());
             if (!string.IsNullOrWhiteSpace(request.Table)) criteria.AddCondition("cow_table", ConditionOperator.Equal, request.Table);
             if (request.Flow.HasValue) criteria.AddCondition("cow_flow", ConditionOperator.Equal, request.Flow.Value);
-            if (Guid.TryParse(request.MergedBy, out id)) criteria.AddCondition("cow_mergedbyid", ConditionOperator.Equal, id);
+            if (!string.IsNullOrWhiteSpace(request.MergedBy)) criteria.AddCondition("cow_mergedbyid", ConditionOperator.Equal, Guid.TryParse(request.MergedBy, out id) ? id : Guid.Empty);
         }
 
         // Whether the request has no filter at all and doesn't say All explicitly.

@@ -21,6 +21,15 @@ namespace DuplicateDetection.Plugins
             }
 
             MarkStale(pluginContext.OrganizationServiceAsSystem, kind?.Value);
+
+            // When the kind moves, fields reading the previous kind are flagged as well.
+            var previousKind = pluginContext.ExecutionContext.PreEntityImages.Contains("PreImage")
+                ? pluginContext.ExecutionContext.PreEntityImages["PreImage"].GetAttributeValue<OptionSetValue>("cow_kind")
+                : null;
+            if (previousKind != null && kind != null && previousKind.Value != kind.Value)
+            {
+                MarkStale(pluginContext.OrganizationServiceAsSystem, previousKind.Value);
+            }
         }
 
         /// <summary>

@@ -33,9 +33,8 @@ namespace DuplicateDetection.Plugins
             SynonymRules.Normalise(target, stored);
 
             var kind = target.Contains("cow_kind") ? target.GetAttributeValue<OptionSetValue>("cow_kind") : stored?.GetAttributeValue<OptionSetValue>("cow_kind");
-            // A null cow_from in the target falls back to the stored value. Kind, to and region
-            // take the target value whenever present, even null.
-            var from = target.GetAttributeValue<string>("cow_from") ?? stored?.GetAttributeValue<string>("cow_from");
+            // Kind, from, to and region take the target value whenever present, even null.
+            var from = target.Contains("cow_from") ? target.GetAttributeValue<string>("cow_from") : stored?.GetAttributeValue<string>("cow_from");
             var to = target.Contains("cow_to") ? target.GetAttributeValue<string>("cow_to") : stored?.GetAttributeValue<string>("cow_to");
             var region = target.Contains("cow_region") ? target.GetAttributeValue<string>("cow_region") : stored?.GetAttributeValue<string>("cow_region");
             var state = target.GetAttributeValue<OptionSetValue>("statecode");

@@ -286,6 +286,7 @@ namespace DuplicateDetection.Tests
 			Assert.Equal("KAT = KATHARINA (given name)", org.Admin.Retrieve("cow_matchsynonym", nick, new ColumnSet("cow_name")).GetAttributeValue<string>("cow_name"));
 			Assert.True(Marked(given));
 			Assert.Throws<FaultException<OrganizationServiceFault>>(() => org.Admin.Update(new Entity("cow_matchsynonym", nick) { ["cow_to"] = "Kath Arina" }));
+			Assert.Contains("The word to recognise is missing", Assert.Throws<FaultException<OrganizationServiceFault>>(() => org.Admin.Update(new Entity("cow_matchsynonym", nick) { ["cow_from"] = null })).Message);
 
 			SetFlags(org, given, false);
 			org.Admin.Delete("cow_matchsynonym", nick);

@@ -172,7 +172,12 @@ namespace DuplicateDetection.Tests
 
 			Assert.Equal("Data quality job finished (in-CRM). Cleared 2, updated 2.", Job(org, score).GetAttributeValue<string>("cow_log").Trim());
 			Assert.Equal(100, org.Admin.Retrieve("contact", jones, new ColumnSet(ScoreColumn)).GetAttributeValue<int?>(ScoreColumn));
-			Assert.All(new[] { fill, first, score }, id => Assert.Equal(Completed, Status(Job(org, id))));
+
+			// Asked to recalculate all, a first calculation also rewrites a stored result that went wrong.
+			org.Admin.Update(new Entity("contact", jones) { [result] = new OptionSetValue(181470002) });
+			var all = Queue(org, "Check all emails", DqFirst, "cow_dataqualityruleid", new EntityReference("cow_dataqualityrule", rule), "{\"recalculate\":true}");
+			Assert.Equal(181470000, org.Admin.Retrieve("contact", jones, new ColumnSet(result)).GetAttributeValue<OptionSetValue>(result).Value);
+			Assert.All(new[] { fill, first, score, all }, id => Assert.Equal(Completed, Status(Job(org, id))));
 		}
 
 		[Fact]

@@ -373,7 +373,7 @@ namespace DuplicateDetection.Plugins.Operations
                 // Any retrieve failure returns null, and the driver then exits without touching
                 // the job.
                 return ctx.OrganizationServiceAsSystem.Retrieve(cow_backgroundoperation.EntityLogicalName, id,
-                    new ColumnSet("cow_type", "statuscode", ContinueTokenField, "cow_savedstate", "cow_dataqualityruleid"))
+                    new ColumnSet("cow_type", "statuscode", ContinueTokenField, "cow_savedstate", "cow_dataqualityruleid", "cow_parameters"))
                     .ToEntity<cow_backgroundoperation>();
             }
             catch { return null; }

@@ -342,6 +342,8 @@ namespace DuplicateDetection.Plugins.Operations
 
             // Warm the lookup state cache with the lookup targets of this rule
             PrefetchLookupTargets(calculator, new[] { ruleConfig }, entities);
+            // Records whose result is written in this call
+            var writtenCount = 0;
 
 
             foreach (var item in entities)
@@ -366,8 +368,9 @@ namespace DuplicateDetection.Plugins.Operations
                     // Continue with the next record
                     continue;
                 }
-                // DoNotUpdate skips both the result write and the score update for this record.
-                if (ruleResult.DoNotUpdate) continue;
+                // A null result or DoNotUpdate skips both the result write and the score update for this record.
+                if (ruleResult is null || ruleResult.DoNotUpdate) continue;
+                writtenCount++;
 
                 // And update record
                 var record = new Entity(ruleConfig.Entity);
@@ -400,7 +403,8 @@ namespace DuplicateDetection.Plugins.Operations
             // Prepare response to start next job
             var response = new UpdateDataQualityRuleResponse()
             {
-                UpdatedCount = entities.Count,
+                // Without Recalculate, skipped records stay in the filter, so only written ones count
+                UpdatedCount = request.Recalculate ? entities.Count : writtenCount,
                 LastId = request.Recalculate && entities.Count > 0 ? entities[entities.Count - 1].Id : (Guid?)null
             };
             return response;

@@ -404,13 +404,16 @@ namespace DuplicateDetection.Plugins.Operations
 
             var owner = JobOwnership.UserOwner(ctx.OrganizationServiceAsSystem, op.Id);
 
+            var continuationRequest = DeserializeRequest(op);
+            continuationRequest.MergeJobId = request.MergeJobId;
+
             var continuation = new cow_backgroundoperation
             {
                 cow_name = (current.cow_name ?? "Bulk merge") + " (continuation)",
                 cow_Type = new OptionSetValue((int)cow_backgroundoperation_Type.BulkMerge),
                 statuscode = new OptionSetValue((int)cow_backgroundoperation_statuscode.Queued),
                 cow_ScheduledOn = DateTime.UtcNow.Add(HandoffDelay),
-                cow_Parameters = op.cow_Parameters,
+                cow_Parameters = JsonConvert.SerializeObject(continuationRequest),
                 cow_BulkOperationId = new EntityReference(cow_duplicatedetectionbulkoperation.EntityLogicalName, request.BulkOperationId),
                 cow_Repeated = current.cow_Repeated,
                 cow_RepetitionType = current.cow_RepetitionType,

@@ -279,6 +279,16 @@ namespace DuplicateDetection.Tests
 			org.Admin.Update(new Entity("cow_duplicatedetectionfield", phone.Id) { ["cow_matchgroup"] = 2 });
 			Assert.Equal(new[] { "Contoso", "Fabrikam" }, Matches(org, "Contoso", "222"));
 			Assert.Empty(Matches(org, "Northwind", "333"));
+
+			// An alternative on a lookup that the result view leaves out is checked against the stored value.
+			var parent = Account(org, "Parent");
+			var lookup = Field("parentaccountid", group: 3);
+			lookup["cow_fieldtype"] = new OptionSetValue(100000007);
+			lookup["cow_textcomparison"] = null;
+			lookup["cow_duplicatedetectionruleid"] = new EntityReference("cow_duplicatedetectionrule", rule);
+			org.Admin.Create(lookup);
+			org.Admin.Create(new Entity("account") { ["name"] = "Subsidiary", ["parentaccountid"] = new EntityReference("account", parent) });
+			Assert.Contains("Duplicate found", Refused(() => org.Admin.Create(new Entity("account") { ["name"] = "Branch", ["parentaccountid"] = new EntityReference("account", parent) })));
 		}
 
 		[Fact]

@@ -226,7 +226,7 @@ namespace DuplicateDetection.Plugins.Operations
                 IncludeInactive = ddr.cow_IncludeInactive ?? false,
                 HighBar = ddr.cow_HighBar,
                 ReviewBar = ddr.cow_ReviewBar,
-                ResultViewId = new Guid(ddr.cow_ResultViewId),
+                ResultViewId = string.IsNullOrWhiteSpace(ddr.cow_ResultViewId) ? Guid.Empty : new Guid(ddr.cow_ResultViewId),
                 RunAsSystem = ddr.cow_RunAsSystem ?? false,
                 RunAsUserId = ddr.cow_RunAsUserId,
                 MetadataXml = ddr.cow_MetadataXML ?? "",
@@ -469,8 +469,8 @@ namespace DuplicateDetection.Plugins.Operations
             // Alternatives exist when the fields span more than one match group.
             bool ruleHasAlternatives = duplicateDetectionFields.Select(f => f.MatchGroup).Distinct().Count() > 1;
 
-            // Text fields that are re-checked in memory need their values in the result
-            foreach (DuplicateDetectionField field in duplicateDetectionFields.Where(f => f.TextComparison != -1
+            // Fields that are re-checked in memory need their values in the result
+            foreach (DuplicateDetectionField field in duplicateDetectionFields.Where(f => (f.TextComparison != -1 || ruleHasAlternatives)
                 && (ruleHasAlternatives
                     || f.TextComparison == (int)WordComparisonMethod.Similar
                     || f.TextComparison == (int)WordComparisonMethod.TwoWords

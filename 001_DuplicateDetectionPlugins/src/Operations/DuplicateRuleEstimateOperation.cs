@@ -114,6 +114,7 @@ namespace DuplicateDetection.Plugins.Operations
                 // The source filter has already been applied to the sample above. The detector below is
                 // built without a service, so ProcessRule must not turn the filter into a query again.
                 // The rule is this method's own copy.
+                var sourceFilter = rule.SourceFilteringFetchXml;
                 rule.SourceFilteringFetchXml = null;
 
                 var dd = new DuplicateDetection(null);
@@ -160,6 +161,8 @@ namespace DuplicateDetection.Plugins.Operations
                     }
                 }
 
+                // The whole-table counts cover only the records the rule's source filter takes.
+                rule.SourceFilteringFetchXml = sourceFilter;
                 response.Fields = Summarise(rarity, fields, orgService, rule);
 
                 // The total is only attempted while time remains. It stays unset after a timeout

@@ -68,6 +68,7 @@ namespace DuplicateDetection.Plugins.Operations
                 selectionQuery = new QueryExpression(request.EntitySchemaName);
             }
 
+            ConditionExpression activeCondition = null;
             if (includeInactive != true)
             {
                 // Add a criteria to limit to Active records
@@ -75,7 +76,8 @@ namespace DuplicateDetection.Plugins.Operations
 
                 if (!anyStatecodeCondition)
                 {
-                    selectionQuery.Criteria.AddCondition("statecode", ConditionOperator.Equal, 0); // Must be Active
+                    activeCondition = new ConditionExpression("statecode", ConditionOperator.Equal, 0);
+                    selectionQuery.Criteria.AddCondition(activeCondition); // Must be Active
                 }
             }
 
@@ -153,13 +155,12 @@ namespace DuplicateDetection.Plugins.Operations
                 // Getting this error message when statecode is used on some queries - so retry without it
                 if (ex.Message.Contains("statecode"))
                 {
-                    // Retrieve the query again without the statecode condition
-                    if (ruleInfo != null && ruleInfo.cow_FilteringFetchXML != null)
+                    // Retry the same query without the added statecode condition
+                    if (activeCondition != null)
                     {
-                        // The retry is rebuilt from the rule's filter alone. The record-id subset,
-                        // the view criteria and the Active limit are all absent, and rows are
-                        // ordered by cow_PrimaryIdAttribute instead.
-                        selectionQuery = detect.GetQueryFromFetch(pluginContext.OrganizationServiceAsSystem, ruleInfo.cow_FilteringFetchXML);
+                        // The record-id subset and the view criteria are kept; only the Active
+                        // limit is absent, and rows are also ordered by cow_PrimaryIdAttribute.
+                        selectionQuery.Criteria.Conditions.Remove(activeCondition);
                     }
                     if (selectionQuery == null)
                     {

@@ -57,7 +57,7 @@ namespace DuplicateDetection.Plugins.Operations
                 {
                     // The match is exact and case-sensitive on SchemaName.
                     var matchingField = editFields.Where(f => f.SchemaName == filteredField).FirstOrDefault();
-                    if (matchingField != null)
+                    if (matchingField != null && !filteredEditFields.Contains(matchingField))
                     {
                         filteredEditFields.Add(matchingField);
                     }

@@ -345,6 +345,8 @@ namespace DuplicateDetection.Plugins.Operations
             // Starting every field at 0 lets the slices add into it. A field whose slices all
             // failed stays 0.
             foreach (var rule in rules) totals[rule.ResultField] = 0;
+            // Each result field is totalled once, however many rules name it.
+            rules = rules.GroupBy(r => r.ResultField).Select(g => g.First()).ToList();
 
             var exact = true;
             // Columns go ten per aggregate fetch. For example, 23 rules take chunks of 10, 10 and

@@ -30,6 +30,11 @@ namespace DuplicateDetection.Plugins
                 throw new InvalidPluginExecutionException("Entity needs to be configured.");
             }
 
+            if (string.IsNullOrWhiteSpace(phoneticField.cow_FieldSchemaName))
+            {
+                throw new InvalidPluginExecutionException("Field needs to be configured.");
+            }
+
             // Runs before any column is created, so a rejected duplicate leaves no columns behind.
             if (IsDuplicate(pluginContext.OrganizationServiceAsSystem, phoneticField))
             {

@@ -747,8 +747,14 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.BulkMerge
                                         bulkOperationId);
 
             // Filter for unmerged groups without failure.
-            query.Criteria.AddCondition("cow_merged", ConditionOperator.NotEqual, true);
-            query.Criteria.AddCondition("cow_mergefailed", ConditionOperator.NotEqual, true);
+            var unmergedFilter = new FilterExpression(LogicalOperator.Or);
+            unmergedFilter.AddCondition("cow_merged", ConditionOperator.Null);
+            unmergedFilter.AddCondition("cow_merged", ConditionOperator.Equal, false);
+            var notFailedFilter = new FilterExpression(LogicalOperator.Or);
+            notFailedFilter.AddCondition("cow_mergefailed", ConditionOperator.Null);
+            notFailedFilter.AddCondition("cow_mergefailed", ConditionOperator.Equal, false);
+            query.Criteria.AddFilter(unmergedFilter);
+            query.Criteria.AddFilter(notFailedFilter);
 
             EntityCollection results = null;
 

@@ -20,8 +20,8 @@ namespace DuplicateDetection.Plugins.Helpers
     //
     // Second, recording against a merge that did not happen is a lie. That is why the
     // history is written when the merge is actually applied — the moment MergeUpdated
-    // runs — and not earlier. An approval can wait months (#290). An assistant program
-    // can be cancelled after it has run (#294).
+    // runs — and not earlier. An approval can wait months. An assistant program
+    // can be cancelled after it has run.
 
     public class MergeHistoryRecorder
     {
@@ -46,7 +46,7 @@ namespace DuplicateDetection.Plugins.Helpers
         public const string LevelSummary = "summary";
         public const string LevelOff = "off";
 
-        // How many moved relationships go in one list record (#340).
+        // How many moved relationships go in one list record.
         public const int UnitsPerDetailRow = 10000;
 
         // Cached per table: displayname and primaryname do not change.
@@ -74,7 +74,7 @@ namespace DuplicateDetection.Plugins.Helpers
         /// </summary>
         private string notUndoable;
 
-        // Lists already written for earlier chunks of a large merge (#340).
+        // Lists already written for earlier chunks of a large merge.
         private int sequenceBase;
 
         // ---- What gets written -----------------------------------------------
@@ -94,7 +94,7 @@ namespace DuplicateDetection.Plugins.Helpers
 
         // True once the merge has changed anything at all. A merge that fails before
         // this point changed nothing, so there is nothing to undo — and saying "this
-        // merge cannot be undone" would be false (#158).
+        // merge cannot be undone" would be false.
         public bool OtherChanges { get; private set; }
 
         public void MarkFieldsWritten()
@@ -126,7 +126,7 @@ namespace DuplicateDetection.Plugins.Helpers
         public string SourceName { get; private set; }
         public string TargetName { get; private set; }
 
-        // Set when the summary is written; the details row copies it (#266).
+        // Set when the summary is written; the details row copies it.
         public string Name { get; private set; }
 
         public int? SourceState { get; private set; }
@@ -338,7 +338,7 @@ namespace DuplicateDetection.Plugins.Helpers
         public void WriteHeader(int flow, Guid? mergedBy, Guid? bulkOperationId)
         {
             var entity = new Entity(Table);
-            // A merge can be undone for a year (#256), so the name has to say which
+            // A merge can be undone for a year, so the name has to say which
             // records it was, not just what happened.
             Name = Truncate(
                 (TableDisplayName ?? EntityName) + ": " + (SourceName ?? SourceId.ToString())
@@ -419,7 +419,7 @@ namespace DuplicateDetection.Plugins.Helpers
             try
             {
                 // A merge with a great deal to move records its list as several rows
-                // rather than one (#340).
+                // rather than one.
                 List<MergeLog> parts = Log.Units == 0 ? new List<MergeLog>() : Log.Split(UnitsPerDetailRow);
 
                 for (int i = 0; i < parts.Count; i++)
@@ -490,7 +490,7 @@ namespace DuplicateDetection.Plugins.Helpers
 
         // ---- Resuming --------------------------------------------------------
 
-        // The columns a resumed merge reads from its summary record (#254).
+        // The columns a resumed merge reads from its summary record.
         public static readonly string[] RestColumns = new[]
         {
             "cow_name", "cow_table", "cow_targetid", "cow_sourceid", "cow_status",
@@ -499,7 +499,7 @@ namespace DuplicateDetection.Plugins.Helpers
         };
 
         // Looks up the last sequence and carries on from there, so a list saved for a
-        // new chunk stays in the same order (#340, #341).
+        // new chunk stays in the same order.
         public static MergeHistoryRecorder Resume(IOrganizationService system, OptionalLogger logger, Entity header)
         {
             // An id that does not parse is left as Guid.Empty.
@@ -535,8 +535,8 @@ namespace DuplicateDetection.Plugins.Helpers
 
         // The rest of a resumed merge. The headline moves on whether or not this sweep
         // had anything to move — what says the remainder shrank is what stops a
-        // permanent failure looping (#321), and a record whose sweep moved nothing but
-        // which named a remainder to retry has to stop too (#335).
+        // permanent failure looping, and a record whose sweep moved nothing but
+        // which named a remainder to retry has to stop too.
         public void FinishRest(Entity header)
         {
             // Runs before the update below, so a list that could not be saved sets notUndoable in
@@ -559,14 +559,14 @@ namespace DuplicateDetection.Plugins.Helpers
             if (notUndoable != null)
             {
                 // Only a history still marked undoable is changed, so an earlier
-                // reason is not overwritten (#341).
+                // reason is not overwritten.
                 if (header.GetAttributeValue<bool?>("cow_undoable") == true)
                 {
                     update["cow_undoable"] = false;
                     update["cow_notundoablereason"] = Truncate(notUndoable, 1000);
                 }
             }
-            update["cow_undolog"] = null; // an older record kept its moves here (#164, #254)
+            update["cow_undolog"] = null; // an older record kept its moves here
             // Unlike Finish and Fail, a failed update here is not caught. It reaches the caller.
             system.Update(update);
         }
@@ -580,7 +580,7 @@ namespace DuplicateDetection.Plugins.Helpers
                 return;
             }
 
-            // The list has to be saved before the record is marked failed (#315): a
+            // The list has to be saved before the record is marked failed: a
             // failed record is never resumed, so anything that fails after this point
             // would strand a merge whose list was never written.
             WriteDetails();

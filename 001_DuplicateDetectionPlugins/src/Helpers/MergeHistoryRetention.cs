@@ -6,7 +6,7 @@ using Microsoft.Crm.Sdk.Messages;
 
 namespace DuplicateDetection.Plugins.Helpers
 {
-    // How long merge histories are kept (#280), which is the LGPD point: names, emails
+    // How long merge histories are kept, which is the LGPD point: names, emails
     // and telephone numbers that were there only to say what a record was.
     //
     // The bulk service runs one delete at a time and there is one slot, so this is a
@@ -19,8 +19,8 @@ namespace DuplicateDetection.Plugins.Helpers
     // job. Zero days means keep forever — the job is taken down.
     public static class MergeHistoryRetention
     {
-        // The job's name is how it is told apart (#306). Any other job with this
-        // prefix is a leftover, and is kept from deleting (#333).
+        // The job's name is how it is told apart. Any other job with this
+        // prefix is a leftover, and is kept from deleting.
         public const string JobPrefix = "DQA: merge history older than ";
 
         // asyncoperation.operationtype, the bulk delete operation.
@@ -73,7 +73,7 @@ namespace DuplicateDetection.Plugins.Helpers
         // Brings the job to match the setting, and keeps exactly one of it. Any job
         // with the retention prefix that is not yet completed and not the wanted one
         // is cancelled: doubling up on deletes killed the Dataverse background
-        // infrastructure in production (#90, #305).
+        // infrastructure in production.
         public static string Ensure(IOrganizationService system, int days)
         {
             QueryExpression query = new QueryExpression("asyncoperation")
@@ -126,7 +126,7 @@ namespace DuplicateDetection.Plugins.Helpers
             }
 
             // A merge record's authoritative clock is Dataverse's createdon, which it
-            // sets itself and a divergent plugin cannot change (#280).
+            // sets itself and a divergent plugin cannot change.
             var queryHistory = new QueryExpression(MergeHistoryRecorder.Table) { ColumnSet = new ColumnSet(false) };
             queryHistory.Criteria.AddCondition("createdon", ConditionOperator.OlderThanXDays, days);
 

@@ -5,7 +5,7 @@ namespace DuplicateDetection.Plugins.Helpers
 {
     // What one undo returns, read by the Approvals view. The member names are
     // serialised as given, so the strings that already shipped still read
-    // correctly (#358).
+    // correctly.
     [DataContract]
     public class MergeUndoResult
     {
@@ -16,7 +16,7 @@ namespace DuplicateDetection.Plugins.Helpers
         [DataMember(Name = "outcome")]
         public string Outcome { get; set; }
 
-        [DataMember(Name = "name")] // nullable (#255)
+        [DataMember(Name = "name")] // nullable
         public string Name { get; set; }
 
         [DataMember(Name = "message")]
@@ -40,7 +40,7 @@ namespace DuplicateDetection.Plugins.Helpers
         [DataMember(Name = "linksLeft")]
         public int LinksLeft { get; set; }
 
-        // The record's own state (#364).
+        // The record's own state.
         [DataMember(Name = "stateLeft", EmitDefaultValue = false)]
         public bool StateLeft { get; set; }
 
@@ -53,9 +53,9 @@ namespace DuplicateDetection.Plugins.Helpers
         public List<string> Notes { get; set; } = new List<string>();
     }
 
-    // A point inside the move list an undo stopped at (#340, #352). token identifies
+    // A point inside the move list an undo stopped at. token identifies
     // the merge that stopped it, so a progress that outlived its merge is dismissed
-    // rather than honoured (#253).
+    // rather than honoured.
     [DataContract]
     public class MergeUndoProgress
     {
@@ -64,7 +64,7 @@ namespace DuplicateDetection.Plugins.Helpers
         [DataMember(Name = "id")]
         public string HistoryId { get; set; }
 
-        // token: the merge this progress belongs to (#253).
+        // token: the merge this progress belongs to.
         [DataMember(Name = "token")]
         public string Token { get; set; }
 
@@ -77,7 +77,7 @@ namespace DuplicateDetection.Plugins.Helpers
         [DataMember(Name = "offset")]
         public int Offset { get; set; }
 
-        // And the result that stopped it (#364).
+        // And the result that stopped it.
         [DataMember(Name = "result")]
         public MergeUndoResult Result { get; set; }
     }

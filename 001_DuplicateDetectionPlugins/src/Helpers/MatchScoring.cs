@@ -205,7 +205,7 @@ namespace DuplicateDetection.Plugins.Helpers
 
                 case (int)WordComparisonMethod.FirstWord:
                 case (int)WordComparisonMethod.LastWord:
-                    // Weight grows with how many letters may differ, up to the review bar.
+                    // Weight grows with how many leading or trailing characters must match, up to the review bar.
                     return field.TextComparisonN > 0
                         ? System.Math.Min(DefaultReviewBar, 8 + 4 * field.TextComparisonN)
                         : Min;

@@ -170,9 +170,9 @@ namespace DuplicateDetection.BackgroundProcessor.Operations
             var setStateReq = new SetStateRequest
             {
                 EntityMoniker = new EntityReference(cow_backgroundoperation.EntityLogicalName, BackgroundOperationId),
-                State = new OptionSetValue(1),
+                State = new OptionSetValue((int)cow_backgroundoperationState.Inactive),
                 Status =
-                    new OptionSetValue(hasError ? 181470000 : 2)
+                    new OptionSetValue(hasError ? (int)cow_backgroundoperation_statuscode.Error : (int)cow_backgroundoperation_statuscode.SucceededSuccessfullyCompleted)
             };
             new RetryExecutor(LogManager.GetCurrentClassLogger()).Execute(() => OrgService.Execute(setStateReq));
         }

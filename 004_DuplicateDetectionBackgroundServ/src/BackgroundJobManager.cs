@@ -283,7 +283,7 @@ namespace DuplicateDetection.BackgroundService
 				query.Criteria.AddCondition("statuscode", ConditionOperator.Equal, (int)cow_backgroundoperation_statuscode.InProgress);
 				query.Criteria.AddCondition("cow_type", ConditionOperator.NotNull);
 				// 180 minutes is the three hours, compared in UTC.
-				query.Criteria.AddCondition("modifiedon", ConditionOperator.LessThan, now.AddMinutes(-180));
+				query.Criteria.AddCondition("modifiedon", ConditionOperator.LessThan, now.AddMinutes(-JobQueue.AbandonedAfterMinutes));
 				abandoned = orgService.RetrieveMultiple(query);
 			}
 			catch (Exception ex)
@@ -294,10 +294,10 @@ namespace DuplicateDetection.BackgroundService
 
 			foreach (var job in abandoned.Entities)
 			{
-				var stopped = job.GetAttributeValue<DateTime?>("modifiedon");
-				var minutes = stopped.HasValue
-					? (int)(now - stopped.Value.ToUniversalTime()).TotalMinutes
-					: 180;
+				var lastModified = job.GetAttributeValue<DateTime?>("modifiedon");
+				var minutes = lastModified.HasValue
+					? (int)(now - lastModified.Value.ToUniversalTime()).TotalMinutes
+					: JobQueue.AbandonedAfterMinutes;
 				logger.Warn($"Background operation {job.Id} has been Running with no activity for {minutes} minutes and no saved state here; marking it failed.");
 				try
 				{
@@ -382,8 +382,8 @@ namespace DuplicateDetection.BackgroundService
 			if (job.GetAttributeValue<OptionSetValue>("statecode")?.Value == (int)cow_backgroundoperationState.Inactive)
 			{
 				logger.Info($"Background operation {baseOperation.BackgroundOperationId} ended while the service was stopped; its saved state was removed.");
-				var stopped = job.GetAttributeValue<OptionSetValue>("statuscode")?.Value == (int)cow_backgroundoperation_statuscode.Error;
-				JobTargetProgress.Release(orgService, job, stopped, stopped ? "The job ended with an error - see Jobs." : "Cancelled before it finished.");
+				var endedWithError = job.GetAttributeValue<OptionSetValue>("statuscode")?.Value == (int)cow_backgroundoperation_statuscode.Error;
+				JobTargetProgress.Release(orgService, job, endedWithError, endedWithError ? "The job ended with an error - see Jobs." : "Cancelled before it finished.");
 				savedStateHandler.ClearSavedState();
 				return;
 			}
@@ -780,7 +780,6 @@ namespace DuplicateDetection.BackgroundService
 			}
 
 			// The match key holds everything the job needs.
-			cow_PhoneticMatchField key = matchKey;
 			Func<string, CannotStartException> incomplete = column =>
 				new CannotStartException($"its match key's settings are incomplete (no {column}). Open the match key and save it again.");
 			return new FillPhoneticFieldInitialize
@@ -793,16 +792,16 @@ namespace DuplicateDetection.BackgroundService
 				Args = new FillPhoneticFieldInitialize.ArgsContainer
 				{
 					PhoneticMatchFieldId = backgroundOperation.cow_DDPhoneticMatchId.Id,
-					Entity = key.cow_EntitySchemaName ?? throw incomplete("table"),
-					Field = key.cow_FieldSchemaName ?? throw incomplete("column"),
-					PhoneticField = key.cow_PhoneticFieldSchemaName ?? throw incomplete("key column"),
-					AlternateField = key.cow_AlternateFieldSchemaName,
-					IdField = key.cow_PrimaryIdAttribute ?? throw incomplete("primary id column"),
-					MetaphoneLanguage = (key.cow_Language ?? throw incomplete("language")).Value,
-					KeyType = key.cow_KeyType ?? 0,
-					Region = key.cow_KeyRegion,
-					Options = key.cow_KeyOptions,
-					RefillAll = key.cow_RefillAll ?? false
+					Entity = matchKey.cow_EntitySchemaName ?? throw incomplete("table"),
+					Field = matchKey.cow_FieldSchemaName ?? throw incomplete("column"),
+					PhoneticField = matchKey.cow_PhoneticFieldSchemaName ?? throw incomplete("key column"),
+					AlternateField = matchKey.cow_AlternateFieldSchemaName,
+					IdField = matchKey.cow_PrimaryIdAttribute ?? throw incomplete("primary id column"),
+					MetaphoneLanguage = (matchKey.cow_Language ?? throw incomplete("language")).Value,
+					KeyType = matchKey.cow_KeyType ?? 0,
+					Region = matchKey.cow_KeyRegion,
+					Options = matchKey.cow_KeyOptions,
+					RefillAll = matchKey.cow_RefillAll ?? false
 				}
 			};
 		}

@@ -73,7 +73,7 @@ namespace DuplicateDetection.Dataverse
 				if (target.Id == Guid.Empty) target.Id = target.GetAttributeValue<Guid?>(primaryId) ?? Guid.NewGuid();
 				target[primaryId] = target.Id;
 			}
-			var copy = (OrganizationRequest)ToFake(r);
+			var copy = ToFake(r);
 			copy["Target"] = WithDefaults(target, true);
 			return fake.Execute(copy);
 		}

@@ -407,7 +407,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.BulkDetection
                 }
 
                 // An empty or unparsable guid at index 3 counts as no result row.
-                if (parts.Length >= 4 && Guid.TryParse(parts[3], out var ruleId) && ruleId != Guid.Empty)
+                if (parts.Length >= 4 && Guid.TryParse(parts[3], out var resultId) && resultId != Guid.Empty)
                 {
                     tally.ResultRows++;
                 }
@@ -460,13 +460,13 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.BulkDetection
         protected override void BeforeProcessing()
         {
             // First record of this step (1-based).
-            int pausedAt = Args.ProcessedRecords + 1;
+            int startingAt = Args.ProcessedRecords + 1;
 
             // Last record of this step, clamped to the total.
             int endingAt = Math.Min(Args.ProcessedRecords + ThisStepSize(), Args.TotalRecords);
 
             AddLogAndsWorkingOn(
-                $"Processing records {pausedAt}-{endingAt}/{Args.TotalRecords}...",
+                $"Processing records {startingAt}-{endingAt}/{Args.TotalRecords}...",
                 "Processing records");
         }
 

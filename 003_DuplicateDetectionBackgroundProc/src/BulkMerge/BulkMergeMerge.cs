@@ -365,7 +365,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.BulkMerge
                     {
                         // Each worker gets its own clone, and it is disposed in finally even when
                         // the bucket fails.
-                        worker = (Microsoft.Xrm.Tooling.Connector.CrmServiceClient)master.Clone();
+                        worker = master.Clone();
                         if (worker == null || !worker.IsReady)
                             throw new InvalidOperationException("Failed to clone the Dataverse connection for parallel merge.");
 
@@ -530,17 +530,17 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.BulkMerge
             foreach (var entity in entities)
             {
                 // A row missing either id is skipped and adds nothing to any cluster's count.
-                if (!TryGetGuid(entity, "cow_id", out var columnRowId) ||
-                    !TryGetAliasedGuid(entity, "r.cow_id", out var resultRowId))
+                if (!TryGetGuid(entity, "cow_id", out var duplicateRecordId) ||
+                    !TryGetAliasedGuid(entity, "r.cow_id", out var resultRecordId))
                 {
                     continue;
                 }
 
                 // Roots can change after a later union, so the count stored under this root is
                 // regrouped by calling Find again when clusters are built.
-                Union(parent, columnRowId, resultRowId);
+                Union(parent, duplicateRecordId, resultRecordId);
 
-                Guid root = Find(parent, columnRowId);
+                Guid root = Find(parent, duplicateRecordId);
                 rowCounts.TryGetValue(root, out int c);
                 rowCounts[root] = c + 1;
             }

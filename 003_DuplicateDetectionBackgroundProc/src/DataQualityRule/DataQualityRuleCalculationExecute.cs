@@ -81,7 +81,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.DataQualityRule
                     // With Recalculate the cursor moves to this batch's last id, or stays at the
                     // previous one if the response carried none. Without Recalculate the next
                     // batch gets no cursor.
-                    var nextArgs = new DataQualityRuleCalculationExecute
+                    var nextStep = new DataQualityRuleCalculationExecute
                     {
                         Args = new DataQualityRuleCalculationExecute.ArgsContainer
                         {
@@ -93,7 +93,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.DataQualityRule
                         }
                     };
 
-                    this.Next = nextArgs.GetParameters(this);
+                    this.Next = nextStep.GetParameters(this);
                 }
                 else
                 {

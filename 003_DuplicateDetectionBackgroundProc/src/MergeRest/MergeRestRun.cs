@@ -45,7 +45,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.MergeRest
                 var started = DateTime.UtcNow;
                 // Each call gets at most Budget, two minutes, of work. The current user's service
                 // is used when present, otherwise the processor's own.
-                var finished = MergeRestJobDriver.RunBudget(
+                var runAgain = MergeRestJobDriver.RunBudget(
                     this.OrgServiceAsCurrentUser ?? this.OrgService,
                     this.OrgService,
                     null,
@@ -56,7 +56,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.MergeRest
 
                 // A false return from the driver ends this operation. A true return runs another
                 // pass, starting with the cancel check.
-                if (!finished) return;
+                if (!runAgain) return;
 
                 // Pause briefly when the driver returned instantly, so a short busy spell does not hot-loop the processor.
                 if (DateTime.UtcNow - started < TimeSpan.FromSeconds(2))

@@ -45,7 +45,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.MergeUndo
                 var started = DateTime.UtcNow;
                 // Each call is limited to Budget, two minutes. It runs as the current user when
                 // that service exists, otherwise as the processor.
-                var finished = MergeUndoJobDriver.RunBudget(
+                var runAgain = MergeUndoJobDriver.RunBudget(
                     this.OrgServiceAsCurrentUser ?? this.OrgService,
                     this.OrgService,
                     null,
@@ -55,7 +55,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.MergeUndo
 
                 // The driver returning false ends the operation; true loops back to the cancel
                 // check.
-                if (!finished) return;
+                if (!runAgain) return;
 
                 // Pause briefly when the driver returned instantly, so a short busy spell does not hot-loop the processor.
                 if (DateTime.UtcNow - started < TimeSpan.FromSeconds(2))

@@ -198,10 +198,10 @@ namespace DuplicateDetection.Data.Models.Configuration
 			&& !String.IsNullOrWhiteSpace(RuleResultField)
 			&& Enum.IsDefined(typeof(RuleTypes), RuleType)
 			&& (RuleTypeEnum == RuleTypes.REGEX && !String.IsNullOrWhiteSpace(Regex)
-				|| RuleTypeEnum == RuleTypes.MinLength && MinimumValue.HasValue && MinimumValue.Value >= (int)decimal.Zero
-				|| RuleTypeEnum == RuleTypes.LastModified && NotOlderThanXDays.HasValue && NotOlderThanXDays.Value >= (int)decimal.Zero
-				|| RuleTypeEnum == RuleTypes.NumberOfActivities && MinimumValue.HasValue && MinimumValue.Value >= (int)decimal.Zero
-				|| RuleTypeEnum == RuleTypes.LastActivity && NotOlderThanXDays.HasValue && NotOlderThanXDays.Value >= (int)decimal.Zero
+				|| RuleTypeEnum == RuleTypes.MinLength && MinimumValue.HasValue && MinimumValue.Value >= 0
+				|| RuleTypeEnum == RuleTypes.LastModified && NotOlderThanXDays.HasValue && NotOlderThanXDays.Value >= 0
+				|| RuleTypeEnum == RuleTypes.NumberOfActivities && MinimumValue.HasValue && MinimumValue.Value >= 0
+				|| RuleTypeEnum == RuleTypes.LastActivity && NotOlderThanXDays.HasValue && NotOlderThanXDays.Value >= 0
 				|| RuleTypeEnum == RuleTypes.Flow
 				|| RuleTypeEnum == RuleTypes.Required
 				|| RuleTypeEnum == RuleTypes.MustBeEmpty

@@ -101,10 +101,10 @@ namespace DuplicateDetection.BackgroundProcessor
                 var backgroundOp = stopped.OrgService.Retrieve(cow_backgroundoperation.EntityLogicalName, stopped.BackgroundOperationId,
                     new Microsoft.Xrm.Sdk.Query.ColumnSet("statuscode", "cow_type", "cow_ddphoneticmatchid", "cow_dataqualityruleid", "cow_parameters"));
 
-                var completed = backgroundOp.GetAttributeValue<Microsoft.Xrm.Sdk.OptionSetValue>("statuscode")?.Value == 181470000; // 181470000 = the operation ended with an error
+                var endedWithError = backgroundOp.GetAttributeValue<Microsoft.Xrm.Sdk.OptionSetValue>("statuscode")?.Value == (int)cow_backgroundoperation_statuscode.Error;
 
-                Plugins.JobTargetProgress.Release(stopped.OrgService, backgroundOp, completed,
-                    completed ? "The job ended with an error - see Jobs." : "Cancelled before it finished.");
+                Plugins.JobTargetProgress.Release(stopped.OrgService, backgroundOp, endedWithError,
+                    endedWithError ? "The job ended with an error - see Jobs." : "Cancelled before it finished.");
             }
             catch (Exception ex)
             {

@@ -62,14 +62,14 @@ namespace DuplicateDetection.Plugins
             // A missing type reads as 0 and, like any type not listed, needs no role.
             switch (job?.GetAttributeValue<OptionSetValue>("cow_type")?.Value ?? 0)
             {
-                case 181470001: // Merge duplicates
+                case BackgroundJobOperations.TypeBulkMerge: // Merge duplicates
                     DqaRoles.RequireAdminOrBulkOperator(system, userId, "Starting a bulk merge job");
                     RequireMayUseMergeJobId(system, userId, job.GetAttributeValue<string>("cow_parameters"));
                     break;
-                case 181470002:
+                case BackgroundJobOperations.TypeFillPhonetic:
                     DqaRoles.RequireAdminOrBulkOperator(system, userId, "Filling match keys");
                     break;
-                case 181470003:
+                case BackgroundJobOperations.TypeDqInitial:
                     var ruleRef = job.GetAttributeValue<EntityReference>("cow_dataqualityruleid");
                     // A job with no rule, or with a rule the user cannot edit, needs an
                     // administrator or bulk operator.
@@ -78,16 +78,16 @@ namespace DuplicateDetection.Plugins
                         DqaRoles.RequireAdminOrBulkOperator(system, userId, "Calculating a data quality rule you cannot edit");
                     }
                     break;
-                case 181470004:
+                case BackgroundJobOperations.TypeDqScoreRecalc:
                     DqaRoles.RequireAdminOrBulkOperator(system, userId, "Clearing and recalculating data quality scores");
                     break;
-                case 181470005:
+                case BackgroundJobOperations.TypeDqCalculation:
                     DqaRoles.RequireAdminOrBulkOperator(system, userId, "Recalculating data quality scores for a whole table");
                     break;
-                case 181470007: // Undo merges
+                case MergeUndoJobDriver.JobType: // Undo merges
                     DqaRoles.RequireAdmin(system, userId, "Undoing merges");
                     break;
-                case 181470008: // Move rest of merge
+                case MergeRestJobDriver.JobType: // Move rest of merge
                     DqaRoles.RequireAdminOrBulkOperator(system, userId, "Moving the rest of a merge");
                     break;
             }
@@ -146,7 +146,7 @@ namespace DuplicateDetection.Plugins
             }
 
             // The rerun check treats the named job as a bulk merge, whatever type is stored on it.
-            job["cow_type"] = new OptionSetValue(181470001);
+            job["cow_type"] = new OptionSetValue(BackgroundJobOperations.TypeBulkMerge);
             BackgroundJobOperations.EnsureMayRerun(job, system, userId);
         }
     }

@@ -21,9 +21,9 @@ namespace DuplicateDetection.Plugins
         /// <summary>The data quality calculation job types.</summary>
         private static readonly int[] CalculationTypes =
         {
-            181470003,
-            181470004,
-            181470005
+            Operations.BackgroundJobOperations.TypeDqInitial,
+            Operations.BackgroundJobOperations.TypeDqScoreRecalc,
+            Operations.BackgroundJobOperations.TypeDqCalculation
         };
 
         /// <summary>Keep in step with cow_backgroundoperation_Type / BackgroundJobType: "Health snapshot".</summary>
@@ -51,7 +51,7 @@ namespace DuplicateDetection.Plugins
 
             // The start time is set only when none is recorded yet, so a repeated update with the
             // same status keeps the first time.
-            if (status == TypeBulkMerge && targetBackgroundOperation.cow_StartedOn == null)
+            if (status == JobQueue.StatusInProgress && targetBackgroundOperation.cow_StartedOn == null)
             {
                 update.cow_StartedOn = now;
             }
@@ -69,12 +69,12 @@ namespace DuplicateDetection.Plugins
             }
 
             // Cancelled (181470002) or failed (181470000): release the job's progress rows.
-            if (status == 181470002 ||
-                status == 181470000)
+            if (status == Operations.BackgroundJobOperations.StatusCanceled ||
+                status == Operations.BackgroundJobOperations.StatusError)
             {
                 // Only a failed job marks its progress rows abandoned; a cancelled one releases
                 // them with its own message.
-                var abandoned = status == 181470000;
+                var abandoned = status == Operations.BackgroundJobOperations.StatusError;
                 JobTargetProgress.Release(orgService, targetBackgroundOperation, abandoned,
                     abandoned ? "The job ended with an error - see Jobs." : "Cancelled before it finished.", now);
             }
@@ -102,9 +102,9 @@ namespace DuplicateDetection.Plugins
         /// <summary>Completed (2), failed (181470000) and cancelled (181470002) jobs are finished.</summary>
         private static bool IsFinished(int status)
         {
-            return status == 2 ||
-                status == 181470000 ||
-                status == 181470002;
+            return status == Operations.BackgroundJobOperations.StatusDone ||
+                status == Operations.BackgroundJobOperations.StatusError ||
+                status == Operations.BackgroundJobOperations.StatusCanceled;
         }
 
         /// <summary>Completed and failed jobs go on to their next occurrence; a cancelled one only
@@ -113,9 +113,9 @@ namespace DuplicateDetection.Plugins
         {
             var status = op.statuscode?.Value ?? 0;
 
-            return status == 2 ||
-                status == 181470000 ||
-                (status == 181470002 && op.cow_StartedOn.HasValue);
+            return status == Operations.BackgroundJobOperations.StatusDone ||
+                status == Operations.BackgroundJobOperations.StatusError ||
+                (status == Operations.BackgroundJobOperations.StatusCanceled && op.cow_StartedOn.HasValue);
         }
 
         /// <summary>Queues a health snapshot when a data calculation finishes. A failure here is swallowed:
@@ -170,7 +170,7 @@ namespace DuplicateDetection.Plugins
                 Conditions = {
                     new ConditionExpression("statuscode", ConditionOperator.Equal,
                         JobQueue.StatusScheduled),
-                    new ConditionExpression("statuscode", ConditionOperator.Equal, TypeBulkMerge)
+                    new ConditionExpression("statuscode", ConditionOperator.Equal, JobQueue.StatusInProgress)
                 }
             });
 
@@ -226,7 +226,7 @@ namespace DuplicateDetection.Plugins
                 return false;
             }
 
-            return targetBackgroundOperation.statuscode.Value == 2;
+            return targetBackgroundOperation.statuscode.Value == Operations.BackgroundJobOperations.StatusDone;
         }
 
         private void CreateRepetition(cow_backgroundoperation previous, IOrganizationService orgService, DateTime now)
@@ -239,13 +239,13 @@ namespace DuplicateDetection.Plugins
             }
 
             // Keep in step with BackgroundJobType: "Undo merges".
-            if (previous.cow_Type != null && previous.cow_Type.Value == 181470007)
+            if (previous.cow_Type != null && previous.cow_Type.Value == Operations.MergeUndoJobDriver.JobType)
             {
                 return;
             }
 
             // "Move rest of merge".
-            if (previous.cow_Type != null && previous.cow_Type.Value == 181470008)
+            if (previous.cow_Type != null && previous.cow_Type.Value == Operations.MergeRestJobDriver.JobType)
             {
                 return;
             }
@@ -348,7 +348,7 @@ namespace DuplicateDetection.Plugins
             {
                 // Both the base name and the repetition name are searched, so the first run of a
                 // series counts as an earlier occurrence of its repetitions.
-                var rulesName = repetitionName.EndsWith(" (Repetition)")
+                var baseName = repetitionName.EndsWith(" (Repetition)")
                     ? repetitionName.Substring(0, repetitionName.Length - " (Repetition)".Length)
                     : repetitionName;
                 var query = new QueryExpression("cow_backgroundoperation")
@@ -358,7 +358,7 @@ namespace DuplicateDetection.Plugins
                     ColumnSet = new ColumnSet("cow_scheduledon")
                 };
 
-                query.Criteria.AddCondition("cow_name", ConditionOperator.In, rulesName, repetitionName);
+                query.Criteria.AddCondition("cow_name", ConditionOperator.In, baseName, repetitionName);
                 query.Criteria.AddCondition("cow_type", ConditionOperator.Equal, previous.cow_Type?.Value ?? 0);
                 query.Criteria.AddCondition("cow_repeated", ConditionOperator.Equal, true);
                 // The job itself is excluded, and only rows scheduled strictly before the anchor

@@ -31,11 +31,11 @@ namespace DuplicateDetection.Plugins
 
                 // On update the pre-image supplies the earlier values. On create the target fills
                 // both roles.
-                var rulesToCheck = IsUpdate(pluginContext)
+                var preImage = IsUpdate(pluginContext)
                     ? pluginContext.ExecutionContext.PreEntityImages["PreImage"]
                     : target;
 
-                ProcessRules(pluginContext, rules, target, rulesToCheck, pluginContext.ExecutionContext.InitiatingUserId);
+                ProcessRules(pluginContext, rules, target, preImage, pluginContext.ExecutionContext.InitiatingUserId);
             }
             catch (InvalidPluginExecutionException)
             {
@@ -91,7 +91,7 @@ namespace DuplicateDetection.Plugins
             // Get fields required from Pre and from target
             foreach (var rule in rules)
             {
-                var doValidationEval = TrueValue(
+                var resultAfterSave = TrueValue(
                     preImage.GetAttributeValue<OptionSetValue>(rule.RuleResultField),
                     target.GetAttributeValue<OptionSetValue>(rule.RuleResultField),
                     target,
@@ -99,8 +99,8 @@ namespace DuplicateDetection.Plugins
                     ) as OptionSetValue;
 
                 // A null result, or any value other than Exception, lets the save through.
-                if (doValidationEval != null
-                    && doValidationEval.Value == (int)cow_dataqualityruleresult.Failed
+                if (resultAfterSave != null
+                    && resultAfterSave.Value == (int)cow_dataqualityruleresult.Failed
                     && !IsIgnoreUser(rule, initiatingUserId))
                 {
                     failingRules.Add(rule);

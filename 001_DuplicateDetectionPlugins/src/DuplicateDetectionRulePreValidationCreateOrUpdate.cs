@@ -68,8 +68,8 @@ namespace DuplicateDetection.Plugins
 
             // Either column name counts as existing tracking, so neither one is added on top of
             // the other.
-            if (ColumnProbe.Exists(orgServiceAsSystem, table, "dd_mergedwithid") ||
-                ColumnProbe.Exists(orgServiceAsSystem, table, "dd_mergedwith"))
+            if (ColumnProbe.Exists(orgServiceAsSystem, table, MergeTracking.LookupColumn) ||
+                ColumnProbe.Exists(orgServiceAsSystem, table, MergeTracking.LegacyColumn))
             {
                 return;
             }

@@ -139,7 +139,7 @@ namespace DuplicateDetection.Plugins
             var live = new FilterExpression(LogicalOperator.Or);
             // A job is open when its statuscode equals 181470001 or JobQueue.DueNow matches it at
             // utcNow.
-            live.AddCondition("statuscode", ConditionOperator.Equal, Running);
+            live.AddCondition("statuscode", ConditionOperator.Equal, JobQueue.StatusInProgress);
             live.AddFilter(JobQueue.DueNow(utcNow));
             query.Criteria.AddFilter(live);
             if (jobColumn != null) query.Criteria.AddCondition(jobColumn, ConditionOperator.Equal, targetId);

@@ -211,8 +211,8 @@ namespace DuplicateDetection.Plugins
             {
                 case "cancel" when entityName == "cow_backgroundoperation":
                     Require(roles, CreateRole);
-                    entity["statecode"] = new OptionSetValue(1);
-                    entity["statuscode"] = new OptionSetValue(181470002);
+                    entity["statecode"] = new OptionSetValue(JobQueue.StateInactive);
+                    entity["statuscode"] = new OptionSetValue(Operations.BackgroundJobOperations.StatusCanceled);
                     break;
 
                 case "activate" when entityName == "cow_duplicatedetectionrule":
@@ -235,7 +235,7 @@ namespace DuplicateDetection.Plugins
                 // the bulk update status returns to waiting so the background service picks the rule up again
                 case "dq_waiting" when entityName == "cow_dataqualityrule":
                     Require(roles, CreateRole);
-                    entity["cow_bulkupdatestatus"] = new OptionSetValue(181470004); // waiting for the background service
+                    entity["cow_bulkupdatestatus"] = new OptionSetValue(JobTargetProgress.Queued); // waiting for the background service
                     entity["cow_bulkupdateprogress"] = "Waiting for the background service to pick up the job";
                     break;
 

@@ -67,7 +67,7 @@ namespace DuplicateDetection.Plugins.DataQualityRule
 
             // The registration is re-baked only when an existing configuration is updated, never
             // on create.
-            var config = target.LogicalName == "cow_dataqualityscoreconfig" &&
+            var rebakeRegistration = target.LogicalName == "cow_dataqualityscoreconfig" &&
                          string.Equals(pluginContext.ExecutionContext.MessageName, "Update", StringComparison.OrdinalIgnoreCase);
 
             // The job is queued only when automation is on and no recent calculation job is open
@@ -89,7 +89,7 @@ namespace DuplicateDetection.Plugins.DataQualityRule
 
             // Re-baking runs after the job queue, and a failure must not disturb the save being
             // processed.
-            if (config)
+            if (rebakeRegistration)
             {
                 try { new DataQualityRulePluginRegistrationUpdater(system).UpdateRegistration(); }
                 catch (Exception exc) { pluginContext.TracingService?.Trace($"Registration re-bake skipped: {exc.Message}"); }
@@ -131,8 +131,8 @@ namespace DuplicateDetection.Plugins.DataQualityRule
             query.Criteria.AddCondition("createdon", ConditionOperator.GreaterThan, DateTime.UtcNow.AddHours(-24));
             var statuses = new FilterExpression(LogicalOperator.Or);
             // A job with either of these two status codes counts as still in flight.
-            statuses.AddCondition("statuscode", ConditionOperator.Equal, 1);
-            statuses.AddCondition("statuscode", ConditionOperator.Equal, 181470001);
+            statuses.AddCondition("statuscode", ConditionOperator.Equal, JobQueue.StatusScheduled);
+            statuses.AddCondition("statuscode", ConditionOperator.Equal, JobQueue.StatusInProgress);
             query.Criteria.AddFilter(statuses);
             return orgService.RetrieveMultiple(query).Entities.Count > 0;
         }

@@ -19,8 +19,7 @@ namespace DuplicateDetection.Plugins.Helpers
     {
         public static DataQualityRuleConfig[] Deserialize(string json)
         {
-            var configs = JsonConvert.DeserializeObject<DataQualityRuleConfig[]>(json);
-            return configs;
+            return JsonConvert.DeserializeObject<DataQualityRuleConfig[]>(json);
         }
 
         public static string GetSerialized(IOrganizationService orgService)
@@ -93,9 +92,9 @@ namespace DuplicateDetection.Plugins.Helpers
                         Regex = r.cow_Regex,
                         Severity = r.cow_Severity.Value,
                         BlockOnError = r.cow_BlockOnError != null ? (int?)r.cow_BlockOnError.Value : null,
-                        ActivityTypeSchemaName = (r.cow_RuleType.Value == 181470003 || r.cow_RuleType.Value == 181470004) ? r.cow_ActivityTypeSchemaName : null,
-                        ActivityDirection = r.cow_ActivityDirection != null && ((r.cow_RuleType.Value == 181470003 || r.cow_RuleType.Value == 181470004) && (r.cow_ActivityTypeSchemaName == "phonecall" || r.cow_ActivityTypeSchemaName == "email")) ? (int?)r.cow_ActivityDirection.Value : null,
-                        ActivityState = ((r.cow_RuleType.Value == 181470003 || r.cow_RuleType.Value == 181470004) && r.cow_ActivityState != null) ? (int?)r.cow_ActivityState.Value : null,
+                        ActivityTypeSchemaName = (r.cow_RuleType.Value == (int)DataQualityRuleConfig.RuleTypes.NumberOfActivities || r.cow_RuleType.Value == (int)DataQualityRuleConfig.RuleTypes.LastActivity) ? r.cow_ActivityTypeSchemaName : null,
+                        ActivityDirection = r.cow_ActivityDirection != null && ((r.cow_RuleType.Value == (int)DataQualityRuleConfig.RuleTypes.NumberOfActivities || r.cow_RuleType.Value == (int)DataQualityRuleConfig.RuleTypes.LastActivity) && (r.cow_ActivityTypeSchemaName == "phonecall" || r.cow_ActivityTypeSchemaName == "email")) ? (int?)r.cow_ActivityDirection.Value : null,
+                        ActivityState = ((r.cow_RuleType.Value == (int)DataQualityRuleConfig.RuleTypes.NumberOfActivities || r.cow_RuleType.Value == (int)DataQualityRuleConfig.RuleTypes.LastActivity) && r.cow_ActivityState != null) ? (int?)r.cow_ActivityState.Value : null,
                         OnlyForBusinessUnitId = r.cow_OnlyForBusinessUnitId != null ? (Guid?)r.cow_OnlyForBusinessUnitId.Id : null,
                         OnlyForTeamId = r.cow_OnlyForTeamId != null ? (Guid?)r.cow_OnlyForTeamId.Id : null,
                         HasOnlyForFieldFilter = r.cow_OnlyForFieldSchemaName != null && r.cow_OnlyForFieldRule != null,

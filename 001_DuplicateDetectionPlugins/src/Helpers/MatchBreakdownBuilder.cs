@@ -44,7 +44,7 @@ namespace DuplicateDetection.Plugins.Helpers
                     Name = f.TargetField,
                     Comparison = describeComparison != null ? describeComparison(f) : null,
                     Points = MatchScoring.EffectiveWeight(f, validatedFields),
-                    KeyType = f.IsGeneratedKey ? (f.GeneratedKeyType > 0 ? f.GeneratedKeyType : 181470000) : 0,
+                    KeyType = f.IsGeneratedKey ? (f.GeneratedKeyType > 0 ? f.GeneratedKeyType : MatchKeys.MatchKeyEncoder.Phonetic) : 0,
                     Source = f.IsGeneratedKey ? f.GeneratedKeySource : null
                 }).ToArray();
             }

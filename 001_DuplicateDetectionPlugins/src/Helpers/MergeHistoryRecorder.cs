@@ -151,7 +151,7 @@ namespace DuplicateDetection.Plugins.Helpers
             // Case is ignored, and anything other than "summary" or "off" counts as full,
             // including a missing or misspelt setting. For example, "Summary" gives "summary" and
             // "none" gives "full".
-            string value = (DqaSettings.Get(system, "merge.history", LevelFull) ?? LevelFull).ToLowerInvariant();
+            string value = (DqaSettings.Get(system, DqaSettings.MergeHistory, LevelFull) ?? LevelFull).ToLowerInvariant();
             return value == LevelSummary || value == LevelOff ? value : LevelFull;
         }
 
@@ -169,7 +169,7 @@ namespace DuplicateDetection.Plugins.Helpers
             }
 
             var recorder = new MergeHistoryRecorder(
-                system, logger, DqaSettings.GetBool(system, "merge.history.strict", true), level == LevelFull)
+                system, logger, DqaSettings.GetBool(system, DqaSettings.MergeHistoryStrict, true), level == LevelFull)
             {
                 EntityName = entityName,
                 TargetId = targetId,
@@ -304,17 +304,17 @@ namespace DuplicateDetection.Plugins.Helpers
                     continue;
                 }
 
-                string before2 = MergeValueCodec.Encode(oldValue);
-                string after = MergeValueCodec.Encode(field.Value);
+                string encodedBefore = MergeValueCodec.Encode(oldValue);
+                string encodedAfter = MergeValueCodec.Encode(field.Value);
 
                 // An unchanged value is not a change, and recording it would mean
                 // "undo" overwriting something that nothing else touched.
-                if (before2 == after)
+                if (encodedBefore == encodedAfter)
                 {
                     continue;
                 }
 
-                FieldChanges.Add(new FieldChange { Attribute = field.Key, Before = before2, After = after });
+                FieldChanges.Add(new FieldChange { Attribute = field.Key, Before = encodedBefore, After = encodedAfter });
             }
         }
 

@@ -62,7 +62,7 @@ namespace DuplicateDetection.Plugins.Helpers
 
             try
             {
-                Ensure(system, DqaSettings.GetInt(system, "merge.history.retentiondays", DefaultDays));
+                Ensure(system, DqaSettings.GetInt(system, DqaSettings.MergeHistoryRetentionDays, DefaultDays));
             }
             catch (Exception exc)
             {

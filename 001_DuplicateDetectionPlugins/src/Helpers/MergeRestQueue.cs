@@ -59,7 +59,7 @@ namespace DuplicateDetection.Plugins.Helpers
                     ["cow_name"] =
                         Truncate($"Move the rest of {historyName ?? historyId.ToString()}", 100),
                     ["cow_type"] =
-                        new OptionSetValue(181470008),
+                        new OptionSetValue(MergeRestJobDriver.JobType),
                     ["cow_parameters"] =
                         JsonConvert.SerializeObject(
                             new MergeRestJobDriver.Request { HistoryId = historyId }),

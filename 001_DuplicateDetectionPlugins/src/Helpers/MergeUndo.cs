@@ -108,15 +108,15 @@ namespace DuplicateDetection.Plugins.Helpers
             int status = header.GetAttributeValue<OptionSetValue>("cow_status")?.Value ?? 0;
             // 181470003 and 181470004 are the statuses WriteOutcome writes for an undo that
             // finished fully or partly.
-            if (status == 181470003 || status == 181470004) return "This merge has been undone already.";
+            if (status == MergeHistoryRecorder.StatusUndone || status == MergeHistoryRecorder.StatusPartlyUndone) return "This merge has been undone already.";
             // 181470005 is what a failed undo writes, so a failed undo can be tried again.
-            if (status != 181470001 && status != 181470005 && status != 181470002)
+            if (status != MergeHistoryRecorder.StatusMerged && status != MergeHistoryRecorder.StatusUndoFailed && status != MergeHistoryRecorder.StatusFailed)
                 return "Only a finished merge can be undone.";
 
             // A missing undoable flag counts as false.
             if (!header.GetAttributeValue<bool?>("cow_undoable").GetValueOrDefault())
                 return header.GetAttributeValue<string>("cow_notundoablereason")
-                    ?? (status == 181470002 ? "The merge failed, and what it changed was not recorded."
+                    ?? (status == MergeHistoryRecorder.StatusFailed ? "The merge failed, and what it changed was not recorded."
                                             : "What this merge changed was not recorded.");
 
             // A claim whose lease still holds: another undo is running.
@@ -156,9 +156,9 @@ namespace DuplicateDetection.Plugins.Helpers
             // The header's own row is also skipped in the loop below.
             query.Criteria.AddCondition("cow_mergehistoryid", ConditionOperator.NotEqual, header.Id);
             var status = new FilterExpression(LogicalOperator.Or);
-            status.AddCondition("cow_status", ConditionOperator.In, 181470001, 181470005);
+            status.AddCondition("cow_status", ConditionOperator.In, MergeHistoryRecorder.StatusMerged, MergeHistoryRecorder.StatusUndoFailed);
             var finished = status.AddFilter(LogicalOperator.And);
-            finished.AddCondition("cow_status", ConditionOperator.Equal, 181470002);
+            finished.AddCondition("cow_status", ConditionOperator.Equal, MergeHistoryRecorder.StatusFailed);
             finished.AddCondition("cow_undoable", ConditionOperator.Equal, true);
             query.Criteria.AddFilter(status);
             var records = new FilterExpression(LogicalOperator.Or);
@@ -209,11 +209,11 @@ namespace DuplicateDetection.Plugins.Helpers
             if (otherUndoesHeader && !otherHeadsOff && !sameKeep) return false;
             // The two merges share no record in these roles, so neither comes after the other.
             if (!otherHeadsOff && !otherUndoesHeader && !sameKeep) return false;
-            var undoneNow = (header.GetAttributeValue<OptionSetValue>("cow_status")?.Value ?? 0) == 181470002;
-            var undoneThen = (other.GetAttributeValue<OptionSetValue>("cow_status")?.Value ?? 0) == 181470002;
+            var headerFailed = (header.GetAttributeValue<OptionSetValue>("cow_status")?.Value ?? 0) == MergeHistoryRecorder.StatusFailed;
+            var otherFailed = (other.GetAttributeValue<OptionSetValue>("cow_status")?.Value ?? 0) == MergeHistoryRecorder.StatusFailed;
             // Neither rule applied, so they are ordered by status, and last by Guid order. This
             // makes the answer independent of the order the query returned the rows in.
-            if (undoneNow != undoneThen) return undoneNow;
+            if (headerFailed != otherFailed) return headerFailed;
             return other.Id.CompareTo(header.Id) > 0;
         }
 
@@ -403,14 +403,14 @@ namespace DuplicateDetection.Plugins.Helpers
             if (context != null && !flag)
                 context.SharedVariables.Add("DD_Merging", "true");
 
-            Guid mergedMerge = Guid.Empty, keptMerge = Guid.Empty;
+            Guid keptMarker = Guid.Empty, mergedMarker = Guid.Empty;
             try
             {
                 // Both records are created before any step, and the finally block deletes them on
                 // every path, including pause and failure.
-                mergedMerge = CommonMergeLogic.CreateMergeRecord(system,
+                keptMarker = CommonMergeLogic.CreateMergeRecord(system,
                     new EntityReference(table, targetId));
-                keptMerge = CommonMergeLogic.CreateMergeRecord(system,
+                mergedMarker = CommonMergeLogic.CreateMergeRecord(system,
                     new EntityReference(table, sourceId));
 
                 if (!Run(header, table, sourceId, targetId, progress, result))
@@ -428,8 +428,8 @@ namespace DuplicateDetection.Plugins.Helpers
             }
             finally
             {
-                CommonMergeLogic.DeleteMergeRecordById(system, mergedMerge);
-                CommonMergeLogic.DeleteMergeRecordById(system, keptMerge);
+                CommonMergeLogic.DeleteMergeRecordById(system, keptMarker);
+                CommonMergeLogic.DeleteMergeRecordById(system, mergedMarker);
             }
 
             // Anything left unmoved, or a state left unrestored, makes the outcome partly rather
@@ -438,7 +438,7 @@ namespace DuplicateDetection.Plugins.Helpers
                 ? "partly" : "undone";
             result.Progress = null;
             // The report replaces the undo log, and with it the claim line.
-            WriteOutcome(header, result.Outcome == "partly" ? 181470004 : 181470003, Report(result));
+            WriteOutcome(header, result.Outcome == "partly" ? MergeHistoryRecorder.StatusPartlyUndone : MergeHistoryRecorder.StatusUndone, Report(result));
             return result;
         }
 
@@ -1016,7 +1016,7 @@ namespace DuplicateDetection.Plugins.Helpers
             result.Message = message;
             result.Progress = null;
             // 181470005 is accepted by Refusal, so the undo can be asked for again.
-            WriteOutcome(header, 181470005, "Undo failed: " + message);
+            WriteOutcome(header, MergeHistoryRecorder.StatusUndoFailed, "Undo failed: " + message);
             return result;
         }
 
@@ -1045,7 +1045,7 @@ namespace DuplicateDetection.Plugins.Helpers
             result.Message = message;
             result.Progress = null;
             // The report replaces the undo log, so the claim is dropped.
-            WriteOutcome(header, 181470005, "Undo failed: " + message + "\n" + Report(result));
+            WriteOutcome(header, MergeHistoryRecorder.StatusUndoFailed, "Undo failed: " + message + "\n" + Report(result));
             return result;
         }
 

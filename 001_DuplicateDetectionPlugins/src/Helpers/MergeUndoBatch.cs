@@ -262,7 +262,7 @@ namespace DuplicateDetection.Plugins.Helpers
         {
             // Only these status values with cow_undoable true can be picked, for both Next and
             // CountRemaining.
-            criteria.AddCondition("cow_status", ConditionOperator.In, 181470001, 181470005, 181470002);
+            criteria.AddCondition("cow_status", ConditionOperator.In, MergeHistoryRecorder.StatusMerged, MergeHistoryRecorder.StatusUndoFailed, MergeHistoryRecorder.StatusFailed);
             criteria.AddCondition("cow_undoable", ConditionOperator.Equal, true);
 
             Guid id;

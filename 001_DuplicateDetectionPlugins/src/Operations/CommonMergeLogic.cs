@@ -24,7 +24,7 @@ namespace DuplicateDetection.Plugins.Operations
         private readonly MergeDataCache cache;
 
         // What this merge is being recorded as in the merge history.
-        public int HistoryFlow { get; set; } = 181470000;
+        public int HistoryFlow { get; set; } = MergeHistoryRecorder.FlowManual;
 
         // Whether this merge gets a merge history record at all.
         public bool KeepHistory { get; set; } = true;
@@ -585,13 +585,13 @@ namespace DuplicateDetection.Plugins.Operations
                     .Distinct()
                     .ToList();
 
-                HashSet<Guid> lostmembers = new HashSet<Guid>();
+                HashSet<Guid> listsOnTarget = new HashSet<Guid>();
                 // The kept record's lists are only read for a full history, where they tell
-                // whether the add was new. Otherwise lostmembers stays empty.
+                // whether the add was new. Otherwise listsOnTarget stays empty.
                 if (history != null && history.Full && listsOnSource.Count > 0)
                 {
                     IQueryable<ListMember> kept = dataContext.ListMemberSet.Where(lm => lm.EntityId.Id == targetId);
-                    lostmembers = new HashSet<Guid>(kept.Select(lm => new { lm.ListId }).ToList().Select(m => m.ListId.Id));
+                    listsOnTarget = new HashSet<Guid>(kept.Select(lm => new { lm.ListId }).ToList().Select(m => m.ListId.Id));
                 }
 
                 // A list that fails is skipped, not the rest of the merge.
@@ -636,7 +636,7 @@ namespace DuplicateDetection.Plugins.Operations
                         }
 
                         if (history != null && history.Full)
-                            history.Log.Lists.Add(new ListEntry { ListId = listId.ToString("N"), RemovedFromSource = removedFromSource, AddedToTarget = !lostmembers.Contains(listId) });
+                            history.Log.Lists.Add(new ListEntry { ListId = listId.ToString("N"), RemovedFromSource = removedFromSource, AddedToTarget = !listsOnTarget.Contains(listId) });
                     }
                     catch (Exception jex)
                     {
@@ -1451,7 +1451,7 @@ namespace DuplicateDetection.Plugins.Operations
                         cow_duplicatedetectionbulkduplicateId = id,
                         cow_Merged = !hadError,
                         cow_MergeFailed = hadError,
-                        cow_Status = !hadError ? new OptionSetValue(100000001) : new OptionSetValue(100000000)
+                        cow_Status = !hadError ? new OptionSetValue((int)cow_status.Inactive) : new OptionSetValue((int)cow_status.Active)
                     });
                 }
 
@@ -1473,7 +1473,7 @@ namespace DuplicateDetection.Plugins.Operations
                             cow_duplicatedetectionbulkresultId = id,
                             cow_Merged = !hadError,
                             cow_MergeFailed = hadError,
-                            cow_Status = !hadError ? new OptionSetValue(100000001) : new OptionSetValue(100000000)
+                            cow_Status = !hadError ? new OptionSetValue((int)cow_status.Inactive) : new OptionSetValue((int)cow_status.Active)
                         });
                     }
 
@@ -1529,7 +1529,7 @@ namespace DuplicateDetection.Plugins.Operations
         public void MarkRecordMergedInBulkOperation(Guid bulkOperationId, Guid mergedRecordId, bool hadError)
         {
             GuidStringifier recordIdGuid = new GuidStringifier(mergedRecordId);
-            object[] recordId = new object[] { recordIdGuid.Guid1, recordIdGuid.Guid2, recordIdGuid.Guid3, recordIdGuid.Guid4 };
+            object[] idForms = new object[] { recordIdGuid.Guid1, recordIdGuid.Guid2, recordIdGuid.Guid3, recordIdGuid.Guid4 };
 
             QueryExpression pointsAtRecord = new QueryExpression("cow_duplicatedetectionbulkduplicate")
             {
@@ -1537,7 +1537,7 @@ namespace DuplicateDetection.Plugins.Operations
                 ColumnSet = new ColumnSet(false),
             };
             // The id is matched in each of the four GuidStringifier forms.
-            pointsAtRecord.Criteria.AddCondition("cow_id", ConditionOperator.In, recordId);
+            pointsAtRecord.Criteria.AddCondition("cow_id", ConditionOperator.In, idForms);
 
             LinkEntity onOperation = pointsAtRecord.AddLink("cow_duplicatedetectionbulkresult", "cow_duplicatedetectionresultid", "cow_duplicatedetectionbulkresultid");
             // The link keeps only duplicate rows whose result belongs to this bulk operation.
@@ -1551,7 +1551,7 @@ namespace DuplicateDetection.Plugins.Operations
                     cow_duplicatedetectionbulkduplicateId = queuedId,
                     cow_Merged = !hadError,
                     cow_MergeFailed = hadError,
-                    cow_Status = hadError ? new OptionSetValue(100000000) : new OptionSetValue(100000001)
+                    cow_Status = hadError ? new OptionSetValue((int)cow_status.Active) : new OptionSetValue((int)cow_status.Inactive)
                 });
             }
             if (entitiesToUpdate.Count > 0)
@@ -1565,7 +1565,7 @@ namespace DuplicateDetection.Plugins.Operations
                 ColumnSet = new ColumnSet(false),
             };
             resultRowsPointingAt.Criteria.AddCondition("cow_duplicatedetectionbulkoperationid", ConditionOperator.Equal, bulkOperationId);
-            resultRowsPointingAt.Criteria.AddCondition("cow_id", ConditionOperator.In, recordId);
+            resultRowsPointingAt.Criteria.AddCondition("cow_id", ConditionOperator.In, idForms);
 
             List<Guid> resultIds = RetrieveAllIds(resultRowsPointingAt);
             if (resultIds.Count == 0)
@@ -1579,7 +1579,7 @@ namespace DuplicateDetection.Plugins.Operations
                     cow_duplicatedetectionbulkresultId = resultId,
                     cow_Merged = !hadError,
                     cow_MergeFailed = hadError,
-                    cow_Status = hadError ? new OptionSetValue(100000000) : new OptionSetValue(100000001)
+                    cow_Status = hadError ? new OptionSetValue((int)cow_status.Active) : new OptionSetValue((int)cow_status.Inactive)
                 });
             }
 
@@ -1613,7 +1613,7 @@ namespace DuplicateDetection.Plugins.Operations
                 cow_duplicatedetectionbulkduplicateId = rowId,
                 cow_Merged = false,
                 cow_MergeFailed = false,
-                cow_Status = new OptionSetValue(100000000)
+                cow_Status = new OptionSetValue((int)cow_status.Active)
             }).ToList();
             if (rowsToUpdate.Count > 0)
                 Common.BulkUpdateWithOptionalBypass(this.orgServiceAsSystem, bypass, "cow_duplicatedetectionbulkduplicate", rowsToUpdate, optionalLogger);
@@ -1630,7 +1630,7 @@ namespace DuplicateDetection.Plugins.Operations
                 cow_duplicatedetectionbulkresultId = rowId,
                 cow_Merged = false,
                 cow_MergeFailed = false,
-                cow_Status = new OptionSetValue(100000000)
+                cow_Status = new OptionSetValue((int)cow_status.Active)
             }).ToList();
             if (resultsToUpdate.Count > 0)
                 Common.BulkUpdateWithOptionalBypass(this.orgServiceAsSystem, bypass, "cow_duplicatedetectionbulkresult", resultsToUpdate, optionalLogger);
@@ -1699,7 +1699,7 @@ namespace DuplicateDetection.Plugins.Operations
                     cow_duplicatedetectionbulkduplicateId = rowId,
                     cow_Merged = !hadError,
                     cow_MergeFailed = hadError,
-                    cow_Status = hadError ? new OptionSetValue(100000000) : new OptionSetValue(100000001)
+                    cow_Status = hadError ? new OptionSetValue((int)cow_status.Active) : new OptionSetValue((int)cow_status.Inactive)
                 });
             }
 
@@ -1748,9 +1748,9 @@ namespace DuplicateDetection.Plugins.Operations
             if (recordRef != null)
             {
                 string mergeId = CreateMergeId(recordRef);
-                DataContextNoLock query = new DataContextNoLock(orgServiceAsSystem);
+                DataContextNoLock dataContext = new DataContextNoLock(orgServiceAsSystem);
                 // True when any marker for the record exists, whichever merge added it.
-                return query.cow_duplicatedetectionmergeSet.Where(m => m.cow_IdAndType == mergeId).Select(m => new { m.cow_IdAndType }).FirstOrDefault() != null;
+                return dataContext.cow_duplicatedetectionmergeSet.Where(m => m.cow_IdAndType == mergeId).Select(m => new { m.cow_IdAndType }).FirstOrDefault() != null;
             }
             return false;
         }
@@ -1765,10 +1765,10 @@ namespace DuplicateDetection.Plugins.Operations
             {
                 string idAndType = CreateMergeId(recordRef);
 
-                DataContextNoLock query = new DataContextNoLock(orgServiceAsSystem);
+                DataContextNoLock dataContext = new DataContextNoLock(orgServiceAsSystem);
                 // Every marker with this key is deleted, not only the one this merge added, and a
                 // delete that fails is ignored.
-                List<Guid> guids = query.cow_duplicatedetectionmergeSet.Where(m => m.cow_IdAndType == idAndType).Select(m => m.cow_duplicatedetectionmergeId.Value).ToList();
+                List<Guid> guids = dataContext.cow_duplicatedetectionmergeSet.Where(m => m.cow_IdAndType == idAndType).Select(m => m.cow_duplicatedetectionmergeId.Value).ToList();
 
                 foreach (Guid guid in guids)
                 {

@@ -119,8 +119,8 @@ namespace DuplicateDetection.Plugins.Operations
 
                 // Only active rules are flagged here. A null confirmation counts as unconfirmed. A
                 // rule with no block setting is never flagged.
-                if (active && config.Severity == 181470001
-                    && rule.cow_BlockOnError != null && rule.cow_BlockOnError.Value != 181470000
+                if (active && config.Severity == (int)DataQualityRuleConfig.Severities.Error
+                    && rule.cow_BlockOnError != null && rule.cow_BlockOnError.Value != (int)DataQualityRuleConfig.BlockOnErrorTypes.None
                     && !(rule.cow_BlockingConfirmed ?? false))
                 {
                     Add(issues, rule, name, active, "Blocking not confirmed", "This rule is set to stop people saving records that fail it, and it is not doing so yet. Rules like this one did nothing at all before the last upgrade, so they are held back until somebody says they should start - otherwise a rule nobody remembers begins refusing saves on upgrade day. The rule is still running and still marking records. Confirm it to let it block, or change it to a warning if it should not.");
@@ -131,7 +131,7 @@ namespace DuplicateDetection.Plugins.Operations
                 // The result column belongs in the signature only for this rule type. For other
                 // types it is left out, so two rules that differ only in an unused result column
                 // still match.
-                var writesResults = config.RuleType == 181470005;
+                var writesResults = config.RuleType == (int)DataQualityRuleConfig.RuleTypes.Flow;
                 // Null parts join as empty strings, and the whole key is lowercased. Case
                 // differences in names or parameters therefore never separate two rules.
                 var signature = string.Join("|",
@@ -166,14 +166,14 @@ namespace DuplicateDetection.Plugins.Operations
                 groupNumber++;
                 // Every member of a group gets the same label, so the report can show them
                 // together.
-                var group_ = "same-check-" + groupNumber;
+                var groupLabel = "same-check-" + groupNumber;
                 foreach (var member in group)
                 {
                     // Each member names all the others, never itself. Example: identical rules A,
                     // B and C each get one issue, and A's reads 'B', 'C' with a count of 3.
                     // Members are told apart by Id, so rules that share a name are still listed.
                     var others = string.Join("', '", group.Where(m => m.Item1.Id != member.Item1.Id).Select(m => m.Item2));
-                    Add(issues, member.Item1, member.Item2, member.Item3, "Same check as another rule", string.Format("Checks exactly the same thing as '{0}'. Each failing record is counted {1} times in the score. Keep one and deactivate the rest.", others, group.Count), group_);
+                    Add(issues, member.Item1, member.Item2, member.Item3, "Same check as another rule", string.Format("Checks exactly the same thing as '{0}'. Each failing record is counted {1} times in the score. Keep one and deactivate the rest.", others, group.Count), groupLabel);
                 }
             }
             return issues;

@@ -567,7 +567,7 @@ namespace DuplicateDetection.Plugins.Operations
                     }
 
                     // A registration number that validates is scored on its normalised form
-                    if (field.IsGeneratedKey && field.GeneratedKeyType == 181470013
+                    if (field.IsGeneratedKey && field.GeneratedKeyType == MatchKeyEncoder.RegistrationNumber
                         && !string.IsNullOrWhiteSpace(sourceValue)
                         && MatchKeyTransforms.RegistrationNumber(sourceValue, field.GeneratedKeyRegion).Validated)
                     {
@@ -778,19 +778,19 @@ namespace DuplicateDetection.Plugins.Operations
                             else
                             {
                                 //Compare contains in any 'order'
-                                var tr = sourceValue;
-                                if (tr == null) { tr = ""; }
+                                var remainingText = sourceValue;
+                                if (remainingText == null) { remainingText = ""; }
                                 var likeValue = new StringBuilder();
-                                tr = RemoveIgnoreWords(tr, ignoreWordsArray);
+                                remainingText = RemoveIgnoreWords(remainingText, ignoreWordsArray);
                                 // Nothing left once ignore words are removed means nothing to
                                 // search for, so the group is dropped.
-                                if (!tr.Any(c => !Char.IsWhiteSpace(c)))
+                                if (!remainingText.Any(c => !Char.IsWhiteSpace(c)))
                                 {
                                     andGroup = false;
                                     break;
                                 }
 
-                                var searchString = field.RemoveWhiteSpace ? new string(tr.Where(c => !Char.IsWhiteSpace(c)).ToArray()) : tr;
+                                var searchString = field.RemoveWhiteSpace ? new string(remainingText.Where(c => !Char.IsWhiteSpace(c)).ToArray()) : remainingText;
                                 var cap = field.TextComparisonN;
                                 // N caps the pattern to the first or last N characters after
                                 // ignore words and white space are handled.
@@ -1319,25 +1319,25 @@ namespace DuplicateDetection.Plugins.Operations
             //  Compare entire string - against the alternate key values where available
             var alternateString = NormaliseForComparison(ReadAlternateKey(entity, preImage, field.SourceField, string.Equals(entity.LogicalName, dupe.LogicalName, StringComparison.OrdinalIgnoreCase) ? field.TargetAlternateField : null) ?? "", field);
 
-            var alternateField = "";
+            var candidateAlternateValue = "";
             if (!string.IsNullOrWhiteSpace(field.TargetAlternateField) && dupe.Attributes.ContainsKey(field.TargetAlternateField))
             {
-                alternateField = NormaliseForComparison(dupe[field.TargetAlternateField] as string ?? "", field);
+                candidateAlternateValue = NormaliseForComparison(dupe[field.TargetAlternateField] as string ?? "", field);
             }
 
             // An empty alternate agrees with nothing
             bool hasSourceAlternate = alternateString.Length > 0;
-            bool hasCandidateAlternate = alternateField.Length > 0;
+            bool hasCandidateAlternate = candidateAlternateValue.Length > 0;
 
             if (hasSourceAlternate && CollationComparison.AreEqual(dupValue, alternateString))
             {
                 return true;
             }
-            if (hasCandidateAlternate && CollationComparison.AreEqual(alternateField, sourceValue))
+            if (hasCandidateAlternate && CollationComparison.AreEqual(candidateAlternateValue, sourceValue))
             {
                 return true;
             }
-            if (hasSourceAlternate && hasCandidateAlternate && CollationComparison.AreEqual(alternateField, alternateString))
+            if (hasSourceAlternate && hasCandidateAlternate && CollationComparison.AreEqual(candidateAlternateValue, alternateString))
             {
                 return true;
             }
@@ -1648,17 +1648,17 @@ namespace DuplicateDetection.Plugins.Operations
                             };
                             // Two reads as system per value: the entity's primary name column,
                             // then the referenced record.
-                            var metadata = (orgServiceAsSystem.Execute(getSourceMetadataRequest) as RetrieveEntityResponse).EntityMetadata.PrimaryNameAttribute;
+                            var primaryNameColumn = (orgServiceAsSystem.Execute(getSourceMetadataRequest) as RetrieveEntityResponse).EntityMetadata.PrimaryNameAttribute;
 
-                            Entity sourceValue = orgServiceAsSystem.Retrieve(er.LogicalName, er.Id, new ColumnSet(metadata));
+                            Entity sourceValue = orgServiceAsSystem.Retrieve(er.LogicalName, er.Id, new ColumnSet(primaryNameColumn));
 
-                            if (!sourceValue.Attributes.ContainsKey(metadata))
+                            if (!sourceValue.Attributes.ContainsKey(primaryNameColumn))
                             {
                                 return "";
                             }
                             else
                             {
-                                return (string)sourceValue[metadata];
+                                return (string)sourceValue[primaryNameColumn];
                             }
                         }
                     case (int)FieldTypes.OptionSet:
@@ -1710,17 +1710,17 @@ namespace DuplicateDetection.Plugins.Operations
                             LogicalName = er.LogicalName,
                             EntityFilters = EntityFilters.Entity,
                         };
-                        var metadata = (orgServiceAsSystem.Execute(getSourceMetadataRequest) as RetrieveEntityResponse).EntityMetadata.PrimaryNameAttribute;
+                        var primaryNameColumn = (orgServiceAsSystem.Execute(getSourceMetadataRequest) as RetrieveEntityResponse).EntityMetadata.PrimaryNameAttribute;
 
-                        Entity sourceValue = orgServiceAsSystem.Retrieve(er.LogicalName, er.Id, new ColumnSet(metadata));
+                        Entity sourceValue = orgServiceAsSystem.Retrieve(er.LogicalName, er.Id, new ColumnSet(primaryNameColumn));
 
-                        if (!sourceValue.Attributes.ContainsKey(metadata))
+                        if (!sourceValue.Attributes.ContainsKey(primaryNameColumn))
                         {
                             return "";
                         }
                         else
                         {
-                            return (string)sourceValue[metadata];
+                            return (string)sourceValue[primaryNameColumn];
                         }
                     }
                 }

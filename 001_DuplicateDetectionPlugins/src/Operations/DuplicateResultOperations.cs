@@ -243,8 +243,8 @@ namespace DuplicateDetection.Plugins.Operations
             return new MatchAlternativesResponse
             {
                 Alternatives = new MatchAlternative[0],
-                HighBar = 85,
-                ReviewBar = 40
+                HighBar = MatchScoring.DefaultHighBar,
+                ReviewBar = MatchScoring.DefaultReviewBar
             };
         }
 
@@ -260,8 +260,8 @@ namespace DuplicateDetection.Plugins.Operations
 
             var response = new DuplicateResultSummaryResponse
             {
-                HighBar = 85,
-                ReviewBar = 40,
+                HighBar = MatchScoring.DefaultHighBar,
+                ReviewBar = MatchScoring.DefaultReviewBar,
                 Id = bulkOperationId.ToString(),
                 Name = run.GetAttributeValue<string>("cow_name"),
                 Entity = run.GetAttributeValue<string>("cow_typename"),
@@ -886,7 +886,7 @@ namespace DuplicateDetection.Plugins.Operations
                     ColumnSet = new ColumnSet("statuscode", "cow_scheduledon")
                 };
                 query.Criteria.AddCondition("cow_bulkoperationid", ConditionOperator.Equal, bulkOperationId);
-                query.Criteria.AddCondition("cow_type", ConditionOperator.Equal, StatusStopped);
+                query.Criteria.AddCondition("cow_type", ConditionOperator.Equal, BackgroundJobOperations.TypeBulkMerge);
                 // TopCount 1 with newest first gives the latest job only. Earlier jobs of the same
                 // run are ignored.
                 query.AddOrder("createdon", OrderType.Descending);
@@ -904,10 +904,10 @@ namespace DuplicateDetection.Plugins.Operations
                 {
                     switch (status.Value)
                     {
-                        case 181470001: word = "inProgress"; break;
-                        case 2: word = "done"; break;
-                        case 181470000: word = "error"; break;
-                        case 181470002: word = "canceled"; break;
+                        case BackgroundJobOperations.StatusInProgress: word = "inProgress"; break;
+                        case BackgroundJobOperations.StatusDone: word = "done"; break;
+                        case BackgroundJobOperations.StatusError: word = "error"; break;
+                        case BackgroundJobOperations.StatusCanceled: word = "canceled"; break;
                     }
                 }
 
@@ -1322,17 +1322,17 @@ namespace DuplicateDetection.Plugins.Operations
                 maxModifiedOn = DateTime.MinValue;
             }
             var stopwatch = Stopwatch.StartNew();
-            // done holds whether more pages remain, not whether the recount has finished. The loop
+            // hasMorePages holds whether more pages remain, not whether the recount has finished. The loop
             // keeps going only while the last page reported more records and the budget is not
             // spent. The response reports the opposite as Done.
-            var done = true;
+            var hasMorePages = true;
 
             // The budget is checked before each page, so one call can run past
             // RecountBudgetSeconds by the time of one RetrieveMultiple. Example with 12,000 rows
             // at 5,000 per page: if the budget runs out after page 2, the call returns Done false,
             // Page 3, the cookie from page 2 and Rows 10,000, and the caller's next call starts
             // from those.
-            while (done && stopwatch.Elapsed.TotalSeconds < RecountBudgetSeconds)
+            while (hasMorePages && stopwatch.Elapsed.TotalSeconds < RecountBudgetSeconds)
             {
                 var query = new QueryExpression("cow_duplicatedetectionbulkresult")
                 {
@@ -1372,14 +1372,14 @@ namespace DuplicateDetection.Plugins.Operations
 
                 // The cookie and page are taken from the last page read, so the next call asks for
                 // the page after it.
-                done = chunk.MoreRecords;
+                hasMorePages = chunk.MoreRecords;
                 cookie = chunk.PagingCookie;
                 page++;
             }
 
             var response = new DuplicateResultRecountResponse
             {
-                Done = !done,
+                Done = !hasMorePages,
                 Page = page,
                 Cookie = cookie,
                 Rows = rows,
@@ -1396,7 +1396,7 @@ namespace DuplicateDetection.Plugins.Operations
             // The run's counts are written only once the last page has been read. A call that
             // stops on the budget writes nothing, so the stored figures never show a partial
             // total.
-            if (!done)
+            if (!hasMorePages)
             {
                 // quiet: the operation's own modifiedon must not be moved by its own counts.
                 var runUpdate = new Entity("cow_duplicatedetectionbulkoperation", bulkOperationId);
@@ -1434,12 +1434,12 @@ namespace DuplicateDetection.Plugins.Operations
             {
                 return DetectionJobState.Working;
             }
-            if (AnyJob(orgService, bulkOperationId, "status", StatusDetected))
+            if (AnyJob(orgService, bulkOperationId, "status", BackgroundJobOperations.StatusError))
             {
                 return DetectionJobState.Failed;
             }
             // 181470002 is the job's Canceled status.
-            if (AnyJob(orgService, bulkOperationId, "status", 181470002))
+            if (AnyJob(orgService, bulkOperationId, "status", BackgroundJobOperations.StatusCanceled))
             {
                 return DetectionJobState.Cancelled;
             }
@@ -1459,7 +1459,7 @@ namespace DuplicateDetection.Plugins.Operations
             // NotNull tests on the alias tell the two kinds apart.
             var job = query.AddLink("cow_backgroundoperation", "cow_duplicatedetectionbulkoperationid", "cow_bulkoperationid", JoinOperator.LeftOuter);
             job.EntityAlias = "detectionjob";
-            job.LinkCriteria.AddCondition("cow_type", ConditionOperator.Equal, StatusDetected);
+            job.LinkCriteria.AddCondition("cow_type", ConditionOperator.Equal, BackgroundJobOperations.TypeBulkDetection);
             // One row per run whatever the join returns - the page counts runs, not jobs.
             query.ColumnSet.AddColumn("cow_duplicatedetectionbulkoperationid");
             // Distinct keeps a run with several detection jobs to one row. Without it both the
@@ -1472,7 +1472,7 @@ namespace DuplicateDetection.Plugins.Operations
         {
             var query = new QueryExpression("cow_backgroundoperation") { NoLock = true, TopCount = 1, ColumnSet = new ColumnSet(false) };
             query.Criteria.AddCondition("cow_bulkoperationid", ConditionOperator.Equal, bulkOperationId);
-            query.Criteria.AddCondition("cow_type", ConditionOperator.Equal, StatusDetected);
+            query.Criteria.AddCondition("cow_type", ConditionOperator.Equal, BackgroundJobOperations.TypeBulkDetection);
             if (test == "active")
             {
                 query.Criteria.AddCondition("statecode", ConditionOperator.Equal, 0);
@@ -1709,7 +1709,7 @@ namespace DuplicateDetection.Plugins.Operations
             {
                 // Running, under two hours old, and either fresh or backed by a detection job.
                 query.Criteria.AddCondition("statuscode", ConditionOperator.Equal, StatusRunning);
-                query.Criteria.AddCondition("createdon", ConditionOperator.GreaterThan, DateTime.UtcNow.AddHours(-2));
+                query.Criteria.AddCondition("createdon", ConditionOperator.GreaterThan, DateTime.UtcNow.AddHours(-StaleAfterHours));
                 var jobAlias = LinkDetectionJob(query);
                 var alive = new FilterExpression(LogicalOperator.Or);
                 alive.AddCondition("createdon", ConditionOperator.GreaterEqual, DateTime.UtcNow.AddMinutes(-ForegroundStaleMinutes));

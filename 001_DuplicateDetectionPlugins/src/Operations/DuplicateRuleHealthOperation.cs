@@ -313,11 +313,11 @@ namespace DuplicateDetection.Plugins.Operations
 
             // Each alternative has to be able to reach the bar on its own, because one merge decision uses one
             // of them.
-            int addBar, altBar;
+            int highBar, reviewBar;
             MatchScoring.BarsFor(
                rule.GetAttributeValue<int?>(cow_duplicatedetectionrule.Fields.cow_HighBar),
                rule.GetAttributeValue<int?>(cow_duplicatedetectionrule.Fields.cow_ReviewBar),
-               out addBar, out altBar);
+               out highBar, out reviewBar);
 
             // What is printed below is worked out from the same rows the matcher reads, so the number a user
             // is told is not a different one from the number the rule produces.
@@ -329,11 +329,11 @@ namespace DuplicateDetection.Plugins.Operations
             int best = BestAchievableScore(activeFields, out measured, out measuredGroups, out measuredNeeds);
 
             // The whole rule first: if even its best alternative stays under the bar, one issue says so.
-            if (activeFields.Count > 0 && best < altBar)
+            if (activeFields.Count > 0 && best < reviewBar)
             {
                Add(issues, rule, ruleName, ruleActive, source,
                   "Everything it finds reads as Weak",
-                  "The most this rule can score a pair is " + best + ", and pairs count as worth reviewing at " + altBar +
+                  "The most this rule can score a pair is " + best + ", and pairs count as worth reviewing at " + reviewBar +
                   " or above. Every pair it finds is shown, but labelled Weak, and none can ever be merged unattended. " +
                   "If its pairs deserve review, lower \"Worth reviewing at\" on the rule to " + best + " or below, or give its fields more weight.");
             }
@@ -349,11 +349,11 @@ namespace DuplicateDetection.Plugins.Operations
                   int own = MatchScoring.ScoreWithCorroboration(measuredNeeds, measured, g,
                      measuredGroups.Where(x => x >= g));
 
-                  if (own < altBar)
+                  if (own < reviewBar)
                   {
                      Add(issues, rule, ruleName, ruleActive, source,
                         "An alternative only ever reads as Weak",
-                        "Alternative " + (g + 1) + " is worth at most " + own + " on its own, and pairs count as worth reviewing at " + altBar +
+                        "Alternative " + (g + 1) + " is worth at most " + own + " on its own, and pairs count as worth reviewing at " + reviewBar +
                         " or above. Pairs found only on it are shown as Weak and can never be merged unattended. " +
                         "Raise the match strength on its fields, or lower \"Worth reviewing at\".");
                   }
@@ -523,7 +523,7 @@ namespace DuplicateDetection.Plugins.Operations
             sameFields++;
             // All members of one group share a group id ("same-fields-1", "same-fields-2", and so
             // on), so their issues can be shown together.
-            string group2 = "same-fields-" + sameFields;
+            string groupLabel = "same-fields-" + sameFields;
             foreach (System.Tuple<Entity, string, bool, string> member in group)
             {
                // Each member names every other member but not itself. With three identical rules,
@@ -533,7 +533,7 @@ namespace DuplicateDetection.Plugins.Operations
                   "Same fields as another rule",
                   string.Format("Matches exactly the same fields as '{0}'. Each duplicate is found {1} times. Keep one and deactivate the rest.",
                      others, group.Count),
-                  group2);
+                  groupLabel);
             }
          }
 
@@ -607,7 +607,7 @@ namespace DuplicateDetection.Plugins.Operations
 
                // A telephone key counts as having a country when either its own region column or a
                // region field named in its key options is set.
-               if (kind != null && kind.Value == 181470011  /* Telephone key */ &&
+               if (kind != null && kind.Value == MatchKeyEncoder.Phone &&
                    string.IsNullOrWhiteSpace(key.GetAttributeValue<string>("cow_keyregion")) &&
                    MatchKeyEncoder.RegionField(key.GetAttributeValue<string>(cow_PhoneticMatchField.Fields.cow_KeyOptions)) == null &&
                    noCountryStated.Add(key.Id))
@@ -659,7 +659,7 @@ namespace DuplicateDetection.Plugins.Operations
             {
                OptionSetValue comparison = f.GetAttributeValue<OptionSetValue>(cow_duplicatedetectionfield.Fields.cow_TextComparison);
 
-               if (comparison == null || comparison.Value != SavedViewFilter) // 181470001 = Similar enough
+               if (comparison == null || comparison.Value != (int)WordComparisonMethod.Similar)
                {
                   return false;
                }

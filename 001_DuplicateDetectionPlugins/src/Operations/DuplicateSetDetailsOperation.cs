@@ -144,12 +144,12 @@ namespace DuplicateDetection.Plugins.Operations
 
             // Some records did not come back for the user. Probe them with the plugin's own identity:
             // the ones found there exist but are hidden from the user; the rest are gone.
-            HashSet<string> merged = new HashSet<string>();
+            HashSet<string> hiddenFromUser = new HashSet<string>();
             if (!missing && live.Count < keys.Count)
             {
                 Dictionary<string, Entity> probed = Live(orgService, entity, primaryIdAttribute, new List<string>(), primaryIdAttribute, keys.Where(k => !live.ContainsKey(k)).ToList());
                 if (probed != null)
-                    foreach (string k in probed.Keys) merged.Add(k);
+                    foreach (string k in probed.Keys) hiddenFromUser.Add(k);
             }
 
             // --- fuzzy pairs the user chose not to merge ---
@@ -177,8 +177,8 @@ namespace DuplicateDetection.Plugins.Operations
                 if (!anchor) actualById[Guid.Parse(key).ToString()] = a.Id;
                 Entity l;
                 live.TryGetValue(key, out l);
-                bool gone = l == null && merged.Contains(key);
-                if (gone) unreadable = true;
+                bool hidden = l == null && hiddenFromUser.Contains(key);
+                if (hidden) unreadable = true;
 
                 OptionSetValue statusValue = a.GetAttributeValue<OptionSetValue>("cow_status");
                 bool merge = a.GetAttributeValue<bool?>("cow_merged") == true;
@@ -188,7 +188,7 @@ namespace DuplicateDetection.Plugins.Operations
                     Id = Guid.Parse(key).ToString(),
                     IsAnchor = anchor,
                     Name = (l == null ? null : Formatted(l, primaryName)) ?? a.GetAttributeValue<string>("cow_name") ?? "",
-                    Exists = l != null || missing || gone,
+                    Exists = l != null || missing || hidden,
                     Readable = l != null,
                     Active = l != null ? IsActive(l) : merge || statusValue == null || statusValue.Value == RecordActive,
                     Merged = a.GetAttributeValue<bool?>("cow_merged") == true,
@@ -231,8 +231,8 @@ namespace DuplicateDetection.Plugins.Operations
                 notes.Add("Some of these records exist but you do not have permission to read them; they cannot be merged from here.");
 
             bool anyFailed = records.Any(r => r.Failed);
-            bool merged1 = records.Count > 0 && (records[0].Merged || (records.Count > 1 && records.Skip(1).All(r => r.Merged)));
-            response.Outcome = anyFailed ? "failed" : merged1 ? "merged" : "open";
+            bool setMerged = records.Count > 0 && (records[0].Merged || (records.Count > 1 && records.Skip(1).All(r => r.Merged)));
+            response.Outcome = anyFailed ? "failed" : setMerged ? "merged" : "open";
             if (records.Skip(1).Any(r => !r.Exists) && response.Outcome == "open")
                 notes.Add("Some of these records no longer exist - they were merged or deleted outside this run.");
 

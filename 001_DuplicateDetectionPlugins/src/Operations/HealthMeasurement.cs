@@ -548,12 +548,12 @@ namespace DuplicateDetection.Plugins.Operations
             foreach (var cond in conditions)
             {
                 var total = 0;
-                var evaluated = new List<KeyValuePair<DateTime, DateTime>>();
+                var answeredRanges = new List<KeyValuePair<DateTime, DateTime>>();
                 try
                 {
                     // Slices are taken over createdon of the whole table, while the condition
                     // narrows each fetch.
-                    var exact = BySlice(service, entity, cond, evaluated, delegate(string slice)
+                    var exact = BySlice(service, entity, cond, answeredRanges, delegate(string slice)
                     {
                         return "<fetch aggregate='true'><entity name='" + entity + "'>" +
                             "<attribute name='createdon' alias='c' aggregate='count'/>" +

@@ -51,7 +51,7 @@ namespace DuplicateDetection.Plugins.Operations
                         var dupeBulkDuplicate = new cow_duplicatedetectionbulkduplicate
                         {
                             cow_duplicatedetectionbulkduplicateId = bulkResultDuplicate.Id,
-                            cow_Status = new OptionSetValue(100000001),
+                            cow_Status = new OptionSetValue((int)cow_status.Inactive),
                             cow_Merged = true,
                             cow_MergeFailed = false
                         };
@@ -89,7 +89,7 @@ namespace DuplicateDetection.Plugins.Operations
                 // merge succeeded.
                 if (!masterIdString.IsEqual(bulkResult.cow_id) && hadError == false)
                 {
-                    result.cow_Status = new OptionSetValue(100000001);
+                    result.cow_Status = new OptionSetValue((int)cow_status.Inactive);
                 }
 
                 UpdateNoPlugins(orgSerice, result);

@@ -335,10 +335,10 @@ namespace DuplicateDetection.Plugins.Operations
                     "cow_targetfield")
             };
 
-            foreach (var rule in Common.GetAllWithPaging(query, orgService))
+            foreach (var ruleField in Common.GetAllWithPaging(query, orgService))
             {
-                var source = rule.GetAttributeValue<string>("cow_sourcefield");
-                var target = rule.GetAttributeValue<string>("cow_targetfield");
+                var source = ruleField.GetAttributeValue<string>("cow_sourcefield");
+                var target = ruleField.GetAttributeValue<string>("cow_targetfield");
                 // Blank source or target fields are skipped rather than added.
                 if (!string.IsNullOrWhiteSpace(source)) columns.Add(source);
                 if (!string.IsNullOrWhiteSpace(target)) columns.Add(target);
@@ -360,9 +360,9 @@ namespace DuplicateDetection.Plugins.Operations
 
             switch (language.Value)
             {
-                case 181470000: return "English";
-                case 181470001: return "German";
-                case 181470002: return "Spanish";
+                case Helpers.Metaphone.PhoneticEncoder.English: return "English";
+                case Helpers.Metaphone.PhoneticEncoder.German: return "German";
+                case Helpers.Metaphone.PhoneticEncoder.Spanish: return "Spanish";
                 default: return null;
             }
         }

@@ -283,7 +283,7 @@ namespace DuplicateDetection.Plugins.Operations
                 if (!string.Equals(row.GetAttributeValue<string>("cow_from") ?? "", from, StringComparison.Ordinal)) return false;
                 // Only for kind 181470002 does the region also have to agree, trimmed and
                 // case-insensitive. For every other kind the region is ignored.
-                return synonym.Kind != 181470002
+                return synonym.Kind != SynonymOverlay.KindLegalForm
                     || string.Equals((row.GetAttributeValue<string>("cow_region") ?? "").Trim(), region, StringComparison.OrdinalIgnoreCase);
             });
         }

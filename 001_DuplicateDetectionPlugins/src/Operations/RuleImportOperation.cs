@@ -302,7 +302,7 @@ namespace DuplicateDetection.Plugins.Operations
                 Set(row, "cow_fielddisplayname", key.FieldDisplayName ?? key.Field);
                 Set(row, "cow_phoneticfieldschemaname", key.KeyColumn);
                 Set(row, "cow_phoneticfielddisplayname", key.KeyColumnDisplayName ?? (key.FieldDisplayName ?? key.Field) + " (Key)");
-                Option(row, "cow_language", key.Language ?? 181470000);
+                Option(row, "cow_language", key.Language ?? Helpers.Metaphone.PhoneticEncoder.English);
                 Option(row, "cow_keytype", key.KeyType);
                 Set(row, "cow_keyregion", key.Region);
                 Set(row, "cow_keyoptions", key.Options);
@@ -318,7 +318,7 @@ namespace DuplicateDetection.Plugins.Operations
                 {
                     Entity operation = new Entity("cow_backgroundoperation");
                     operation["cow_name"] = "Match key fill (import) " + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm");
-                    operation["cow_type"] = new OptionSetValue(181470002); // Add keys to existing records
+                    operation["cow_type"] = new OptionSetValue(BackgroundJobOperations.TypeFillPhonetic); // Add keys to existing records
                     operation["cow_ddphoneticmatchid"] = new EntityReference("cow_phoneticmatchfield", id);
                     service.Create(operation);
 
@@ -348,7 +348,7 @@ namespace DuplicateDetection.Plugins.Operations
                 return result;
             }
 
-            List<string> stofDeactivated = new List<string>();
+            List<string> unresolved = new List<string>();
 
             try
             {
@@ -396,7 +396,7 @@ namespace DuplicateDetection.Plugins.Operations
                         result.Notes.Add("The user it runs as, '" + (rule.RunAsUser.Name ?? rule.RunAsUser.Id) + "', is not here, so the rule was imported without one.");
                         // An empty choice leaves the rule without a user but does not switch it
                         // off. Only an undecided user does.
-                        if (undecided) { stofDeactivated.Add("the user it runs as"); }
+                        if (undecided) { unresolved.Add("the user it runs as"); }
                     }
                 }
 
@@ -412,17 +412,17 @@ namespace DuplicateDetection.Plugins.Operations
 
                 if (Ignores(service, "cow_duplicatedetectionrule", id, "cow_ddrule_ignore_systemusers", rule.IgnoreUsers, choice, result))
                 {
-                    stofDeactivated.Add("the people it should ignore");
+                    unresolved.Add("the people it should ignore");
                 }
 
                 // Switched off where something it names is not here, and left where it is: a rule the bundle had switched off is still switched off.
-                State(service, "cow_duplicatedetectionrule", id, rule.Active && stofDeactivated.Count == 0, result);
+                State(service, "cow_duplicatedetectionrule", id, rule.Active && unresolved.Count == 0, result);
 
                 // A rule the bundle had switched off passes Nothing. It gets no outstanding note,
                 // and an earlier note on it is cleared.
-                Note(service, "cow_duplicatedetectionrule", id, rule.Active ? stofDeactivated : Nothing, result);
+                Note(service, "cow_duplicatedetectionrule", id, rule.Active ? unresolved : Nothing, result);
 
-                Deactivated(result, rule.Active ? stofDeactivated : Nothing);
+                Deactivated(result, rule.Active ? unresolved : Nothing);
             }
             catch (Exception ex)
             {
@@ -537,7 +537,7 @@ namespace DuplicateDetection.Plugins.Operations
                 return result;
             }
 
-            List<string> stofDeactivated = new List<string>();
+            List<string> unresolved = new List<string>();
 
             try
             {
@@ -582,15 +582,15 @@ namespace DuplicateDetection.Plugins.Operations
                 // switches the rule off.
                 if (!Webhook(row, "cow_webhookurl", choice, "webhookUrl", rule.WebhookUrl, result, "the Power Automate URL it calls"))
                 {
-                    stofDeactivated.Add("the Power Automate URL it calls");
+                    unresolved.Add("the Power Automate URL it calls");
                 }
                 if (!Webhook(row, "cow_webhookurlonopen", choice, "webhookUrlOnOpen", rule.WebhookUrlOnOpen, result, "the Power Automate URL it calls when a record is opened"))
                 {
-                    stofDeactivated.Add("the Power Automate URL it calls when a record is opened");
+                    unresolved.Add("the Power Automate URL it calls when a record is opened");
                 }
                 if (!Webhook(row, "cow_aisuggestionwebhookurl", choice, "aiSuggestionWebhookUrl", rule.AISuggestionWebhookUrl, result, "the AI suggestion URL"))
                 {
-                    stofDeactivated.Add("the AI suggestion URL");
+                    unresolved.Add("the AI suggestion URL");
                 }
 
                 Flag(row, "cow_triggerwebhookwhenrecordopened", rule.TriggerWebhookWhenRecordOpened);
@@ -602,8 +602,8 @@ namespace DuplicateDetection.Plugins.Operations
                 Reference(row, "cow_onlyforbusinessunitid", "businessunit", Resolved(service, "businessunit", choice, "businessUnit", rule.BusinessUnit, out undecided), rule.BusinessUnit, "Business unit", result);
                 bool teamUndecided;
                 Reference(row, "cow_onlyforteamid", "team", Resolved(service, "team", choice, "team", rule.Team, out teamUndecided), rule.Team, "Team", result);
-                if (undecided) { stofDeactivated.Add("the business unit it is limited to"); }
-                if (teamUndecided) { stofDeactivated.Add("the team it is limited to"); }
+                if (undecided) { unresolved.Add("the business unit it is limited to"); }
+                if (teamUndecided) { unresolved.Add("the team it is limited to"); }
 
                 // Looked up after building, in the same order as duplicate rules.
                 Entity existing = ExistingDataQualityRule(service, rule);
@@ -613,14 +613,14 @@ namespace DuplicateDetection.Plugins.Operations
 
                 if (Ignores(service, "cow_dataqualityrule", id, "cow_cow_dataqualityrule_ignore_systemuser", rule.IgnoreUsers, choice, result))
                 {
-                    stofDeactivated.Add("the people it should ignore");
+                    unresolved.Add("the people it should ignore");
                 }
 
-                State(service, "cow_dataqualityrule", id, rule.Active && stofDeactivated.Count == 0, result);
+                State(service, "cow_dataqualityrule", id, rule.Active && unresolved.Count == 0, result);
 
-                Note(service, "cow_dataqualityrule", id, rule.Active ? stofDeactivated : Nothing, result);
+                Note(service, "cow_dataqualityrule", id, rule.Active ? unresolved : Nothing, result);
 
-                Deactivated(result, rule.Active ? stofDeactivated : Nothing);
+                Deactivated(result, rule.Active ? unresolved : Nothing);
             }
             catch (Exception ex)
             {

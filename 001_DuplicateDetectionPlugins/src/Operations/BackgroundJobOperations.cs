@@ -99,8 +99,8 @@ namespace DuplicateDetection.Plugins.Operations
                 case TypeDqScoreRecalc: return "Data quality - score recalculation";
                 case TypeDqCalculation: return "Data quality calculation";
                 case TypeHealthSnapshot: return "Data health snapshot";
-                case 181470007: return "Undo merges";
-                case 181470008: return "Move the rest of a merge";
+                case MergeUndoJobDriver.JobType: return "Undo merges";
+                case MergeRestJobDriver.JobType: return "Move the rest of a merge";
                 default: return "Job";
             }
         }
@@ -237,23 +237,23 @@ namespace DuplicateDetection.Plugins.Operations
             }
 
             //Finished and cancelled jobs that someone started, one page at a time - the automatic runs are folded below.
-            var automaticQuery = Base(request, byRule, ruleId, userId);
-            automaticQuery.Criteria.AddCondition("statuscode", ConditionOperator.In, StatusDone, StatusCanceled);
+            var finishedQuery = Base(request, byRule, ruleId, userId);
+            finishedQuery.Criteria.AddCondition("statuscode", ConditionOperator.In, StatusDone, StatusCanceled);
             // Finished automatic runs are left out here because they are folded into groups below.
-            automaticQuery.Criteria.AddCondition("cow_name", ConditionOperator.NotLike, "%(automatic)");
-            automaticQuery.AddOrder("cow_finishedon", OrderType.Descending);
+            finishedQuery.Criteria.AddCondition("cow_name", ConditionOperator.NotLike, "%(automatic)");
+            finishedQuery.AddOrder("cow_finishedon", OrderType.Descending);
             // modifiedon breaks ties and orders cancelled jobs that never got a finish time.
-            automaticQuery.AddOrder("modifiedon", OrderType.Descending);
+            finishedQuery.AddOrder("modifiedon", OrderType.Descending);
 
             // The screen's page number pages only the finished, non-automatic jobs. Every waiting,
             // running or failed job comes back on every page, which is why the attention, running
             // and waiting counts below can be taken from this one response.
-            automaticQuery.PageInfo = new PagingInfo { PageNumber = page, Count = pageSize, ReturnTotalRecordCount = true };
-            var automaticPage = userService.RetrieveMultiple(automaticQuery);
-            response.HasMore = automaticPage.MoreRecords;
+            finishedQuery.PageInfo = new PagingInfo { PageNumber = page, Count = pageSize, ReturnTotalRecordCount = true };
+            var finishedPage = userService.RetrieveMultiple(finishedQuery);
+            response.HasMore = finishedPage.MoreRecords;
             // -1 tells the screen the total is unknown: either the platform returned no count, or
             // the count hit its limit.
-            response.Counts.Finished = automaticPage.TotalRecordCount >= 0 && !automaticPage.TotalRecordCountLimitExceeded ? automaticPage.TotalRecordCount : -1;
+            response.Counts.Finished = finishedPage.TotalRecordCount >= 0 && !finishedPage.TotalRecordCountLimitExceeded ? finishedPage.TotalRecordCount : -1;
 
             //Every automatic run, for the groups underneath the list - four columns rather than whole rows.
             var folded = Base(request, byRule, ruleId, userId);
@@ -270,7 +270,7 @@ namespace DuplicateDetection.Plugins.Operations
             }
 
             foreach (var row in openJobs) response.Jobs.Add(ToRow(row, now));
-            foreach (var row in automaticPage.Entities) response.Jobs.Add(ToRow(row, now));
+            foreach (var row in finishedPage.Entities) response.Jobs.Add(ToRow(row, now));
 
             //The order the engine will take the waiting jobs that are due, so the screen shows that order rather
             //than one it computes a second time.
@@ -460,10 +460,10 @@ namespace DuplicateDetection.Plugins.Operations
         private static string AutomaticEntity(Entity row)
         {
             // The stored parameters are tried first. The job name is only the fallback.
-            var prefix = row.GetAttributeValue<string>("cow_parameters"); //this is where an "(automatic)" job keeps its entity
-            if (!string.IsNullOrEmpty(prefix))
+            var parameters = row.GetAttributeValue<string>("cow_parameters"); //this is where an "(automatic)" job keeps its entity
+            if (!string.IsNullOrEmpty(parameters))
             {
-                var found = ParametersEntity.Match(prefix);
+                var found = ParametersEntity.Match(parameters);
                 if (found.Success) return found.Groups[1].Value;
             }
 
@@ -563,14 +563,14 @@ namespace DuplicateDetection.Plugins.Operations
 
             if (job.Repeated)
             {
-                var type2 = row.GetAttributeValue<OptionSetValue>("cow_repetitiontype");
+                var repetitionType = row.GetAttributeValue<OptionSetValue>("cow_repetitiontype");
                 int value = row.GetAttributeValue<int?>("cow_repetitionvalue") ?? 0;
                 // An unknown repetition type or a value of 0 gives just "repeats". Examples: 1
                 // hour gives "every hour", and 15 minutes gives "every 15 minutes".
-                var unit = type2?.Value == 181470000 ? "minute"
-                         : type2?.Value == 181470001 ? "hour"
-                         : type2?.Value == 181470002 ? "day"
-                         : type2?.Value == 181470003 ? "month"
+                var unit = repetitionType?.Value == JobQueue.RepeatMinutes ? "minute"
+                         : repetitionType?.Value == JobQueue.RepeatHours ? "hour"
+                         : repetitionType?.Value == JobQueue.RepeatDays ? "day"
+                         : repetitionType?.Value == JobQueue.RepeatMonths ? "month"
                          : null;
                 job.Repetition = unit != null && value > 0
                                    ? (value == 1 ? "every " + unit : "every " + value + " " + unit + "s")
@@ -1097,7 +1097,7 @@ namespace DuplicateDetection.Plugins.Operations
 
             copy["cow_repeated"] = false;    //a retry or a run-now copy is a single extra run, not a new recurrence
             copy["statuscode"] = new OptionSetValue(StatusScheduled);
-            if (runNext) copy["cow_priority"] = 1;
+            if (runNext) copy["cow_priority"] = JobQueue.RunNext;
 
             return userService.Create(copy);
         }
@@ -1155,7 +1155,7 @@ namespace DuplicateDetection.Plugins.Operations
                 if (job.GetAttributeValue<int?>("cow_priority").GetValueOrDefault() < 1)
                 {
                     var promote = new Entity("cow_backgroundoperation", jobId);
-                    promote["cow_priority"] = 1;
+                    promote["cow_priority"] = JobQueue.RunNext;
                     userService.Update(promote);
                 }
                 message = "Moved to the front of the queue.";
@@ -1174,7 +1174,7 @@ namespace DuplicateDetection.Plugins.Operations
                 var update = new Entity("cow_backgroundoperation", jobId);
                 update["cow_scheduledon"] = null;
                 update["cow_dueon"] = now;
-                update["cow_priority"] = 1;
+                update["cow_priority"] = JobQueue.RunNext;
                 // Clearing the schedule of a repeating job also removes its repetition.
                 if (repeating)
                 {

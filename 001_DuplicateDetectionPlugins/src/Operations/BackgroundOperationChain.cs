@@ -56,7 +56,7 @@ namespace DuplicateDetection.Plugins.Operations
                 // doesn't touch cow_type reads as 0 and does not pump.
                 var type = target.GetAttributeValue<OptionSetValue>("cow_type")?.Value ?? 0;
                 // This type list must match the In condition in CountClaimable.
-                if (type == TypeBulkMerge || type == TypeBulkDetection || type == 181470007 || type == 181470008)
+                if (type == TypeBulkMerge || type == TypeBulkDetection || type == MergeUndoJobDriver.JobType || type == MergeRestJobDriver.JobType)
                     Pump(svc);
             }
         }
@@ -105,10 +105,10 @@ namespace DuplicateDetection.Plugins.Operations
             // they were created within StaleInflightMinutes. At 12:00 UTC a state-2 row from 11:53
             // no longer counts.
             query.Criteria.AddCondition("backgroundoperationstatecode", ConditionOperator.NotEqual, 3);
-            var claimable = new FilterExpression(LogicalOperator.Or);
-            claimable.AddCondition("backgroundoperationstatecode", ConditionOperator.NotEqual, 2);
-            claimable.AddCondition("createdon", ConditionOperator.GreaterEqual, DateTime.UtcNow.AddMinutes(-StaleInflightMinutes));
-            query.Criteria.AddFilter(claimable);
+            var inFlight = new FilterExpression(LogicalOperator.Or);
+            inFlight.AddCondition("backgroundoperationstatecode", ConditionOperator.NotEqual, 2);
+            inFlight.AddCondition("createdon", ConditionOperator.GreaterEqual, DateTime.UtcNow.AddMinutes(-StaleInflightMinutes));
+            query.Criteria.AddFilter(inFlight);
 
             return svc.RetrieveMultiple(query).Entities.Count;
         }
@@ -121,14 +121,14 @@ namespace DuplicateDetection.Plugins.Operations
                 NoLock = true,
                 ColumnSet = new ColumnSet(false)
             };
-            query.Criteria.AddCondition("statecode", ConditionOperator.Equal, 0); // Active
-            query.Criteria.AddCondition("cow_type", ConditionOperator.In, TypeBulkMerge, TypeBulkDetection, 181470007, 181470008);
+            query.Criteria.AddCondition("statecode", ConditionOperator.Equal, (int)global::DuplicateDetection.Data.cow_backgroundoperationState.Active); // Active
+            query.Criteria.AddCondition("cow_type", ConditionOperator.In, TypeBulkMerge, TypeBulkDetection, MergeUndoJobDriver.JobType, MergeRestJobDriver.JobType);
             var schedulable = new FilterExpression(LogicalOperator.Or);
             // Rows with status 1 count only once due, meaning they have no cow_scheduledon or it
             // has passed.
-            schedulable.AddCondition("statuscode", ConditionOperator.Equal, TypeBulkMerge);
+            schedulable.AddCondition("statuscode", ConditionOperator.Equal, JobQueue.StatusInProgress);
             var queuedWork = new FilterExpression(LogicalOperator.And);
-            queuedWork.AddCondition("statuscode", ConditionOperator.Equal, 1);
+            queuedWork.AddCondition("statuscode", ConditionOperator.Equal, (int)global::DuplicateDetection.Data.cow_backgroundoperation_statuscode.Queued);
             var due = new FilterExpression(LogicalOperator.Or);
             due.AddCondition("cow_scheduledon", ConditionOperator.Null);
             due.AddCondition("cow_scheduledon", ConditionOperator.LessEqual, DateTime.UtcNow);

@@ -91,7 +91,7 @@ namespace DuplicateDetection.Plugins.Operations
             // A missing cow_type reads as 0 and never matches either handled type.
             int type = job.cow_Type?.Value ?? 0;
             if (type != TypeInitialCalculation && type != TypeScoreRecalculation) return;
-            if (job.statuscode == null || job.statuscode.Value != StatusInProgress) return;
+            if (job.statuscode == null || job.statuscode.Value != (int)cow_backgroundoperation_statuscode.InProgress) return;
             string token = job.GetAttributeValue<string>(ContinueTokenField) ?? string.Empty;
             // Only a row carrying this prefix has been started by BulkDataQualityJobKickoff. A row
             // with an empty or foreign token is not run here.
@@ -362,8 +362,8 @@ namespace DuplicateDetection.Plugins.Operations
             if (state.PhaseTotal == int.MaxValue) return -1;
             // Example: PhaseTotal 1000 with 300 scored records gives 700 still to score. A
             // negative difference is clamped to 0.
-            int progressed = state.PhaseTotal - remaining;
-            return progressed < 0 ? 0 : progressed;
+            int stillToScore = state.PhaseTotal - remaining;
+            return stillToScore < 0 ? 0 : stillToScore;
         }
 
         private cow_backgroundoperation LoadJob(PluginContext ctx, Guid id)

@@ -278,7 +278,7 @@ namespace DuplicateDetection.Plugins.Operations
         public UpdateDataQualityRuleResponse PerformUpdate(IOrganizationService orgService, UpdateDataQualityRuleResultRequest request, Dictionary<string, EntityReference> ownersCache, bool useBatch = false)
         {
             var ruleConfig = request.RuleConfig;
-            var entity = new QueryExpression(ruleConfig.Entity)
+            var query = new QueryExpression(ruleConfig.Entity)
             {
                 PageInfo = new PagingInfo() { PageNumber = 1, Count = request.Take, ReturnTotalRecordCount = false },
                 ColumnSet = new ColumnSet(ruleConfig.PrimaryIdAttribute, "modifiedon"),
@@ -286,25 +286,25 @@ namespace DuplicateDetection.Plugins.Operations
             // Fields to calculate
             if (ruleConfig.IsFieldValueBasedRule)
             {
-                entity.ColumnSet.AddColumn(ruleConfig.Field);
+                query.ColumnSet.AddColumn(ruleConfig.Field);
             }
             // Extra fields required for validation/formula/mandatory
             foreach (var field in ruleConfig.ExtraFields)
             {
                 // The Contains checks keep a column from being added twice when rules share
                 // fields.
-                if (!entity.ColumnSet.Columns.Contains(field)) entity.ColumnSet.AddColumn(field);
+                if (!query.ColumnSet.Columns.Contains(field)) query.ColumnSet.AddColumn(field);
             }
             // Source field of the conditional activation filter
             if (ruleConfig.HasOnlyForFieldFilter && !string.IsNullOrWhiteSpace(ruleConfig.OnlyForFieldSchemaName)
-                && !entity.ColumnSet.Columns.Contains(ruleConfig.OnlyForFieldSchemaName))
-                entity.ColumnSet.AddColumn(ruleConfig.OnlyForFieldSchemaName);
+                && !query.ColumnSet.Columns.Contains(ruleConfig.OnlyForFieldSchemaName))
+                query.ColumnSet.AddColumn(ruleConfig.OnlyForFieldSchemaName);
             // Ownership scopes need the record owner
             if (ruleConfig.OnlyForBusinessUnitId != null || ruleConfig.OnlyForTeamId != null)
             {
                 // Ownership scopes are evaluated against the record owner, so it must be on the
                 // page row.
-                if (!entity.ColumnSet.Columns.Contains("ownerid")) entity.ColumnSet.AddColumn("ownerid");
+                if (!query.ColumnSet.Columns.Contains("ownerid")) query.ColumnSet.AddColumn("ownerid");
             }
             // Batch processing
             if (request.Recalculate)
@@ -315,22 +315,22 @@ namespace DuplicateDetection.Plugins.Operations
                 // the next call starts after it.
                 if (request.AfterId != null)
                 {
-                    entity.Criteria.AddCondition(ruleConfig.PrimaryIdAttribute, ConditionOperator.GreaterThan, request.AfterId.Value);
+                    query.Criteria.AddCondition(ruleConfig.PrimaryIdAttribute, ConditionOperator.GreaterThan, request.AfterId.Value);
                 }
-                entity.AddOrder(ruleConfig.PrimaryIdAttribute, OrderType.Ascending);
+                query.AddOrder(ruleConfig.PrimaryIdAttribute, OrderType.Ascending);
             }
             else
             {
                 // Without Recalculate there is no cursor and the page number stays 1. Each written
                 // result takes its record out of this filter, so the next call's first page holds
                 // the records still lacking a result.
-                entity.Criteria.AddCondition(ruleConfig.RuleResultField, ConditionOperator.Null);
+                query.Criteria.AddCondition(ruleConfig.RuleResultField, ConditionOperator.Null);
             }
 
             // Loop over each record and update result field for the current rule and record
             var allRules = DataQualityRuleConfigurationHelper.Get(orgService, ruleConfig.Entity);
-            AddRuleResultFields(entity, ruleConfig, orgService, allRules);
-            var entities = orgService.RetrieveMultiple(entity)?.Entities;
+            AddRuleResultFields(query, ruleConfig, orgService, allRules);
+            var entities = orgService.RetrieveMultiple(query)?.Entities;
             if (entities is null) return null;
 
 
@@ -591,7 +591,7 @@ namespace DuplicateDetection.Plugins.Operations
                 var entityUpdated = new Entity(request.Entity);
                 entityUpdated[request.PrimaryIdAttribute] = item.Id;
                 // Ownership scopes use the record owner from the page
-                var entityExistsOwnerExists = item.GetAttributeValue<EntityReference>("ownerid");
+                var owner = item.GetAttributeValue<EntityReference>("ownerid");
                 foreach (var rule in allRules)
                 {
                     var currentValue = item.GetAttributeValue<OptionSetValue>(rule.RuleResultField);
@@ -602,7 +602,7 @@ namespace DuplicateDetection.Plugins.Operations
                     {
                         var value = rule.IsFieldValueBasedRule
                             ? calculator.ValueReader.Read(item, null, item.Id, request.Entity, rule.Field, false) : null;
-                        ruleResult = calculator.Calculate(rule, item.Id, modified, value, entityExistsOwnerExists, ownersCache, item);
+                        ruleResult = calculator.Calculate(rule, item.Id, modified, value, owner, ownersCache, item);
                     }
                     catch (Exception)
                     {

@@ -256,7 +256,7 @@ namespace DuplicateDetection.Plugins.Operations
             // One factory per tick, so every batch in the tick uses the same service instance.
             var serviceFactory = new CachedServiceFactory(ctx.OrganizationServiceAsSystem);
             var userId = ctx.ExecutionContext.InitiatingUserId;
-            double avgBatchMs = 0;
+            double lastBatchMs = 0;
             bool progressed = false;
             while (state.Remaining.Count > 0)
             {
@@ -267,7 +267,7 @@ namespace DuplicateDetection.Plugins.Operations
                     if (stopwatch.Elapsed >= TimeBudget)
                         break;
                     // Don't start a batch that would run into the hard cycle cutoff (~2 batch-times headroom).
-                    if (stopwatch.Elapsed.TotalMilliseconds + avgBatchMs * 2 > HardCycleCutoff.TotalMilliseconds)
+                    if (stopwatch.Elapsed.TotalMilliseconds + lastBatchMs * 2 > HardCycleCutoff.TotalMilliseconds)
                         break;
                 }
                 var batchWatch = Stopwatch.StartNew();
@@ -287,7 +287,7 @@ namespace DuplicateDetection.Plugins.Operations
                     // Continue with next batch instead of aborting
                 }
                 state.Processed += batch.Count;
-                avgBatchMs = batchWatch.Elapsed.TotalMilliseconds;
+                lastBatchMs = batchWatch.Elapsed.TotalMilliseconds;
                 progressed = true;
             }
         }
@@ -431,7 +431,7 @@ namespace DuplicateDetection.Plugins.Operations
                 // field is missing, not a Guid, or Guid.Empty are not counted as result rows.
                 if (parts.Length >= 3 && int.TryParse(parts[2], out var dupes))
                     tally.DuplicateRows += dupes;
-                if (parts.Length >= 4 && Guid.TryParse(parts[3], out var dupeRecordId) && dupeRecordId != Guid.Empty)
+                if (parts.Length >= 4 && Guid.TryParse(parts[3], out var resultId) && resultId != Guid.Empty)
                     tally.ResultRows++;
             }
             return tally;

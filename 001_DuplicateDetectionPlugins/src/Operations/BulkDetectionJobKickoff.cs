@@ -43,8 +43,8 @@ namespace DuplicateDetection.Plugins.Operations
 
             // Only the in-CRM detect job (type = "Run Duplicate Detection"), still pending, and no
             // running pass (a running pass sets a continue token).
-            if (job.cow_Type == null || job.cow_Type.Value != 181470000) return;
-            if (job.statuscode == null || job.statuscode.Value != 1) return;
+            if (job.cow_Type == null || job.cow_Type.Value != (int)cow_backgroundoperation_Type.BulkDetection) return;
+            if (job.statuscode == null || job.statuscode.Value != (int)cow_backgroundoperation_statuscode.Queued) return;
             // A non-empty token means kickoff already happened, so a second event on the same job
             // starts nothing twice.
             if (!string.IsNullOrEmpty(job.GetAttributeValue<string>("cow_continuetoken"))) return;
@@ -59,8 +59,8 @@ namespace DuplicateDetection.Plugins.Operations
             // Mark the job In Progress and stamp the first continue token for the driver.
             Entity update = new Entity(cow_backgroundoperation.EntityLogicalName, job.Id);
             // Sets the state explicitly so the job is active alongside the In Progress status.
-            update["statecode"] = new OptionSetValue(0);
-            update["statuscode"] = new OptionSetValue(181470001);
+            update["statecode"] = new OptionSetValue((int)cow_backgroundoperationState.Active);
+            update["statuscode"] = new OptionSetValue((int)cow_backgroundoperation_statuscode.InProgress);
             // Iteration 0 is the first pass.
             update["cow_continuetoken"] = "in-crm-detect:0";
             context.OrganizationServiceAsSystem.Update(update);

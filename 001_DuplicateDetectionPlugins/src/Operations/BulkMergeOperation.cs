@@ -81,7 +81,7 @@ namespace DuplicateDetection.Plugins.Operations
                                                         "cow_bulkoperationid"));
                 // 181470001: bulk job
                 if (job.GetAttributeValue<OptionSetValue>("cow_type")?.Value
-                    != 181470001)
+                    != BackgroundJobOperations.TypeBulkMerge)
                 {
                     return null;
                 }
@@ -268,7 +268,7 @@ namespace DuplicateDetection.Plugins.Operations
             CommonMergeLogic merge = new CommonMergeLogic(OrganizationServiceAsSystem, OrganizationService, TracingService, ExecutionContext, bypassExecutionSettings, optionalLogger, request.Cache)
             {
                 // 181470001: bulk flow
-                HistoryFlow = 181470001,
+                HistoryFlow = MergeHistoryRecorder.FlowBulk,
                 KeepHistory = request.KeepHistory != false,
                 HistoryBulkOperationId = request.BulkOperationId == Guid.Empty ? (Guid?)null : request.BulkOperationId,
                 HistoryMergedBy = StartedBy(request),

@@ -251,13 +251,13 @@ namespace DuplicateDetection.Plugins.Operations
         {
             var query = new QueryExpression(request.Entity);
             query.PageInfo = new PagingInfo { PageNumber = 1, Count = request.Take, ReturnTotalRecordCount = false };
-            var alternate = MatchKeyEncoder.ExtraFields(request.Options);
+            var extraFields = MatchKeyEncoder.ExtraFields(request.Options);
             // Region-based key types fold the region column into the composite;
             // read it from the source row, like a compound composite does.
             var region = MatchKeyEncoder.UsesRegionColumn(request.KeyType)
                 ? MatchKeyEncoder.RegionField(request.Options) : null;
             query.ColumnSet = new ColumnSet(new[] { request.IdField, request.Field }
-                .Concat(alternate)
+                .Concat(extraFields)
                 .Concat(region == null ? new string[0] : new[] { region }).Distinct().ToArray());
             AddOutstandingCriteria(query, request.Field, request.PhoneticField, request.AlternateField, request.RefillAll);
             if (request.RefillAll)
@@ -288,11 +288,11 @@ namespace DuplicateDetection.Plugins.Operations
             foreach (var entity in entities)
             {
                 var key = (string)entity[request.Field];
-                if (alternate.Length > 0)
+                if (extraFields.Length > 0)
                 {
                     // Concatenate the extra fields onto the same search string
                     // for the key, keeping the encoder's separator.
-                    key = MatchKeyEncoder.Compose(key, alternate.Select(f =>
+                    key = MatchKeyEncoder.Compose(key, extraFields.Select(f =>
                         entity.Contains(f) ? entity[f] as string : null));
                 }
                 var pair = MatchKeyEncoder.Encode(request.KeyType,

@@ -75,11 +75,11 @@ namespace DuplicateDetection.Plugins.Operations
                 return;
 
             // Only bulk phonetic fill jobs.
-            if (job.cow_Type == null || job.cow_Type.Value != StatusDone)
+            if (job.cow_Type == null || job.cow_Type.Value != BackgroundJobOperations.TypeFillPhonetic)
                 return;
 
             // Only jobs that are In Progress and carry our continue token.
-            if (job.statuscode == null || job.statuscode.Value != StatusInProgress) return;
+            if (job.statuscode == null || job.statuscode.Value != (int)cow_backgroundoperation_statuscode.InProgress) return;
             // A null token becomes empty and fails the prefix check.
             string token = job.GetAttributeValue<string>(ContinueTokenField) ?? string.Empty;
             if (!token.StartsWith(ContinueTokenPrefix))
@@ -353,8 +353,8 @@ namespace DuplicateDetection.Plugins.Operations
             ctx.OrganizationServiceAsSystem.Execute(new SetStateRequest
             {
                 EntityMoniker = new EntityReference(cow_backgroundoperation.EntityLogicalName, id),
-                State = new OptionSetValue(1),
-                Status = new OptionSetValue(2),
+                State = new OptionSetValue((int)cow_backgroundoperationState.Inactive),
+                Status = new OptionSetValue((int)cow_backgroundoperation_statuscode.SucceededSuccessfullyCompleted),
             });
         }
     }

@@ -41,9 +41,9 @@ namespace DuplicateDetection.Plugins.Operations
 
             // Only the phonetic fill job (type = "Fill In Phonetic Fields"), still pending, and no
             // running pass (a running pass sets a continue token).
-            if (job.cow_Type == null || job.cow_Type.Value != 181470002) return;
+            if (job.cow_Type == null || job.cow_Type.Value != (int)cow_backgroundoperation_Type.FillPhoneticField) return;
             // Status 1 is the pending status this kickoff moves to In Progress.
-            if (job.statuscode == null || job.statuscode.Value != 1) return;
+            if (job.statuscode == null || job.statuscode.Value != (int)cow_backgroundoperation_statuscode.Queued) return;
             // A token already present means kickoff happened, so a repeated event does not restart
             // the driver's counter.
             if (!string.IsNullOrEmpty(job.GetAttributeValue<string>(BulkPhoneticFillJobDriver.ContinueTokenField))) return;
@@ -58,10 +58,10 @@ namespace DuplicateDetection.Plugins.Operations
 
             // Mark the job In Progress and stamp the first continue token for the driver.
             Entity update = new Entity(cow_backgroundoperation.EntityLogicalName, job.Id);
-            update["statecode"] = new OptionSetValue(0);
+            update["statecode"] = new OptionSetValue((int)cow_backgroundoperationState.Active);
             // The driver only acts on this status together with a prefixed token, so both are set
             // in one update.
-            update["statuscode"] = new OptionSetValue(181470001);
+            update["statuscode"] = new OptionSetValue((int)cow_backgroundoperation_statuscode.InProgress);
             // Builds "in-crm-phonetic:0" from the driver's own constants, so the driver parses it
             // as iteration 0.
             update[BulkPhoneticFillJobDriver.ContinueTokenField] = BulkPhoneticFillJobDriver.ContinueTokenPrefix + "0";

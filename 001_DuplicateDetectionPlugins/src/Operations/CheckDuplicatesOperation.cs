@@ -189,7 +189,7 @@ namespace DuplicateDetection.Plugins.Operations
             // The first non-blank behavior seen for a source field wins across all rules.
             foreach (var rule in retrievedRules.ActiveRules)
                 foreach (var field in rule.Fields)
-                    if (field.FieldType == 100000006 &&
+                    if (field.FieldType == (int)FieldTypes.Date &&
                         !dict.ContainsKey(field.SourceField) &&
                         !string.IsNullOrWhiteSpace(field.DateTimeBehavior))
                         dict.Add(field.SourceField, field.DateTimeBehavior);

@@ -116,8 +116,8 @@ namespace DuplicateDetection.Plugins.Operations
                 ColumnSet = new ColumnSet("name", "formxml")
             };
             query.Criteria.AddCondition("objecttypecode", ConditionOperator.Equal, entity);
-            query.Criteria.AddCondition("type", ConditionOperator.Equal, 2);
-            query.Criteria.AddCondition("formactivationstate", ConditionOperator.Equal, 1);
+            query.Criteria.AddCondition("type", ConditionOperator.Equal, (int)Data.FormType.Main);
+            query.Criteria.AddCondition("formactivationstate", ConditionOperator.Equal, (int)Data.FormActivationState.Active);
             query.Criteria.AddCondition("iscustomizable", ConditionOperator.Equal, true);
             // Ordered by name so the returned list is stable between calls.
             query.AddOrder("name", OrderType.Ascending);
@@ -127,13 +127,13 @@ namespace DuplicateDetection.Plugins.Operations
             // Resolved by name because the id is per environment.
             Guid? panelId = null;
             var added = 0;
-            foreach (var entity_ in forms.Entities)
+            foreach (var form in forms.Entities)
             {
-                var xml = entity_.GetAttributeValue<string>("formxml") ?? "";
+                var xml = form.GetAttributeValue<string>("formxml") ?? "";
                 var status = new FormStatus
                 {
-                    Id = entity_.Id.ToString(),
-                    Name = entity_.GetAttributeValue<string>("name"),
+                    Id = form.Id.ToString(),
+                    Name = form.GetAttributeValue<string>("name"),
                     HasPanel = xml.IndexOf(PanelMarker, StringComparison.OrdinalIgnoreCase) >= 0
                 };
                 statuses.Add(status);
@@ -141,7 +141,7 @@ namespace DuplicateDetection.Plugins.Operations
                 // A form that already has the panel is never rewritten, so running again does not
                 // add a second section. With apply false nothing is written, and the list only
                 // reports the current state.
-                if (apply && !status.HasPanel && (scope.Count == 0 || scope.Contains(entity_.Id)))
+                if (apply && !status.HasPanel && (scope.Count == 0 || scope.Contains(form.Id)))
                 {
                     // Looked up at most once, and only when a form actually needs the panel.
                     if (!panelId.HasValue)
@@ -156,10 +156,10 @@ namespace DuplicateDetection.Plugins.Operations
                         throw new InvalidPluginExecutionException("The panel web resource 'cow_/Forms/cow_dataqualitydashboard_ms_fluent' is not in this organisation.");
                     }
 
-                    var xml2 = WithPanel(xml, panelId.Value);
-                    if (xml2 != null) // null: the form has no first tab column to hold the section
+                    var formXmlWithPanel = WithPanel(xml, panelId.Value);
+                    if (formXmlWithPanel != null) // null: the form has no first tab column to hold the section
                     {
-                        orgService.Update(new Entity("systemform", entity_.Id) { ["formxml"] = xml2 });
+                        orgService.Update(new Entity("systemform", form.Id) { ["formxml"] = formXmlWithPanel });
                         status.HasPanel = true;
                         status.Added = true;
                         added++;

@@ -116,9 +116,8 @@ namespace DuplicateDetection.Plugins.Operations
                     .Where(valid)
                     .Distinct()
                     .ToArray();
-                // Both enums are compared through their int values.
                 var payloadRequired = (configs ?? new DataQualityRuleConfig[0])
-                    .Any(c => c.Entity == entity && (int)c.RuleTypeEnum == (int)DataQualityRuleConfig.RuleTypes.LastModified);
+                    .Any(c => c.Entity == entity && c.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.LastModified);
                 // Owner scoping is checked across all rules of the entity, not only the
                 // value-based ones.
                 var securityRequired = (configs ?? new DataQualityRuleConfig[0])
@@ -213,7 +212,7 @@ namespace DuplicateDetection.Plugins.Operations
             }
             // Activity steps are registered only when some rule counts open parent activities or
             // stalled parent progress.
-            if (!configs.Any(c => (int)c.RuleTypeEnum == (int)DataQualityRuleConfig.RuleTypes.NumberOfActivities || (int)c.RuleTypeEnum == (int)DataQualityRuleConfig.RuleTypes.LastActivity))
+            if (!configs.Any(c => c.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.NumberOfActivities || c.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.LastActivity))
             {
                 return;
             }

@@ -255,9 +255,9 @@ namespace DuplicateDetection.Plugins.Operations
             if (statecode != null && statecode.Value != 0) return;     // already finished
             if (statuscode == null || statuscode.Value != 1) return;   // only Scanning is a live state
 
-            var status_ = new Entity("cow_duplicatedetectionbulkoperation", runId);
-            status_["statuscode"] = new OptionSetValue(status);
-            var request = new UpdateRequest { Target = status_ };
+            var update = new Entity("cow_duplicatedetectionbulkoperation", runId);
+            update["statuscode"] = new OptionSetValue(status);
+            var request = new UpdateRequest { Target = update };
             Common.MakeQuiet(request);
             systemService.Execute(request);
         }

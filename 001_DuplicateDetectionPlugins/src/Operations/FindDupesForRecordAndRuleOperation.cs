@@ -68,7 +68,7 @@ namespace DuplicateDetection.Plugins.Operations
             if (!Guid.TryParse(requests[3], out bulkOperatationId)) throw new InvalidPluginExecutionException("Invalid parameters (bulk operation id): " + operation.cow_Request);
 
             var dupeDetection = new DuplicateDetection(null);
-            var service = new DataContextNoLock(pluginContext.OrganizationServiceAsSystem);
+            var dataContext = new DataContextNoLock(pluginContext.OrganizationServiceAsSystem);
 
             var rule = ConfigurationTransformer.SerializeRule(pluginContext.OrganizationServiceAsSystem, ruleId);
             var bulkFields = BulkFields(rule);
@@ -109,7 +109,7 @@ namespace DuplicateDetection.Plugins.Operations
             // The bulk operation row, with its record filter and filtering view, is read as System.
             var recordIdsFilter = null as Guid[];
             var filteringViewFetchXml = null as string;
-            var bulkOps = service.cow_duplicatedetectionbulkoperationSet
+            var bulkOps = dataContext.cow_duplicatedetectionbulkoperationSet
                 .Where(bo => bo.cow_duplicatedetectionbulkoperationId == bulkOperatationId)
                 .Select(bo => new { bo.cow_RecordIdsFilter, bo.cow_FilteringViewId })
                 .FirstOrDefault();
@@ -163,7 +163,7 @@ namespace DuplicateDetection.Plugins.Operations
                     serviceFactory,
                     initiatingUserId,
                     pluginContext.OrganizationServiceAsSystem,
-                    service,
+                    dataContext,
                     rule,
                     bulkFields,
                     500,
@@ -177,7 +177,7 @@ namespace DuplicateDetection.Plugins.Operations
 
                 var name = (sourceEntity.Attributes.ContainsKey(rule.SourcePrimaryField) ? sourceEntity[rule.SourcePrimaryField] as string : null) ?? "(null)";
                 var sanitisedName = BaseOperation.SanitiseForDelimitedResponse(name);
-                var statecode = !sourceEntity.Attributes.ContainsKey("statecode") || sourceEntity["statecode"] == null || ((OptionSetValue)sourceEntity["statecode"]).Value == 0;
+                var isActive = !sourceEntity.Attributes.ContainsKey("statecode") || sourceEntity["statecode"] == null || ((OptionSetValue)sourceEntity["statecode"]).Value == 0;
                 response.Append(entityId.ToString("N"));
                 response.Append(BaseOperation.SplitCharacter2);
                 response.Append(sanitisedName);
@@ -230,7 +230,7 @@ namespace DuplicateDetection.Plugins.Operations
                         cow_TypeName = sourceEntity.LogicalName,
                         cow_name = name,
                         cow_id = sourceEntity.Id.ToString("B"),
-                        cow_Status = new OptionSetValue(statecode ? (int)cow_status.Active : (int)cow_status.Inactive),
+                        cow_Status = new OptionSetValue(isActive ? (int)cow_status.Active : (int)cow_status.Inactive),
                         cow_CreatedOn = ((DateTime?)sourceEntity["createdon"]).Value,
                         cow_CreatedBy = string.IsNullOrEmpty(((EntityReference)sourceEntity["createdby"]).Name) ? GetUserName(pluginContext, (EntityReference)sourceEntity["createdby"]) : ((EntityReference)sourceEntity["createdby"]).Name,
                         cow_ModifiedOn = ((DateTime?)sourceEntity["modifiedon"]).Value,
@@ -286,7 +286,7 @@ namespace DuplicateDetection.Plugins.Operations
                 response.Append(BaseOperation.SplitCharacter2);
                 response.Append(resultId.ToString("N")); //Id of result that was created
                 response.Append(BaseOperation.SplitCharacter2);
-                response.Append(statecode ? cow_status.Active.ToString() : cow_status.Inactive.ToString());
+                response.Append(isActive ? cow_status.Active.ToString() : cow_status.Inactive.ToString());
             }
             // Flush the whole operation's write-backs once, outside the source loop.
             if (resultRows != null)

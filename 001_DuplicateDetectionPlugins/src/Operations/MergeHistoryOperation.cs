@@ -552,7 +552,7 @@ namespace DuplicateDetection.Plugins.Operations
         {
             Level = MergeHistoryRecorder.Level(system),
             Strict = DqaSettings.GetBool(system, "merge.history.strict", true),
-            RetentionDays = DqaSettings.GetInt(system, "merge.history.retentiondays", 90),
+            RetentionDays = DqaSettings.GetInt(system, "merge.history.retentiondays", MergeHistoryRetention.DefaultDays),
             PlatformMerge = DqaSettings.GetBool(system, "merge.platformmerge", false)
         };
 

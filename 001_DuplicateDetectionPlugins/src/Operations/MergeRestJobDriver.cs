@@ -59,7 +59,7 @@ namespace DuplicateDetection.Plugins.Operations
             var name = header.GetAttributeValue<string>("cow_name");
             // Only a history whose status is 181470001 is worked. Any other status ends the job as
             // done without moving anything.
-            if (header.GetAttributeValue<OptionSetValue>("cow_status")?.Value != 181470001) { End(system, jobId, done: true, "Move the rest: " + name + " is no longer a finished merge (it was undone, or it failed), so nothing was moved."); return false; }
+            if (header.GetAttributeValue<OptionSetValue>("cow_status")?.Value != MergeHistoryRecorder.StatusMerged) { End(system, jobId, done: true, "Move the rest: " + name + " is no longer a finished merge (it was undone, or it failed), so nothing was moved."); return false; }
             var remaining = RemainingWork.FromColumn(header.GetAttributeValue<string>("cow_remaining"));
             // An empty list ends the job as finished, reporting the tallies carried in the
             // parameters.
@@ -159,8 +159,8 @@ namespace DuplicateDetection.Plugins.Operations
             system.Execute(new Microsoft.Crm.Sdk.Messages.SetStateRequest
             {
                 EntityMoniker = new EntityReference("cow_backgroundoperation", jobId),
-                State = new OptionSetValue(1),
-                Status = new OptionSetValue(done ? 2 : 181470000)
+                State = new OptionSetValue((int)global::DuplicateDetection.Data.cow_backgroundoperationState.Inactive),
+                Status = new OptionSetValue(done ? (int)global::DuplicateDetection.Data.cow_backgroundoperation_statuscode.SucceededSuccessfullyCompleted : (int)global::DuplicateDetection.Data.cow_backgroundoperation_statuscode.Error)
             });
         }
 

@@ -105,8 +105,8 @@ namespace DuplicateDetection.Plugins.Operations
             system.Execute(new SetStateRequest
             {
                 EntityMoniker = new EntityReference(cow_backgroundoperation.EntityLogicalName, jobId),
-                State = new OptionSetValue(1),
-                Status = new OptionSetValue(done ? 2 : 181470000),
+                State = new OptionSetValue((int)cow_backgroundoperationState.Inactive),
+                Status = new OptionSetValue(done ? (int)cow_backgroundoperation_statuscode.SucceededSuccessfullyCompleted : (int)cow_backgroundoperation_statuscode.Error),
             });
         }
     }

@@ -251,10 +251,10 @@ namespace DuplicateDetection.Plugins.Operations
                     exclude.Cast<object>().ToArray());
             // A lease counts as free when it is absent or already past, measured in UTC as
             // TryClaim writes it.
-            var live = new FilterExpression(LogicalOperator.Or);
-            live.AddCondition(LeaseField, ConditionOperator.Null);
-            live.AddCondition(LeaseField, ConditionOperator.LessEqual, DateTime.UtcNow);
-            query.Criteria.AddFilter(live);
+            var leaseFree = new FilterExpression(LogicalOperator.Or);
+            leaseFree.AddCondition(LeaseField, ConditionOperator.Null);
+            leaseFree.AddCondition(LeaseField, ConditionOperator.LessEqual, DateTime.UtcNow);
+            query.Criteria.AddFilter(leaseFree);
             // Resulting filter: In Progress, or pending with a schedule that is missing or due.
             // In-progress rows are picked regardless of schedule.
             var runnable = new FilterExpression(LogicalOperator.Or);

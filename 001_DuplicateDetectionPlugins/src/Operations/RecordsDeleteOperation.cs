@@ -68,9 +68,9 @@ namespace DuplicateDetection.Plugins.Operations
         /// </summary>
         private static readonly HashSet<int> DeletableJobStates = new HashSet<int>
         {
-            2,
-            181470000,
-            181470002,
+            BackgroundJobOperations.StatusDone,
+            BackgroundJobOperations.StatusError,
+            BackgroundJobOperations.StatusCanceled,
         };
 
         public void Delete(PluginContext pluginContext, cow_duplicatedetectionoperation operation)
@@ -156,14 +156,14 @@ namespace DuplicateDetection.Plugins.Operations
             };
             // All ids go into one In condition, in a single query.
             query.Criteria.AddCondition("cow_backgroundoperationid", ConditionOperator.In, ids.ConvertAll<object>(i => i).ToArray());
-            var states = new Dictionary<Guid, Entity>();
-            foreach (var job in systemService.RetrieveMultiple(query).Entities) states[job.Id] = job;
+            var jobsById = new Dictionary<Guid, Entity>();
+            foreach (var job in systemService.RetrieveMultiple(query).Entities) jobsById[job.Id] = job;
             foreach (var id in ids)
             {
                 Entity job;
                 // A job that no longer exists is neither deleted, counted nor listed as failed, so
                 // the page gets nothing back for it.
-                if (!states.TryGetValue(id, out job)) continue; // already gone
+                if (!jobsById.TryGetValue(id, out job)) continue; // already gone
                 var status = job.GetAttributeValue<OptionSetValue>("statuscode");
                 // A job with no status is treated as unfinished.
                 if (status != null && DeletableJobStates.Contains(status.Value)) keep.Add(id);

@@ -28,7 +28,7 @@ namespace DuplicateDetection.Plugins.Operations
                 pluginContext.ExecutionContext, request.BypassExecutionSettings, logger, request.Cache)
             {
                 HistoryService = pluginContext.OrganizationServiceAsSystem,
-                HistoryFlow = string.Equals(request.Origin, "assistant", System.StringComparison.OrdinalIgnoreCase) ? 181470002 : 181470000,
+                HistoryFlow = string.Equals(request.Origin, "assistant", System.StringComparison.OrdinalIgnoreCase) ? MergeHistoryRecorder.FlowAssistant : MergeHistoryRecorder.FlowManual,
                 HistoryBulkOperationId = request.BulkOperationId,
                 KeepHistory = !(request.KeepHistory == false)
             };

@@ -157,9 +157,9 @@ namespace DuplicateDetection.Plugins.Helpers
             query.Criteria.AddCondition("cow_mergehistoryid", ConditionOperator.NotEqual, header.Id);
             var status = new FilterExpression(LogicalOperator.Or);
             status.AddCondition("cow_status", ConditionOperator.In, MergeHistoryRecorder.StatusMerged, MergeHistoryRecorder.StatusUndoFailed);
-            var finished = status.AddFilter(LogicalOperator.And);
-            finished.AddCondition("cow_status", ConditionOperator.Equal, MergeHistoryRecorder.StatusFailed);
-            finished.AddCondition("cow_undoable", ConditionOperator.Equal, true);
+            var failedButUndoable = status.AddFilter(LogicalOperator.And);
+            failedButUndoable.AddCondition("cow_status", ConditionOperator.Equal, MergeHistoryRecorder.StatusFailed);
+            failedButUndoable.AddCondition("cow_undoable", ConditionOperator.Equal, true);
             query.Criteria.AddFilter(status);
             var records = new FilterExpression(LogicalOperator.Or);
             // A later merge counts when it merged away either record, or kept this merge's merged

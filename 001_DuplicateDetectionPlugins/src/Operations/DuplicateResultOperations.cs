@@ -38,7 +38,6 @@ namespace DuplicateDetection.Plugins.Operations
 
         // cow_duplicatedetectionbulkoperation statuscode.
         private const int StatusRunning = 1;
-        private const int StatusDetected = 181470000;
         private const int StatusStopped = 181470001;
 
         // cow_status of an active record.

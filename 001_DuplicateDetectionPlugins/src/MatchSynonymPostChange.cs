@@ -14,18 +14,14 @@ namespace DuplicateDetection.Plugins
         public override void Execute(PluginContext pluginContext, Entity target)
         {
             // A save that does not carry the kind falls back to the pre-image.
-            var kind = target.GetAttributeValue<OptionSetValue>("cow_kind");
-            if (kind == null && pluginContext.ExecutionContext.PreEntityImages.Contains("PreImage"))
-            {
-                kind = pluginContext.ExecutionContext.PreEntityImages["PreImage"].GetAttributeValue<OptionSetValue>("cow_kind");
-            }
+            var previousKind = pluginContext.ExecutionContext.PreEntityImages.Contains("PreImage")
+                ? pluginContext.ExecutionContext.PreEntityImages["PreImage"].GetAttributeValue<OptionSetValue>("cow_kind")
+                : null;
+            var kind = target.GetAttributeValue<OptionSetValue>("cow_kind") ?? previousKind;
 
             MarkStale(pluginContext.OrganizationServiceAsSystem, kind?.Value);
 
             // When the kind moves, fields reading the previous kind are flagged as well.
-            var previousKind = pluginContext.ExecutionContext.PreEntityImages.Contains("PreImage")
-                ? pluginContext.ExecutionContext.PreEntityImages["PreImage"].GetAttributeValue<OptionSetValue>("cow_kind")
-                : null;
             if (previousKind != null && kind != null && previousKind.Value != kind.Value)
             {
                 MarkStale(pluginContext.OrganizationServiceAsSystem, previousKind.Value);

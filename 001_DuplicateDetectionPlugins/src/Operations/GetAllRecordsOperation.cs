@@ -162,10 +162,6 @@ namespace DuplicateDetection.Plugins.Operations
                         // limit is absent, and rows are also ordered by cow_PrimaryIdAttribute.
                         selectionQuery.Criteria.Conditions.Remove(activeCondition);
                     }
-                    if (selectionQuery == null)
-                    {
-                        selectionQuery = new QueryExpression(request.EntitySchemaName);
-                    }
 
                     if (!selectionQuery.Orders.Any(o => o.AttributeName == ruleInfo.cow_PrimaryIdAttribute))
                     {

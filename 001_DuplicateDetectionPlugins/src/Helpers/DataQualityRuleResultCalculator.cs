@@ -131,12 +131,12 @@ namespace DuplicateDetection.Plugins.Helpers
             if (config.IsFieldValueBasedRule && value == null)
             {
                 value = ValueReader.Read(
-                    record: null,
-                    preImage: null,
+                    record: record,
+                    preImage: preImage,
                     recordId: recordId,
                     entityLogicalName: config.Entity,
                     attribute: config.Field,
-                    allowRetrieve: true);
+                    allowRetrieve: allowServerReads);
             }
 
             if (config.RuleTypeEnum == DataQualityRuleConfig.RuleTypes.LastModified && !recordModifiedOn.HasValue)

@@ -9,8 +9,8 @@ using System;
 namespace DuplicateDetection.Plugins
 {
     /// <summary>
-    /// Runs before a rule is deleted. It removes the step images that watch the rule's result
-    /// column, then removes the column itself unless another rule on the same table still uses it.
+    /// Runs before a rule is deleted. Unless another rule on the same table still uses the rule's
+    /// result column, it removes the step images that watch that column, then the column itself.
     /// Any failure cancels the delete.
     /// </summary>
     public class DataQualityRulePreValidationDelete : BasePlugin
@@ -20,13 +20,13 @@ namespace DuplicateDetection.Plugins
             try
             {
                 cow_DataQualityRule preImage = pluginContext.ExecutionContext.PreEntityImages["PreImage"].ToEntity<cow_DataQualityRule>();
-                // The images are removed before the shared-column check, so they go even when the
-                // column is kept.
-                DeletePreImageUsingField(pluginContext.OrganizationServiceAsSystem, preImage.cow_RuleResultFieldSchemaName);
+                // A column another rule still uses keeps the images that watch it, so that rule
+                // still blocks saves.
                 if (IsResultFieldUsedByAnotherRule(pluginContext.OrganizationServiceAsSystem, preImage))
                 {
                     return;
                 }
+                DeletePreImageUsingField(pluginContext.OrganizationServiceAsSystem, preImage.cow_RuleResultFieldSchemaName);
                 DeleteField(pluginContext.OrganizationServiceAsSystem, preImage.cow_EntitySchemaName, preImage.cow_RuleResultFieldSchemaName);
             }
             catch (Exception ex)

@@ -91,6 +91,21 @@ namespace DuplicateDetection.Tests
 			Assert.False(HasColumn(org, "dd_phone"));
 			org.Admin.Update(new Entity("account", account) { ["name"] = "Contoso Ltd" });
 			Assert.Equal(100, Get(org, account, Score));
+
+			// Deleting a rule whose result column another rule still uses leaves that rule blocking saves.
+			Rule(org, "dd_fax", Required, "fax", true, ("cow_blockonerror", 181470003));
+			var sharing = Rule(org, "dd_fax_too", Required, "fax");
+			org.Admin.Update(new Entity("cow_dataqualityrule", sharing) { ["cow_name"] = "dd_fax too", ["cow_ruleresultfieldschemaname"] = "dd_fax" });
+			org.Admin.Update(new Entity("account", account) { ["fax"] = "556" });
+			org.WaitForAsync();
+			var both = (ExecuteMultipleResponse)org.Admin.Execute(new ExecuteMultipleRequest
+			{
+				Settings = new ExecuteMultipleSettings { ContinueOnError = true, ReturnResponses = true },
+				Requests = new OrganizationRequestCollection { new DeleteRequest { Target = new EntityReference("cow_dataqualityrule", sharing) }, new UpdateRequest { Target = new Entity("account", account) { ["fax"] = null } } },
+			});
+			Assert.Null(both.Responses[0].Fault);
+			Assert.Contains("are not met: \"dd_fax\"", both.Responses[1].Fault?.Message);
+			Assert.True(HasColumn(org, "dd_fax"));
 		}
 
 		[Fact]

@@ -110,6 +110,8 @@ namespace DuplicateDetection.Tests
 		{
 			using var org = TestOrg.New();
 			var contoso = org.Admin.Create(new Entity("account") { ["name"] = "Contoso" });
+			for (var i = 0; i < 100; i++) org.Admin.Create(new Entity("account", new Guid(i + 1, 0, 0, new byte[8])) { ["name"] = i.ToString() });   // names that get no key, first by id
+			var fabrikam = org.Admin.Create(new Entity("account") { ["name"] = "Fabrikam" });
 			var key = org.Admin.Create(new Entity("cow_phoneticmatchfield")
 			{
 				["cow_name"] = "Name sounds like", ["cow_entityschemaname"] = "account", ["cow_fieldschemaname"] = "name",
@@ -124,6 +126,7 @@ namespace DuplicateDetection.Tests
 			var account = org.Admin.Retrieve("account", contoso, new ColumnSet("dd_name_ph", "dd_name_ph_alt"));
 			Assert.Equal("KNTS", account.GetAttributeValue<string>("dd_name_ph"));
 			Assert.Equal("KNTS", account.GetAttributeValue<string>("dd_name_ph_alt"));
+			Assert.Equal("FBRKM", org.Admin.Retrieve("account", fabrikam, new ColumnSet("dd_name_ph")).GetAttributeValue<string>("dd_name_ph"));
 			var matchKey = org.Admin.Retrieve("cow_phoneticmatchfield", key, new ColumnSet("cow_bulkupdatestatus", "cow_existingdataupdaterequired"));
 			Assert.Equal(181470002, matchKey.GetAttributeValue<OptionSetValue>("cow_bulkupdatestatus").Value);
 			Assert.False(matchKey.GetAttributeValue<bool>("cow_existingdataupdaterequired"));

@@ -178,6 +178,13 @@ namespace DuplicateDetection.Tests
 			var all = Queue(org, "Check all emails", DqFirst, "cow_dataqualityruleid", new EntityReference("cow_dataqualityrule", rule), "{\"recalculate\":true}");
 			Assert.Equal(181470000, org.Admin.Retrieve("contact", jones, new ColumnSet(result)).GetAttributeValue<OptionSetValue>(result).Value);
 			Assert.All(new[] { fill, first, score, all }, id => Assert.Equal(Completed, Status(Job(org, id))));
+
+			// A batch of names that get no key does not end a fill before the names after it.
+			for (var i = 0; i < 100; i++) org.Admin.Create(new Entity("contact", new Guid(i + 1, 0, 0, new byte[8])) { ["lastname"] = i.ToString() });
+			var brown = org.Admin.Create(new Entity("contact") { ["lastname"] = "Brown" });
+			org.Admin.Update(new Entity("contact", brown) { ["new_lastnamekey"] = null, ["new_lastnamekey_alt"] = null });
+			Queue(org, "Fill last name keys again", MatchKeyFill, "cow_ddphoneticmatchid", new EntityReference("cow_phoneticmatchfield", key));
+			Assert.Equal("BRN", org.Admin.Retrieve("contact", brown, new ColumnSet("new_lastnamekey")).GetAttributeValue<string>("new_lastnamekey"));
 		}
 
 		[Fact]

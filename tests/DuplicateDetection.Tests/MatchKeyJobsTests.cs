@@ -160,6 +160,17 @@ namespace DuplicateDetection.Tests
 			Assert.Equal(keys[3], keys[4]);
 			Assert.NotEqual(keys[0], keys[2]);
 			Assert.Equal(5, (int)JObject.Parse(org.Operation("phonetic_fill_get_total_count", count.Replace("}", ",\"refillAll\":true}")))["count"]);
+
+			// Rows that get no key stay outstanding; a client threading lastId still reaches the rows after them.
+			NewContact(org, "123");
+			NewContact(org, "456");
+			var brown = NewContact(org, "Brown");
+			org.Admin.Update(new Entity("contact", brown) { ["new_lastnamekey"] = null, ["new_lastnamekey_alt"] = null });
+			JObject page = null;
+			for (var call = 0; call < 4 && (int?)page?["scanned"] != 0; call++)
+				page = JObject.Parse(org.Operation("phonetic_fill_perform_update", fill.Replace("3}", "2,\"afterId\":" + (page?["lastId"].ToString(Newtonsoft.Json.Formatting.None) ?? "null") + "}")));
+			Assert.Equal(0, (int)page["scanned"]);
+			Assert.Equal("BRN", Key(org, "contact", brown, "new_lastnamekey"));
 		}
 
 		[Fact]

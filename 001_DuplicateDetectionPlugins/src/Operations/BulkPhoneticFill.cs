@@ -159,9 +159,9 @@ namespace DuplicateDetection.Plugins.Operations
         /// Updates one batch of records and lets the client call again for the
         /// next one.
         ///
-        /// - When every row is refilled, the batch is found with a seek on the
-        ///   primary id after the id of the last record the previous batch
-        ///   read; LastId in the response tells the client where to resume.
+        /// - The batch is found with a seek on the primary id after the id of
+        ///   the last record the previous batch read; LastId in the response
+        ///   tells the client where to resume.
         ///
         /// - Writes travel in ExecuteMultiple as one call per 1,000, with
         ///   continue-on-error so one locked row cannot sink its neighbours.
@@ -241,8 +241,8 @@ namespace DuplicateDetection.Plugins.Operations
         /// Updates records that are outstanding: the primary key is missing,
         /// or, when the match key has an alternate, the alternate is still
         /// empty. RefillAll walks every row with a source value, filled or
-        /// not, in primary id order after AfterId (the client threads it from
-        /// the previous response).
+        /// not. Either way rows come in primary id order after AfterId (the
+        /// client threads it from the previous response).
         ///
         /// The keys come from the match key encoder, with the synonym overlay
         /// where the key type uses it. An unsupported key type writes nothing.
@@ -260,16 +260,14 @@ namespace DuplicateDetection.Plugins.Operations
                 .Concat(extraFields)
                 .Concat(region == null ? new string[0] : new[] { region }).Distinct().ToArray());
             AddOutstandingCriteria(query, request.Field, request.PhoneticField, request.AlternateField, request.RefillAll);
-            if (request.RefillAll)
+            // Seek order by primary id, with the cursor the previous
+            // batch last touched: stateless between calls, so the client
+            // never has to sort or skip anything. Outstanding rows that get
+            // no key, or whose write fails, are passed by the cursor too.
+            query.AddOrder(request.IdField, OrderType.Ascending);
+            if (request.AfterId.HasValue)
             {
-                // Seek order by primary id, with the cursor the previous
-                // batch last touched: stateless between calls, so the client
-                // never has to sort or skip anything.
-                query.AddOrder(request.IdField, OrderType.Ascending);
-                if (request.AfterId.HasValue)
-                {
-                    query.Criteria.AddCondition(request.IdField, ConditionOperator.GreaterThan, request.AfterId.Value);
-                }
+                query.Criteria.AddCondition(request.IdField, ConditionOperator.GreaterThan, request.AfterId.Value);
             }
             var entities = orgService.RetrieveMultiple(query)?.Entities;
             if (entities == null)

@@ -159,7 +159,7 @@ namespace DuplicateDetection.Plugins.Operations
             // of one page.
             while (sw.Elapsed < TimeBudget)
             {
-                // Refill-all pages advance a GUID cursor; the fill-empty pass leaves AfterId unset.
+                // Pages of both modes advance a GUID cursor.
                 req.AfterId = state.AfterId;
 
                 BulkPhoneticFill.UpdatePhoneticFieldResponse pass;
@@ -190,13 +190,15 @@ namespace DuplicateDetection.Plugins.Operations
                 else
                 {
                     int changed = pass == null ? 0 : pass.UpdatedCount;
-                    // In fill-empty mode a page with no changes counts as the end. Records that
-                    // cannot get a value stay empty, and the remaining count catches them.
-                    if (changed == 0)
+                    // In fill-empty mode the cursor passes records that cannot get a value, so
+                    // only a page that scans nothing counts as the end. Those records stay empty,
+                    // and the remaining count catches them.
+                    if (pass == null || pass.Scanned == 0)
                     {
                         backlogEmpty = true;
                         break;
                     }
+                    state.AfterId = pass.LastId;
                     state.Updated += changed;
                 }
             }

@@ -32,8 +32,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.FillPhoneticField
         {
             try
             {
-                // Batches are fixed at 100 records. AfterId is null on the first batch, and on
-                // every batch when RefillAll is off.
+                // Batches are fixed at 100 records. AfterId is null on the first batch.
                 var request = new UpdatePhoneticFieldRequest
                 {
                     Entity = Args.Entity,
@@ -69,12 +68,9 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.FillPhoneticField
             try
             {
                 var totalUpdatedSoFar = this.Args.UpdatedCount + this.updatedThisRun;
-                // With RefillAll the chain pages by cursor, so a batch that scanned records but
-                // changed none still continues; only an empty scan ends it. Without RefillAll no
-                // cursor is passed, so the first batch that updates nothing ends the chain.
-                var continueProcessing = Args.RefillAll
-                    ? scannedThisRun != 0
-                    : this.updatedThisRun != 0;
+                // The chain pages by cursor, so a batch that scanned records but changed none
+                // (records that get no key) still continues; only an empty scan ends it.
+                var continueProcessing = scannedThisRun != 0;
 
                 if (!continueProcessing)
                 {
@@ -95,8 +91,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.FillPhoneticField
                 if (nextTotalCount < totalUpdatedSoFar)
                     nextTotalCount = totalUpdatedSoFar;
 
-                // The cursor is carried forward only for RefillAll; otherwise the next batch is
-                // requested with AfterId null.
+                // The cursor is carried forward in both modes.
                 this.Next = new FillPhoneticFieldsUpdate
                 {
                     Args = new FillPhoneticFieldsUpdate.ArgsContainer
@@ -114,7 +109,7 @@ namespace DuplicateDetection.BackgroundProcessor.Operations.FillPhoneticField
                         Region = Args.Region,
                         Options = Args.Options,
                         RefillAll = Args.RefillAll,
-                        AfterId = Args.RefillAll ? lastIdThisRun : null
+                        AfterId = lastIdThisRun
                     }
                 }.GetParameters(this);
             }

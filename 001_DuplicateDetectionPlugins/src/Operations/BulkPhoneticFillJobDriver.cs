@@ -175,32 +175,16 @@ namespace DuplicateDetection.Plugins.Operations
                     break;
                 }
 
-                if (req.RefillAll)
+                // Both modes end only when a page scans nothing; pages that scan records but
+                // change none still move the cursor forward. In fill-empty mode the records
+                // that cannot get a value stay empty, and the remaining count catches them.
+                if (pass == null || pass.Scanned == 0)
                 {
-                    // Refill-all ends only when a page scans nothing; pages that scan records but
-                    // change none still move the cursor forward.
-                    if (pass == null || pass.Scanned == 0)
-                    {
-                        backlogEmpty = true;
-                        break;
-                    }
-                    state.AfterId = pass.LastId;
-                    state.Updated += pass.UpdatedCount;
+                    backlogEmpty = true;
+                    break;
                 }
-                else
-                {
-                    int changed = pass == null ? 0 : pass.UpdatedCount;
-                    // In fill-empty mode the cursor passes records that cannot get a value, so
-                    // only a page that scans nothing counts as the end. Those records stay empty,
-                    // and the remaining count catches them.
-                    if (pass == null || pass.Scanned == 0)
-                    {
-                        backlogEmpty = true;
-                        break;
-                    }
-                    state.AfterId = pass.LastId;
-                    state.Updated += changed;
-                }
+                state.AfterId = pass.LastId;
+                state.Updated += pass.UpdatedCount;
             }
 
             // Reached when refill-all runs out of time or hits an error; the job continues with no
